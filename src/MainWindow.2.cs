@@ -1,0 +1,1021 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Media;
+
+namespace IconDockWpf
+{
+	public partial class MainWindow : Window
+	{
+		private sealed partial class ItemEventHandlers
+		{
+			public MainWindow Owner;
+
+			public FrameworkElement element;
+
+			public bool isGridMode;
+
+			public double sizeIncreasePercentage;
+		}
+
+		private SolidColorBrush TryParseColorBrush(string raw)
+		{
+			if (string.IsNullOrWhiteSpace(raw))
+			{
+				return null;
+			}
+			raw = raw.Trim();
+			try
+			{
+				return new SolidColorBrush((Color)ColorConverter.ConvertFromString(raw));
+			}
+			catch
+			{
+			}
+			try
+			{
+				string[] array = raw.Split(new char[2] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+				// This is the fallback when ColorConverter rejects the string: "R,G,B" or "R G B
+				// A" in decimal, with alpha defaulting to 255. For example, "255,128,0" gives
+				// opaque orange. Any part outside 0–255 makes the parse fail, and null is
+				// returned.
+				if (array.Length == 3 || array.Length == 4)
+				{
+					byte b = byte.Parse(array[0]);
+					byte b2 = byte.Parse(array[1]);
+					byte b3 = byte.Parse(array[2]);
+					byte a = byte.MaxValue;
+					if (array.Length == 4)
+					{
+						a = byte.Parse(array[3]);
+					}
+					return new SolidColorBrush(Color.FromArgb(a, b, b2, b3));
+				}
+			}
+			catch
+			{
+			}
+			return null;
+		}
+
+		private void EditColorForKey(string key, Border swatch)
+		{
+			try
+			{
+				byte r = 0;
+				byte g = 0;
+				byte b = 0;
+				try
+				{
+					if (currentConfig.TryGetValue(key, out var value))
+					{
+						string raw = Convert.ToString(value);
+						// A missing or unparsable stored colour opens the picker on black.
+						Color color = (TryParseColorBrush(raw) ?? new SolidColorBrush(Colors.Black)).Color;
+						r = color.R;
+						g = color.G;
+						b = color.B;
+					}
+				}
+				catch
+				{
+				}
+				ColorPickerWindow colorPickerWindow = new ColorPickerWindow(r, g, b)
+				{
+					Owner = this,
+					WindowStartupLocation = WindowStartupLocation.CenterOwner,
+					Title = "Pick " + DisplayizeKey(key)
+				};
+				if (colorPickerWindow.ShowDialog() != true)
+				{
+					return;
+				}
+				Color selectedColor = colorPickerWindow.SelectedColor;
+				// The colour is saved as "R,G,B" with no alpha, which is a form TryParseColorBrush
+				// can read back.
+				string text = string.Format("{0},{1},{2}", selectedColor.R, selectedColor.G, selectedColor.B);
+				currentConfig[key] = text;
+				Dictionary<string, string> configDictionary = (File.Exists(iniPath) ? GetConfigDictionary(iniPath) : new Dictionary<string, string>());
+				Dictionary<string, string> dictionary = ((!string.IsNullOrEmpty(overrideIniPath) && File.Exists(overrideIniPath)) ? GetConfigDictionary(overrideIniPath) : new Dictionary<string, string>());
+				bool flag = configDictionary.ContainsKey(key);
+				bool flag2 = dictionary.ContainsKey(key);
+				// Where the value is written: a key found in neither file goes to the main file. A
+				// key in both files goes to the override file, because that is where the effective
+				// value lives.
+				if (!flag && !flag2)
+				{
+					flag = true;
+				}
+				if (flag && flag2)
+				{
+					flag = false;
+					flag2 = true;
+				}
+				string line = key + "=" + text;
+				if (flag2)
+				{
+					UpdateSingleKeyInIniFile(overrideIniPath, key, line);
+				}
+				else
+				{
+					UpdateSingleKeyInIniFile(iniPath, key, line);
+				}
+				if (swatch != null)
+				{
+					swatch.Background = new SolidColorBrush(Color.FromRgb(selectedColor.R, selectedColor.G, selectedColor.B));
+				}
+			}
+			catch (Exception ex)
+			{
+				LogMessage("Color edit failed for '" + key + "': " + ex.Message);
+				try
+				{
+					MessageBox.Show("Failed to edit color for '" + key + "'.\n\n" + ex.Message, "IconDock", MessageBoxButton.OK, MessageBoxImage.Hand);
+				}
+				catch
+				{
+				}
+			}
+		}
+
+		private void EditOpacityForKey(string key, Border swatch)
+		{
+			try
+			{
+				double num = GetDouble(key);
+				if (double.IsNaN(num))
+				{
+					num = 1.0;
+				}
+				// Values above 1 are taken as percentages. For example, 80 becomes 0.8, and 250 is
+				// clamped to 1.
+				if (num > 1.0)
+				{
+					num = Math.Max(0.0, Math.Min(1.0, num / 100.0));
+				}
+				if (num < 0.0)
+				{
+					num = 0.0;
+				}
+				if (num > 1.0)
+				{
+					num = 1.0;
+				}
+				Color tileColor = Colors.White;
+				try
+				{
+					string text = GuessRelatedColorKeyForOpacity(key);
+					if (!string.IsNullOrEmpty(text))
+					{
+						if (currentConfig.TryGetValue(text, out var value))
+						{
+							string raw = Convert.ToString(value);
+							SolidColorBrush solidColorBrush = TryParseColorBrush(raw);
+							if (solidColorBrush != null)
+							{
+								Color color = solidColorBrush.Color;
+								tileColor = Color.FromRgb(color.R, color.G, color.B);
+							}
+						}
+					}
+				}
+				catch
+				{
+				}
+				OpacityPickerWindow opacityPickerWindow = new OpacityPickerWindow(num, tileColor)
+				{
+					Owner = this,
+					WindowStartupLocation = WindowStartupLocation.CenterOwner,
+					Title = "Set " + DisplayizeKey(key)
+				};
+				if (opacityPickerWindow.ShowDialog() != true)
+				{
+					return;
+				}
+				double num2 = Math.Max(0.0, Math.Min(1.0, opacityPickerWindow.SelectedOpacity));
+				// The value is written with the invariant culture and at most three decimals, so
+				// 0.5 is saved as "0.5" even under a culture that uses a decimal comma.
+				string text2 = num2.ToString("0.###", CultureInfo.InvariantCulture);
+				currentConfig[key] = num2;
+				Dictionary<string, string> configDictionary = (File.Exists(iniPath) ? GetConfigDictionary(iniPath) : new Dictionary<string, string>());
+				Dictionary<string, string> dictionary = ((!string.IsNullOrEmpty(overrideIniPath) && File.Exists(overrideIniPath)) ? GetConfigDictionary(overrideIniPath) : new Dictionary<string, string>());
+				bool flag = configDictionary.ContainsKey(key);
+				bool flag2 = dictionary.ContainsKey(key);
+				if (!flag && !flag2)
+				{
+					flag = true;
+				}
+				if (flag && flag2)
+				{
+					flag = false;
+					flag2 = true;
+				}
+				string line = key + "=" + text2;
+				if (flag2)
+				{
+					UpdateSingleKeyInIniFile(overrideIniPath, key, line);
+				}
+				else
+				{
+					UpdateSingleKeyInIniFile(iniPath, key, line);
+				}
+				if (swatch != null)
+				{
+					Border border = swatch;
+					// The swatch shows opacity as grey. For example, 0.5 rounds to 128, giving
+					// mid-grey.
+					byte b = (byte)Math.Round(num2 * 255.0);
+					border.Background = new SolidColorBrush(Color.FromRgb(b, b, b));
+				}
+			}
+			catch (Exception ex)
+			{
+				LogMessage("Opacity edit failed for '" + key + "': " + ex.Message);
+				try
+				{
+					MessageBox.Show("Failed to edit opacity for '" + key + "'.\n\n" + ex.Message, "IconDock", MessageBoxButton.OK, MessageBoxImage.Hand);
+				}
+				catch
+				{
+				}
+			}
+		}
+
+		private string GuessRelatedColorKeyForOpacity(string opacityKey)
+		{
+			if (string.IsNullOrWhiteSpace(opacityKey))
+			{
+				return null;
+			}
+			string text = null;
+			// The first guess swaps the last "Opacity" for "Color", so "rippleOpacity" becomes
+			// "rippleColor". It is used only if that key is present in the current config.
+			// Otherwise the fixed table below is used.
+			int num = opacityKey.LastIndexOf("Opacity", StringComparison.OrdinalIgnoreCase);
+			if (num >= 0)
+			{
+				text = opacityKey.Substring(0, num) + "Color" + opacityKey.Substring(num + "Opacity".Length);
+				if (currentConfig.ContainsKey(text))
+				{
+					return text;
+				}
+			}
+			var dictionary = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+			{
+				["windowOpacity"] = "titleBackgroundColor",
+				["iconTextBackgroundOpacity"] = "iconTextBackground",
+				["titlebarWaveOpacity"] = "titlebarWaveColor",
+				["rippleOpacity"] = "rippleColor",
+				["overlayOpacity"] = "overlayColor",
+				["cellBackgroundOpacity"] = "cellBackgroundColor",
+				["backgroundOpacity"] = "backgroundColor"
+			};
+			if (dictionary.TryGetValue(opacityKey, out var value))
+			{
+				return value;
+			}
+			return null;
+		}
+
+		private void EnsureDragGuardsInstalled()
+		{
+			if (!_dragGuardsInstalled)
+			{
+				_dragGuardsInstalled = true;
+				// handledEventsToo lets these window-level handlers run even when a child cell has
+				// already marked the drag event as handled. The flag makes sure they are attached
+				// only once, however many items call this.
+				AddHandler(UIElement.DragEnterEvent, new DragEventHandler(OnAnyDragEnter), handledEventsToo: true);
+				AddHandler(UIElement.DragOverEvent, new DragEventHandler(OnAnyDragOver), handledEventsToo: true);
+				AddHandler(UIElement.DragLeaveEvent, new DragEventHandler(OnAnyDragLeave), handledEventsToo: true);
+				AddHandler(UIElement.DropEvent, new DragEventHandler(OnAnyDrop), handledEventsToo: true);
+			}
+		}
+
+		private void OnAnyDragEnter(object sender, DragEventArgs e)
+		{
+			// Setting suppressRollUp keeps the window from rolling up while something is dragged
+			// over it. The window is expanded without animation so the cells are laid out and can
+			// be hit-tested straight away.
+			_dragSessionActive = true;
+			suppressRollUp = true;
+			try
+			{
+				ExpandWindowNow(animate: false, wasPreviouslySmallFirstLaunch: false);
+			}
+			catch
+			{
+			}
+			if (IsInternalDragFromThisWindow(e.Data) || IsSupportedExternalDrop(e.Data))
+			{
+				UpdateInsertionPreview(e);
+			}
+		}
+
+		private void OnAnyDragOver(object sender, DragEventArgs e)
+		{
+			if (_dragSessionActive)
+			{
+				suppressRollUp = true;
+			}
+			if (IsInternalDragFromThisWindow(e.Data) || IsSupportedExternalDrop(e.Data))
+			{
+				UpdateInsertionPreview(e);
+			}
+		}
+
+		private void OnAnyDragLeave(object sender, DragEventArgs e)
+		{
+			// DragLeave also fires when moving between child elements. The session only ends when
+			// the pointer has really left the window.
+			if (!IsMouseInsideWindow())
+			{
+				_dragSessionActive = false;
+				suppressRollUp = false;
+				ClearInsertionPreview();
+			}
+		}
+
+		private void OnAnyDrop(object sender, DragEventArgs e)
+		{
+			// The insertion anchor is copied into the external hint before the finally block
+			// clears the preview, which would null _insertionAnchorPath. HandleFileDrops and
+			// HandleAnyExternalDrop read the hint later to place the new items.
+			if (!IsInternalDragFromThisWindow(e.Data) && IsSupportedExternalDrop(e.Data) && !string.IsNullOrEmpty(_insertionAnchorPath))
+			{
+				_externalInsertHintTargetPath = _insertionAnchorPath;
+				_externalInsertHintInsertBefore = _insertionBefore;
+			}
+			try
+			{
+				if (IsInternalDragFromThisWindow(e.Data))
+				{
+					_lastInternalDropOccurredInThisWindow = true;
+					if (e.Data.GetData("IconDockItem") is string text && !string.IsNullOrWhiteSpace(text) && !string.IsNullOrWhiteSpace(_insertionAnchorPath))
+					{
+						try
+						{
+							MoveItemRelative(text, _insertionAnchorPath, _insertionBefore);
+							_lastInternalReorderDrop = true;
+							_lastInternalReorderSourcePath = text;
+						}
+						catch (Exception ex)
+						{
+							LogMessage("DragDrop MoveItemRelative error: " + ex.Message);
+						}
+					}
+					e.Handled = true;
+				}
+			}
+			finally
+			{
+				_dragSessionActive = false;
+				suppressRollUp = false;
+				ClearInsertionPreview();
+			}
+		}
+
+		private bool IsInternalDragFromThisWindow(IDataObject data)
+		{
+			try
+			{
+				if (data == null)
+				{
+					return false;
+				}
+				if (!data.GetDataPresent("IconDockItem"))
+				{
+					return false;
+				}
+				if (!(data.GetData("IconDockWindowToken") is string strB))
+				{
+					return false;
+				}
+				// The token has to match exactly, by ordinal comparison. An item dragged from
+				// another IconDock window carries "IconDockItem" but a different token, so it
+				// falls through to the external-drop path.
+				return string.Equals(_thisWindowDragToken, strB, StringComparison.Ordinal);
+			}
+			catch
+			{
+			}
+			return false;
+		}
+
+		private void UpdateInsertionPreview(DragEventArgs e)
+		{
+			try
+			{
+				var (frameworkElement, text, num, num2, flag) = FindCellUnderPointer(e);
+				if (frameworkElement == null || string.IsNullOrEmpty(text))
+				{
+					ClearInsertionPreview();
+					return;
+				}
+				_insertionAnchorPath = text;
+				_insertionBefore = num;
+				_insertionGridMode = flag;
+				UIElement uIElement = contentBorder ?? ((UIElement)this);
+				Rect rect = GetInsertionBandRect(frameworkElement, uIElement, flag);
+				double num3 = num2;
+				double num4 = (_insertionBefore ? rect.Top : rect.Bottom);
+				AdornerLayer adornerLayer = AdornerLayer.GetAdornerLayer(uIElement);
+				if (adornerLayer == null)
+				{
+					return;
+				}
+				// A new adorner is made only when there is none yet or the adorned element has
+				// changed. Otherwise the existing one is moved, which avoids adding and removing
+				// adorners on every DragOver.
+				if (_insertionAdorner == null || _insertionAdorner.AdornedElement != uIElement)
+				{
+					ClearInsertionPreview();
+					_insertionAdorner = new InsertionAdorner(uIElement)
+					{
+						Mode = (flag ? InsertionAdorner.IndicatorMode.LineX : InsertionAdorner.IndicatorMode.LineY),
+						LineX = num3,
+						LineY = num4,
+						Band = rect
+					};
+					adornerLayer.Add(_insertionAdorner);
+					return;
+				}
+				_insertionAdorner.Mode = (flag ? InsertionAdorner.IndicatorMode.LineX : InsertionAdorner.IndicatorMode.LineY);
+				_insertionAdorner.LineX = num3;
+				_insertionAdorner.LineY = num4;
+				_insertionAdorner.Band = rect;
+				_insertionAdorner.InvalidateVisual();
+			}
+			catch
+			{
+				ClearInsertionPreview();
+			}
+		}
+
+		private void ClearInsertionPreview()
+		{
+			try
+			{
+				if (_insertionAdorner != null)
+				{
+					AdornerLayer.GetAdornerLayer(_insertionAdorner.AdornedElement)?.Remove(_insertionAdorner);
+				}
+			}
+			catch
+			{
+			}
+			finally
+			{
+				// These fields are reset in finally so a stale anchor never reaches OnAnyDrop,
+				// even if removing the adorner throws.
+				_insertionAdorner = null;
+				_insertionAnchorPath = null;
+			}
+		}
+
+		private (FrameworkElement, string, bool, double, bool) FindCellUnderPointer(DragEventArgs e)
+		{
+			UIElement uIElement = contentBorder ?? ((UIElement)this);
+			DependencyObject dependencyObject = e.OriginalSource as DependencyObject;
+			FrameworkElement frameworkElement = null;
+			Dictionary<string, object> dictionary = null;
+			for (DependencyObject dependencyObject2 = dependencyObject; dependencyObject2 != null; dependencyObject2 = VisualTreeHelper.GetParent(dependencyObject2))
+			{
+				if (dependencyObject2 is FrameworkElement frameworkElement2 && frameworkElement2.Tag is Dictionary<string, object> dictionary2 && dictionary2.ContainsKey("Path"))
+				{
+					frameworkElement = frameworkElement2;
+					dictionary = dictionary2;
+					break;
+				}
+			}
+			if (frameworkElement == null || dictionary == null)
+			{
+				// When no tagged cell is under the pointer, a null element is returned. The caller
+				// then clears the preview and ignores the other values.
+				return (null, null, true, double.NaN, true);
+			}
+			string text = dictionary["Path"] as string;
+			if (string.IsNullOrEmpty(text))
+			{
+				return (null, null, true, double.NaN, true);
+			}
+			bool flag = false;
+			if (dictionary.TryGetValue("IsGridMode", out var value) && value is bool)
+			{
+				bool flag2 = (bool)value;
+				flag = flag2;
+			}
+			Point position = e.GetPosition(frameworkElement);
+			// The cell is split in half along the layout axis. In grid mode the left half means
+			// "before". In list mode the top half means "before". For example, in a 40-px-tall
+			// list cell, Y=20 counts as before and Y=21 as after.
+			bool item = ((!flag) ? (position.Y <= frameworkElement.ActualHeight / 2.0) : (position.X <= frameworkElement.ActualWidth / 2.0));
+			// Width and height are kept at least 1 so a cell that has not been measured yet still
+			// maps to a real rectangle.
+			Rect rect = frameworkElement.TransformToVisual(uIElement).TransformBounds(new Rect(0.0, 0.0, Math.Max(1.0, frameworkElement.ActualWidth), Math.Max(1.0, frameworkElement.ActualHeight)));
+			double item2 = ((!item) ? rect.Right : rect.Left);
+			return (frameworkElement, text, item, item2, flag);
+		}
+
+		private Rect GetInsertionBandRect(FrameworkElement target, UIElement relativeTo, bool isGridMode)
+		{
+			if (target == null || relativeTo == null)
+			{
+				return new Rect(0.0, 0.0, 0.0, 0.0);
+			}
+			FrameworkElement frameworkElement = target;
+			if (!isGridMode)
+			{
+				// In list mode, a cell can name a larger host through "__liftHost". The marker
+				// band then spans that host instead of the inner element.
+				if (target.Tag is Dictionary<string, object> dictionary && dictionary.TryGetValue("__liftHost", out object value) && value is FrameworkElement frameworkElement2)
+				{
+					frameworkElement = frameworkElement2;
+				}
+			}
+			Point point = frameworkElement.TranslatePoint(new Point(0.0, 0.0), relativeTo);
+			double num = Math.Max(0.0, frameworkElement.ActualWidth);
+			double num2 = Math.Max(0.0, frameworkElement.ActualHeight);
+			return new Rect(point.X, point.Y, num, num2);
+		}
+
+		private PendingDragDeleteInfo BuildPendingDragDeletePlan(string sourcePath)
+		{
+			try
+			{
+				if (string.IsNullOrEmpty(sourcePath) || finalItems == null || finalItems.Count == 0)
+				{
+					return null;
+				}
+				string fileName = Path.GetFileName(sourcePath);
+				if (string.IsNullOrEmpty(fileName))
+				{
+					return null;
+				}
+				// These lookups are keyed by file name alone, not the full path, the same as the
+				// row-start and separator stores.
+				bool hadRowStart = _rowStartSet != null && _rowStartSet.Contains(fileName);
+				bool flag = _separatorNameByRowStart != null && _separatorNameByRowStart.ContainsKey(fileName);
+				string carriedText = null;
+				if (flag)
+				{
+					_separatorNameByRowStart.TryGetValue(fileName, out carriedText);
+				}
+				List<string> list = new List<string>(finalItems.Count);
+				int num = -1;
+				for (int i = 0; i < finalItems.Count; i++)
+				{
+					string text = (finalItems[i].ContainsKey("ItemPath") ? (finalItems[i]["ItemPath"] as string) : null);
+					string item = (string.IsNullOrEmpty(text) ? null : Path.GetFileName(text));
+					list.Add(item);
+					// Only the first match by file name is kept, compared case-insensitively. A
+					// later item with the same name in a different folder is never chosen.
+					if (num < 0 && !string.IsNullOrEmpty(item) && string.Equals(item, fileName, StringComparison.OrdinalIgnoreCase))
+					{
+						num = i;
+					}
+				}
+				if (num < 0)
+				{
+					return null;
+				}
+				string candidateBase = null;
+				// The heir is the first later item that is neither a row start nor has a
+				// separator. Taking an item that already starts a row would merge two rows into
+				// one. If no such item exists, CandidateBase stays null and the row start is
+				// simply lost.
+				for (int j = num + 1; j < list.Count; j++)
+				{
+					string text2 = list[j];
+					if (!string.IsNullOrEmpty(text2))
+					{
+						bool flag2 = _separatorNameByRowStart != null && _separatorNameByRowStart.ContainsKey(text2);
+						bool flag3 = _rowStartSet != null && _rowStartSet.Contains(text2);
+						if (!flag2 && !flag3)
+						{
+							candidateBase = text2;
+							break;
+						}
+					}
+				}
+				return new PendingDragDeleteInfo
+				{
+					SourcePath = sourcePath,
+					SourceBase = fileName,
+					CandidateBase = candidateBase,
+					HadRowStart = hadRowStart,
+					HadSeparator = flag,
+					CarriedText = carriedText
+				};
+			}
+			catch
+			{
+				return null;
+			}
+		}
+
+		private void ApplyPendingDragDeleteIfNeeded(DragDropEffects result, string sourcePath)
+		{
+			try
+			{
+				// The pending plan and the three last-drop flags are read and then reset first, so
+				// an early return or an exception can never carry them into the next drag.
+				PendingDragDeleteInfo pendingDragDelete = _pendingDragDelete;
+				_pendingDragDelete = null;
+				bool lastInternalDropOccurredInThisWindow = _lastInternalDropOccurredInThisWindow;
+				_lastInternalDropOccurredInThisWindow = false;
+				// A drop that reordered this same item inside the dock must not be treated as the
+				// item leaving it, so the source path is compared to the one recorded by
+				// OnAnyDrop.
+				bool num = _lastInternalReorderDrop && string.Equals(_lastInternalReorderSourcePath, sourcePath, StringComparison.OrdinalIgnoreCase);
+				_lastInternalReorderDrop = false;
+				_lastInternalReorderSourcePath = null;
+				// Deletion only goes ahead when the drop landed outside this window and either the
+				// target took a Move or the source file no longer exists. A Copy to another place
+				// leaves the file and keeps the cell.
+				if (lastInternalDropOccurredInThisWindow || num || (result != DragDropEffects.Move && File.Exists(sourcePath)))
+				{
+					return;
+				}
+				if (pendingDragDelete != null)
+				{
+					// A removed row start hands its row start and separator text to the next
+					// ordinary item, so the row layout survives the removal. Its own entries are
+					// dropped first so a stale key is not left behind.
+					if (pendingDragDelete.HadSeparator && _separatorNameByRowStart.ContainsKey(pendingDragDelete.SourceBase))
+					{
+						_separatorNameByRowStart.Remove(pendingDragDelete.SourceBase);
+					}
+					if (pendingDragDelete.HadRowStart && _rowStartSet != null && _rowStartSet.Contains(pendingDragDelete.SourceBase))
+					{
+						_rowStartSet.Remove(pendingDragDelete.SourceBase);
+					}
+					if (!string.IsNullOrEmpty(pendingDragDelete.CandidateBase))
+					{
+						if (_rowStartSet == null)
+						{
+							_rowStartSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+						}
+						if (pendingDragDelete.HadSeparator)
+						{
+							_rowStartSet.Add(pendingDragDelete.CandidateBase);
+							// A null carried text is stored as an empty string so the separator
+							// still exists when its name was never set.
+							_separatorNameByRowStart[pendingDragDelete.CandidateBase] = pendingDragDelete.CarriedText ?? "";
+						}
+						else if (pendingDragDelete.HadRowStart)
+						{
+							_rowStartSet.Add(pendingDragDelete.CandidateBase);
+						}
+					}
+					SaveOrderAndRowStarts();
+					LoadFolderContents();
+				}
+				else
+				{
+					TransferAttributesOnCellDelete(sourcePath);
+					SaveOrderAndRowStarts();
+					LoadFolderContents();
+				}
+			}
+			catch (Exception ex)
+			{
+				LogMessage("ApplyPendingDragDeleteIfNeeded error: " + ex.Message);
+			}
+		}
+
+		private void AddItemEventHandlers(FrameworkElement element, bool isGridMode, double sizeIncreasePercentage)
+		{
+			ItemEventHandlers handlers = new ItemEventHandlers();
+			handlers.Owner = this;
+			handlers.element = element;
+			handlers.isGridMode = isGridMode;
+			handlers.sizeIncreasePercentage = sizeIncreasePercentage;
+
+			// The window-wide drag handlers are installed together with the first item's handlers.
+			EnsureDragGuardsInstalled();
+			handlers.element.MouseLeftButtonDown += handlers.OnMouseLeftButtonDown;
+			handlers.element.MouseMove += handlers.OnMouseMove;
+			handlers.element.MouseEnter += handlers.OnMouseEnter;
+			handlers.element.MouseLeave += handlers.OnMouseLeave;
+		}
+
+		private void HandleFileDrops(string[] files)
+		{
+			if (_isRedirectedIconDock)
+			{
+				MessageBox.Show("This IconDock is redirected to another folder. Adding items is disabled.", "Read-only", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+				return;
+			}
+			LogMessage("HandleFileDrops => " + string.Join(", ", files));
+			List<string> newlyAdded = new List<string>();
+			IWshRuntimeLibrary.WshShell wshShell = (IWshRuntimeLibrary.WshShell)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8")));
+			string[] array = files;
+			foreach (string text in array)
+			{
+				LogMessage("Checking file => " + text);
+				if (Directory.Exists(text))
+				{
+					try
+					{
+						// Trimming '\' and ':' gives a drive root such as "D:\" the name "D", not
+						// an empty one. The result is "D.lnk".
+						string fileName = Path.GetFileName(text.TrimEnd('\\', ':')) + ".lnk";
+						string text2 = Path.Combine(shortcutsFolder, fileName);
+						IWshRuntimeLibrary.IWshShortcut iWshShortcut = (IWshRuntimeLibrary.IWshShortcut)wshShell.CreateShortcut(text2);
+						iWshShortcut.TargetPath = text;
+						iWshShortcut.Save();
+						newlyAdded.Add(text2);
+						LogMessage("Created shortcut for folder => " + text);
+					}
+					catch (Exception ex)
+					{
+						LogMessage("Exception while creating shortcut for folder '" + text + "': " + ex.Message);
+					}
+				}
+				else if (File.Exists(text))
+				{
+					try
+					{
+						string text3 = Path.Combine(shortcutsFolder, Path.GetFileName(text));
+						// A dropped file is copied into the shortcuts folder and overwrites any
+						// item with the same name.
+						File.Copy(text, text3, overwrite: true);
+						newlyAdded.Add(text3);
+						LogMessage("Copied file => " + text);
+					}
+					catch (Exception ex2)
+					{
+						LogMessage("Exception while copying file '" + text + "': " + ex2.Message);
+					}
+				}
+				else
+				{
+					LogMessage("Cannot process => " + text + ". This might be from a virtual folder like 'shell:AppsFolder' which does not expose a real file path. Drag and drop is not supported for such special folders.");
+				}
+			}
+			// With an insertion hint, the list is reloaded first so MoveItemRelative can find the
+			// new files, and then each one is moved next to the anchor in drop order. Without a
+			// hint, the window is refreshed later on the dispatcher.
+			if (newlyAdded.Count > 0 && !string.IsNullOrEmpty(_externalInsertHintTargetPath))
+			{
+				try
+				{
+					LoadFolderContents();
+					foreach (string item in newlyAdded)
+					{
+						try
+						{
+							MoveItemRelative(item, _externalInsertHintTargetPath, _externalInsertHintInsertBefore);
+						}
+						catch (Exception ex3)
+						{
+							LogMessage("Reorder after external drop failed for '" + item + "': " + ex3.Message);
+						}
+					}
+				}
+				finally
+				{
+					// The hint is cleared even if the reorder fails, so it is never applied to a
+					// later, unrelated drop.
+					_externalInsertHintTargetPath = null;
+				}
+			}
+			else
+			{
+				Dispatcher.BeginInvoke(new Action(delegate
+				{
+					RefreshWindow(true);
+				}));
+			}
+		}
+
+		private void GridContainer_Drop(object sender, DragEventArgs e)
+		{
+			IDataObject rawData = e.Data;
+			bool dataPresent = e.Data.GetDataPresent("IconDockItem");
+			bool num = rawData != null && IsSupportedExternalDrop(rawData);
+			// Internal drops are handled by OnAnyDrop. Here they and unsupported data are just
+			// marked handled, so nothing else processes them.
+			if (IsInternalDragFromThisWindow(e.Data))
+			{
+				e.Handled = true;
+			}
+			else if (num)
+			{
+				if (!string.IsNullOrEmpty(_insertionAnchorPath))
+				{
+					_externalInsertHintTargetPath = _insertionAnchorPath;
+					_externalInsertHintInsertBefore = _insertionBefore;
+				}
+				HandleAnyExternalDrop(rawData);
+				e.Handled = true;
+			}
+			else
+			{
+				e.Handled = true;
+			}
+		}
+
+		private bool IsSupportedExternalDrop(IDataObject data)
+		{
+			if (data == null)
+			{
+				return false;
+			}
+			if (data.GetDataPresent(DataFormats.FileDrop))
+			{
+				return true;
+			}
+			if (data.GetDataPresent("Shell IDList Array"))
+			{
+				return true;
+			}
+			if (data.GetDataPresent("UniformResourceLocatorW") || data.GetDataPresent("UniformResourceLocator") || data.GetDataPresent(DataFormats.Text) || data.GetDataPresent(DataFormats.UnicodeText) || data.GetDataPresent(DataFormats.Html))
+			{
+				return true;
+			}
+			return false;
+		}
+
+		private void HandleAnyExternalDrop(IDataObject data)
+		{
+			if (_isRedirectedIconDock)
+			{
+				LogMessage("External drop ignored: IconDock redirect is active.");
+				MessageBox.Show("This IconDock is redirected to another folder. Adding items via drag & drop is disabled.", "Read-only", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+				return;
+			}
+			try
+			{
+				// A non-empty FileDrop takes over the whole drop. URL, shell and text formats are
+				// looked at only when it is absent or empty.
+				if (data.GetDataPresent(DataFormats.FileDrop))
+				{
+					string[] array = (string[])data.GetData(DataFormats.FileDrop);
+					if (array != null && array.Length != 0)
+					{
+						HandleFileDrops(array);
+						return;
+					}
+				}
+				bool flag = false;
+				List<string> list = new List<string>();
+				List<string> list2 = ExtractUrlsFromDataObject(data);
+				if (list2.Count > 0)
+				{
+					foreach (string item in list2)
+					{
+						try
+						{
+							string text = GenerateNiceNameForUrl(item);
+							string text2 = CreateInternetShortcut(item, shortcutsFolder, text);
+							LogMessage("Created Internet Shortcut: " + text2);
+							list.Add(text2);
+							flag = true;
+						}
+						catch (Exception ex)
+						{
+							LogMessage("Create .url failed: " + ex.Message);
+						}
+					}
+				}
+				List<ShellItemResult> list3 = ExtractShellItemsFromDataObject(data);
+				if (list3.Count > 0)
+				{
+					foreach (ShellItemResult item2 in list3)
+					{
+						try
+						{
+							if (!string.IsNullOrEmpty(item2.FileSystemPath) && FileExistsOrDirectory(item2.FileSystemPath))
+							{
+								HandleFileDrops(new string[1] { item2.FileSystemPath });
+								continue;
+							}
+							if (item2.AbsolutePIDL != IntPtr.Zero)
+							{
+								string displayName = (string.IsNullOrWhiteSpace(item2.DisplayName) ? "Shortcut" : item2.DisplayName);
+								string text3 = CreateShellLinkFromPIDL(item2.AbsolutePIDL, shortcutsFolder, displayName);
+								LogMessage("Created Shell .lnk: " + text3);
+								list.Add(text3);
+								flag = true;
+							}
+						}
+						catch (Exception ex2)
+						{
+							LogMessage("Create shell .lnk failed: " + ex2.Message);
+						}
+						finally
+						{
+							// Each PIDL is freed in finally, whether the link was created or not
+							// and also when the file-system branch continues, so no item leaks its
+							// PIDL.
+							if (item2.AbsolutePIDL != IntPtr.Zero)
+							{
+								CoTaskMemFree(item2.AbsolutePIDL);
+							}
+						}
+					}
+				}
+				// Text is used only as a fallback, when no URL or shell item produced a shortcut.
+				if (!flag)
+				{
+					string value = ExtractText(data);
+					if (!string.IsNullOrWhiteSpace(value))
+					{
+						if (TryParseFilePathFromText(value, out var filePath) && FileExistsOrDirectory(filePath))
+						{
+							HandleFileDrops(new string[1] { filePath });
+							return;
+						}
+						if (TryParseShellPathPIDL(value, out var pidl) && pidl != IntPtr.Zero)
+						{
+							try
+							{
+								string text4 = "Shortcut";
+								string text5 = CreateShellLinkFromPIDL(pidl, shortcutsFolder, text4);
+								LogMessage("Created Shell .lnk from shell path: " + text5);
+								list.Add(text5);
+								flag = true;
+							}
+							finally
+							{
+								CoTaskMemFree(pidl);
+							}
+						}
+						// Within that text fallback, a URL is still tried after a shell-path link,
+						// so one text drop can create two shortcuts.
+						string text6 = FirstUrlInString(value);
+						if (!string.IsNullOrEmpty(text6))
+						{
+							string text7 = GenerateNiceNameForUrl(text6);
+							string text8 = CreateInternetShortcut(text6, shortcutsFolder, text7);
+							LogMessage("Created Internet Shortcut from text: " + text8);
+							list.Add(text8);
+							flag = true;
+						}
+					}
+				}
+				if (flag)
+				{
+					if (!string.IsNullOrEmpty(_externalInsertHintTargetPath) && list.Count > 0)
+					{
+						try
+						{
+							LoadFolderContents();
+							foreach (string item3 in list)
+							{
+								try
+								{
+									MoveItemRelative(item3, _externalInsertHintTargetPath, _externalInsertHintInsertBefore);
+								}
+								catch (Exception ex3)
+								{
+									LogMessage("Reorder after URL/shell drop failed: " + ex3.Message);
+								}
+							}
+						}
+						finally
+						{
+							_externalInsertHintTargetPath = null;
+						}
+					}
+					else
+					{
+						LoadFolderContents();
+					}
+				}
+				else
+				{
+					MessageBox.Show("This item can't be converted directly into a shortcut here.\n\nTry dropping from Explorer/Desktop, the Start menu, or a browser URL.", "Drop not supported", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+				}
+			}
+			catch (Exception ex4)
+			{
+				LogMessage("HandleAnyExternalDrop error: " + ex4.ToString());
+				MessageBox.Show("Unable to handle this drop:\n" + ex4.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+			}
+		}
+
+		private static bool FileExistsOrDirectory(string path)
+		{
+			try
+			{
+				if (!File.Exists(path))
+				{
+					return Directory.Exists(path);
+				}
+				return true;
+			}
+			catch
+			{
+				return false;
+			}
+		}
+	}
+}
