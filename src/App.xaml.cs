@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace IconDockWpf
+{
+    public partial class App : Application
+    {
+    }
+}
