@@ -27,6 +27,14 @@ namespace IconDockWpf
 {
 	public partial class MainWindow : Window
 	{
+		// The one dock window of this process; static code (the keyboard hook, dialogs) reaches it here.
+		public static MainWindow? Instance { get; private set; }
+
+		// Process that started the dock (0 = none); the dock closes when it is gone.
+		private int parentProcessId = 0;
+		private double screenWidth;
+		private double screenHeight;
+
 		public MainWindow()
 		{
 			InitializeComponent();
@@ -125,7 +133,7 @@ namespace IconDockWpf
 			}
 
 			LoadConfig(iniPath);
-			ApplyCellGlowColorFromConfig((shiftPressedAtStartup));
+			ApplyCellGlowColorFromConfig();
 			UpdateCellAnimationActiveFromConfig();
 
 			// AllowsTransparency can only be set before the window is shown, and it requires
@@ -238,6 +246,31 @@ namespace IconDockWpf
             }
         }
 
+        // The context menu whose PreviewKeyDown already handles F1/F2/F3 (the menu is rebuilt on every refresh).
+        private WinMenu _functionKeysHookedMenu;
+
+        /// <summary>
+        /// Keys pressed while the dock menu is open go to the menu, not to the window, so the menu
+        /// gets its own handler: F1 opens the editor, F2 toggles Fruit Mode, F3 makes the icon cell square.
+        /// </summary>
+        private void EnsureFunctionKeyShortcutsHooked()
+        {
+            if (contextMenu == null || ReferenceEquals(_functionKeysHookedMenu, contextMenu)) return;
+            _functionKeysHookedMenu = contextMenu;
+            contextMenu.PreviewKeyDown += (s, e) =>
+            {
+                if (e.Key == Key.F1 && boldEditorItem != null)
+                    boldEditorItem.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+                else if (e.Key == Key.F2)
+                    ToggleFruitMode();
+                else if (e.Key == Key.F3)
+                    MakeIconCellSquare();
+                else
+                    return;
+                e.Handled = true;
+            };
+        }
+
         /// <summary>
         /// Detected when a key is pressed in our iconDock window.
         /// 
@@ -313,6 +346,12 @@ namespace IconDockWpf
         /// </summary>
         /// <param name="sender"> </param>
         /// <param name="e"> </param>
+        // Window geometry at the last left press, so the release can tell a move or resize from a click.
+        private double _mouseDownStartLeftDip;
+        private double _mouseDownStartTopDip;
+        private double _mouseDownStartWidthDip;
+        private bool _mouseDownTrackingActive;
+
         private void OnWindowPreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             // The pre-drag geometry is captured on every press, so the mouse-up handler can tell a
@@ -439,6 +478,62 @@ namespace IconDockWpf
 			// Initialize accordion state
 			InitializeAccordionState();
 
+		}
+
+		// Roll-up holds: while any is set, leaving the window does not roll it up.
+		private bool suppressRollUp = false;
+		private bool contextMenuOpened = false;
+		// A collapse deferred until the pointer really leaves (WIN+SPACE "always roll out" ending).
+		private bool pendingCollapse = false;
+		// WIN+SPACE held (set by ScheduleApplyWinSpaceState).
+		private bool _winSpaceActive = false;
+		// Set by a roll-up during WIN+SPACE; the horizontal-range poll waits until the pointer has left the dock's span.
+		private bool _winSpaceReentryArmed = false;
+		// Set by every collapse; cleared by the next MouseEnter/MouseLeave.
+		private bool _reentryGateArmed = false;
+		// 100 ms poll started by InitializeWindow.
+		private DispatcherTimer dispatcherTimer;
+
+		/// <summary>
+		/// Polls what no mouse event reports: with WIN+SPACE "horizontal range" the dock rolls out
+		/// while the pointer is within its horizontal span; a dock that rolled up under a pointer
+		/// that has not moved rolls out again; and a deferred collapse runs once the pointer is
+		/// out and no dialog is open.
+		/// </summary>
+		private void DispatcherTimer_Tick(object sender, EventArgs e)
+		{
+			if (!_winSpaceActive && !_reentryGateArmed && !pendingCollapse) return;
+			try
+			{
+				if (_winSpaceActive && WinSpaceOptionHorizontalRange)
+				{
+					if (currentAnimationState == AnimationState.Expanded || currentAnimationState == AnimationState.Expanding) return;
+					if (!GetCursorPos(out CursorPoint pt)) return;
+					double x = PointFromScreen(new Point(pt.X, pt.Y)).X;
+					if (x < 0 || x > ActualWidth)
+						_winSpaceReentryArmed = false;
+					else if (!_winSpaceReentryArmed)
+						ExpandWindowNow(true, false);
+				}
+				else if (pendingCollapse)
+				{
+					if (!IsMouseInsideWindow() && _modalDialogDepth == 0)
+					{
+						pendingCollapse = false;
+						if (!windowLocked) CollapseWindowNow(animate: true);
+					}
+				}
+				else if (_reentryGateArmed && currentAnimationState == AnimationState.Collapsed
+					&& !suppressRollUp && !windowLocked && IsMouseInsideWindow())
+				{
+					_reentryGateArmed = false;
+					ExpandWindowNow(true, false);
+				}
+			}
+			catch (Exception ex)
+			{
+				LogMessage("DispatcherTimer_Tick error: " + ex.Message);
+			}
 		}
 
 		/// <summary>
@@ -586,6 +681,13 @@ namespace IconDockWpf
         }
     }
 
+
+    private FileSystemWatcher iniWatcher;
+    private FileSystemWatcher overrideIniWatcher;
+    private FileSystemWatcher folderWatcher;
+    // Watches the folder that IconDock.lnk points to; _currentRedirectTarget is the folder it is bound to.
+    private FileSystemWatcher redirectFolderWatcher;
+    private string _currentRedirectTarget = null;
 
     /// <summary>
     /// Sets up the file system watchers.
@@ -747,6 +849,12 @@ namespace IconDockWpf
                 LogMessage("RebindRedirectWatcherIfNeeded error: " + ex.Message);
             }
         }
+
+        // Debounce timers (750 ms) and the path of the last watcher event of each kind.
+        private DispatcherTimer _iniDebounceTimer;
+        private DispatcherTimer _folderDebounceTimer;
+        private string _lastIniChangePath;
+        private string _lastFolderChangePath;
 
         /// <summary>
         /// Detected when the IconDock.ini file's timestamp changed.
@@ -925,6 +1033,9 @@ namespace IconDockWpf
             }), DispatcherPriority.Background);
         }
 
+        // Until then, an IconDock.ini change is our own override sync and does not refresh again.
+        private DateTime _suppressBaseIniChangeUntilUtc = DateTime.MinValue;
+
         /// <summary>
         /// Synchronize IconDock.ini (local) with the override INI (overriding settings)
         /// ensuring that when the overriding settings are removed, the local settings are immediately
@@ -951,7 +1062,7 @@ namespace IconDockWpf
                 // The save writes the merged in-memory config back to the local INI, so the local
                 // file reflects the override's latest state, or the base values once the override
                 // is gone.
-                SaveConfig(iniPath, useCommaOnInts: true, delayRefresh: false);
+                SaveConfig(iniPath, skipOverrideWrite: true);
             }
             catch (Exception ex)
             {
@@ -994,6 +1105,10 @@ namespace IconDockWpf
                 LogMessage("SyncAfterOverride: touch failed => " + ex.Message);
             }
         }
+
+        private bool _refreshInProgress = false;
+        private bool _refreshQueued = false;
+        private bool _refreshQueuedFromIni = false;
 
         /// <summary>
         /// We never want up to be more than one refresh in progress at once.

@@ -503,6 +503,7 @@ namespace IconDockWpf
     [Flags]
     public enum CellAnimationBits : uint
     {
+        None            = 0,
         ORIGINAL_MAGNIFY = 1u << 0,
         POP_BOUNCE      = 1u << 1,
         JELLY_WOBBLE    = 1u << 2,
@@ -733,6 +734,7 @@ namespace IWshRuntimeLibrary
     /// the wrong member. TypeIdentifier lets this local copy stand in for the interop type.
     /// </summary>
     [ComImport, Guid("F935DC23-1CF0-11D0-ADB9-00C04FD58A0B")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     [TypeIdentifier]
     [DefaultMember("FullName")]
     public interface IWshShortcut
@@ -769,6 +771,25 @@ namespace IWshRuntimeLibrary
         [MethodImpl(MethodImplOptions.InternalCall)]
         [DispId(2001)]
         void Save();
+    }
+
+    /// <summary>
+    /// The WSH shell object (its class is WshShellClass); only CreateShortcut is called, which
+    /// returns an IWshShortcut for the given .lnk path.
+    /// </summary>
+    [ComImport, Guid("41904400-BE18-11D3-A28B-00104BD35090")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+    [CoClass(typeof(WshShellClass))]
+    public interface WshShell
+    {
+        [DispId(1002)]
+        [return: MarshalAs(UnmanagedType.IDispatch)]
+        object CreateShortcut([In, MarshalAs(UnmanagedType.BStr)] string PathLink);
+    }
+
+    [ComImport, Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8")]
+    public class WshShellClass
+    {
     }
 }
 

@@ -13,6 +13,19 @@ using System.Windows.Input;
 
 namespace IconDockWpf
 {
+    /// <summary>
+    /// Whether a cell is in its hover (entered) state, kept on the cell itself.
+    /// </summary>
+    internal static class HoverState
+    {
+        public static readonly DependencyProperty HoverActiveProperty =
+            DependencyProperty.RegisterAttached("HoverActive", typeof(bool), typeof(HoverState), new PropertyMetadata(false));
+
+        public static bool GetHoverActive(DependencyObject element) => (bool)element.GetValue(HoverActiveProperty);
+
+        public static void SetHoverActive(DependencyObject element, bool value) => element.SetValue(HoverActiveProperty, value);
+    }
+
     internal sealed class MagnifyCellAnimationStyle : ICellAnimationStyle
     {
         public string Name => "Magnify";
@@ -370,6 +383,36 @@ namespace IconDockWpf
             // With a null tag, the Z is still raised, but nothing is saved, so RestoreZ then
             // resets it to 0.
             Panel.SetZIndex(liftTarget, CellAnimationConfig.OriginalMagnify.HoverLiftZ);
+        }
+
+        /// <summary>
+        /// Stops every hover animation of a cell and puts it back at rest: scale 1, overlay
+        /// hidden, effect layers and glow at zero, its earlier Z order, and no hover or one-shot
+        /// flags.
+        /// </summary>
+        public void Reset(FrameworkElement element, IDictionary<string, object> tag)
+        {
+            if (element == null || tag == null) return;
+
+            if (tag.TryGetValue("ScaleTransform", out var stObj) && stObj is ScaleTransform st)
+            {
+                st.BeginAnimation(ScaleTransform.ScaleXProperty, null);
+                st.BeginAnimation(ScaleTransform.ScaleYProperty, null);
+                st.ScaleX = 1.0;
+                st.ScaleY = 1.0;
+            }
+            ResetFlip(tag.TryGetValue("__flipScale", out var fs) ? fs as ScaleTransform : null);
+            ResetSpinZ(tag.TryGetValue("__rotZ", out var rz) ? rz as RotateTransform : null);
+            ResetBob(tag.TryGetValue("__bobTrans", out var bt) ? bt as TranslateTransform : null);
+            ResetTilt(tag.TryGetValue("__tiltSkew", out var sk) ? sk as SkewTransform : null);
+            ResetLiftTranslate(tag.TryGetValue("__liftTrans", out var lt) ? lt as TranslateTransform : null);
+            RemoveGlow(tag.TryGetValue("__contentTarget", out var ct) && ct is FrameworkElement contentTarget ? contentTarget : element, tag);
+            if (tag.TryGetValue("Overlay", out var ov) && ov is UIElement overlay)
+                overlay.Visibility = Visibility.Collapsed;
+            ClearOneShotFlags(tag);
+            if (tag.ContainsKey("__origZ_saved"))
+                RestoreZ(element, tag);
+            HoverState.SetHoverActive(element, false);
         }
 
         public void RestoreZ(FrameworkElement element, IDictionary<string, object> tag)

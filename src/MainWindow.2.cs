@@ -282,6 +282,11 @@ namespace IconDockWpf
 			return null;
 		}
 
+		// A drag is over the window; the window-wide drag handlers are installed (once per window).
+		private bool _dragSessionActive;
+
+		private bool _dragGuardsInstalled;
+
 		private void EnsureDragGuardsInstalled()
 		{
 			if (!_dragGuardsInstalled)
@@ -306,7 +311,7 @@ namespace IconDockWpf
 			suppressRollUp = true;
 			try
 			{
-				ExpandWindowNow(animate: false, wasPreviouslySmallFirstLaunch: false);
+				ExpandWindowNow(animate: false);
 			}
 			catch
 			{
@@ -340,6 +345,13 @@ namespace IconDockWpf
 				ClearInsertionPreview();
 			}
 		}
+
+		// Set by a drop of our own item here, so the drag source does not delete it afterwards.
+		private bool _lastInternalDropOccurredInThisWindow;
+
+		private bool _lastInternalReorderDrop;
+
+		private string _lastInternalReorderSourcePath;
 
 		private void OnAnyDrop(object sender, DragEventArgs e)
 		{
@@ -380,6 +392,9 @@ namespace IconDockWpf
 			}
 		}
 
+		// Marks drags that start in this window ("IconDockWindowToken" in the drag data).
+		private readonly string _thisWindowDragToken = Guid.NewGuid().ToString("N");
+
 		private bool IsInternalDragFromThisWindow(IDataObject data)
 		{
 			try
@@ -406,6 +421,21 @@ namespace IconDockWpf
 			}
 			return false;
 		}
+
+		// The insertion marker shown during a drag, and where it points: before or after the tile
+		// with this path, in grid or list mode.
+		private InsertionAdorner _insertionAdorner;
+
+		private string _insertionAnchorPath;
+
+		private bool _insertionBefore;
+
+		private bool _insertionGridMode;
+
+		// The insertion point taken at drop time, for the external-drop handlers.
+		private string _externalInsertHintTargetPath;
+
+		private bool _externalInsertHintInsertBefore;
 
 		private void UpdateInsertionPreview(DragEventArgs e)
 		{
@@ -437,7 +467,7 @@ namespace IconDockWpf
 					ClearInsertionPreview();
 					_insertionAdorner = new InsertionAdorner(uIElement)
 					{
-						Mode = (flag ? InsertionAdorner.IndicatorMode.LineX : InsertionAdorner.IndicatorMode.LineY),
+						Mode = (flag ? InsertionAdorner.IndicatorMode.Vertical : InsertionAdorner.IndicatorMode.Horizontal),
 						LineX = num3,
 						LineY = num4,
 						Band = rect
@@ -445,7 +475,7 @@ namespace IconDockWpf
 					adornerLayer.Add(_insertionAdorner);
 					return;
 				}
-				_insertionAdorner.Mode = (flag ? InsertionAdorner.IndicatorMode.LineX : InsertionAdorner.IndicatorMode.LineY);
+				_insertionAdorner.Mode = (flag ? InsertionAdorner.IndicatorMode.Vertical : InsertionAdorner.IndicatorMode.Horizontal);
 				_insertionAdorner.LineX = num3;
 				_insertionAdorner.LineY = num4;
 				_insertionAdorner.Band = rect;
@@ -543,6 +573,9 @@ namespace IconDockWpf
 			double num2 = Math.Max(0.0, frameworkElement.ActualHeight);
 			return new Rect(point.X, point.Y, num, num2);
 		}
+
+		// Set by the drag source before DoDragDrop; read after it returns.
+		private PendingDragDeleteInfo _pendingDragDelete;
 
 		private PendingDragDeleteInfo BuildPendingDragDeletePlan(string sourcePath)
 		{
@@ -917,7 +950,7 @@ namespace IconDockWpf
 							// PIDL.
 							if (item2.AbsolutePIDL != IntPtr.Zero)
 							{
-								CoTaskMemFree(item2.AbsolutePIDL);
+								Marshal.FreeCoTaskMem(item2.AbsolutePIDL);
 							}
 						}
 					}
@@ -945,7 +978,7 @@ namespace IconDockWpf
 							}
 							finally
 							{
-								CoTaskMemFree(pidl);
+								Marshal.FreeCoTaskMem(pidl);
 							}
 						}
 						// Within that text fallback, a URL is still tried after a shell-path link,

@@ -191,6 +191,9 @@ namespace IconDockWpf
             return new DialogGuard(this);
         }
 
+        // The tile whose context menu is open.
+        private FrameworkElement currentlyRightClickedItem;
+
         /// <summary>
         /// Attaches an individual context menu (right-click) to an element
         /// representing the item, separate from the black rectangle.
@@ -601,6 +604,7 @@ namespace IconDockWpf
                 bool _dialogActive = (_dialogGuardCount > 0);
                 contextMenuOpened = _dialogActive;
                 suppressRollUp = _dialogActive;
+                ReleaseFrozenWave();
 
                 // Reset the item's overlay only if the mouse is no longer in it
                 if (currentlyRightClickedItem != null &&

@@ -29,6 +29,9 @@ namespace IconDockWpf
 
 #region Title Rendering
 
+        // The "drag to the desktop first" notice was shown during the current drag.
+        private bool dropDialogShown = false;
+
         /// <summary>
         /// Builds the whole window from config: the title bar with its drag, drop and click
         /// handlers, the content and overlay borders, then the row layout. It finishes by setting
@@ -127,9 +130,9 @@ borderTitle.MouseLeftButtonDown += (s, e) =>
                     {
                         windowLocked = !windowLocked;
                         UpdateTitleBarBackground();
-                        // Locking expands the window at once, with all docks allowed to expand.
+                        // Locking expands the window at once.
                         if (windowLocked)
-                            ExpandWindowNow(letAllDocksExpand: true);
+                            ExpandWindowNow(true, false);
                     }
                     else
                     {
@@ -171,7 +174,7 @@ borderTitle.MouseLeftButtonDown += (s, e) =>
                     suppressRollUp = true;
                     e.Effects = DragDropEffects.Copy;
                     e.Handled = true;
-                    ExpandWindowNow(letAllDocksExpand: false);
+                    ExpandWindowNow();
                 }
             };
 
@@ -615,7 +618,7 @@ borderTitle.MouseLeftButtonDown += (s, e) =>
                     suppressRollUp = true;
                     e.Effects = DragDropEffects.Copy;
                     e.Handled = true;
-                    ExpandWindowNow(letAllDocksExpand: false);
+                    ExpandWindowNow();
                 }
             };
             Drop += (sender, e) =>

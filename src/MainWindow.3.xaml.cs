@@ -280,6 +280,9 @@ namespace IconDockWpf
             return windowExpandedHeight;
         }
 
+        // Accordion scale of the folder content when rolled up (the start of a roll-out).
+        private const double ACCORDION_MIN_SCALE = 0.1;
+
         // Initialize accordion state so folder content is a very small bar initially
         private void InitializeAccordionState()
         {
@@ -398,6 +401,20 @@ namespace IconDockWpf
             };
             this.BeginAnimation(FrameworkElement.HeightProperty, keyFrameAnimation, HandoffBehavior.SnapshotAndReplace);
         }
+
+        // ========= ROLL STATE =========
+        private enum AnimationState
+        {
+            Collapsed,
+            Collapsing,
+            Expanding,
+            Expanded
+        }
+
+        // The window starts rolled up (the constructor sets Height to CollapsedHeight).
+        private AnimationState currentAnimationState = AnimationState.Collapsed;
+        // Bumped by every expand and collapse; completions of older runs compare against it and do nothing.
+        private int _currentAnimationSequence = 0;
 
         // ========= EXPAND =========
         private void ExpandWindowNow(bool animate = true, bool force = false)

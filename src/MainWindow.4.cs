@@ -28,6 +28,21 @@ namespace IconDockWpf
     public partial class MainWindow : Window
     {   
         /// <summary>
+        /// Runs just before the tiles are rebuilt and drops what still points at the old tiles.
+        /// Only a capture held by a tile inside folderContentPanel is released: the dock menu that
+        /// calls this stays open and must keep its own capture.
+        /// </summary>
+        private void CleanupCaptures()
+        {
+            // Mouse.Captured can be a ContentElement, which has no visual parent to walk.
+            if (Mouse.Captured is Visual captured && IsDescendantOf(captured, folderContentPanel))
+                Mouse.Capture(null);
+            ClearInsertionPreview();
+            _dragSessionActive = false;
+            currentlyRightClickedItem = null;
+        }
+
+        /// <summary>
         /// Loads (or reloads) the folder/file content into the current layout.
         /// - Respects hidden/dotfile rules via SystemShowsHiddenFiles()
         /// - Applies custom order from the order file
@@ -598,6 +613,142 @@ System.Windows.Controls.Border gridBorder = cell as System.Windows.Controls.Bord
             }
             PostRebuildLayoutNudge();
         }
+
+        /// <summary>
+        /// Builds one item tile. The root Border carries the cell background, the grid line, the
+        /// hover ScaleTransform and the Tag dictionary that the hover, drag, drop and launch code
+        /// read. Grid mode stacks the icon over its caption inside the cell height the callers
+        /// force; list mode puts the icon in a column as wide as the list separator's icon column,
+        /// with the caption beside it.
+        /// </summary>
+        private FrameworkElement CreateItemControl(string itemPath, bool isDirectory, double iconSize,
+                                                   Brush textBrush, Brush overlayBrush, double overlayOpacity,
+                                                   double cellWidth, bool isGridMode, double sizeIncreasePercentage,
+                                                   int? iconIndex, double gridLineThickness)
+        {
+            // The icon has its own centred scale, which the launch bounce animates.
+            var iconSource = GetIconImageCached(itemPath, (int)Math.Round(iconSize));
+            var iconScale = new ScaleTransform(1.0, 1.0);
+            var icon = new Image
+            {
+                Source = iconSource,
+                Width = iconSize,
+                Height = iconSize,
+                Stretch = Stretch.Uniform,
+                RenderTransform = iconScale,
+                RenderTransformOrigin = new System.Windows.Point(0.5, 0.5),
+                HorizontalAlignment = System.Windows.HorizontalAlignment.Center
+            };
+            RenderOptions.SetBitmapScalingMode(icon, BitmapScalingMode.HighQuality);
+
+            // Caption on its own background; left out when the font size means "no text".
+            int iconTextFontSize = GetInt("iconTextFontSize");
+            Border caption = null;
+            if (!ShouldSuppressTextRendering(iconTextFontSize))
+            {
+                var tb = new TextBlock
+                {
+                    Text = GetDisplayNameForPath(itemPath),
+                    Foreground = textBrush,
+                    FontFamily = new FontFamily(EffectiveIconTextFontFamily),
+                    TextWrapping = TextWrapping.NoWrap,
+                    TextTrimming = TextTrimming.CharacterEllipsis
+                };
+                ApplyFontStyleFromIni(tb, "iconTextFont", "iconTextFont", iconTextFontSize);
+
+                // iconTextBackgroundBrush is kept opaque; the caption takes its own opacity here.
+                caption = new Border
+                {
+                    Background = new SolidColorBrush(iconTextBackgroundBrush.Color) { Opacity = GetDouble("iconTextBackgroundOpacity") },
+                    Child = tb,
+                    HorizontalAlignment = isGridMode ? System.Windows.HorizontalAlignment.Center : System.Windows.HorizontalAlignment.Left,
+                    VerticalAlignment = isGridMode ? VerticalAlignment.Top : VerticalAlignment.Center
+                };
+                Apply3DEffectToIconTextBackground(caption);
+            }
+
+            var content = new Grid();
+            if (isGridMode)
+            {
+                // Top padding, icon, middle padding, then the caption line; the bottom padding is
+                // what remains of the cell height the callers set.
+                content.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                content.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+                double padTop = GetEffectivePadding("cellPaddingTop", iconSize);
+                double padMid = caption != null ? GetEffectivePadding("cellPaddingMiddle", iconSize) : 0;
+                icon.Margin = new Thickness(0, padTop, 0, padMid);
+                icon.VerticalAlignment = VerticalAlignment.Top;
+                if (caption != null) Grid.SetRow(caption, 1);
+            }
+            else
+            {
+                // The icon column is the icon plus 10 px, the width the list separator row gives
+                // its first column.
+                content.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength((int)iconSize + 10) });
+                content.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                icon.VerticalAlignment = VerticalAlignment.Center;
+                if (caption != null) Grid.SetColumn(caption, 1);
+            }
+            content.Children.Add(icon);
+            if (caption != null) content.Children.Add(caption);
+
+            var cornerRadius = ParseCornerRadius(GetString("cellCornerRadius"));
+
+            // Hover overlay over the whole content; shown by the hover code, never hit-testable.
+            var overlay = new Border
+            {
+                Background = overlayBrush,
+                Opacity = overlayOpacity,
+                CornerRadius = cornerRadius,
+                Visibility = Visibility.Collapsed,
+                IsHitTestVisible = false
+            };
+            Grid.SetRowSpan(overlay, 2);
+            Grid.SetColumnSpan(overlay, 2);
+            Apply3DEffectToCellOverlay(overlay);
+            content.Children.Add(overlay);
+
+            // The cell background brush is never null, so the whole cell is hit-testable.
+            var hoverScale = new ScaleTransform(1.0, 1.0);
+            var root = new Border
+            {
+                Width = cellWidth,
+                Background = cellBackgroundBrush,
+                BorderBrush = gridLineColorBrush,
+                BorderThickness = new Thickness(Math.Max(0, gridLineThickness)),
+                CornerRadius = cornerRadius,
+                RenderTransform = hoverScale,
+                RenderTransformOrigin = new System.Windows.Point(0.5, 0.5),
+                SnapsToDevicePixels = true,
+                Child = content
+            };
+
+            // The background effect also rewrites BorderBrush and BorderThickness, so the grid
+            // line is put back before it gets its own 3D border, as the title bar does.
+            var gridLineBrush = root.BorderBrush;
+            var gridLineWidth = root.BorderThickness;
+            Apply3DEffectToCellBackground(root);
+            root.BorderBrush = gridLineBrush;
+            root.BorderThickness = gridLineWidth;
+            Apply3DEffectToCellBorder(root);
+
+            // "Path" is what the drop code looks for; ItemEventHandlers has no isDirectory field,
+            // so the launch reads it from here.
+            root.Tag = new Dictionary<string, object>
+            {
+                { "Path", itemPath },
+                { "IsDirectory", isDirectory },
+                { "IsGridMode", isGridMode },
+                { "ScaleTransform", hoverScale },
+                { "Overlay", overlay },
+                { "IconScaleTransform", iconScale },
+                { "IconSource", iconSource }
+            };
+
+            AddItemEventHandlers(root, isGridMode, sizeIncreasePercentage);
+            WireItemContextMenu2(root, itemPath, isDirectory, isGridMode, sizeIncreasePercentage);
+            return root;
+        }
         
         private static bool ShouldSuppressTextRendering(int configuredFontSize)
         {
@@ -838,6 +989,45 @@ System.Windows.Controls.Border gridBorder = cell as System.Windows.Controls.Bord
       }
 
       return result;
+  }
+
+  /// <summary>
+  /// Grid row of every item, one entry per item (items without a path included), replaying the
+  /// row rules of pass 1 of ComputePositionsAndSeparators: a row start breaks the row only when it
+  /// is not already in column 0, a suspended row start counts as an ordinary item, and a full row
+  /// wraps.
+  /// </summary>
+  private List<int> ComputeItemRowIndices(IList<Dictionary<string, object>> items)
+  {
+      int gridColumns = _gridColumns > 0 ? _gridColumns : 1;
+      var rows = new List<int>(items.Count);
+      int r = 0, c = 0;
+
+      for (int i = 0; i < items.Count; i++)
+      {
+          string fileName = null;
+          if (items[i].ContainsKey("ItemPath")) fileName = items[i]["ItemPath"] as string;
+          if (string.IsNullOrEmpty(fileName) && items[i].ContainsKey("Path")) fileName = items[i]["Path"] as string;
+          var shortName = (!string.IsNullOrEmpty(fileName)) ? Path.GetFileName(fileName) : null;
+
+          bool suspended = items[i].ContainsKey("__SuspendedRowStart") && items[i]["__SuspendedRowStart"] is bool b && b;
+          bool isCurrentRowStart = !suspended && shortName != null && _rowStartSet != null && _rowStartSet.Contains(shortName);
+
+          if (isCurrentRowStart && c != 0)
+          {
+              r++; c = 0;
+          }
+
+          rows.Add(r);
+
+          c++;
+          if (c >= gridColumns)
+          {
+              r++; c = 0;
+          }
+      }
+
+      return rows;
   }
 
 // Clip canvas children to the contentBorder’s rounded shape (move of the same logic).

@@ -26,8 +26,12 @@ namespace IconDockWpf
 
         // When redirected to IconDock.lnk, avoid mutating the wrapper shortcuts folder's Order/RowStarts.
         private bool _isRedirectedIconDock = false;
+        // Folder that IconDock.lnk points to, while the dock is redirected (null otherwise).
+        private string _redirectedContentFolder = null;
         // Row-start base name of the separator whose context menu is open
         private string _separatorContextRowStartBaseName = null;
+        private int _separatorContextRowIndex = -1;
+        private System.Windows.Controls.ContextMenu _separatorContextMenu;
         private const double TITLE_POP_SCALE = 1.25; // 25% larger than iconTextFontSize when displayed
         #endregion
 
@@ -46,6 +50,9 @@ namespace IconDockWpf
         /// </summary>
         private readonly Dictionary<string, FrameworkElement> _gridTileByPath = new Dictionary<string, FrameworkElement>(StringComparer.OrdinalIgnoreCase);
         private Border _gridSafePad;
+        // List-mode counterparts of _gridContainer and _gridSafePad.
+        private StackPanel _listContainer;
+        private Border _listSafePad;
         private double _hoverScaleFactor = 1.0;
         private double _hoverK = 0.0;
         private double _safePadX = 0.0;
@@ -63,6 +70,15 @@ namespace IconDockWpf
         private readonly string shortcutsFolder;
         private Border contentBorder;
         private Border borderTitle;
+        // Built by InitializeWindow: the rows of the window (title, separation, content,
+        // overshoot), the panel holding the tiles, the title text and its underline, and the
+        // accordion and slide transforms of the content.
+        private Grid outerGridLayout;
+        private StackPanel folderContentPanel;
+        private TextBlock titleTextBlock;
+        private Border titleUnderlineBorder;
+        private ScaleTransform _accordionScale;
+        private TranslateTransform _contentTranslate;
 
         private Border borderOverlay;
         private List<Dictionary<string, object>> finalItems;
@@ -92,6 +108,8 @@ namespace IconDockWpf
         private int _gridColumns;
         private double _cellWidth;
         private double _cellHeight;
+        // Height of the rolled-out window (set by LoadFolderContents; 0 until then).
+        private double windowExpandedHeight = 0;
 
         private System.Collections.Generic.HashSet<string> _rowStartSet;
 
@@ -346,6 +364,20 @@ namespace IconDockWpf
                 // the last row can grow past the canvas.
                 double bottomPad = _safePadY + OvershootExtraHeightCfg;
                 _gridSafePad.Padding = new Thickness(_safePadX, topPadForSep, _safePadX, bottomPad);
+            }
+        }
+
+        /// <summary>
+        /// Rebuilds _gridTileByPath from the tiles now in the grid, so it holds no stale paths.
+        /// </summary>
+        private void EnsureGridTileMapFromExistingChildren()
+        {
+            if (_gridContainer == null) return;
+            _gridTileByPath.Clear();
+            foreach (var fe in _gridContainer.Children.OfType<FrameworkElement>())
+            {
+                if (fe.Tag is Dictionary<string, object> tag && tag.TryGetValue("Path", out var p) && p is string path)
+                    _gridTileByPath[path] = fe;
             }
         }
 

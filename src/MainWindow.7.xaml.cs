@@ -36,18 +36,32 @@ namespace IconDockWpf
         int iconDockEditProcessId = 0;  // ID of Icon-DockEdit
 
         // ——— New settings fields (wave animation) ———
-        private int waveOption;
+        // Height of the wave band in percent of the title bar.
+        private int waveOption = 40;
         private Storyboard currentStoryboard;
         private bool waveInProgress = false;
+
+        // Wave frozen on the title bar while a right-click menu is open: the sampled point and
+        // the gradient colours painted for it.
+        private double frozenWaveU;
+        private double frozenWaveV;
+        private Color frozenWaveLeft;
+        private Color frozenWaveRight;
+        private bool frozenWavePointValid = false;
+        // No wave runs until then (set while menu items are being clicked).
+        private DateTime titlebarInteractionFreezeUntilUtc = DateTime.MinValue;
 
         private const string INI_FILENAME = "IconDock.ini";
 
         // Optional override ini (next to EXE or in Shortcuts path; we search similar to main ini)
         private const string OVERRIDE_INI_FILENAME = "IconDock-Override.ini";
 
+        // INI key that the Title Bar Opacity menu also writes, for the opacity during WIN+SPACE.
+        private const string keyWinSpaceIs100PercentOpacityDurningFunction = "winSpaceOpacity";
+
         private ContextMenu? contextMenu;
 
-        private readonly Dictionary<string, object> currentConfig;
+        private readonly Dictionary<string, object> currentConfig = new Dictionary<string, object>();
         private readonly string shortcutsFolder;
         private readonly string iniPath;
         // Path to alternate override settings file (optional; searched in same places)
@@ -55,8 +69,91 @@ namespace IconDockWpf
         private Grid? titleBarGrid;
         private Border? borderTitle;
         private Process? iconDockEditProcess;
+        // An editor window owned by this process; while it is shown the dock's menu stays closed over it.
+        private Window? iconDockEditorWindow;
 
-        private readonly Dictionary<string, object> defaultConfig;
+        private readonly Dictionary<string, object> defaultConfig = new Dictionary<string, object>
+        {
+            { "windowTitle", "IconDock" },
+            { "alwaysOnTop", 0 },
+            { "winSpaceOption", 1 },
+            { "gridColumns", 6 },
+            { "listModeRowHeight", 32 },
+            { "windowOpacity", 1.0 },
+            { "titlebarBorderThickness", 1.0 },
+            { "titlebarBorderRadius", "6,6,6,6" },
+            { "titlebarFont", GLOBAL_FONT_FAMILY + " [Regular]" },
+            { "titlebarFontSize", 14 },
+            // Title bar height in DIP; positive shows the underline, negative hides it.
+            { "titleHeight", 24 },
+            { "titlebarIconPath", "" },
+            { "titlebarOnTop", 1 },
+            { "titlebarWaveOpacity", 0.5 },
+            // Seconds; the sign is the direction (negative = horizontal).
+            { "titlebarWaveSpeed", "-2" },
+            { "titleBackgroundColor", "45,45,48" },
+            { "titlebarBorderColor", "70,70,74" },
+            { "titlebarWaveColor", "0,120,215" },
+            { "titlebarTextColor", "255,255,255" },
+            { "windowSeperation", 2 },
+            { "windowOvershoot", 0 },
+            // Fractions of the monitor width; the window starts centred at the top of the primary
+            // monitor.
+            { "windowWidthPercentage", 0.2 },
+            { "windowHorizontalPosition", 0.4 },
+            { "windowVerticalPosition", 0 },
+            { "backgroundOpacity", 1.0 },
+            { "backgroundColor", "32,32,32" },
+            { "borderColor", "70,70,74" },
+            { "borderThickness", 1.0 },
+            { "borderRadius", "6,6,6,6" },
+            { "rollAnimationEasing", "BackEase" },
+            { "rolloutSpeed", 0.5 },
+            { "rollupSpeed", 0.5 },
+            { "windowLockedColor", "0,120,215" },
+            { "dotColor", "255,200,0" },
+            { "iconSaturation", "1" },
+            { "iconTextColor", "255,255,255" },
+            { "iconTextBackground", "0,0,0" },
+            { "iconTextBackgroundOpacity", 0.0 },
+            { "iconSizePercentage", "0.6" },
+            { "iconSizeIncreasePercentage", "0.33" },
+            { "iconTextFont", GLOBAL_FONT_FAMILY + " [Regular]" },
+            { "iconTextFontSize", 11 },
+            // 1 or more is DIP; below 1 is a fraction of the icon size.
+            { "cellPaddingTop", 4.0 },
+            { "cellPaddingMiddle", 2.0 },
+            { "cellPaddingBottom", 4.0 },
+            { "cellBackgroundColor", "48,48,48" },
+            { "cellBackgroundOpacity", 0.0 },
+            { "cellCornerRadius", "0,0,0,0" },
+            { "cellMargins", "1,1,1,1" },
+            { "cellAnimationModes", "ORIGINAL_MAGNIFY" },
+            { "cellGlowColor", "255,255,255" },
+            { "overlayOpacity", 0.2 },
+            { "overlayColor", "255,255,255" },
+            { "gridLineColor", "70,70,74" },
+            { "gridLineThickness", 0.0 },
+            { "rippleColor", "255,255,255" },
+            { "rippleOpacity", 0.5 },
+            { "separatorFont", GLOBAL_FONT_FAMILY + " [Regular]" },
+            { "separatorFontSize", 11 },
+            { "separatorTextColor", "255,255,255" },
+            { "separatorBackgroundColor", "70,70,74" },
+            { "separatorMargins", "0,0,0,0" },
+            { "separatorRadius", "4,4,4,4" },
+            { "separatorThickness", 1.0 },
+            { "explorerProgram", "Explorer.exe" },
+            { "clickMode", 2 },
+            { "slideIconsWithWindow", 0 },
+            { "rowJustification", 1 },
+            { "threeDEffects", "" },
+            { "threeDColor", "255,255,255" },
+            { "fruitMode", 0 },
+            // Read only by the Icon Size menu; not loaded from or saved to the INI.
+            { "gridTextOutsideCell", 0 },
+            { "gridTextExtraPixels", 0.0 }
+        };
         private static readonly string APP_TITLE = "IconDock v" + GetAppMajorMinorVersion();
         private static readonly string ICONDOCK_EDIT_PATH = @"Assets\BUILD-IconDockEdit\IconDock-Edit.exe";
 
@@ -211,6 +308,44 @@ namespace IconDockWpf
                 );
             }
         }
+
+        /// <summary>
+        /// Brings an editor this dock started (or owns) to the front. False when none is running,
+        /// so the caller starts one.
+        /// </summary>
+        private bool TryActivateOwnedEditor()
+        {
+            if (iconDockEditorWindow != null && iconDockEditorWindow.IsLoaded)
+            {
+                iconDockEditorWindow.Show();
+                iconDockEditorWindow.Activate();
+                return true;
+            }
+            if (iconDockEditProcess == null) return false;
+            try
+            {
+                iconDockEditProcess.Refresh();
+                if (!iconDockEditProcess.HasExited)
+                {
+                    IntPtr h = iconDockEditProcess.MainWindowHandle;
+                    if (h != IntPtr.Zero)
+                    {
+                        if (IsIconic(h)) ShowWindow(h, SW_RESTORE);
+                        SetForegroundWindow(h);
+                    }
+                    return true;
+                }
+            }
+            catch (Exception ex)
+            {
+                LogMessage("TryActivateOwnedEditor error: " + ex.Message);
+            }
+            iconDockEditProcess.Dispose();
+            iconDockEditProcess = null;
+            iconDockEditProcessId = 0;
+            return false;
+        }
+
         private void ResolveEditorIniPaths(out string baseIniAbs, out string overrideIniAbs)
         {
             // Prefer the already-discovered absolute ini path.
@@ -399,6 +534,9 @@ namespace IconDockWpf
             // disables the wave.
             if (waveOption == 0)
                 return;
+            // The wave stays still while it is frozen under a menu or menu items are clicked.
+            if (frozenWavePointValid || DateTime.UtcNow < titlebarInteractionFreezeUntilUtc)
+                return;
 
             if (borderTitle != null)
             {
@@ -553,6 +691,88 @@ namespace IconDockWpf
                 currentStoryboard.Children.Add(waveAnimation);
                 currentStoryboard.Begin();
             }
+        }
+
+        // Same gate as TitlebarWaveAnimation: a band height, a speed and a visible opacity.
+        private bool titlebarWaveEnabled => waveOption != 0 && GetDouble("titlebarWaveSpeed") != 0 && GetDouble("titlebarWaveOpacity") > 0;
+
+        // One colour period of the frozen gradient: the title bar's width.
+        private double wavePixelPeriod => borderTitle?.ActualWidth ?? 0;
+
+        /// <summary>
+        /// Maps a point in contentBorder to (u, v) in 0..1; 0.5 where the border has no size.
+        /// </summary>
+        private void GetWavePointFromContentPoint(System.Windows.Point p, out double u, out double v)
+        {
+            double w = contentBorder?.ActualWidth ?? 0;
+            double h = contentBorder?.ActualHeight ?? 0;
+            u = w > 0 ? Math.Max(0, Math.Min(1, p.X / w)) : 0.5;
+            v = h > 0 ? Math.Max(0, Math.Min(1, p.Y / h)) : 0.5;
+        }
+
+        /// <summary>
+        /// Samples the wave at (u, v): the title background blended toward the wave colour by the
+        /// wave opacity times a sine of u (horizontal wave, negative speed) or of v (vertical).
+        /// The left end takes that share and the right end the rest.
+        /// </summary>
+        private void GetWaveColorsFromUV(double u, double v, out Color left, out Color right)
+        {
+            Color bg = ParseColorString(GetString("titleBackgroundColor"));
+            Color wave = ParseColorString(GetString("titlebarWaveColor"));
+            double opacity = Math.Max(0, Math.Min(1, GetDouble("titlebarWaveOpacity")));
+            double t = GetDouble("titlebarWaveSpeed") < 0 ? u : v;
+            double f = 0.5 * (1 + Math.Sin(2 * Math.PI * t));
+            left = BlendColor(bg, wave, opacity * f);
+            right = BlendColor(bg, wave, opacity * (1 - f));
+        }
+
+        private static Color BlendColor(Color from, Color to, double amount)
+        {
+            byte Mix(byte a, byte b) => (byte)Math.Round(a + (b - a) * amount);
+            return Color.FromRgb(Mix(from.R, to.R), Mix(from.G, to.G), Mix(from.B, to.B));
+        }
+
+        /// <summary>
+        /// Holds the wave at the sampled instant: a running sweep is stopped, so the frozen
+        /// gradient is all that shows while the menu is open.
+        /// </summary>
+        private void CaptureWaveTargetsFromUV(double u, double v)
+        {
+            if (waveInProgress && currentStoryboard != null)
+            {
+                currentStoryboard.Stop();
+                CleanupWaveAnimation();
+            }
+        }
+
+        /// <summary>
+        /// Paints the title bar with a left-to-right gradient that repeats (mirrored) every
+        /// periodPx DIPs, or spans the bar once when periodPx is not positive. The lock colour of
+        /// a locked window is left alone. ReleaseFrozenWave puts the normal background back.
+        /// </summary>
+        private void ApplyWaveGradientToTitleBar(Color left, Color right, double periodPx)
+        {
+            if (borderTitle == null || windowLocked) return;
+            var brush = new LinearGradientBrush(left, right, 0)
+            {
+                SpreadMethod = GradientSpreadMethod.Reflect
+            };
+            if (periodPx > 0)
+            {
+                brush.MappingMode = BrushMappingMode.Absolute;
+                brush.StartPoint = new System.Windows.Point(0, 0);
+                brush.EndPoint = new System.Windows.Point(periodPx, 0);
+            }
+            brush.Freeze();
+            borderTitle.Background = brush;
+        }
+
+        // Ends a wave freeze, putting back the title bar background it painted over.
+        private void ReleaseFrozenWave()
+        {
+            if (!frozenWavePointValid) return;
+            frozenWavePointValid = false;
+            UpdateTitleBarBackground();
         }
 
         private void ApplyTitlebarWaveClip(Canvas waveCanvas)

@@ -506,6 +506,24 @@ namespace IconDockWpf
             return 0;
         }
 
+        /// <summary>
+        /// Stores one setting, takes the window's current position and size, and saves the INI;
+        /// the INI watcher then refreshes the dock.
+        /// </summary>
+        private void Set(string key, object value)
+        {
+            currentConfig[key] = value;
+            UpdateCurrentConfigFromWindow();
+            SaveConfig(iniPath, false, false);
+        }
+
+        // Invariant, trimmed text for a number, so 0.15000000000000002 is written as "0.15".
+        private static string PrettyFloat(double value)
+        {
+            string text = value.ToString("0.###", CultureInfo.InvariantCulture);
+            return text == "-0" ? "0" : text;
+        }
+
         private void UpdateCurrentConfigFromWindow()
         {
             // Before the window is loaded its Left, Top and Width are not final, so nothing is
@@ -530,6 +548,9 @@ namespace IconDockWpf
             // Store width percentage
             currentConfig["windowWidthPercentage"] = widthPercent;
         }
+
+        // Set when the window was moved or resized in memory; the INI is written later (Ctrl/Shift release, mouse up).
+        private bool configSaveNeeded = false;
 
         private void UpdateWindowConfig()
         {
@@ -635,6 +656,7 @@ namespace IconDockWpf
                 _folderDebounceTimer.Stop();
                 _folderDebounceTimer = null;
             }
+            dispatcherTimer?.Stop();
             base.OnClosed(e);
         }
 
@@ -840,7 +862,7 @@ namespace IconDockWpf
                     Instance.BeginAnimation(FrameworkElement.HeightProperty, null);
                     Instance.currentAnimationState = AnimationState.Collapsed;
                     Instance.ApplyUncroppedImagePolicy();
-                    Instance.ExpandWindowNow(animationEnabled: true, force: true);
+                    Instance.ExpandWindowNow(animate: true, force: true);
                     handled = true;
                 }
             }));
@@ -905,7 +927,7 @@ namespace IconDockWpf
                 }
                 else
                 {
-                    Instance.CollapseWindowNow(animationEnabled: true);
+                    Instance.CollapseWindowNow(animate: true);
                 }
             }
         }
@@ -921,6 +943,9 @@ namespace IconDockWpf
             if (borderTitle != null) borderTitle.Opacity = t;
         }
 
+        // Number of open modal dialogs (BeginModalDialogHold / EndModalDialogHold).
+        private int _modalDialogDepth = 0;
+
         // --- PUBLIC API: call when starting a modal/file-dialog interaction ---
         public void BeginModalDialogHold()
         {
@@ -935,7 +960,7 @@ namespace IconDockWpf
             if (currentAnimationState != AnimationState.Expanded)
             {
                 ApplyUncroppedImagePolicy();
-                ExpandWindowNow(animationEnabled: true, force: true);
+                ExpandWindowNow(animate: true, force: true);
             }
         }
 
@@ -994,6 +1019,24 @@ namespace IconDockWpf
                 // are returned as well.
                 foreach (var gc in FindVisualChildren<T>(child)) yield return gc;
             }
+        }
+
+        // Shift centre-resize: geometry in DIPs and the cursor X in screen pixels at its start.
+        private bool _isShiftResizingWindow = false;
+        private double _shiftStartLeftDip;
+        private double _shiftStartWidthDip;
+        private double _shiftCenterXDip;
+        private int _shiftStartMouseXScreenPx;
+        // Set when Shift was held at start-up: the resize is armed before the title bar exists.
+        private bool shiftEditableBoundaryArmed = false;
+
+        /// <summary>
+        /// Shows or hides the cue of an armed Shift resize, a west-east sizing cursor over the
+        /// window. Safe before the title bar exists.
+        /// </summary>
+        private void ApplyShiftEditableBoundaryVisual(bool armed)
+        {
+            Cursor = armed ? Cursors.SizeWE : null;
         }
 
         private void BeginShiftCenterResize()
@@ -1148,6 +1191,12 @@ namespace IconDockWpf
                     Mouse.Capture(null);
             }
             catch { }
+
+            if (shiftEditableBoundaryArmed)
+            {
+                shiftEditableBoundaryArmed = false;
+                ApplyShiftEditableBoundaryVisual(false);
+            }
 
             // Sync current geometry into in-memory config (no persistence yet)
             UpdateWindowConfig();

@@ -28,6 +28,8 @@ namespace IconDockWpf
 {
     public partial class MainWindow : Window
     {
+        private const string PerKeyMenuSeparatorToken = "<SEPARATOR>";
+
         // ── Config keys that can be saved, grouped by "<SEPARATOR>" markers ──
         private static readonly string[] SaveableConfigKeys = new string[]
         {
@@ -160,6 +162,14 @@ namespace IconDockWpf
         private static readonly FontWeight LIST_RECT_FONT_WEIGHT = FontWeights.Regular;
 
         private static readonly Color INSERT_RECT_GLOW_COLOR = Colors.White;
+        private const double INSERT_RECT_GLOW_OPACITY = 0.8;
+        // The grid bar is centred on the insertion line: it starts 6.5 DIP left of it.
+        private const double GRID_RECT_WIDTH = 13;
+        private const string GRID_RECT_TEXT = "INSERT";
+        private const string LIST_RECT_TEXT = "INSERT";
+
+        // Font family used when the INI names none.
+        private const string GLOBAL_FONT_FAMILY = "Segoe UI";
 
         private static readonly Regex NumberRegex = new Regex(@"\d+", RegexOptions.Compiled);
 
@@ -174,14 +184,25 @@ new Regex(@"^(?<family>[^\[]+)\s*\[(?<style>[^\]]+)\]\s*$",
         // Ripple tuning
         private static readonly Color RIPPLE_COLOR_FALLBACK = Color.FromRgb(255, 255, 255);
         private static readonly IEasingFunction RIPPLE_EASING = new SineEase { EasingMode = EasingMode.EaseOut };
+        // Full byte alpha (0-255); also the clamp for colour channels.
+        private const double RIPPLE_RING_ALPHA_MULTIPLIER = 255;
+        private const double RIPPLE_START_RADIUS_DIP = 8;
 
         // Bounce tuning
         private static readonly IEasingFunction BOUNCE_EASE_IN = new SineEase { EasingMode = EasingMode.EaseIn };
         private static readonly IEasingFunction BOUNCE_EASE_OUT = new SineEase { EasingMode = EasingMode.EaseOut };
         private static readonly IEasingFunction BOUNCE_EASE_IO = new SineEase { EasingMode = EasingMode.EaseInOut };
+        private const double BOUNCE_SCALE_IN = 0.85;
+        private const double BOUNCE_SCALE_OUT = 1.15;
 
         // Fly tuning
         private static readonly IEasingFunction FLY_EASING = new CubicEase { EasingMode = EasingMode.EaseInOut };
+        // Start size of the flying icon as a share of the tile.
+        private const double FLY_TILE_SIZE_FACTOR = 0.7;
+
+        // Roll animation tuning
+        private const int ANIMATION_FRAME_RATE = 60;
+        private const double ANIMATION_BACKEASE_AMPLITUDE = 0.25;
 
         // Title flair easings
         private static readonly IEasingFunction TITLE_POP_EASE_OUT = new SineEase { EasingMode = EasingMode.EaseOut };
@@ -198,6 +219,17 @@ new Regex(@"^(?<family>[^\[]+)\s*\[(?<style>[^\]]+)\]\s*$",
 
         // ---------------- Fields ----------------
         #region Keyboard Hook
+
+        private const int WH_KEYBOARD_LL = 13;
+        private const int WM_KEYDOWN = 0x0100;
+        private const int WM_KEYUP = 0x0101;
+        private const int WM_SYSKEYDOWN = 0x0104;
+        private const int WM_SYSKEYUP = 0x0105;
+        private const uint VK_SPACE = 0x20;
+        private const uint VK_LWIN = 0x5B;
+        private const uint VK_RWIN = 0x5C;
+
+        private delegate IntPtr LowLevelKeyboardProc(int nCode, IntPtr wParam, IntPtr lParam);
 
         private static readonly LowLevelKeyboardProc _proc = HookCallback;
         /// <summary>
@@ -266,6 +298,65 @@ new Regex(@"^(?<family>[^\[]+)\s*\[(?<style>[^\]]+)\]\s*$",
             Width = newWidth;
             // Persists the new geometry after every step.
             UpdateWindowConfig();
+        }
+
+        /// <summary>
+        /// Moves the window one pixel left or right (Ctrl+Left/Right); the INI is saved when Ctrl
+        /// is released.
+        /// </summary>
+        private void MoveWindow(bool moveRight)
+        {
+            double step = 1.0 / VisualTreeHelper.GetDpi(this).DpiScaleX;
+            try { BeginAnimation(LeftProperty, null); } catch { }
+            Left += moveRight ? step : -step;
+            UpdateWindowConfig();
+        }
+
+        /// <summary>
+        /// Lifts the window above normal windows without activating it (activation would close an
+        /// open menu) and without making it topmost for good.
+        /// </summary>
+        private void BringWindowToFront()
+        {
+            IntPtr h = new WindowInteropHelper(this).Handle;
+            if (h == IntPtr.Zero) return;
+            const uint flags = SWP_NOMOVE | SWP_NOSIZE | SWP_NOACTIVATE;
+            SetWindowPos(h, HWND_TOPMOST, 0, 0, 0, 0, flags);
+            if (!Topmost)
+                SetWindowPos(h, HWND_NOTOPMOST, 0, 0, 0, 0, flags);
+        }
+
+        /// <summary>
+        /// Sends the window to the bottom of the z order, at desktop level. A topmost window stays
+        /// where it is, since HWND_BOTTOM would take its topmost state away behind WPF's back.
+        /// </summary>
+        private void PushWindowToBottom()
+        {
+            if (Topmost) return;
+            IntPtr h = new WindowInteropHelper(this).Handle;
+            if (h == IntPtr.Zero) return;
+            SetWindowPos(h, HWND_BOTTOM, 0, 0, 0, 0, SWP_NOMOVE | SWP_NOSIZE | SWP_NOACTIVATE);
+        }
+
+        private bool IsMouseInsideWindow() => IsMouseInsideElement(this);
+
+        /// <summary>
+        /// True when the real cursor position is inside the element's bounds. It reads the cursor
+        /// from Win32, because WPF's mouse position is stale during drag and drop.
+        /// </summary>
+        private bool IsMouseInsideElement(FrameworkElement el)
+        {
+            try
+            {
+                if (el == null || PresentationSource.FromVisual(el) == null) return false;
+                if (!GetCursorPos(out CursorPoint pt)) return false;
+                WinPoint p = el.PointFromScreen(new WinPoint(pt.X, pt.Y));
+                return p.X >= 0 && p.X < el.ActualWidth && p.Y >= 0 && p.Y < el.ActualHeight;
+            }
+            catch
+            {
+                return false;
+            }
         }
 
         private sealed class PendingDragDeleteInfo
@@ -446,6 +537,9 @@ new Regex(@"^(?<family>[^\[]+)\s*\[(?<style>[^\]]+)\]\s*$",
         /// Nested dialogs share one counter. Only when the last guard is disposed are roll-up
         /// suppression and the menu-open flag cleared.
         /// </summary>
+        // Open DialogGuards (separate from _modalDialogDepth).
+        private int _dialogGuardCount = 0;
+
         private sealed class DialogGuard : IDisposable
         {
             private readonly MainWindow _w;
@@ -463,7 +557,7 @@ new Regex(@"^(?<family>[^\[]+)\s*\[(?<style>[^\]]+)\]\s*$",
                 _w.BringWindowToFront();
                 // Expands without animation, so the window is already fully open when the dialog
                 // appears.
-                _w.ExpandWindowNow(animated: false);
+                _w.ExpandWindowNow(false, true);
             }
 
             public void Dispose()
@@ -756,6 +850,76 @@ new Regex(@"^(?<family>[^\[]+)\s*\[(?<style>[^\]]+)\]\s*$",
         }
 
         // ---------- Fonts ----------
+
+        /// <summary>
+        /// Family part of "titlebarFont" ("Family [Style]"), or GLOBAL_FONT_FAMILY when it is blank.
+        /// It is the base font of the title and of the empty-state text.
+        /// </summary>
+        private string EffectiveFontFamily => FamilyOf(currentConfig != null ? GetString("titlebarFont") : null, GLOBAL_FONT_FAMILY);
+
+        /// <summary>
+        /// Family part of "iconTextFont", or EffectiveFontFamily when it is blank.
+        /// </summary>
+        private string EffectiveIconTextFontFamily => FamilyOf(GetString("iconTextFont"), EffectiveFontFamily);
+
+        private static string FamilyOf(string combined, string fallback)
+        {
+            string text = (combined ?? "").Trim();
+            var m = FontStyleBracketRegex.Match(text);
+            string family = m.Success ? m.Groups["family"].Value.Trim() : text;
+            return string.IsNullOrWhiteSpace(family) ? fallback : family;
+        }
+
+        /// <summary>
+        /// Applies a "Family [Style]" setting to a TextBlock: the family (kept as it is when the
+        /// key is blank; separators fall back to the icon-text family), the style and the size.
+        /// A style that names one of the family's typefaces takes that face; otherwise its words
+        /// (Light, Bold, Italic, Condensed, ...) are mapped to weight, style and stretch.
+        /// </summary>
+        private void ApplyFontStyleFromIni(TextBlock tb, string familyKey, string styleKey, int fontSize)
+        {
+            if (tb == null) return;
+            try
+            {
+                string fallback = familyKey == "separatorFont" ? EffectiveIconTextFontFamily : tb.FontFamily?.Source;
+                string family = FamilyOf(GetString(familyKey), fallback);
+                if (!string.IsNullOrWhiteSpace(family)) tb.FontFamily = new FontFamily(family);
+
+                string style = fb(GetString(styleKey));
+                FontWeight weight = FontWeights.Normal;
+                FontStyle fontStyle = FontStyles.Normal;
+                FontStretch stretch = FontStretches.Normal;
+                var face = tb.FontFamily.FamilyTypefaces.FirstOrDefault(t => t.AdjustedFaceNames.Values.Any(n => n.Equals(style, StringComparison.OrdinalIgnoreCase)));
+                if (face != null)
+                {
+                    weight = face.Weight; fontStyle = face.Style; stretch = face.Stretch;
+                }
+                else
+                {
+                    string s = style.Replace("-", "").Replace(" ", "").ToLowerInvariant();
+                    if (s.Contains("thin")) weight = FontWeights.Thin;
+                    else if (s.Contains("extralight") || s.Contains("ultralight")) weight = FontWeights.ExtraLight;
+                    else if (s.Contains("semilight") || s.Contains("light")) weight = FontWeights.Light;
+                    else if (s.Contains("medium")) weight = FontWeights.Medium;
+                    else if (s.Contains("semibold") || s.Contains("demibold") || s.Contains("demi")) weight = FontWeights.SemiBold;
+                    else if (s.Contains("extrabold") || s.Contains("ultrabold")) weight = FontWeights.ExtraBold;
+                    else if (s.Contains("black") || s.Contains("heavy")) weight = FontWeights.Black;
+                    else if (s.Contains("bold")) weight = FontWeights.Bold;
+                    if (s.Contains("italic")) fontStyle = FontStyles.Italic;
+                    else if (s.Contains("oblique")) fontStyle = FontStyles.Oblique;
+                    if (s.Contains("condensed")) stretch = FontStretches.Condensed;
+                    else if (s.Contains("expanded")) stretch = FontStretches.Expanded;
+                }
+                tb.FontWeight = weight;
+                tb.FontStyle = fontStyle;
+                tb.FontStretch = stretch;
+                tb.FontSize = Math.Max(1, fontSize);
+            }
+            catch (Exception ex)
+            {
+                LogMessage($"ApplyFontStyleFromIni({familyKey}) error: {ex.Message}");
+            }
+        }
 
         private bool fg(System.Windows.Media.FontFamily f) => f.Source.Equals(this.EffectiveFontFamily, StringComparison.InvariantCultureIgnoreCase);
 

@@ -107,6 +107,31 @@ namespace IconDockWpf
             }
         }
 
+        // Hover scale times, in seconds, taken from the magnify enter/leave times (milliseconds).
+        private double iconExpandDuration => CellAnimationConfig.OriginalMagnify.EnterMs / 1000.0;
+        private double iconCollapseDuration => CellAnimationConfig.OriginalMagnify.LeaveMs / 1000.0;
+
+        /// <summary>
+        /// Puts every tile back at rest (no hover animation, scale 1, overlay hidden). It runs on
+        /// every roll-up, so it only walks the tiles and never throws.
+        /// </summary>
+        private void ResetAllCellAnimations()
+        {
+            if (folderContentPanel == null) return;
+            try
+            {
+                foreach (var el in FindVisualChildren<FrameworkElement>(folderContentPanel))
+                {
+                    if (el.Tag is Dictionary<string, object> tag && tag.ContainsKey("Path"))
+                        ItemEventHandlers.HoverStyle.Reset(el, tag);
+                }
+            }
+            catch (Exception ex)
+            {
+                LogMessage("ResetAllCellAnimations error: " + ex.Message);
+            }
+        }
+
         /// <summary>
         /// One animation object drives both axes so they stay in step. With no From value, the
         /// animation starts from the current value, which allows a smooth reversal mid-animation.
@@ -243,7 +268,7 @@ namespace IconDockWpf
 
                     currentAnimationState = AnimationState.Collapsed;
                     BringWindowToFront();
-                    ExpandWindowNow(slideIcons: true, animateOpacity: true);
+                    ExpandWindowNow(animate: true);
                     // The lock flag is set after ExpandWindowNow, and the title bar is refreshed
                     // again to reflect it.
                     windowLocked = true;
@@ -433,6 +458,10 @@ namespace IconDockWpf
             geometry.Freeze();
             return geometry;
         }
+
+        // Width of the horizontal fade at both sides of the masks, and their peak opacity.
+        private const int SoftEdge = 8;
+        private const double BlackRectOpacity = 1.0;
 
         /// <summary>
         /// This builds a white mask whose alpha fades from full strength at the top row to near
@@ -806,6 +835,24 @@ namespace IconDockWpf
         /// the next monitor to the left or right. On any failure the list falls back to a single
         /// primary monitor spanning the primary screen width, so it is never empty.
         /// </summary>
+        /// <summary>
+        /// True when the window's rectangle (DIPs) overlaps any monitor.
+        /// </summary>
+        private bool IsAnyPartOfWindowOnScreen()
+        {
+            var src = System.Windows.Media.VisualTreeHelper.GetDpi(this);
+            double dpiX = (src.DpiScaleX == 0) ? 1.0 : src.DpiScaleX;
+            double dpiY = (src.DpiScaleY == 0) ? 1.0 : src.DpiScaleY;
+            var window = new Rect(Left, Top, Width, Height);
+            foreach (var mon in System.Windows.Forms.Screen.AllScreens)
+            {
+                var b = mon.Bounds;
+                if (window.IntersectsWith(new Rect(b.Left / dpiX, b.Top / dpiY, b.Width / dpiX, b.Height / dpiY)))
+                    return true;
+            }
+            return false;
+        }
+
         private System.Collections.Generic.List<MonitorRec> BuildMonitorsDipLayout()
         {
             var list = new System.Collections.Generic.List<MonitorRec>();

@@ -138,6 +138,11 @@ namespace IconDockWpf
             cb.Template = style;
         }
 
+        // INI watcher states saved while the per-key save-location submenu is open (it silences them).
+        private bool _prevIniWatcherEnabled;
+        private bool _prevOverrideWatcherEnabled;
+        private bool _perKeySaveMenuOpen = false;
+
         /// <summary>
         /// Builds the per-key save location submenu - a grid of 3 columns per row:
         /// (1) color swatch | (2) friendly name | (3) Global checkbox

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
+using IPersistFile = System.Runtime.InteropServices.ComTypes.IPersistFile;
 
 namespace IconDockWpf
 {
@@ -287,7 +288,7 @@ namespace IconDockWpf
                 }
                 finally
                 {
-                    CoTaskMemFree(pStr);
+                    System.Runtime.InteropServices.Marshal.FreeCoTaskMem(pStr);
                 }
             }
             catch { return null; }
@@ -401,6 +402,9 @@ namespace IconDockWpf
             name = System.Text.RegularExpressions.Regex.Replace(name, "\\s+", " ").Trim();
             return string.IsNullOrWhiteSpace(name) ? "Shortcut" : name;
         }
+
+        // Icon images by "path|size|saturation".
+        private readonly System.Collections.Generic.Dictionary<string, System.Windows.Media.ImageSource> _iconImageCache = new System.Collections.Generic.Dictionary<string, System.Windows.Media.ImageSource>(StringComparer.OrdinalIgnoreCase);
 
         private System.Windows.Media.ImageSource? GetIconImageCached(string path, int size)
         {
@@ -703,6 +707,7 @@ namespace IconDockWpf
             cm.Closed += (s, e) =>
             {
                 contextMenuOpened = false;
+                ReleaseFrozenWave();
 
                 // Only restore suppressRollUp if no other modal dialogs are open
                 if (_modalDialogDepth == 0)
@@ -808,7 +813,7 @@ namespace IconDockWpf
                 Header = "(loading)",
                 IsEnabled = false
             });
-            miMoveAbove.SubmenuOpened += (s, e) => PopulateSectionTargetsSubmenu((System.Windows.Controls.MenuItem)s, beforeSelection: true);
+            miMoveAbove.SubmenuOpened += (s, e) => PopulateSectionTargetsSubmenu((System.Windows.Controls.MenuItem)s, insertBefore: true);
 
             var miMoveSectionBelow = new System.Windows.Controls.MenuItem
             {
@@ -819,7 +824,7 @@ namespace IconDockWpf
                 Header = "(loading)",
                 IsEnabled = false
             });
-            miMoveSectionBelow.SubmenuOpened += (s, e) => PopulateSectionTargetsSubmenu((System.Windows.Controls.MenuItem)s, beforeSelection: false);
+            miMoveSectionBelow.SubmenuOpened += (s, e) => PopulateSectionTargetsSubmenu((System.Windows.Controls.MenuItem)s, insertBefore: false);
 
             int FindItemIndexByBase(string baseName)
             {

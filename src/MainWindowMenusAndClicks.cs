@@ -25,6 +25,16 @@ namespace IconDockWpf
 {
     public partial class MainWindow
     {
+        // Launch feedback (ripple, fly, bounce) in progress, and a roll-up asked for meanwhile.
+        private int _launchFeedbackHoldCount = 0;
+        private bool _collapseQueuedDuringHold = false;
+        private bool _collapseQueuedAnimate = true;
+
+        // The last item launched: the title icon shows it and relaunches it. Kept across refreshes.
+        private string lastLaunchedPath;
+        private bool lastLaunchedIsDirectory;
+        private ImageSource lastLaunchedIcon;
+
         private void BeginLaunchFeedbackHold()
         {
             // This is a reference count, so overlapping feedback effects keep roll-up suppressed
