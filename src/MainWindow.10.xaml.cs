@@ -29,6 +29,8 @@ namespace IconDockWpf
         private MenuItem slideIconsMenuItem;
         private string baseStyleSel;
         private MenuItem fruitModeMenuItem;
+        // Fruit mode (0 = off, 1 = on), read from the "fruitMode" key.
+        private int fruitMode;
         private List<(MenuItem, double)> magnifySizeItems;
         private MenuItem currentIconSizeHeaderItem;
         private List<MenuItem> iconSizeItems;
@@ -44,6 +46,7 @@ namespace IconDockWpf
         private MenuItem miExit;
         private MenuItem lockIconDockOpenItem;
         private MenuItem presetsMenu;
+        private MenuItem boldEditorItem;
 
         /// <summary>
         /// Setting suppressRollUp on both mouse down and mouse up keeps the window from rolling up
@@ -69,12 +72,26 @@ namespace IconDockWpf
         /// always end the menu: with Shift held, Save/Refresh, Apply Defaults and Exit are also
         /// offered, otherwise only About.
         /// </summary>
-        private void OnContextMenuOpened(object ss, RoutedEventArgs ee) { contextMenuOpened = true; suppressRollUp = true; BringWindowToFront(); ExpandWindowNow(false, true); lockIconDockOpenItem.IsChecked = windowLocked; UpdateSlideIconsHeader(); System.Collections.Generic.HashSet<string> cs = GetCellAnimationTokenSetFromConfig(); foreach (var t in effectItems) t.Value.IsChecked = cs.Contains(t.Key); SyncMagnifySizeChecks(); SyncIconSizeChecks(); SyncIconSaturationChecks(); SyncRowJustificationChecks(); SyncWaveMenuChecks(); presetsMenu.Items.Clear(); string envParentDir = System.IO.Path.Combine( System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "Presets"); if (!System.IO.Directory.Exists(envParentDir)) presetsMenu.Visibility = System.Windows.Visibility.Collapsed; else if (!FolderContainsIni(envParentDir)) presetsMenu.Visibility = System.Windows.Visibility.Collapsed; else { presetsMenu.Visibility = System.Windows.Visibility.Visible; PopulatePresetsMenu(presetsMenu, envParentDir); } RemoveTailMenuItems(); bool shiftDown = (Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift)); contextMenu.Items.Add(sepTailTop); if (shiftDown) { contextMenu.Items.Add(miSaveRefresh); contextMenu.Items.Add(miApplyDefaults); contextMenu.Items.Add(sepBetweenSaveAndAbout); contextMenu.Items.Add(miAbout); contextMenu.Items.Add(miExit); } else { contextMenu.Items.Add(miAbout); } }
+        private void OnContextMenuOpened(object ss, RoutedEventArgs ee) { contextMenuOpened = true; suppressRollUp = true; BringWindowToFront(); ExpandWindowNow(false, true); lockIconDockOpenItem.IsChecked = windowLocked; UpdateSlideIconsHeader(); RefreshEffectCheckStates(); SyncMagnifySizeChecks(); SyncIconSizeChecks(); SyncIconSaturationChecks(); SyncRowJustificationChecks(); SyncWaveMenuChecks(); presetsMenu.Items.Clear(); string envParentDir = System.IO.Path.Combine( System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "Presets"); if (!System.IO.Directory.Exists(envParentDir)) presetsMenu.Visibility = System.Windows.Visibility.Collapsed; else if (!FolderContainsIni(envParentDir)) presetsMenu.Visibility = System.Windows.Visibility.Collapsed; else { presetsMenu.Visibility = System.Windows.Visibility.Visible; PopulatePresetsMenu(presetsMenu, envParentDir); } RemoveTailMenuItems(); bool shiftDown = (Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift)); contextMenu.Items.Add(sepTailTop); if (shiftDown) { contextMenu.Items.Add(miSaveRefresh); contextMenu.Items.Add(miApplyDefaults); contextMenu.Items.Add(sepBetweenSaveAndAbout); contextMenu.Items.Add(miAbout); contextMenu.Items.Add(miExit); } else { contextMenu.Items.Add(miAbout); } }
         /// <summary>
         /// suppressRollUp stays set while a modal dialog hold is active (_modalDialogDepth &gt; 0),
         /// so closing the menu to open a dialog does not let the window roll up behind that dialog.
         /// </summary>
         private void OnContextMenuClosed(object ss, RoutedEventArgs ee) { contextMenuOpened = false; if (_modalDialogDepth == 0) suppressRollUp = false; }
+
+        /// <summary>
+        /// Diagnostic: logs each top-level item of the menu with its open state, its number of
+        /// items and the headers of its checked items.
+        /// </summary>
+        private void LogSubmenuStates(string context)
+        {
+            static string HeaderText(MenuItem mi) => mi.Header is TextBlock tb ? tb.Text : Convert.ToString(mi.Header);
+            foreach (MenuItem mi in contextMenu.Items.OfType<MenuItem>())
+            {
+                string checkedItems = string.Join(", ", mi.Items.OfType<MenuItem>().Where(c => c.IsChecked).Select(HeaderText));
+                LogMessage(context + ": " + HeaderText(mi) + " open=" + mi.IsSubmenuOpen + " items=" + mi.Items.Count + " checked=[" + checkedItems + "]");
+            }
+        }
 
         private void OnToggleLockClick(object sender, RoutedEventArgs args)
         {
@@ -106,6 +123,22 @@ namespace IconDockWpf
             // the list item is left checked.
             currentConfig["gridColumns"] = 0;
             SaveConfig(iniPath, false, false);
+        }
+
+        private void UpdateListModeFromGridColumns()
+        {
+            listModeItem.IsChecked = GetInt("gridColumns") == 0;
+        }
+
+        /// <summary>
+        /// Checks the column-count item whose header is the stored gridColumns value and clears
+        /// the others; the List Mode item is left to UpdateListModeFromGridColumns.
+        /// </summary>
+        private void UpdateColumnsMenu()
+        {
+            string cols = GetInt("gridColumns").ToString();
+            foreach (MenuItem item in columnsMenu.Items)
+                if (item != listModeItem) item.IsChecked = (item.Header as string) == cols;
         }
 
                 private void OnClickModeClick(object sender, RoutedEventArgs args)
@@ -161,6 +194,11 @@ namespace IconDockWpf
             SaveConfig(iniPath, false, false);
         }
 
+        // Each opacity item's Tag holds its value (0..1); the item matching the stored value is checked.
+        private void UpdateTitleBarOpacityMenu() { double cur = GetDouble("windowOpacity"); foreach (MenuItem mi in opacitySubMenu.Items) mi.IsChecked = Math.Abs(((double)mi.Tag) - cur) < 0.001; }
+
+        private void UpdateRippleOpacityMenu() { double cur = GetDouble("rippleOpacity"); foreach (MenuItem mi in rippleOpacityMenu.Items) mi.IsChecked = Math.Abs(((double)mi.Tag) - cur) < 0.001; }
+
                 private void OnWaveOpacityClick(object s, RoutedEventArgs e2) { double val = (double)((MenuItem)s).Tag; double clamped = val < 0.0 ? 0.0 : (val > 1.0 ? 1.0 : val); foreach (MenuItem item in waveOpacityItems) item.IsChecked = false; ((MenuItem)s).IsChecked = true; currentConfig["titlebarWaveOpacity"] = clamped; SaveConfig(iniPath, false, false); }
 
                 /// <summary>
@@ -214,7 +252,10 @@ namespace IconDockWpf
                 private void CloseContextMenu(object a, RoutedEventArgs __) => contextMenu.IsOpen = false;
 
         // ---------- FRUIT MODE ----------
-        private void OnFruitModeClick(object sender, RoutedEventArgs args) { fruitMode = fruitMode == 0 ? 1 : 0; fruitModeMenuItem.IsChecked = (fruitMode != 0); currentConfig["fruitMode"] = fruitMode; SaveConfig(iniPath, false, false); }
+        private void OnFruitModeClick(object sender, RoutedEventArgs args) => ToggleFruitMode();
+
+        // F2 calls this too, so the menu item is not assumed to exist.
+        private void ToggleFruitMode() { fruitMode = fruitMode == 0 ? 1 : 0; if (fruitModeMenuItem != null) fruitModeMenuItem.IsChecked = (fruitMode != 0); currentConfig["fruitMode"] = fruitMode; SaveConfig(iniPath, false, false); }
 
                 // ── Icon Size menu ────────────────────────────────────────────
 
@@ -237,8 +278,94 @@ namespace IconDockWpf
 
         private void OnAutoSquareClick(object sender, RoutedEventArgs args)
         {
-            try { ApplyAutoSquareIconSize(); }
+            try { MakeIconCellSquare(); }
             catch (Exception ex) { LogMessage("Auto - Square failed: " + ex.Message); }
+        }
+
+        /// <summary>
+        /// "Make Icon Cell Square" [F3], "Auto - Square" and the "[SQUARE CELL]" item: sets the
+        /// icon size to the whole percent at which a grid cell is as tall as it is wide, for the
+        /// current window width and column count. List Mode has no cells, so it changes nothing.
+        /// </summary>
+        private void MakeIconCellSquare()
+        {
+            int cols0 = GetInt("gridColumns");
+            if (cols0 <= 0) { LogMessage("Make Icon Cell Square: not available in List Mode"); return; }
+            int squarePerc = GetSquareCellIconPercent(cols0);
+            if (squarePerc < 0 || squarePerc > 100) { LogMessage("Make Icon Cell Square: no icon size from 0% to 100% makes the cell square (" + squarePerc + "%)"); return; }
+            double squarePct = squarePerc / 100.0;
+
+            titlebarInteractionFreezeUntilUtc = DateTime.UtcNow.AddMilliseconds(1500);
+            LogMessage("Changed iconSizePercentage from " + GetDouble("iconSizePercentage") + " to " + PrettyFloat(squarePct));
+
+            Set("iconSizePercentage", PrettyFloat(squarePct));
+            Set("iconScalePercentage", squarePct * 100.0); // legacy compatibility
+
+            // Do not recompute layout inside config-changed handling; redraw here once.
+            _ = Dispatcher.BeginInvoke(new Action(() => { CleanupCaptures(); LoadFolderContents(); }));
+        }
+
+        /// <summary>
+        /// Whole icon percent that makes a grid cell square, for cols0 (&gt; 0) columns and the
+        /// current window width; the cell width is worked out as the grid layout does.
+        /// </summary>
+        private int GetSquareCellIconPercent(int cols0)
+        {
+            double bt0 = Math.Abs(GetDouble("borderThickness"));
+            // The usable width is the window width minus the border on both sides.
+            double uw0 = this.Width - 2 * bt0;
+            double Lop_ = GetDouble("iconSizeIncreasePercentage");
+            double hs_ = Math.Max(0.0, Lop_);
+            // This reduces to hs_/2. For example, a magnification of 0.5 reserves an extra
+            // 0.25 of a cell at each edge.
+            double halfExtra_ = (1.0 + hs_ - 1.0) / 2.0; // e.g., 0.33..0.5+
+            double cellMargin_ = CellMarginLeft + CellMarginRight;
+            // Worked example: width 500 with border 2 gives 496. With 4 columns and 4 px
+            // of margin per cell that leaves 480. With magnification 0.33 it is divided by
+            // 4.33, so each cell is about 110.9 px wide.
+            double cellWidth_ = uw0 - cols0 * cellMargin_;
+            // If the margins use up all the width, the whole usable width is used instead,
+            // so the result is never zero or negative.
+            if (cellWidth_ < 1) cellWidth_ = uw0;
+            cellWidth_ = cellWidth_ / (cols0 + 2 * halfExtra_);
+
+            // Text layout inputs for the spacer reservation
+            bool wantsBelowBack_ = false;
+            // A failed config read is treated as false rather than breaking the menu
+            // build.
+            try { wantsBelowBack_ = GetBool("fruitMode"); } catch { }
+            if (!wantsBelowBack_) { try { wantsBelowBack_ = GetBool("gridTextOutsideCell"); } catch { } }
+
+            double pad_ = 0.0;
+            try { pad_ = GetDouble("gridTextExtraPixels"); } catch { pad_ = 0.0; }
+
+            double fontPx_ = GetInt("iconTextFontSize");
+
+            // The solved value is rounded to a whole percent.
+            return (int)Math.Round(SolveIconPercentForSquareCell(cellWidth_, fontPx_, pad_, wantsBelowBack_) * 100.0);
+        }
+
+        /// <summary>
+        /// Inverts the grid cell height formula, padTop + icon + padMiddle + text line + padBottom
+        /// with icon = cellWidth * p, for the p that makes the height equal cellWidth. Each padding
+        /// is a fraction of the icon when below 1 and DIPs otherwise (GetEffectivePadding), so it
+        /// is a + f * icon. The text line is one popped line plus pad; it and the middle padding are
+        /// left out when the text sits below the cell (wantsBelowBack) or there is no text
+        /// (fontPx &lt;= 1). Returns -1 when no width is left to solve with.
+        /// </summary>
+        private double SolveIconPercentForSquareCell(double cellWidth, double fontPx, double pad, bool wantsBelowBack)
+        {
+            bool hasText = !wantsBelowBack && fontPx > 1;
+            double fixedPart = hasText ? Math.Ceiling(fontPx * TITLE_POP_SCALE) + pad : 0.0;
+            double iconShare = 1.0;
+            foreach (string key in hasText ? new[] { "cellPaddingTop", "cellPaddingMiddle", "cellPaddingBottom" } : new[] { "cellPaddingTop", "cellPaddingBottom" })
+            {
+                double a = GetEffectivePadding(key, 0.0);
+                fixedPart += a;
+                iconShare += GetEffectivePadding(key, 1.0) - a;
+            }
+            if (cellWidth <= 0 || iconShare <= 0) return -1;
+            return (cellWidth - fixedPart) / iconShare / cellWidth;
         }
 
         /// <summary>Sets iconSizePercentage, radio-checks the matching preset, and saves.</summary>
@@ -286,6 +413,22 @@ namespace IconDockWpf
         /// "a;c". When nothing is checked an empty string is stored.
         /// </summary>
         private void SaveCellAnimationModes() { string joined = string.Join(";", effects.Where(x => effectItems.TryGetValue(x.key, out MenuItem mi) && mi.IsChecked).Select(x => x.key)); currentConfig["cellAnimationModes"] = joined; SaveConfig(iniPath, false, false); UpdateCellAnimationActiveFromConfig(); }
+
+        /// <summary>
+        /// Stores a set of tokens joined with ",": the known ones first, in _cellAnimTokenMap order
+        /// and spelling, then any unknown ones.
+        /// </summary>
+        private void ApplyCellAnimationTokenSet(IEnumerable<string> tokens)
+        {
+            var set = new HashSet<string>(tokens, StringComparer.OrdinalIgnoreCase);
+            var ordered = _cellAnimTokenMap.Keys.Where(set.Contains).ToList();
+            ordered.AddRange(set.Where(t => !_cellAnimTokenMap.ContainsKey(t)));
+            currentConfig["cellAnimationModes"] = string.Join(",", ordered);
+            SaveConfig(iniPath, false, false);
+            UpdateCellAnimationActiveFromConfig();
+        }
+
+        private void RefreshEffectCheckStates() { HashSet<string> cs = GetCellAnimationTokenSetFromConfig(); foreach (var t in effectItems) t.Value.IsChecked = cs.Contains(t.Key); }
 
         // ---------- EFFECTS MENU ----------
         private void OnEffectClick(object s, RoutedEventArgs e) => SaveCellAnimationModes();

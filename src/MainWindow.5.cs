@@ -115,7 +115,7 @@ namespace IconDockWpf
                 }
             };
 
-            var lockIconDockOpenItem = new MenuItem
+            lockIconDockOpenItem = new MenuItem
             {
                 Header = "IconDock Remains Rolled Out",
                 IsCheckable = true,
@@ -124,18 +124,18 @@ namespace IconDockWpf
             };
             lockIconDockOpenItem.Click += (s, e) =>
             {
-                ToggleLockIconDockOpenState();
+                OnToggleLockClick(s, e);
             };
             contextMenu.Items.Add(lockIconDockOpenItem);
 
-            AddMenuItem("IconDock Always on Top", (s, e) => ToggleAlwaysOnTop(), isCheckable: true, isChecked: GetBool("alwaysOnTop"));
+            AddMenuItem("IconDock Always on Top", (s, e) => OnToggleAlwaysOnTopClick(s, e), isCheckable: true, isChecked: GetBool("alwaysOnTop"));
 
             contextMenu.Items.Add(new Separator());
 
-            var columnsMenu = new MenuItem { Header = "Select Column Count or List Mode" };
+            columnsMenu = new MenuItem { Header = "Select Column Count or List Mode" };
             contextMenu.Items.Add(columnsMenu);
 
-            var listModeItem = new MenuItem
+            listModeItem = new MenuItem
             {
                 Header = "List Mode",
                 IsCheckable = true,
@@ -147,7 +147,7 @@ namespace IconDockWpf
                 Set("gridColumns", 0);
                 // The rebuild is deferred to the dispatcher so it runs after the click and menu
                 // handling have finished, not inside them.
-                _ = Dispatcher.BeginInvoke(new Action(() => { CleanupCaptures(); InitIcons(); UpdateListModeFromGridColumns(); UpdateColumnsMenu(); }));
+                _ = Dispatcher.BeginInvoke(new Action(() => { CleanupCaptures(); LoadFolderContents(); UpdateListModeFromGridColumns(); UpdateColumnsMenu(); }));
             };
             columnsMenu.Items.Add(listModeItem);
 
@@ -166,13 +166,13 @@ namespace IconDockWpf
 
                     Set("gridColumns", colNum);
 
-                    _ = Dispatcher.BeginInvoke(new Action(() => { CleanupCaptures(); InitIcons(); UpdateListModeFromGridColumns(); UpdateColumnsMenu(); }));
+                    _ = Dispatcher.BeginInvoke(new Action(() => { CleanupCaptures(); LoadFolderContents(); UpdateListModeFromGridColumns(); UpdateColumnsMenu(); }));
                 };
 
                 columnsMenu.Items.Add(colItem);
             }
 
-            var singleClickMenuItem = new MenuItem
+            singleClickMenuItem = new MenuItem
             {
                 Header = "Single Click Launch (Just Like the Task Bar)",
                 IsCheckable = true,
@@ -190,7 +190,7 @@ namespace IconDockWpf
             };
             
             var setTitleMenuItem = new MenuItem { Header = "Set IconDock Title ..." };
-            setTitleMenuItem.Click += (s, e) => SetGlobalTitle();
+            setTitleMenuItem.Click += (s, e) => OnSetTitleClick(s, e);
 
             // Built here but added to the menu only after the Fonts submenu, which puts it near
             // the bottom.
@@ -216,7 +216,7 @@ namespace IconDockWpf
             contextMenu.Items.Add(boldEditorItem);
 
 
-            var winSpaceMenu = new MenuItem
+            winSpaceMenu = new MenuItem
             {
                 Header = new TextBlock
                 {
@@ -252,7 +252,7 @@ namespace IconDockWpf
 
             // Presets submenu
 
-            var presetsMenu = new MenuItem
+            presetsMenu = new MenuItem
             {
                 Header = new TextBlock
                 {
@@ -278,7 +278,7 @@ namespace IconDockWpf
             
 
             // NEW: Title Bar Pinned to the Top
-            var titleBarPinnedItem = new MenuItem
+            titleBarPinnedItem = new MenuItem
             {
                 Header = "Title Bar Pinned to the Top of IconDock",
                 IsCheckable = true,
@@ -297,7 +297,7 @@ namespace IconDockWpf
             titleBarMenu.Items.Add(titleBarPinnedItem);
 
             // NEW: Title Bar Text Underline
-            var titleBarUnderlineItem = new MenuItem
+            titleBarUnderlineItem = new MenuItem
             {
                 Header = "Title Bar Text Underline",
                 IsCheckable = true,
@@ -312,13 +312,13 @@ namespace IconDockWpf
 
                 LogMessage("Set title bar text underline to " + (newState ? "True" : "False"));
 
-                // If turning ON, set a default underline thickness of 3; if OFF, set to 0.
-                Set("titleHeight", newState ? 3 : 0);
+                // The sign of titleHeight carries the underline flag; its magnitude is the height.
+                OnTitleBarUnderlineClick(s, e);
             };
             titleBarMenu.Items.Add(titleBarUnderlineItem);
 
             // Title Bar Opacity
-            var opacitySubMenu = new MenuItem { Header = "Title Bar Opacity" };
+            opacitySubMenu = new MenuItem { Header = "Title Bar Opacity" };
             titleBarMenu.Items.Add(opacitySubMenu);
 
             for (int percentage = 0; percentage <= 10; percentage++)
@@ -337,6 +337,7 @@ namespace IconDockWpf
                 {
                     Header = itemLabel,
                     IsCheckable = true,
+                    Tag = decimalValue,
                     IsChecked = Math.Abs(GetDouble("windowOpacity") - decimalValue) < 0.001
                 };
                 opacityItem.Click += (s, e) =>
@@ -354,8 +355,8 @@ namespace IconDockWpf
             var waveOpacityMenu = new MenuItem { Header = "Title Bar Wave Opacity" };
             titleBarMenu.Items.Add(waveOpacityMenu);
 
-            var waveOpacityItems = new List<MenuItem>();
-            var waveSpeedItems = new List<MenuItem>();
+            waveOpacityItems = new List<MenuItem>();
+            waveSpeedItems = new List<MenuItem>();
             for (int pct = 0; pct <= 10; pct++)
             {
                 int opacityActual = pct * 10;        // 0..100
@@ -387,7 +388,7 @@ namespace IconDockWpf
                 {
                     // Set new wave opacity
                     Set("titlebarWaveOpacity", opacityDecimal);
-                    UpdateWaveMenuChecks();
+                    SyncWaveMenuChecks();
                 };
 
                 waveOpacityItems.Add(wOpItem);
@@ -417,11 +418,9 @@ namespace IconDockWpf
 
                 wSpeedItem.Click += (s, e) =>
                 {
-                    // Maintain sign only to check which radio is checked;
-                    // the config was updated in the Horizontal/Vertical code,
-                    // which preserves (+) or (−) as it sets the item’s Tag.
-                    Set("titlebarWaveSpeed", speedSeconds * Math.Sign(GetDouble("titlebarWaveSpeed"))); // keep sign
-                    UpdateWaveMenuChecks();
+                    // Keeps the sign (the direction); a speed of 0 (Off) counts as horizontal.
+                    OnWaveSpeedClick(s, e);
+                    SyncWaveMenuChecks();
                 };
 
                 waveSpeedItems.Add(wSpeedItem);
@@ -434,8 +433,8 @@ namespace IconDockWpf
             var waveDirMenu = new MenuItem { Header = "Title Bar Wave Direction" };
             titleBarMenu.Items.Add(waveDirMenu);
 
-            var waveHorizontalItem = new MenuItem { Header = "Horizontal", IsCheckable = true, StaysOpenOnClick = true };
-            var waveVerticalItem = new MenuItem { Header = "Vertical", IsCheckable = true, StaysOpenOnClick = true };
+            waveHorizontalItem = new MenuItem { Header = "Horizontal", IsCheckable = true, StaysOpenOnClick = true };
+            waveVerticalItem = new MenuItem { Header = "Vertical", IsCheckable = true, StaysOpenOnClick = true };
 
             // Initialize horizontal/vertical checks from param titlebarWaveSpeed sign
             double twSpeed = GetDouble("titlebarWaveSpeed");
@@ -465,7 +464,7 @@ namespace IconDockWpf
                 float curSpeed = (float)GetDouble("titlebarWaveSpeed");
                 float absSpeed = Math.Abs(curSpeed);
                 Set("titlebarWaveSpeed", PrettyFloat(-absSpeed)); // negative => horizontal
-                UpdateWaveMenuChecks();
+                SyncWaveMenuChecks();
             };
 
             waveVerticalItem.Click += (s, e) =>
@@ -473,14 +472,14 @@ namespace IconDockWpf
                 float curSpeed = (float)GetDouble("titlebarWaveSpeed");
                 float absSpeed = Math.Abs(curSpeed);
                 Set("titlebarWaveSpeed", PrettyFloat(absSpeed)); // positive => vertical
-                UpdateWaveMenuChecks();
+                SyncWaveMenuChecks();
             };
 
             waveDirMenu.Items.Add(waveHorizontalItem);
             waveDirMenu.Items.Add(waveVerticalItem);
             // =====================================================
 
-            var rippleOpacityMenu = new MenuItem { Header = "Ripple Opacity" };
+            rippleOpacityMenu = new MenuItem { Header = "Ripple Opacity" };
             for (int percentage = 0; percentage <= 10; percentage++)
             {
                 int actual = percentage * 10; // 0..100
@@ -493,6 +492,7 @@ namespace IconDockWpf
                 {
                     Header = itemLabel,
                     IsCheckable = true,
+                    Tag = decimalValue,
                     IsChecked = Math.Abs(GetDouble("rippleOpacity") - decimalValue) < 0.001
                 };
                 ripItem.Click += (s, e) =>
@@ -514,17 +514,17 @@ namespace IconDockWpf
 
             // Base Style submenu
             // Read current config
-            GetAnimationConfig(out string baseStyleSel, out bool addAcc, out bool addFade);
+            GetAnimationConfig(out baseStyleSel, out bool addAcc, out bool addFade);
 
             // Add hybrid toggles
-            var additiveAccordion = new MenuItem
+            additiveAccordion = new MenuItem
             {
                 Header = "Add Accordion (Squeeze)",
                 IsCheckable = true,
                 IsChecked = addAcc,
                 StaysOpenOnClick = true
             };
-            var additiveFade = new MenuItem
+            additiveFade = new MenuItem
             {
                 Header = "Add Fade in/Fade Out",
                 IsCheckable = true,
@@ -534,7 +534,7 @@ namespace IconDockWpf
 
             // Build base style items
             string[] baseOptions = { "None", "Linear", "CubicEase", "ElasticEase", "BackEase", "BounceEase" };
-            var baseItems = new List<MenuItem>();
+            baseItems = new List<MenuItem>();
             foreach (var b in baseOptions)
             {
                 // Only the display text changes; the Tag and the stored style keep "None".
@@ -548,14 +548,11 @@ namespace IconDockWpf
                     StaysOpenOnClick = true
                 };
                 // The other base items are cleared by hand because MenuItem has no radio grouping
-                // of its own. The captured baseStyleSel is updated before persisting.
+                // of its own. baseStyleSel is updated before persisting.
                 mi.Click += (s, e) =>
                 {
-                    // Radio behavior within base items
-                    for (int i = 0; i < baseItems.Count; i++) baseItems[i].IsChecked = false;
-                    mi.IsChecked = true;
                     baseStyleSel = b;
-                    PersistAnimationTokens();
+                    OnBaseEasingClick(s, e);
                     LogMessage("Set base rollout/rollup animation style to: " + b);
                 };
                 baseItems.Add(mi);
@@ -566,7 +563,7 @@ namespace IconDockWpf
             rolloutRollupMenu.Items.Add(new Separator());
 
             // Toggle: Slide icons with rollout
-            var slideIconsMenuItem = new MenuItem
+            slideIconsMenuItem = new MenuItem
             {
                 Header = "Slide Icons with Window Rollout",
                 IsCheckable = true,
@@ -575,26 +572,23 @@ namespace IconDockWpf
             };
             slideIconsMenuItem.Click += (s, e) =>
             {
-                // Flipped by hand here, like the accordion and fade toggles below.
-                slideIconsMenuItem.IsChecked = !slideIconsMenuItem.IsChecked;
-                Set("slideIconsWithWindow", slideIconsMenuItem.IsChecked ? 1 : 0);
-                _ = Dispatcher.BeginInvoke(new Action(() => { CleanupCaptures(); InitIcons(); }));
+                OnSlideIconsClick(s, e);
+                _ = Dispatcher.BeginInvoke(new Action(() => { CleanupCaptures(); LoadFolderContents(); }));
             };
             rolloutRollupMenu.Items.Add(slideIconsMenuItem);
 
             // Hook up toggles
             additiveAccordion.Click += (s, e) =>
             {
-                additiveAccordion.IsChecked = !additiveAccordion.IsChecked;
-                PersistAnimationTokens();
+                // The checkable item has already flipped its own check mark.
+                OnAccordionClick(s, e);
                 LogMessage("Toggled accordion squeeze animation modifier");
             };
             rolloutRollupMenu.Items.Add(additiveAccordion);            
 
             additiveFade.Click += (s, e) =>
             {
-                additiveFade.IsChecked = !additiveFade.IsChecked;
-                PersistAnimationTokens();
+                OnFadeClick(s, e);
                 LogMessage("Toggled transparency/opacity fade in and out animation modifier");
             };
             rolloutRollupMenu.Items.Add(additiveFade);
@@ -706,7 +700,7 @@ namespace IconDockWpf
             processingParametersMenu.Items.Add(singleClickMenuItem);
 
             // Fruit Mode (F2)
-            var fruitModeMenuItem = new MenuItem
+            fruitModeMenuItem = new MenuItem
             {
                 Header = "Fruit Mode (IOS look)",
                 IsCheckable = true,
@@ -734,7 +728,7 @@ namespace IconDockWpf
             };
 
             // Keep a local list of (MenuItem, value) so we can re-check them later
-            var magnifySizeItems = new List<(MenuItem mi, double val)>();
+            magnifySizeItems = new List<(MenuItem mi, double val)>();
             double currentSize = GetDouble("iconSizeIncreasePercentage");
             foreach (var opt in opts)
             {
@@ -757,7 +751,7 @@ namespace IconDockWpf
                     Set("iconSizeIncreasePercentage", PrettyFloat(opt.Item2));
 
                     // Do not recompute layout inside config-changed handling; redraw here once.
-                    _ = Dispatcher.BeginInvoke(new Action(() => { CleanupCaptures(); InitIcons(); }));
+                    _ = Dispatcher.BeginInvoke(new Action(() => { CleanupCaptures(); LoadFolderContents(); }));
                 };
                 magnifySizeItems.Add((optItem, opt.Item2));
                 iconSizeMenu.Items.Add(optItem);
@@ -767,17 +761,17 @@ namespace IconDockWpf
             var iconScaleMenu = new MenuItem { Header = "Icon Size", StaysOpenOnClick = true };
 
             // Disabled, non-clickable read-only header that shows the CURRENT iconSizePercentage
-            var currentIconSizeHeaderItem = new MenuItem
+            currentIconSizeHeaderItem = new MenuItem
             {
                 IsEnabled = false,   // greyed/info-only
                 Focusable = false
             };
 
             // Fills the greyed header with the current size before first display.
-            RefreshCurrentIconSizeHeaderItem();
+            UpdateIconSizeHeader();
 
             // Refresh when the submenu opens (covers ESC/outside click that we didn't "see")
-            iconScaleMenu.SubmenuOpened += (s, e) => RefreshCurrentIconSizeHeaderItem();
+            iconScaleMenu.SubmenuOpened += OnIconSizeMenuOpened;
 
             // Insert at the top of the submenu
             iconScaleMenu.Items.Insert(0, currentIconSizeHeaderItem);
@@ -797,7 +791,7 @@ namespace IconDockWpf
             iconScaleMenu.Items.Add(new Separator()); // Add separator after "Make Icon Cell Square"
 
             // 0..20 steps (0%, 5%, ..., 100%)
-            var iconSizeItems = new List<MenuItem>();
+            iconSizeItems = new List<MenuItem>();
 
             // 21 steps: 0, 0.05, ..., 1.0. The products are not exact in floating point (3 * 0.05
             // is 0.15000000000000002), which is why the comparisons use an epsilon.
@@ -830,7 +824,7 @@ namespace IconDockWpf
                     Set("iconScalePercentage", perc * 100.0); // legacy compat (0..100)
 
                     // Do not recompute layout inside config-changed handling; redraw here once.
-                    _ = Dispatcher.BeginInvoke(new Action(() => { CleanupCaptures(); InitIcons(); }));
+                    _ = Dispatcher.BeginInvoke(new Action(() => { CleanupCaptures(); LoadFolderContents(); }));
 
                     LogMessage("Changed iconSizePercentage from " + GetDouble("iconSizePercentage") + " to " + PrettyFloat(perc));
                 };
@@ -850,39 +844,9 @@ namespace IconDockWpf
                 // Only grid mode gets a square-cell entry; List Mode (0 columns) skips it.
                 if (cols0 > 0)
                 {
-                    double bt0 = Math.Abs(GetDouble("borderThickness"));
-                    // The usable width is the window width minus the border on both sides.
-                    double uw0 = this.Width - 2 * bt0;
-                    double Lop_ = GetDouble("iconSizeIncreasePercentage");
-                    double hs_ = Math.Max(0.0, Lop_);
-                    // This reduces to hs_/2. For example, a magnification of 0.5 reserves an extra
-                    // 0.25 of a cell at each edge.
-                    double halfExtra_ = (1.0 + hs_ - 1.0) / 2.0; // e.g., 0.33..0.5+
-                    double cellMargin_ = CellMarginLeft + CellMarginRight;
-                    // Worked example: width 500 with border 2 gives 496. With 4 columns and 4 px
-                    // of margin per cell that leaves 480. With magnification 0.33 it is divided by
-                    // 4.33, so each cell is about 110.9 px wide.
-                    double cellWidth_ = uw0 - cols0 * cellMargin_;
-                    // If the margins use up all the width, the whole usable width is used instead,
-                    // so the result is never zero or negative.
-                    if (cellWidth_ < 1) cellWidth_ = uw0;
-                    cellWidth_ = cellWidth_ / (cols0 + 2 * halfExtra_);
-
-                    // Text layout inputs for the spacer reservation
-                    bool wantsBelowBack_ = false;
-                    // A failed config read is treated as false rather than breaking the menu
-                    // build.
-                    try { wantsBelowBack_ = GetBool("fruitMode"); } catch { }
-                    if (!wantsBelowBack_) { try { wantsBelowBack_ = GetBool("gridTextOutsideCell"); } catch { } }
-
-                    double pad_ = 0.0;
-                    try { pad_ = GetDouble("gridTextExtraPixels"); } catch { pad_ = 0.0; }
-
-                    double fontPx_ = GetInt("iconTextFontSize");
-
                     // The solved value is rounded to a whole percent. Anything outside 0..100 gets
                     // no menu entry.
-                    int squarePerc = (int)Math.Round(SolveIconPercentForSquareCell(cellWidth_, fontPx_, pad_, wantsBelowBack_) * 100.0);
+                    int squarePerc = GetSquareCellIconPercent(cols0);
                     if (squarePerc >= 0 && squarePerc <= 100)
                     {
                         double squarePct = squarePerc / 100.0;
@@ -895,18 +859,7 @@ namespace IconDockWpf
                             Tag = squarePct,
                             ToolTip = "Auto (square) for current grid/width"
                         };
-                        squarePercepItem.Click += (s, e) =>
-                        {
-                            titlebarInteractionFreezeUntilUtc = DateTime.UtcNow.AddMilliseconds(1500);
-                    
-                            Set("iconSizePercentage", PrettyFloat(squarePct));
-                            Set("iconScalePercentage", squarePct * 100.0); // legacy compatibility
-
-                            // Do not recompute layout inside config-changed handling; redraw here once.
-                            _ = Dispatcher.BeginInvoke(new Action(() => { CleanupCaptures(); InitIcons(); }));
-
-                            LogMessage("Changed iconSizePercentage from " + GetDouble("iconSizePercentage") + " to " + PrettyFloat(squarePct));
-                        };
+                        squarePercepItem.Click += (s, e) => MakeIconCellSquare();
 
                         // If an existing item has exactly this percent, relabel it as the square-cell entry;
                         // otherwise insert the new item at its sorted position.
@@ -984,7 +937,7 @@ namespace IconDockWpf
             // Icon Saturation submenu
             var itemSaturationItem = new MenuItem { Header = "Icon Saturation", StaysOpenOnClick = true };
 
-            var iconSaturationItems = new List<MenuItem>();
+            iconSaturationItems = new List<MenuItem>();
             // 0..200 steps of 25 => [0..8]
             for (int p = 0; p <= 200; p += 25)
             {
@@ -1011,7 +964,7 @@ namespace IconDockWpf
                 miSat.Click += (s, e) =>
                 {
                     Set("iconSaturation", PrettyFloat(factor));
-                    _ = Dispatcher.BeginInvoke(new Action(() => { CleanupCaptures(); InitIcons(); }));
+                    _ = Dispatcher.BeginInvoke(new Action(() => { CleanupCaptures(); LoadFolderContents(); }));
                 };
                 iconSaturationItems.Add(miSat);
                 itemSaturationItem.Items.Add(miSat);
@@ -1027,7 +980,7 @@ namespace IconDockWpf
             var itemRowJustItem = new MenuItem { Header = "Row Justification", StaysOpenOnClick = true };
 
             // We store references so we can toggle them afterwards
-            var rowJustItems = new List<MenuItem>();
+            rowJustItems = new List<MenuItem>();
 
             var itemLeft = new MenuItem
             {
@@ -1036,7 +989,7 @@ namespace IconDockWpf
                 StaysOpenOnClick = true,
                 Tag = 0
             };
-            itemLeft.Click += (s, e) => { Set("rowJustification", 0); UpdateRowJustificationMenu(); };
+            itemLeft.Click += (s, e) => { Set("rowJustification", 0); SyncRowJustificationChecks(); };
 
             var itemCenter = new MenuItem
             {
@@ -1045,7 +998,7 @@ namespace IconDockWpf
                 StaysOpenOnClick = true,
                 Tag = 1
             };
-            itemCenter.Click += (s, e) => { Set("rowJustification", 1); UpdateRowJustificationMenu(); };
+            itemCenter.Click += (s, e) => { Set("rowJustification", 1); SyncRowJustificationChecks(); };
 
             var itemRight = new MenuItem
             {
@@ -1054,14 +1007,14 @@ namespace IconDockWpf
                 StaysOpenOnClick = true,
                 Tag = 2
             };
-            itemRight.Click += (s, e) => { Set("rowJustification", 2); UpdateRowJustificationMenu(); };
+            itemRight.Click += (s, e) => { Set("rowJustification", 2); SyncRowJustificationChecks(); };
 
             rowJustItems.Add(itemLeft);
             rowJustItems.Add(itemCenter);
             rowJustItems.Add(itemRight);
 
             // Initialize check states:
-            UpdateRowJustificationMenu();
+            SyncRowJustificationChecks();
 
             itemRowJustItem.Items.Add(itemLeft);
             itemRowJustItem.Items.Add(itemCenter);
@@ -1074,7 +1027,7 @@ namespace IconDockWpf
             // 3D Effects
 
             // Add a few handy animation presets (2D/3D)
-            var effects = new[]
+            effects = new[]
 {
                 ("Magnify", "ORIGINAL_MAGNIFY"),
                 ("Pop Bounce", "POP_BOUNCE"),
@@ -1090,7 +1043,7 @@ namespace IconDockWpf
 
             // Keyed by token and case-insensitive, matching how tokens are compared in the token
             // set.
-            var effectItems = new Dictionary<string, MenuItem>(StringComparer.OrdinalIgnoreCase);
+            effectItems = new Dictionary<string, MenuItem>(StringComparer.OrdinalIgnoreCase);
 
             // Read current selection as a SET (order-independent)
             var currentTokens = GetCellAnimationTokenSetFromConfig();
@@ -1195,19 +1148,19 @@ namespace IconDockWpf
             var fontsMenu = new MenuItem { Header = "Font Selection ..." };
 
             var globalFontMenuItem = new MenuItem { Header = "Global Font Family ..." };
-            globalFontMenuItem.Click += (s, e) => SetGlobalFontFamily();
+            globalFontMenuItem.Click += (s, e) => OnChooseFontFamilyClick(s, e);
             fontsMenu.Items.Add(globalFontMenuItem);
 
             var titleFontMenuItem = new MenuItem { Header = "Title Bar Font/Size/Style ..." };
-            titleFontMenuItem.Click += (s, e) => SetTitleFont();
+            titleFontMenuItem.Click += (s, e) => OnTitlebarFontClick(s, e);
             fontsMenu.Items.Add(titleFontMenuItem);
 
             var sectionFontMenuItem = new MenuItem { Header = "Section Font/Size/Style ..." };
-            sectionFontMenuItem.Click += (s, e) => SetSectionFont();
+            sectionFontMenuItem.Click += (s, e) => OnSeparatorFontClick(s, e);
             fontsMenu.Items.Add(sectionFontMenuItem);
 
             var iconTextFontMenuItem = new MenuItem { Header = "Icon Text Font/Size/Style ..." };
-            iconTextFontMenuItem.Click += (s, e) => SetIconTextFont();
+            iconTextFontMenuItem.Click += (s, e) => OnIconTextFontClick(s, e);
             fontsMenu.Items.Add(iconTextFontMenuItem);
 
             contextMenu.Items.Add(fontsMenu);
@@ -1219,30 +1172,33 @@ namespace IconDockWpf
             #endregion
 
             // Build the tail menu items with saved references
-            var sepTailTop = new Separator();
-            var sepBetweenSaveAndAbout = new Separator();
+            sepTailTop = new Separator();
+            sepBetweenSaveAndAbout = new Separator();
 
-            var miSaveRefresh = new MenuItem { Header = "Save/Refresh" };
-            miSaveRefresh.Click += (s, e) => SaveAndRefresh();
+            miSaveRefresh = new MenuItem { Header = "Save/Refresh" };
+            miSaveRefresh.Click += (s, e) => OnSaveClick(s, e);
 
-            var miApplyDefaults = new MenuItem { Header = "Apply Factory Defaults (excluding size, position and column count)" };
-            miApplyDefaults.Click += (s, e) => ApplyDefaults();
+            miApplyDefaults = new MenuItem { Header = "Apply Factory Defaults (excluding size, position and column count)" };
+            miApplyDefaults.Click += (s, e) => ResetConfig();
 
-            var miAbout = new MenuItem { Header = "About IconDock" };
+            miAbout = new MenuItem { Header = "About IconDock" };
             miAbout.Click += (s, e) =>
             {
                 // Deferred so the modal dialog opens after the menu click has finished.
-                _ = Dispatcher.BeginInvoke(new Action(() => new AboutWindow().ShowDialog()));
+                _ = Dispatcher.BeginInvoke(new Action(ShowAboutDialog));
             };
 
-            var miExit = new MenuItem { Header = "Exit/Quit/Close IconDock" };
+            miExit = new MenuItem { Header = "Exit/Quit/Close IconDock" };
             miExit.Click += (s, e) =>
             {
                 // Deferred so the shutdown runs outside the menu's click handling.
-                _ = Dispatcher.BeginInvoke(new Action(() => UICloseEverything()));
+                _ = Dispatcher.BeginInvoke(new Action(() => OnExitClick(null, null)));
             };
 
 
+
+            contextMenu.Opened += OnContextMenuOpened;
+            contextMenu.Closed += OnContextMenuClosed;
 
             contextMenu.Opened += (_, __) =>
             {
@@ -1255,7 +1211,8 @@ namespace IconDockWpf
             {
                 // Release cached wave snapshot for next menu open
                 //    => Next open picks a new "random" sample, etc.
-                frozenWavePointValid = false;
+                //    => and the title bar gets back what the frozen wave painted over it.
+                ReleaseFrozenWave();
             };
 
             // The same ContextMenu instance is attached to both borders, so check states and

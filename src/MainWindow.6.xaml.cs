@@ -398,6 +398,71 @@ namespace IconDockWpf
             return list;
         }
 
+        /// <summary>
+        /// Builds the "3D Effects ..." submenu: one submenu per 3D target (the ini's TargetOrder,
+        /// or ThreeDEffectNames when it gives none) offering None and every style in menu order.
+        /// Without RESOURCES\threeDEffects.ini the item is shown disabled.
+        /// </summary>
+        private MenuItem BuildThreeDEffectsMenu()
+        {
+            var threeDMenu = new MenuItem
+            {
+                Header = new TextBlock { Text = "3D Effects ...", FontWeight = FontWeights.Bold }
+            };
+            if (!EnsureThreeDConfigLoaded())
+            {
+                threeDMenu.IsEnabled = false;
+                threeDMenu.ToolTip = "RESOURCES\\threeDEffects.ini not found";
+                ToolTipService.SetShowOnDisabled(threeDMenu, true);
+                return threeDMenu;
+            }
+
+            var styles = GetThreeDStylesInMenuOrder();
+            var targets = _threeDTargetOrder.Count > 0 ? _threeDTargetOrder : ThreeDEffectNames.ToList();
+            foreach (var target in targets)
+            {
+                var targetMenu = new MenuItem
+                {
+                    Header = _threeDTargetDisplayNames.TryGetValue(target, out var display) && !string.IsNullOrWhiteSpace(display) ? display : target
+                };
+                // Style id 0 means the effect is off for this target.
+                var choices = new List<(int id, string name)> { (0, "None") };
+                foreach (var style in styles)
+                    choices.Add((style.Id, string.IsNullOrWhiteSpace(style.Name) ? "Style " + style.Id : style.Name));
+                int current = Get3DEffectOption(target, 0);
+                foreach (var (id, name) in choices)
+                {
+                    var item = new MenuItem
+                    {
+                        Header = name,
+                        IsCheckable = true,
+                        StaysOpenOnClick = true,
+                        IsChecked = current == id,
+                        Tag = new ThreeDEffectChoice(target, id)
+                    };
+                    item.Click += OnThreeDEffectChoiceClick;
+                    targetMenu.Items.Add(item);
+                }
+                threeDMenu.Items.Add(targetMenu);
+            }
+            return threeDMenu;
+        }
+
+        /// <summary>
+        /// Writes threeDEffects as every target's current style ("Separator:a,...,CellBorder:i", the
+        /// form BuildKeyValueLine saves) with the clicked target changed, and radio-checks the item.
+        /// </summary>
+        private void OnThreeDEffectChoiceClick(object sender, RoutedEventArgs e)
+        {
+            var item = (MenuItem)sender;
+            var choice = (ThreeDEffectChoice)item.Tag;
+            var csv = string.Join(",", ThreeDEffectNames.Select(name => name + ":" +
+                (string.Equals(name, choice.Target, StringComparison.OrdinalIgnoreCase) ? choice.Value : Get3DEffectOption(name, 0)).ToString(CultureInfo.InvariantCulture)));
+            foreach (MenuItem sibling in ((MenuItem)item.Parent).Items)
+                sibling.IsChecked = sibling == item;
+            Set("threeDEffects", csv);
+        }
+
         /// <summary>Gets 3D style definition and builds fill brush, border brush, and drop shadow from baseColor. Returns (fill, border, shadow, linkedOpacity). Call only when EnsureThreeDConfigLoaded() was true.</summary>
         private static (LinearGradientBrush fill, Brush border, DropShadowEffect shadow, double? linkedOpacity) Get3DStyle(Color baseColor, int option)
         {
