@@ -473,6 +473,14 @@ namespace IconDockWpf
 
             InitializeWindow();
 
+            // Shift held at start-up armed the centre resize before the title bar existed, so
+            // it is begun again on the title bar, which now tracks the mouse.
+            if (shiftEditableBoundaryArmed && _isShiftResizingWindow)
+            {
+                _isShiftResizingWindow = false;
+                BeginShiftCenterResize();
+            }
+
             ApplyUncroppedImagePolicy();
 
 			// Initialize accordion state

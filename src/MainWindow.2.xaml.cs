@@ -1,5 +1,4 @@
 #pragma warning disable CS8602
-using IconDockWpf.Controls;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

@@ -85,6 +85,8 @@ namespace IconDockWpf
             // Ensure content border is below the overlay border
             Panel.SetZIndex(contentBorder, 9999);
 
+            // InitializeWindow runs again on every refresh; the handler is attached once.
+            KeyDown -= MainWindow_KeyDown;
             KeyDown += MainWindow_KeyDown;
 
 

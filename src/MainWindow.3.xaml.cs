@@ -10,8 +10,6 @@ using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using LanguageHelper;
-using WinTransparent;
 
 namespace IconDockWpf
 {

@@ -103,7 +103,6 @@ namespace IconDockWpf
         #endregion
 
         #region Grid Layout (Canvas-based)
-        int OvershootExtraHeightCfg { get; }
         private Canvas _gridContainer;
         private int _gridColumns;
         private double _cellWidth;

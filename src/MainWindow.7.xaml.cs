@@ -31,8 +31,6 @@ namespace IconDockWpf
     /// </summary>
     public partial class MainWindow : Window
     {
-        private const double GRID_RECT_FONT_SIZE = 10;
-
         int iconDockEditProcessId = 0;  // ID of Icon-DockEdit
 
         // ——— New settings fields (wave animation) ———
@@ -62,12 +60,10 @@ namespace IconDockWpf
         private ContextMenu? contextMenu;
 
         private readonly Dictionary<string, object> currentConfig = new Dictionary<string, object>();
-        private readonly string shortcutsFolder;
         private readonly string iniPath;
         // Path to alternate override settings file (optional; searched in same places)
         private readonly string overrideIniPath;
         private Grid? titleBarGrid;
-        private Border? borderTitle;
         private Process? iconDockEditProcess;
         // An editor window owned by this process; while it is shown the dock's menu stays closed over it.
         private Window? iconDockEditorWindow;

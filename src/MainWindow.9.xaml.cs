@@ -136,7 +136,6 @@ namespace IconDockWpf
         };
 
         // ---------------- Constants ----------------
-        private static readonly string APP_TITLE = $"IconDock - Version {GetAppMajorMinorVersion()}";
         /// <summary>
         /// Resolved against the application's base directory, so it does not depend on the current
         /// working directory.
@@ -146,7 +145,6 @@ namespace IconDockWpf
         /// Defaults to an "IconDock" folder on the current user's desktop.
         /// </summary>
         private static readonly string DEFAULT_PATH = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "IconDock");
-        private static readonly string ICONDOCK_EDIT_PATH = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "IconDock-Edit.exe");
 
         // Use WPF brushes for visuals in adorners
         private static readonly Brush GRID_RECT_BORDER_BRUSH = Brushes.White;

@@ -760,13 +760,6 @@ namespace IconDockWpf
             }
         }
 
-        private class MonitorRec
-        {
-            public double DipLeft;
-            public double DipWidth;
-            public bool IsPrimary;
-        }
-
         /// <summary>
         /// This is the inverse of GetAnimationConfig: it always writes the base style first, joined
         /// with ';'. Example: ("QuadraticEase", true, false) gives "QuadraticEase;Accordion".

@@ -17,8 +17,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
-using WpfScreenHelper;
-using WpfScreenHelper.Enum;
 using Color = System.Windows.Media.Color;
 using Clipboard = System.Windows.Clipboard; // resolve ambiguity with WinForms Clipboard
 using Cursors = System.Windows.Input.Cursors; // resolve ambiguity with WinForms Cursors
@@ -27,7 +25,6 @@ using Size = System.Windows.Size; // explicit WPF Size when WinForms is imported
 using Timer = System.Timers.Timer; // explicit System.Timers.Timer vs System.Windows.* Timer types
 using MessageBox = System.Windows.MessageBox;
 using Application = System.Windows.Application; // explicit WPF Application vs Windows.Forms.Application
-using IconDockWpf.Helpers;
 
 namespace IconDockWpf
 {
