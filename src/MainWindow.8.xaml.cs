@@ -273,8 +273,8 @@ namespace IconDockWpf
                 return $"{k}={csv}";
             }
 
-            // Default path: generic string conversion for simple keys.
-            return $"{k}={currentConfig[k]?.ToString()}";
+            // Default path: generic string conversion for simple keys, invariant like the reader.
+            return $"{k}={Convert.ToString(currentConfig[k], CultureInfo.InvariantCulture)}";
         }
 
 
@@ -499,7 +499,7 @@ namespace IconDockWpf
         {
             if (currentConfig.TryGetValue(key, out var val))
             {
-                var str = val?.ToString() ?? "";
+                var str = Convert.ToString(val, CultureInfo.InvariantCulture) ?? "";
                 if (double.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out double result))
                     return result;
             }
