@@ -121,7 +121,7 @@ namespace IconDockWpf
             _colorBox = CreateTextBox(150);
             _colorBox.TextChanged += (s, e) =>
             {
-                if (!_updating && TryParseColor(_colorBox.Text, out Color c)) SetColor(c, _colorBox);
+                if (!_updating && MainWindow.TryParseColorBrush(_colorBox.Text) is SolidColorBrush b) SetColor(b.Color, _colorBox);
             };
             _colorBox.LostFocus += (s, e) => SetColor(SelectedColor, null);
             textRow.Children.Add(_colorBox);
@@ -135,7 +135,7 @@ namespace IconDockWpf
             pasteButton.Click += (s, e) =>
             {
                 // Unparseable clipboard text is ignored.
-                if (SafeClipboard.TryGetText(out string text) && TryParseColor(text, out Color c)) SetColor(c, null);
+                if (SafeClipboard.TryGetText(out string text) && MainWindow.TryParseColorBrush(text) is SolidColorBrush b) SetColor(b.Color, null);
             };
             var cancelButton = CreateButton("Cancel");
             cancelButton.Click += (s, e) => { DialogResult = false; Close(); };
@@ -173,33 +173,6 @@ namespace IconDockWpf
             byte[] values = { SelectedColor.R, SelectedColor.G, SelectedColor.B };
             values[channel] = value;
             return Color.FromRgb(values[0], values[1], values[2]);
-        }
-
-        /// <summary>
-        /// Reads the forms the program stores colours in: anything ColorConverter takes
-        /// ("#RRGGBB", names), else "R,G,B" or "R G B A" in decimal. Alpha is dropped.
-        /// </summary>
-        private static bool TryParseColor(string raw, out Color color)
-        {
-            color = Colors.Black;
-            if (string.IsNullOrWhiteSpace(raw)) return false;
-            raw = raw.Trim();
-            try
-            {
-                color = (Color)ColorConverter.ConvertFromString(raw);
-                return true;
-            }
-            catch { }
-
-            string[] parts = raw.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            if ((parts.Length == 3 || parts.Length == 4)
-                && byte.TryParse(parts[0], out byte r) && byte.TryParse(parts[1], out byte g) && byte.TryParse(parts[2], out byte b)
-                && (parts.Length == 3 || byte.TryParse(parts[3], out _)))
-            {
-                color = Color.FromRgb(r, g, b);
-                return true;
-            }
-            return false;
         }
 
         private static StackPanel CreateSwatch(string caption, Brush fill, out Border swatch)

@@ -23,7 +23,7 @@ namespace IconDockWpf
 			public double sizeIncreasePercentage;
 		}
 
-		private SolidColorBrush TryParseColorBrush(string raw)
+		internal static SolidColorBrush TryParseColorBrush(string raw)
 		{
 			if (string.IsNullOrWhiteSpace(raw))
 			{
