@@ -853,7 +853,7 @@ new Regex(@"^(?<family>[^\[]+)\s*\[(?<style>[^\]]+)\]\s*$",
         /// Family part of "titlebarFont" ("Family [Style]"), or GLOBAL_FONT_FAMILY when it is blank.
         /// It is the base font of the title and of the empty-state text.
         /// </summary>
-        private string EffectiveFontFamily => FamilyOf(currentConfig != null ? GetString("titlebarFont") : null, GLOBAL_FONT_FAMILY);
+        private string EffectiveFontFamily => FamilyOf(GetString("titlebarFont"), GLOBAL_FONT_FAMILY);
 
         /// <summary>
         /// Family part of "iconTextFont", or EffectiveFontFamily when it is blank.
