@@ -618,8 +618,9 @@ System.Windows.Controls.Border gridBorder = cell as System.Windows.Controls.Bord
         /// Builds one item tile. The root Border carries the cell background, the grid line, the
         /// hover ScaleTransform and the Tag dictionary that the hover, drag, drop and launch code
         /// read. Grid mode stacks the icon over its caption inside the cell height the callers
-        /// force; list mode puts the icon in a column as wide as the list separator's icon column,
-        /// with the caption beside it.
+        /// force; in Fruit Mode the background and grid line go on a back around the icon alone,
+        /// with the caption under it. List mode puts the icon in a column as wide as the list
+        /// separator's icon column, with the caption beside it.
         /// </summary>
         private FrameworkElement CreateItemControl(string itemPath, bool isDirectory, double iconSize,
                                                    Brush textBrush, Brush overlayBrush, double overlayOpacity,
@@ -667,6 +668,19 @@ System.Windows.Controls.Border gridBorder = cell as System.Windows.Controls.Bord
                 Apply3DEffectToIconTextBackground(caption);
             }
 
+            // Fruit Mode (grid only): the cell back holds just the icon with its top and bottom
+            // padding, and the caption sits under it; the slot height is the same.
+            bool fruit = isGridMode && FruitModeEnabled;
+            var cornerRadius = ParseCornerRadius(GetString("cellCornerRadius"));
+            var cellBack = new Border
+            {
+                Background = cellBackgroundBrush,
+                BorderBrush = gridLineColorBrush,
+                BorderThickness = new Thickness(Math.Max(0, gridLineThickness)),
+                CornerRadius = cornerRadius,
+                SnapsToDevicePixels = true
+            };
+
             var content = new Grid();
             if (isGridMode)
             {
@@ -676,9 +690,17 @@ System.Windows.Controls.Border gridBorder = cell as System.Windows.Controls.Bord
                 content.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
                 double padTop = GetEffectivePadding("cellPaddingTop", iconSize);
                 double padMid = caption != null ? GetEffectivePadding("cellPaddingMiddle", iconSize) : 0;
-                icon.Margin = new Thickness(0, padTop, 0, padMid);
+                icon.Margin = new Thickness(0, padTop, 0, fruit ? 0 : padMid);
                 icon.VerticalAlignment = VerticalAlignment.Top;
                 if (caption != null) Grid.SetRow(caption, 1);
+                if (fruit)
+                {
+                    // The back's height includes its grid line, as the forced cell height does.
+                    cellBack.Height = padTop + iconSize + GetEffectivePadding("cellPaddingBottom", iconSize);
+                    cellBack.VerticalAlignment = VerticalAlignment.Top;
+                    cellBack.Child = icon;
+                    if (caption != null) caption.Margin = new Thickness(0, padMid, 0, 0);
+                }
             }
             else
             {
@@ -689,12 +711,11 @@ System.Windows.Controls.Border gridBorder = cell as System.Windows.Controls.Bord
                 icon.VerticalAlignment = VerticalAlignment.Center;
                 if (caption != null) Grid.SetColumn(caption, 1);
             }
-            content.Children.Add(icon);
+            content.Children.Add(fruit ? cellBack : icon);
             if (caption != null) content.Children.Add(caption);
 
-            var cornerRadius = ParseCornerRadius(GetString("cellCornerRadius"));
-
-            // Hover overlay over the whole content; shown by the hover code, never hit-testable.
+            // Hover overlay over the whole content (in Fruit Mode over the back); shown by the hover
+            // code, never hit-testable.
             var overlay = new Border
             {
                 Background = overlayBrush,
@@ -703,34 +724,28 @@ System.Windows.Controls.Border gridBorder = cell as System.Windows.Controls.Bord
                 Visibility = Visibility.Collapsed,
                 IsHitTestVisible = false
             };
-            Grid.SetRowSpan(overlay, 2);
+            Grid.SetRowSpan(overlay, fruit ? 1 : 2);
             Grid.SetColumnSpan(overlay, 2);
             Apply3DEffectToCellOverlay(overlay);
             content.Children.Add(overlay);
 
-            // The cell background brush is never null, so the whole cell is hit-testable.
+            // The root is the cell back, or in Fruit Mode a transparent slot around it. Neither
+            // background is null, so the whole slot is hit-testable.
             var hoverScale = new ScaleTransform(1.0, 1.0);
-            var root = new Border
-            {
-                Width = cellWidth,
-                Background = cellBackgroundBrush,
-                BorderBrush = gridLineColorBrush,
-                BorderThickness = new Thickness(Math.Max(0, gridLineThickness)),
-                CornerRadius = cornerRadius,
-                RenderTransform = hoverScale,
-                RenderTransformOrigin = new System.Windows.Point(0.5, 0.5),
-                SnapsToDevicePixels = true,
-                Child = content
-            };
+            var root = fruit ? new Border { Background = Brushes.Transparent, SnapsToDevicePixels = true } : cellBack;
+            root.Width = cellWidth;
+            root.RenderTransform = hoverScale;
+            root.RenderTransformOrigin = new System.Windows.Point(0.5, 0.5);
+            root.Child = content;
 
             // The background effect also rewrites BorderBrush and BorderThickness, so the grid
             // line is put back before it gets its own 3D border, as the title bar does.
-            var gridLineBrush = root.BorderBrush;
-            var gridLineWidth = root.BorderThickness;
-            Apply3DEffectToCellBackground(root);
-            root.BorderBrush = gridLineBrush;
-            root.BorderThickness = gridLineWidth;
-            Apply3DEffectToCellBorder(root);
+            var gridLineBrush = cellBack.BorderBrush;
+            var gridLineWidth = cellBack.BorderThickness;
+            Apply3DEffectToCellBackground(cellBack);
+            cellBack.BorderBrush = gridLineBrush;
+            cellBack.BorderThickness = gridLineWidth;
+            Apply3DEffectToCellBorder(cellBack);
 
             // "Path" is what the drop code looks for; ItemEventHandlers has no isDirectory field,
             // so the launch reads it from here.
