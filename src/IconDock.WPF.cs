@@ -504,9 +504,9 @@ namespace IconDockWpf
 
 		/// <summary>
 		/// Polls what no mouse event reports: with WIN+SPACE "horizontal range" the dock rolls out
-		/// while the pointer is within its horizontal span; a dock that rolled up under a pointer
-		/// that has not moved rolls out again; and a deferred collapse runs once the pointer is
-		/// out and no dialog is open.
+		/// while the pointer is within its horizontal span and rolls up when it leaves it; a dock
+		/// that rolled up under a pointer that has not moved rolls out again; and a deferred
+		/// collapse runs once the pointer is out and no dialog is open.
 		/// </summary>
 		private void DispatcherTimer_Tick(object sender, EventArgs e)
 		{
@@ -515,9 +515,15 @@ namespace IconDockWpf
 			{
 				if (_winSpaceActive && WinSpaceOptionHorizontalRange)
 				{
-					if (currentAnimationState == AnimationState.Expanded || currentAnimationState == AnimationState.Expanding) return;
 					if (!GetCursorPos(out CursorPoint pt)) return;
 					double x = PointFromScreen(new Point(pt.X, pt.Y)).X;
+					if (currentAnimationState == AnimationState.Expanded || currentAnimationState == AnimationState.Expanding)
+					{
+						// A pointer that never entered sends no MouseLeave, so the poll rolls the dock up.
+						if ((x < 0 || x > ActualWidth) && !windowLocked && !IsMouseInsideWindow())
+							CollapseWindowNow(animate: true);
+						return;
+					}
 					if (x < 0 || x > ActualWidth)
 						_winSpaceReentryArmed = false;
 					else if (!_winSpaceReentryArmed)
