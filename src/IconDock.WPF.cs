@@ -331,6 +331,12 @@ namespace IconDockWpf
             }
         }
 
+        // Window geometry at the last left press, so the release can tell a move or resize from a click.
+        private double _mouseDownStartLeftDip;
+        private double _mouseDownStartTopDip;
+        private double _mouseDownStartWidthDip;
+        private bool _mouseDownTrackingActive;
+
         /// <summary>
         /// Detected the left button pressed.
         /// 
@@ -346,12 +352,6 @@ namespace IconDockWpf
         /// </summary>
         /// <param name="sender"> </param>
         /// <param name="e"> </param>
-        // Window geometry at the last left press, so the release can tell a move or resize from a click.
-        private double _mouseDownStartLeftDip;
-        private double _mouseDownStartTopDip;
-        private double _mouseDownStartWidthDip;
-        private bool _mouseDownTrackingActive;
-
         private void OnWindowPreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             // The pre-drag geometry is captured on every press, so the mouse-up handler can tell a

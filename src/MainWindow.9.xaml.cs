@@ -531,13 +531,13 @@ new Regex(@"^(?<family>[^\[]+)\s*\[(?<style>[^\]]+)\]\s*$",
             public int RowIndex;
         }
 
+        // Open DialogGuards (separate from _modalDialogDepth).
+        private int _dialogGuardCount = 0;
+
         /// <summary>
         /// Nested dialogs share one counter. Only when the last guard is disposed are roll-up
         /// suppression and the menu-open flag cleared.
         /// </summary>
-        // Open DialogGuards (separate from _modalDialogDepth).
-        private int _dialogGuardCount = 0;
-
         private sealed class DialogGuard : IDisposable
         {
             private readonly MainWindow _w;

@@ -823,12 +823,6 @@ namespace IconDockWpf
         }
 
         /// <summary>
-        /// Monitor bounds are divided by this window's DPI scale, so on mixed-DPI setups other
-        /// monitors use the same factor. The list is sorted by left edge, so an index delta means
-        /// the next monitor to the left or right. On any failure the list falls back to a single
-        /// primary monitor spanning the primary screen width, so it is never empty.
-        /// </summary>
-        /// <summary>
         /// True when the window's rectangle (DIPs) overlaps any monitor.
         /// </summary>
         private bool IsAnyPartOfWindowOnScreen()
@@ -846,6 +840,12 @@ namespace IconDockWpf
             return false;
         }
 
+        /// <summary>
+        /// Monitor bounds are divided by this window's DPI scale, so on mixed-DPI setups other
+        /// monitors use the same factor. The list is sorted by left edge, so an index delta means
+        /// the next monitor to the left or right. On any failure the list falls back to a single
+        /// primary monitor spanning the primary screen width, so it is never empty.
+        /// </summary>
         private System.Collections.Generic.List<MonitorRec> BuildMonitorsDipLayout()
         {
             var list = new System.Collections.Generic.List<MonitorRec>();
