@@ -15,7 +15,6 @@ namespace IconDockWpf
         private readonly Color _oldColor;
         private readonly Slider[] _sliders = new Slider[3];
         private readonly TextBox[] _boxes = new TextBox[3];
-        private TextBox _colorBox;
         private Border _newSwatch;
 
         // voorkom lus bij updates
@@ -115,34 +114,12 @@ namespace IconDockWpf
                 root.Children.Add(row);
             }
 
-            // "#RRGGBB" or "R,G,B"
-            var textRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 10) };
-            textRow.Children.Add(new TextBlock { Text = "Color", Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) });
-            _colorBox = CreateTextBox(150);
-            _colorBox.TextChanged += (s, e) =>
-            {
-                if (!_updating && MainWindow.TryParseColorBrush(_colorBox.Text) is SolidColorBrush b) SetColor(b.Color, _colorBox);
-            };
-            _colorBox.LostFocus += (s, e) => SetColor(SelectedColor, null);
-            textRow.Children.Add(_colorBox);
-            root.Children.Add(textRow);
-
             // Onderste knoppenrij
             var buttonsRow = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
-            var copyButton = CreateButton("Copy");
-            copyButton.Click += (s, e) => SafeClipboard.TrySetText(string.Format("{0},{1},{2}", SelectedColor.R, SelectedColor.G, SelectedColor.B));
-            var pasteButton = CreateButton("Paste");
-            pasteButton.Click += (s, e) =>
-            {
-                // Unparseable clipboard text is ignored.
-                if (SafeClipboard.TryGetText(out string text) && MainWindow.TryParseColorBrush(text) is SolidColorBrush b) SetColor(b.Color, null);
-            };
             var cancelButton = CreateButton("Cancel");
             cancelButton.Click += (s, e) => { DialogResult = false; Close(); };
             var okButton = CreateButton("OK");
             okButton.Click += (s, e) => { DialogResult = true; Close(); };
-            buttonsRow.Children.Add(copyButton);
-            buttonsRow.Children.Add(pasteButton);
             buttonsRow.Children.Add(cancelButton);
             buttonsRow.Children.Add(okButton);
             root.Children.Add(buttonsRow);
@@ -164,7 +141,6 @@ namespace IconDockWpf
                 if (_sliders[i] != source) _sliders[i].Value = values[i];
                 if (_boxes[i] != source) _boxes[i].Text = values[i].ToString(CultureInfo.InvariantCulture);
             }
-            if (_colorBox != source) _colorBox.Text = string.Format("#{0:X2}{1:X2}{2:X2}", SelectedColor.R, SelectedColor.G, SelectedColor.B);
             _updating = false;
         }
 

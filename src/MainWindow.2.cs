@@ -23,7 +23,7 @@ namespace IconDockWpf
 			public double sizeIncreasePercentage;
 		}
 
-		internal static SolidColorBrush TryParseColorBrush(string raw)
+		private SolidColorBrush TryParseColorBrush(string raw)
 		{
 			if (string.IsNullOrWhiteSpace(raw))
 			{
