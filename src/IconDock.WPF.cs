@@ -126,10 +126,10 @@ namespace IconDockWpf
 			}
 
 			// A default INI is written before loading, so a first run leaves a complete file on
-			// disk for the user to edit.
+			// disk for the user to edit. The override file keeps the user's values.
 			if (!IOFile.Exists(iniPath))
 			{
-				SaveConfig(iniPath, false, false);
+				SaveConfig(iniPath, skipOverrideWrite: true);
 			}
 
 			LoadConfig(iniPath);
