@@ -856,6 +856,8 @@ namespace IconDockWpf
                 }
             }
             UpdateCurrentConfigFromWindow();
+            // SaveConfig copies the fruitMode field over the config, so the field takes the default.
+            fruitMode = GetInt("fruitMode");
             SaveConfig(iniPath);
             RedrawTopBarDot();
         }
