@@ -39,11 +39,15 @@ namespace IconDockWpf
                 return;
             }
 
-            // --- Compute centers in overall-window coordinates ---
+            // The adorner goes on the window's content element, since a layer drops every adorner
+            // whose element is not under its decorator, and the window is above it.
+            var contentElement = this.Content as UIElement;
+
+            // --- Compute centers in content-element coordinates ---
             // Source center (center of the clicked tile)
             var srcCenterRelToWindow = sourceElement.TranslatePoint(
                 new System.Windows.Point(sourceElement.ActualWidth / 2.0, sourceElement.ActualHeight / 2.0),
-                this);
+                contentElement);
 
             // Title center
             if (titleIconImage.ActualWidth <= 0 || titleIconImage.ActualHeight <= 0)
@@ -55,7 +59,7 @@ namespace IconDockWpf
 
             var dstCenterRelToWindow = titleIconImage.TranslatePoint(
                 new System.Windows.Point(titleIconImage.ActualWidth / 2.0, titleIconImage.ActualHeight / 2.0),
-                this);
+                contentElement);
 
             // A 12 px minimum keeps the flying icon visible, even from a tiny tile.
             double fromSize = Math.Max(12, Math.Min(sourceElement.ActualWidth, sourceElement.ActualHeight) * FLY_TILE_SIZE_FACTOR);
@@ -63,7 +67,7 @@ namespace IconDockWpf
             double toSize = Math.Max(12, Math.Min(titleIconImage.ActualWidth, titleIconImage.ActualHeight) * 1.0);
 
             // create and add fly adorner at source top-left
-            var fly = new LaunchFlyAdorner(this, iconSrc, fromSize);
+            var fly = new LaunchFlyAdorner(contentElement, iconSrc, fromSize);
             layer.Add(fly);
 
             // The adorner is positioned by its top-left corner, so half its size is subtracted
