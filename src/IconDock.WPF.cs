@@ -568,11 +568,13 @@ namespace IconDockWpf
 			TitlebarWaveAnimation();
 
 			// If the cursor returns while the window is collapsing, the height animation is
-			// removed and the state is set to Collapsed. The expand then starts from the current
-			// height rather than fighting the running collapse.
+			// replaced by its current value and the state is set to Collapsed. The expand then
+			// starts from the current height rather than fighting the running collapse.
 			if (currentAnimationState == AnimationState.Collapsing)
 			{
+				double currentHeight = Height;
 				BeginAnimation(HeightProperty, null);
+				Height = currentHeight;
 				currentAnimationState = AnimationState.Collapsed;
 				ApplyUncroppedImagePolicy();
 				ExpandWindowNow(true, true);

@@ -856,10 +856,12 @@ namespace IconDockWpf
             {
                 if (Instance.currentAnimationState == AnimationState.Collapsing)
                 {
-                    // Clearing the Height animation first stops the running collapse from holding
-                    // Height at its animated value. State is set to Collapsed so the forced expand
-                    // starts from a consistent state.
+                    // Clearing the Height animation first stops the running collapse; its current
+                    // value is kept as the local Height, so the forced expand starts from there.
+                    // State is set to Collapsed so the forced expand starts from a consistent state.
+                    double currentHeight = Instance.Height;
                     Instance.BeginAnimation(FrameworkElement.HeightProperty, null);
+                    Instance.Height = currentHeight;
                     Instance.currentAnimationState = AnimationState.Collapsed;
                     Instance.ApplyUncroppedImagePolicy();
                     Instance.ExpandWindowNow(animate: true, force: true);
