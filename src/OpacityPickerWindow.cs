@@ -72,8 +72,9 @@ namespace IconDockWpf
                 }
                 else if (e.Key == Key.Return)
                 {
-                    // Return here is caught in preview, before the percent box KeyDown, so Enter
-                    // closes the dialog without first parsing typed text.
+                    // Return is caught in preview, before the percent box KeyDown, so typed text
+                    // is parsed here before the dialog closes.
+                    if (_percentBox.IsKeyboardFocusWithin) ParsePercentBox();
                     DialogResult = true;
                     Close();
                 }
