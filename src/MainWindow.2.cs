@@ -355,14 +355,8 @@ namespace IconDockWpf
 
 		private void OnAnyDrop(object sender, DragEventArgs e)
 		{
-			// The insertion anchor is copied into the external hint before the finally block
-			// clears the preview, which would null _insertionAnchorPath. HandleFileDrops and
-			// HandleAnyExternalDrop read the hint later to place the new items.
-			if (!IsInternalDragFromThisWindow(e.Data) && IsSupportedExternalDrop(e.Data) && !string.IsNullOrEmpty(_insertionAnchorPath))
-			{
-				_externalInsertHintTargetPath = _insertionAnchorPath;
-				_externalInsertHintInsertBefore = _insertionBefore;
-			}
+			// This runs after the drop handlers, which take the external hint from the insertion
+			// anchor themselves; the hint is cleared at the end so it never reaches a later drop.
 			try
 			{
 				if (IsInternalDragFromThisWindow(e.Data))
@@ -389,6 +383,7 @@ namespace IconDockWpf
 				_dragSessionActive = false;
 				suppressRollUp = false;
 				ClearInsertionPreview();
+				_externalInsertHintTargetPath = null;
 			}
 		}
 
