@@ -788,18 +788,21 @@ namespace IconDockWpf
 				}
 			}
 			// With an insertion hint, the list is reloaded first so MoveItemRelative can find the
-			// new files, and then each one is moved next to the anchor in drop order. Without a
-			// hint, the window is refreshed later on the dispatcher.
+			// new files, and then each one is placed in drop order: before the anchor, or after
+			// the item placed before it. Without a hint, the window is refreshed later on the
+			// dispatcher.
 			if (newlyAdded.Count > 0 && !string.IsNullOrEmpty(_externalInsertHintTargetPath))
 			{
 				try
 				{
 					LoadFolderContents();
+					string anchor = _externalInsertHintTargetPath;
 					foreach (string item in newlyAdded)
 					{
 						try
 						{
-							MoveItemRelative(item, _externalInsertHintTargetPath, _externalInsertHintInsertBefore);
+							MoveItemRelative(item, anchor, _externalInsertHintInsertBefore);
+							if (!_externalInsertHintInsertBefore) anchor = item;
 						}
 						catch (Exception ex3)
 						{
@@ -996,11 +999,14 @@ namespace IconDockWpf
 						try
 						{
 							LoadFolderContents();
+							// In drop order, as in HandleFileDrops.
+							string anchor = _externalInsertHintTargetPath;
 							foreach (string item3 in list)
 							{
 								try
 								{
-									MoveItemRelative(item3, _externalInsertHintTargetPath, _externalInsertHintInsertBefore);
+									MoveItemRelative(item3, anchor, _externalInsertHintInsertBefore);
+									if (!_externalInsertHintInsertBefore) anchor = item3;
 								}
 								catch (Exception ex3)
 								{
