@@ -147,9 +147,6 @@ namespace IconDockWpf
                 _separatorNameByRowStart[kv.Key] = kv.Value;
             }
 
-            // Clean dangling separators (if a separator references a missing/renamed file)
-            GarbageCollectSeparatorsAndRowStarts();
-
             // OrderBy is stable: names missing from the saved order all get int.MaxValue and so
             // follow the ordered ones in their enumeration order. IndexOf on the list is
             // case-sensitive, unlike the row-start set.
@@ -162,6 +159,10 @@ namespace IconDockWpf
                     return index != -1 ? index : int.MaxValue;
                 }).ToList();
             }
+
+            // Clean dangling separators (if a separator references a missing/renamed file)
+            // after the saved order is applied, since a prune saves finalItems as the order.
+            GarbageCollectSeparatorsAndRowStarts();
 
             // --- Stage 5: Rendering (List vs Grid) ---
             var n = finalItems.Count;
