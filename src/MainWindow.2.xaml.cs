@@ -166,6 +166,15 @@ namespace IconDockWpf
             if (insertIndex > finalItems.Count) insertIndex = finalItems.Count;
 
             finalItems.InsertRange(insertIndex, segment);
+
+            // As in MoveSectionToExtreme, the item that used to be first becomes a row start, so it
+            // does not merge into the end of the moved block.
+            if (toTop && len < finalItems.Count && finalItems[len].TryGetValue("ItemPath", out var nextPathObj) && nextPathObj is string np && !string.IsNullOrEmpty(np))
+            {
+                if (_rowStartSet == null)
+                    _rowStartSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                _rowStartSet.Add(System.IO.Path.GetFileName(np));
+            }
             SaveOrder();
             LoadFolderContents();
         }
