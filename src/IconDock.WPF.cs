@@ -567,19 +567,9 @@ namespace IconDockWpf
 
 			TitlebarWaveAnimation();
 
-			// If the cursor returns while the window is collapsing, the height animation is
-			// replaced by its current value and the state is set to Collapsed. The expand then
-			// starts from the current height rather than fighting the running collapse.
-			if (currentAnimationState == AnimationState.Collapsing)
-			{
-				double currentHeight = Height;
-				BeginAnimation(HeightProperty, null);
-				Height = currentHeight;
-				currentAnimationState = AnimationState.Collapsed;
-				ApplyUncroppedImagePolicy();
-				ExpandWindowNow(true, true);
-			}
-			else
+			// If the cursor returns while the window is collapsing, the collapse is aborted and the
+			// expand starts from the current height rather than fighting the running collapse.
+			if (!AbortCollapsingAndForceExpandIfNeeded())
 			{
 				// Suppress any expansions while a WIN+SPACE hold option is active
 				if (_winSpaceActive && (WinSpaceOptionHorizontalRange || WinSpaceOptionAlwaysRollout))
