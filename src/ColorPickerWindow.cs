@@ -96,8 +96,18 @@ namespace IconDockWpf
                 row.Children.Add(slider);
                 Grid.SetColumn(slider, 1);
 
-                var box = CreateTextBox(55);
-                box.Margin = new Thickness(8, 0, 0, 0);
+                var box = new TextBox
+                {
+                    Width = 55,
+                    Height = 28,
+                    FontSize = 14,
+                    Background = new SolidColorBrush(Color.FromRgb(50, 50, 50)),
+                    Foreground = Brushes.White,
+                    BorderBrush = new SolidColorBrush(Color.FromRgb(80, 80, 80)),
+                    BorderThickness = new Thickness(1),
+                    VerticalContentAlignment = VerticalAlignment.Center,
+                    Margin = new Thickness(8, 0, 0, 0)
+                };
                 // Text that is not 0 to 255 is ignored while typing and replaced on focus loss.
                 box.TextChanged += (s, e) =>
                 {
@@ -166,21 +176,6 @@ namespace IconDockWpf
             };
             panel.Children.Add(swatch);
             return panel;
-        }
-
-        private static TextBox CreateTextBox(double width)
-        {
-            return new TextBox
-            {
-                Width = width,
-                Height = 28,
-                FontSize = 14,
-                Background = new SolidColorBrush(Color.FromRgb(50, 50, 50)),
-                Foreground = Brushes.White,
-                BorderBrush = new SolidColorBrush(Color.FromRgb(80, 80, 80)),
-                BorderThickness = new Thickness(1),
-                VerticalContentAlignment = VerticalAlignment.Center
-            };
         }
 
         private static Button CreateButton(string text)
