@@ -414,11 +414,11 @@ namespace IconDockWpf
         /// </summary>
         /// <param name="sender">The source of the event.</param>
         /// <param name="e">The <see cref="System.Windows.RoutedEventArgs"/> instance containing the event data.</param>
-        private void MainWindow_Loaded(object sender, RoutedEventArgs e)
+        private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {
             bool directoryExists = false;
             // This loop retries every 5 seconds until the folder exists or can be created.
-            // Thread.Sleep runs on the UI thread, so the window does not respond while it waits.
+            // The wait is awaited, so the UI thread keeps handling messages meanwhile.
             // It exits early only when a recorded parent process can no longer be found.
             while (!directoryExists)
             {
@@ -464,7 +464,7 @@ namespace IconDockWpf
                             return;
                         }
                     }
-                    Thread.Sleep(5000);
+                    await System.Threading.Tasks.Task.Delay(5000);
                 }
             }
 
