@@ -321,7 +321,7 @@ borderTitle.MouseLeftButtonDown += (s, e) =>
             {
                 Text = GetString("windowTitle"),
                 Foreground = textColorBrush,
-                FontSize = GetInt("titlebarFontSize"),
+                FontSize = Math.Max(GetInt("titlebarFontSize"), 1),
                 FontFamily = new FontFamily(EffectiveFontFamily),
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center

@@ -189,7 +189,7 @@ namespace IconDockWpf
                 {
                     Text = "Drop Files and/or Folders Here to Create Quick Access Shortcuts",
                     Foreground =  textColorBrush,
-                    FontSize = this.GetInt("titlebarFontSize"),
+                    FontSize = Math.Max(this.GetInt("titlebarFontSize"), 1),
                     FontFamily = new FontFamily(EffectiveFontFamily),
                     HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
                     VerticalAlignment = System.Windows.VerticalAlignment.Center,
