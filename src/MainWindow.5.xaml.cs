@@ -628,13 +628,15 @@ namespace IconDockWpf
                     {
                         if (!string.IsNullOrWhiteSpace(bn) && seenStarts.Add(bn)) mergedStarts.Add(bn);
                     }
+                    // A current item's saved row start is kept only if it is still one (added above).
                     foreach (var bn in existingStarts)
                     {
-                        if (!string.IsNullOrWhiteSpace(bn) && seenStarts.Add(bn)) mergedStarts.Add(bn);
+                        if (!string.IsNullOrWhiteSpace(bn) && !currentOrder.Contains(bn, StringComparer.OrdinalIgnoreCase) && seenStarts.Add(bn)) mergedStarts.Add(bn);
                     }
 
-                    // Merge separators (current wins).
+                    // Merge separators: current items keep only their current labels, others keep the saved ones.
                     var mergedSeparators = new Dictionary<string, string>(existingSeparators, StringComparer.OrdinalIgnoreCase);
+                    foreach (var bn in currentOrder) mergedSeparators.Remove(bn);
                     foreach (var kv in currentSeparators)
                     {
                         mergedSeparators[kv.Key] = kv.Value;
