@@ -761,14 +761,20 @@ namespace IconDockWpf
         }
 
         /// <summary>
-        /// This is the inverse of GetAnimationConfig: it always writes the base style first, joined
+        /// This is the inverse of GetAnimationConfig: it writes the base style first, joined
         /// with ';'. Example: ("QuadraticEase", true, false) gives "QuadraticEase;Accordion".
+        /// A pure Accordion roll ("None", true, false) is written as "Accordion" alone, because
+        /// "None;Accordion" parses back with Accordion off.
         /// </summary>
         private string ComposeRollAnimationEasingValue(string baseStyle, bool useAccordion, bool useFade)
         {
             if (string.IsNullOrWhiteSpace(baseStyle))
             {
                 baseStyle = "BackEase";
+            }
+            if (useAccordion && !useFade && baseStyle.Equals("None", StringComparison.OrdinalIgnoreCase))
+            {
+                return "Accordion";
             }
 
             var tokens = new System.Collections.Generic.List<string> { baseStyle };
