@@ -158,8 +158,9 @@ namespace IconDockWpf
                 "[InternetShortcut]",
                 "URL=" + url
             };
-            // The .url file is a two-line INI with the section header and the URL key.
-            File.WriteAllLines(path, lines, System.Text.Encoding.UTF8);
+            // The .url file is a two-line INI with the section header and the URL key. It is
+            // written without a byte-order mark, so the section header starts the file.
+            File.WriteAllLines(path, lines, new System.Text.UTF8Encoding(false));
             return path;
         }
 
