@@ -613,10 +613,9 @@ namespace IconDockWpf
 					return null;
 				}
 				string candidateBase = null;
-				// The heir is the first later item that is neither a row start nor has a
-				// separator. Taking an item that already starts a row would merge two rows into
-				// one. If no such item exists, CandidateBase stays null and the row start is
-				// simply lost.
+				// The heir is the next item, unless it is a row start or has a separator: then it
+				// already starts the next row, and taking a later item would split that row. If
+				// there is no such heir, CandidateBase stays null and the row start is simply lost.
 				for (int j = num + 1; j < list.Count; j++)
 				{
 					string text2 = list[j];
@@ -627,8 +626,8 @@ namespace IconDockWpf
 						if (!flag2 && !flag3)
 						{
 							candidateBase = text2;
-							break;
 						}
+						break;
 					}
 				}
 				return new PendingDragDeleteInfo

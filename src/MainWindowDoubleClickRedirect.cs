@@ -597,8 +597,8 @@ namespace IconDockWpf
 
                 // Find the next non-separator cell AFTER this item in finalItems
                 string nextNonSeparatorBase = null;
-                // Skips items that already start their own section, so their existing flags and
-                // labels are not overwritten.
+                // Only the next item can take them. If it already starts its own section, its
+                // flags and labels are kept and the deleted item's are dropped.
                 for (int i = deletedIdx + 1; i < finalItems.Count; i++)
                 {
                     if (finalItems[i].TryGetValue("ItemPath", out var pathObj) &&
@@ -615,8 +615,8 @@ namespace IconDockWpf
                             {
                                 // Found a non-separator item to receive the attributes
                                 nextNonSeparatorBase = nextBase;
-                                break;
                             }
+                            break;
                         }
                     }
                 }
