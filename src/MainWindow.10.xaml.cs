@@ -436,7 +436,7 @@ namespace IconDockWpf
                 private void CloseContextMenuFromItem(object a, RoutedEventArgs __) => contextMenu.IsOpen = false;
 
         // ---------- OPEN DESKTOP SHORTCUTS ----------
-        private void OnOpenShortcutsFolderClick(object sender, RoutedEventArgs args) { LogMessage("Open IconDock folder => " + shortcutsFolder); try { System.Diagnostics.Process.Start("explorer.exe", shortcutsFolder); } catch (Exception ex) { LogMessage("Error launching explorer: " + ex.Message); } }
+        private void OnOpenShortcutsFolderClick(object sender, RoutedEventArgs args) { LogMessage("Open IconDock folder => " + shortcutsFolder); try { System.Diagnostics.Process.Start("explorer.exe", new[] { shortcutsFolder }); } catch (Exception ex) { LogMessage("Error launching explorer: " + ex.Message); } }
 
         // ---------- FONTS ----------
         // Family-only picker: applies the chosen family to the title bar, separator and icon text fonts, keeping each one's style.

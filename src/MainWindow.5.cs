@@ -1137,7 +1137,7 @@ namespace IconDockWpf
                 // whereas the IconDock folder item uses AppDomain.BaseDirectory.
                 var folder = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Presets");
                 LogMessage("Open Presets folder => " + folder);
-                try { Process.Start("explorer.exe", folder); }
+                try { Process.Start("explorer.exe", new[] { folder }); }
                 catch (Exception ex) { LogMessage("Error launching explorer: " + ex.Message); }
             };
             openSpecialFoldersMenu.Items.Add(themePresetsItem);

@@ -127,11 +127,11 @@ namespace IconDockWpf
                 if (isDirectory)
                 {
                     LogMessage("Opening directory => " + path);
-                    // The folder path is passed as a raw argument without quoting.
+                    // The folder path is passed as one argument, quoted where it needs it.
                     Process.Start(new ProcessStartInfo
                     {
                         FileName = explorerProgram,
-                        Arguments = path,
+                        ArgumentList = { path },
                         UseShellExecute = true
                     });
                 }
