@@ -686,7 +686,9 @@ namespace IconDockWpf
                 }
                 catch (IOException ioEx)
                 {
+                    // A file that cannot be read is not rewritten: the caller gets the error.
                     LogMessage($"Read INI failed: {ioEx.Message}");
+                    throw;
                 }
             }
 
