@@ -185,8 +185,8 @@ namespace IconDockWpf
                 int newClickMode = (GetInt("clickMode") == 1) ? 2 : 1;
                 LogMessage("Changed IconDock single-click setting to..." + newClickMode);
                 Set("clickMode", newClickMode);
-                // The check mark is flipped by hand to match the new config value.
-                singleClickMenuItem.IsChecked = !singleClickMenuItem.IsChecked;
+                // The check mark is set to match the new config value.
+                singleClickMenuItem.IsChecked = newClickMode == 1;
             };
             
             var setTitleMenuItem = new MenuItem { Header = "Set IconDock Title ..." };
