@@ -182,8 +182,8 @@ namespace IconDockWpf
             // Determine whether shift is currently held on the MainWindow keyboard.
             bool shiftHeld = Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift);
 
-            // Default editor path from constant
-            string editorPath = ICONDOCK_EDIT_PATH;
+            // Default editor path from constant, under the program's own folder
+            string editorPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ICONDOCK_EDIT_PATH);
 
             // If the user is holding SHIFT, we look for "IconDock-Edit2.exe" in the editor's folder
             if (shiftHeld && !string.IsNullOrEmpty(editorPath))
@@ -191,9 +191,8 @@ namespace IconDockWpf
                 try
                 {
                     string baseDir;
-                    // ICONDOCK_EDIT_PATH is relative, so GetDirectoryName gives
-                    // "Assets\BUILD-IconDockEdit". The alternate exe is looked for in that same
-                    // folder, relative to the current directory.
+                    // GetDirectoryName gives the editor's "Assets\BUILD-IconDockEdit" folder under
+                    // the program's folder. The alternate exe is looked for in that same folder.
                     try { baseDir = Path.GetDirectoryName(editorPath); } catch { baseDir = ""; }
                     if (string.IsNullOrEmpty(baseDir))
                         baseDir = AppDomain.CurrentDomain.BaseDirectory;
@@ -260,9 +259,7 @@ namespace IconDockWpf
             {
                 workDir = "";
             }
-            // The relative default path yields a relative workDir, which resolves against the
-            // current directory. The base directory is used only when editorPath has no folder
-            // part.
+            // The base directory is used only when editorPath has no folder part.
             if (string.IsNullOrEmpty(workDir))
                 workDir = AppDomain.CurrentDomain.BaseDirectory;
 
