@@ -459,7 +459,9 @@ namespace IconDockWpf
 				// adorners on every DragOver.
 				if (_insertionAdorner == null || _insertionAdorner.AdornedElement != uIElement)
 				{
+					// Clearing also drops the anchor just stored, so it is stored again.
 					ClearInsertionPreview();
+					_insertionAnchorPath = text;
 					_insertionAdorner = new InsertionAdorner(uIElement)
 					{
 						Mode = (flag ? InsertionAdorner.IndicatorMode.Vertical : InsertionAdorner.IndicatorMode.Horizontal),
