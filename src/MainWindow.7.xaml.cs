@@ -516,8 +516,8 @@ namespace IconDockWpf
 
         private void TitlebarWaveAnimation()
         {
-            // A new wave cancels a running one. Stopping clears the animation, but the old canvas
-            // is not removed here, because its Completed handler does not fire on Stop.
+            // A new wave cancels a running one. Its Completed handler does not fire on Stop, so
+            // CleanupWaveAnimation removes the old canvas here.
             if (waveInProgress && currentStoryboard != null)
             {
                 currentStoryboard.Stop();
@@ -829,6 +829,9 @@ namespace IconDockWpf
 
         private void CleanupWaveAnimation()
         {
+            // The wave's canvas is the parent of the band its storyboard animates.
+            if (currentStoryboard?.Children.Count > 0 && Storyboard.GetTarget(currentStoryboard.Children[0]) is FrameworkElement band && band.Parent is Canvas waveCanvas)
+                titleBarGrid.Children.Remove(waveCanvas);
             waveInProgress = false;
             currentStoryboard = null;
         }
