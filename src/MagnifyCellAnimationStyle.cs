@@ -567,6 +567,13 @@ namespace IconDockWpf
             if (liftCandidate is ContentControl cc)
             {
                 UIElement originalContent = cc.Content as UIElement;
+                if (originalContent == null && cc.Content != null)
+                {
+                    // Text or a data object is kept: a presenter shows it with the control's template.
+                    originalContent = new ContentPresenter { Content = cc.Content, ContentTemplate = cc.ContentTemplate, ContentTemplateSelector = cc.ContentTemplateSelector };
+                    cc.ContentTemplate = null;
+                    cc.ContentTemplateSelector = null;
+                }
 
                 Grid grid = new Grid();
                 if (originalContent != null)
