@@ -58,14 +58,15 @@ namespace IconDockWpf
             // Keyboard: pijltjes aanpassen, Enter/Esc
             this.PreviewKeyDown += (s, e) =>
             {
-                if (e.Key == Key.Left)
+                // In the percent box the arrows move the caret instead.
+                if (e.Key == Key.Left && !_percentBox.IsKeyboardFocusWithin)
                 {
                     // Shift makes the step five times larger, so each press moves one or five
                     // percent.
                     Nudge(-0.01, e.KeyboardDevice.IsKeyDown(Key.LeftShift) || e.KeyboardDevice.IsKeyDown(Key.RightShift));
                     e.Handled = true;
                 }
-                else if (e.Key == Key.Right)
+                else if (e.Key == Key.Right && !_percentBox.IsKeyboardFocusWithin)
                 {
                     Nudge(+0.01, e.KeyboardDevice.IsKeyDown(Key.LeftShift) || e.KeyboardDevice.IsKeyDown(Key.RightShift));
                     e.Handled = true;
