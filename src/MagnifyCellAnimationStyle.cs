@@ -147,14 +147,20 @@ namespace IconDockWpf
                 // Passing null removes every animation clock on the property, including the
                 // forever-repeating wobble that was composed on top. The property then falls back
                 // to its non-animated value.
+                double shownScaleX = icon.ScaleX, shownScaleY = icon.ScaleY;
                 icon.BeginAnimation(ScaleTransform.ScaleXProperty, null);
                 icon.BeginAnimation(ScaleTransform.ScaleYProperty, null);
                 if (!originalMagnifyEnabled)
                 {
-                    // This only snaps to 1.0 when magnify is off. With magnify on, the leave
-                    // BeginScale below animates back to 1.0 from the current value.
+                    // This only snaps to 1.0 when magnify is off. With magnify on, the shown
+                    // scale is kept, and the leave BeginScale below animates back to 1.0 from it.
                     icon.ScaleX = 1.0;
                     icon.ScaleY = 1.0;
+                }
+                else
+                {
+                    icon.ScaleX = shownScaleX;
+                    icon.ScaleY = shownScaleY;
                 }
             }
 
