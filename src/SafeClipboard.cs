@@ -62,8 +62,11 @@ namespace IconDockWpf
                         if (mi != null)
                         {
                             // This runs after a COM or external failure; a different exception
-                            // type from WPF propagates and never reaches this fallback.
-                            mi.Invoke(null, new object[] { text });
+                            // type from WPF propagates and never reaches this fallback. Like the
+                            // WPF call, it needs the dispatcher's STA thread.
+                            var ui = System.Windows.Application.Current?.Dispatcher;
+                            if (ui != null && !ui.CheckAccess()) ui.Invoke(() => mi.Invoke(null, new object[] { text }));
+                            else mi.Invoke(null, new object[] { text });
                             return true;
                         }
                     }
@@ -127,7 +130,8 @@ namespace IconDockWpf
                         var mi = t.GetMethod("GetText", Type.EmptyTypes);
                         if (mi != null)
                         {
-                            var val = mi.Invoke(null, null) as string;
+                            var ui = System.Windows.Application.Current?.Dispatcher;
+                            var val = (ui != null && !ui.CheckAccess() ? ui.Invoke(() => mi.Invoke(null, null)) : mi.Invoke(null, null)) as string;
                             if (!string.IsNullOrEmpty(val))
                             {
                                 text = val;
