@@ -480,12 +480,14 @@ namespace IconDockWpf
                     "SELECT ParentProcessId FROM Win32_Process WHERE ProcessId=" + pid
                 );
                 // Only the first row is used, since a process id matches at most one
-                // Win32_Process.
-                foreach (ManagementObject mo in searcher.Get())
+                // Win32_Process. The result set and the row hold WMI COM objects and are disposed.
+                using ManagementObjectCollection rows = searcher.Get();
+                foreach (ManagementObject mo in rows)
                 {
                     // WMI reports ParentProcessId as uint32, so it is unboxed as uint before
                     // narrowing.
-                    uint ppid = (uint)mo["ParentProcessId"];
+                    uint ppid;
+                    using (mo) ppid = (uint)mo["ParentProcessId"];
                     // If the parent has already exited, this throws, and the catch turns that into
                     // null.
                     return Process.GetProcessById((int)ppid);
