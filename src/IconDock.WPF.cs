@@ -418,7 +418,7 @@ namespace IconDockWpf
         {
             bool directoryExists = false;
             // This loop retries every 5 seconds until the folder exists or can be created.
-            // The wait is awaited, so the UI thread keeps handling messages meanwhile.
+            // The wait is asynchronous, so the UI thread keeps handling messages meanwhile.
             // It exits early only when a recorded parent process can no longer be found.
             while (!directoryExists)
             {
