@@ -68,8 +68,7 @@ namespace IconDockWpf
                     Process parent = ParentProcessUtilities.GetParentProcess(currentProcess.Id);
                     if (parent != null)
                     {
-                        Process p = parent;
-                        parentProcessId = p.Id;
+                        parentProcessId = parent.Id;
                     }
                 }
                 catch (Exception ex)
