@@ -18,9 +18,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using Forms = System.Windows.Forms;
-using WinMenu = System.Windows.Controls.ContextMenu;
-using WinMenuItem = System.Windows.Controls.MenuItem;
-using WinMenuSep = System.Windows.Controls.Separator;
 using IOFile = System.IO.File;
 
 namespace IconDockWpf
@@ -246,7 +243,7 @@ namespace IconDockWpf
         }
 
         // The context menu whose PreviewKeyDown already handles F1/F2/F3 (the menu is rebuilt on every refresh).
-        private WinMenu _functionKeysHookedMenu;
+        private ContextMenu _functionKeysHookedMenu;
 
         /// <summary>
         /// Keys pressed while the dock menu is open go to the menu, not to the window, so the menu
