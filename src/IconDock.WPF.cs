@@ -951,7 +951,7 @@ namespace IconDockWpf
                     string p = null;
                     // For a rename, this records the new path. The folder tick later compares only
                     // the file name against the INI name.
-                    if (e is RenamedEventArgs renEvtToken) p = renEvtToken.FullPath;
+                    if (e is RenamedEventArgs ren) p = ren.FullPath;
                     else p = e.FullPath;
                     _lastFolderChangePath = p;
                 }
