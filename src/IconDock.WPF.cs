@@ -198,7 +198,7 @@ namespace IconDockWpf
                     o is string s &&
                     TryParseRgbStringToColor(s, out var c))
                 {
-                    SetThreeDColor(c);    // <- pass the SINGLE Color, not (color, config)
+                    SetThreeDColor(c);
                 }
                 else
                 {
@@ -609,7 +609,7 @@ namespace IconDockWpf
                 if (!windowLocked && !contextMenuOpened && !suppressRollUp)
                 {
                     CollapseWindowNow(animate: true);             // direct click-out with std animation
-                    // NOW: always re-arm deterministic re-entry while Win+Space active (Option 2 & 3)
+                    // Always re-arm deterministic re-entry while Win+Space active (Option 2 & 3)
                     if (_winSpaceActive)
                         _winSpaceReentryArmed = true;
                 }
@@ -637,7 +637,7 @@ namespace IconDockWpf
                 if (!windowLocked && !contextMenuOpened && !suppressRollUp)
                 {
                     CollapseWindowNow(animate: true);             // direct click-out with std animation
-                    // NOW: always re-arm deterministic re-entry while Win+Space active (Option 2 & 3)
+                    // Always re-arm deterministic re-entry while Win+Space active (Option 2 & 3)
                     if (_winSpaceActive)
                         _winSpaceReentryArmed = true;
                 }
