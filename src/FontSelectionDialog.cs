@@ -175,7 +175,7 @@ namespace IconDockWpf
                 if (int.TryParse(_sizeBox.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int v) && v >= 1)
                 {
                     ChosenFontSize = v;
-                    _sizeList.SelectedItem = CommonSizes.Contains(v) ? (object)v : null;
+                    _sizeList.SelectedItem = CommonSizes.Contains(v) ? v : null;
                     UpdatePreview();
                 }
             };
