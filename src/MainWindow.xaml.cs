@@ -224,8 +224,8 @@ namespace IconDockWpf
                         {
                             // The returned absolute ID list is stored in the result, not freed
                             // here, so the caller owns its lifetime.
-                            int gl = SHGetIDListFromObject(System.Runtime.InteropServices.Marshal.GetObjectForIUnknown(pShellItem), out IntPtr pidlAbsolute);
-                            if (gl != 0 || pidlAbsolute == IntPtr.Zero) continue;
+                            int hrIdList = SHGetIDListFromObject(System.Runtime.InteropServices.Marshal.GetObjectForIUnknown(pShellItem), out IntPtr pidlAbsolute);
+                            if (hrIdList != 0 || pidlAbsolute == IntPtr.Zero) continue;
 
                             string? fsPath = GetNameFromIDList(pidlAbsolute, SIGDN.SIGDN_FILESYSPATH);
                             string? friendly = GetNameFromIDList(pidlAbsolute, SIGDN.SIGDN_NORMALDISPLAY);
