@@ -44,7 +44,7 @@ namespace IconDockWpf
             cb.Focusable = true;
             cb.SnapsToDevicePixels = true;
 
-            var style = new ControlTemplate(typeof(CheckBox));
+            var template = new ControlTemplate(typeof(CheckBox));
             var grid = new FrameworkElementFactory(typeof(Grid));
             var col0 = new FrameworkElementFactory(typeof(ColumnDefinition));
             // Column 0 is a fixed 12 units, matching the box size, so the label always starts at
@@ -103,7 +103,7 @@ namespace IconDockWpf
             content.SetValue(ContentPresenter.RecognizesAccessKeyProperty, true);
             grid.AppendChild(content);
 
-            style.VisualTree = grid;
+            template.VisualTree = grid;
 
             // Triggers
             var checkedTrigger = new Trigger { Property = ToggleButton.IsCheckedProperty, Value = true };
@@ -111,28 +111,28 @@ namespace IconDockWpf
             checkedTrigger.Setters.Add(new Setter(Border.BackgroundProperty, checkBrush, "Box"));
             checkedTrigger.Setters.Add(new Setter(Border.BorderBrushProperty, checkBrush, "Box"));
             checkedTrigger.Setters.Add(new Setter(UIElement.VisibilityProperty, Visibility.Visible, "CheckMark"));
-            style.Triggers.Add(checkedTrigger);
+            template.Triggers.Add(checkedTrigger);
 
             var mouseOverUncheckedTrigger = new MultiTrigger();
             mouseOverUncheckedTrigger.Conditions.Add(new Condition { Property = UIElement.IsMouseOverProperty, Value = true });
             mouseOverUncheckedTrigger.Conditions.Add(new Condition { Property = ToggleButton.IsCheckedProperty, Value = false });
             mouseOverUncheckedTrigger.Setters.Add(new Setter(Border.BackgroundProperty, new SolidColorBrush(System.Windows.Media.Color.FromRgb(58, 58, 58)), "Box"));
-            style.Triggers.Add(mouseOverUncheckedTrigger);
+            template.Triggers.Add(mouseOverUncheckedTrigger);
 
             // Later triggers take precedence over earlier ones, so the pressed background replaces
             // the hover background while the mouse is down.
             var pressedTrigger = new Trigger { Property = System.Windows.Controls.Primitives.ButtonBase.IsPressedProperty, Value = true };
             pressedTrigger.Setters.Add(new Setter(Border.BackgroundProperty, new SolidColorBrush(System.Windows.Media.Color.FromRgb(69, 69, 69)), "Box"));
-            style.Triggers.Add(pressedTrigger);
+            template.Triggers.Add(pressedTrigger);
 
             // Added last, so the disabled colours override the checked, hover and pressed states.
             var disabledTrigger = new Trigger { Property = UIElement.IsEnabledProperty, Value = false };
             disabledTrigger.Setters.Add(new Setter(Control.ForegroundProperty, new SolidColorBrush(System.Windows.Media.Color.FromRgb(158, 158, 158))));
             disabledTrigger.Setters.Add(new Setter(Border.BackgroundProperty, new SolidColorBrush(System.Windows.Media.Color.FromRgb(45, 45, 45)), "Box"));
             disabledTrigger.Setters.Add(new Setter(Border.BorderBrushProperty, new SolidColorBrush(System.Windows.Media.Color.FromRgb(85, 85, 85)), "Box"));
-            style.Triggers.Add(disabledTrigger);
+            template.Triggers.Add(disabledTrigger);
 
-            cb.Template = style;
+            cb.Template = template;
         }
 
         // INI watcher states saved while the per-key save-location submenu is open (it silences them).
