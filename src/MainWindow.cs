@@ -527,12 +527,11 @@ namespace IconDockWpf
             }
 
             // Shift content left by one icon gutter.
-            double g = iconGutter;
             // The negative left margin pulls the row into the menu's icon column, since this row
             // sets no Icon.
             var grid = new Grid
             {
-                Margin = new Thickness(-g, 0, 0, 0),
+                Margin = new Thickness(-iconGutter, 0, 0, 0),
                 SnapsToDevicePixels = true,
                 UseLayoutRounding = true
             };
