@@ -471,7 +471,7 @@ namespace IconDockWpf
         }
 
         // ------------- UI row builders --------------
-        private System.Windows.Controls.MenuItem CreateHeaderRowItem(string col0, string col2)
+        private System.Windows.Controls.MenuItem CreateHeaderRowItem(string nameHeader, string globalHeader)
         {
             var item = new System.Windows.Controls.MenuItem { IsEnabled = false, StaysOpenOnClick = true, FontSize = 12.0 };
 
@@ -486,9 +486,9 @@ namespace IconDockWpf
             g.ColumnDefinitions.Add(colB);
             g.ColumnDefinitions.Add(colC);
 
-            var t0 = new TextBlock { Text = col0, FontWeight = FontWeights.Bold, FontSize = 12.0, Margin = new Thickness(0, 0, GRID_RECT_FONT_SIZE, 0), VerticalAlignment = VerticalAlignment.Center };
+            var t0 = new TextBlock { Text = nameHeader, FontWeight = FontWeights.Bold, FontSize = 12.0, Margin = new Thickness(0, 0, GRID_RECT_FONT_SIZE, 0), VerticalAlignment = VerticalAlignment.Center };
             // The right header cell is centered so it lines up over the centered row checkboxes.
-            var t2 = new TextBlock { Text = col2, FontWeight = FontWeights.Bold, FontSize = 12.0, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+            var t2 = new TextBlock { Text = globalHeader, FontWeight = FontWeights.Bold, FontSize = 12.0, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
 
             Grid.SetColumn(t0, 1);
             Grid.SetColumn(t2, 2);
