@@ -661,13 +661,13 @@ namespace IconDockWpf
 				// A drop that reordered this same item inside the dock must not be treated as the
 				// item leaving it, so the source path is compared to the one recorded by
 				// OnAnyDrop.
-				bool num = _lastInternalReorderDrop && string.Equals(_lastInternalReorderSourcePath, sourcePath, StringComparison.OrdinalIgnoreCase);
+				bool reorderedInsideDock = _lastInternalReorderDrop && string.Equals(_lastInternalReorderSourcePath, sourcePath, StringComparison.OrdinalIgnoreCase);
 				_lastInternalReorderDrop = false;
 				_lastInternalReorderSourcePath = null;
 				// Deletion only goes ahead when the drop landed outside this window and either the
 				// target took a Move or the source file no longer exists. A Copy to another place
 				// leaves the file and keeps the cell.
-				if (lastInternalDropOccurredInThisWindow || num || (result != DragDropEffects.Move && File.Exists(sourcePath)))
+				if (lastInternalDropOccurredInThisWindow || reorderedInsideDock || (result != DragDropEffects.Move && File.Exists(sourcePath)))
 				{
 					return;
 				}
