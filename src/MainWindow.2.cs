@@ -831,14 +831,14 @@ namespace IconDockWpf
 		{
 			IDataObject rawData = e.Data;
 			bool dataPresent = e.Data.GetDataPresent("IconDockItem");
-			bool num = rawData != null && IsSupportedExternalDrop(rawData);
+			bool isSupportedExternal = rawData != null && IsSupportedExternalDrop(rawData);
 			// Internal drops are handled by OnAnyDrop. Here they and unsupported data are just
 			// marked handled, so nothing else processes them.
 			if (IsInternalDragFromThisWindow(e.Data))
 			{
 				e.Handled = true;
 			}
-			else if (num)
+			else if (isSupportedExternal)
 			{
 				if (!string.IsNullOrEmpty(_insertionAnchorPath))
 				{
