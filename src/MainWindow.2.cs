@@ -508,12 +508,11 @@ namespace IconDockWpf
 		private (FrameworkElement, string, bool, double, bool) FindCellUnderPointer(DragEventArgs e)
 		{
 			UIElement uIElement = contentBorder ?? ((UIElement)this);
-			DependencyObject dependencyObject = e.OriginalSource as DependencyObject;
 			FrameworkElement frameworkElement = null;
 			Dictionary<string, object> dictionary = null;
-			for (DependencyObject dependencyObject2 = dependencyObject; dependencyObject2 != null; dependencyObject2 = VisualTreeHelper.GetParent(dependencyObject2))
+			for (DependencyObject node = e.OriginalSource as DependencyObject; node != null; node = VisualTreeHelper.GetParent(node))
 			{
-				if (dependencyObject2 is FrameworkElement frameworkElement2 && frameworkElement2.Tag is Dictionary<string, object> dictionary2 && dictionary2.ContainsKey("Path"))
+				if (node is FrameworkElement frameworkElement2 && frameworkElement2.Tag is Dictionary<string, object> dictionary2 && dictionary2.ContainsKey("Path"))
 				{
 					frameworkElement = frameworkElement2;
 					dictionary = dictionary2;
@@ -526,27 +525,26 @@ namespace IconDockWpf
 				// then clears the preview and ignores the other values.
 				return (null, null, true, double.NaN, true);
 			}
-			string text = dictionary["Path"] as string;
-			if (string.IsNullOrEmpty(text))
+			string cellPath = dictionary["Path"] as string;
+			if (string.IsNullOrEmpty(cellPath))
 			{
 				return (null, null, true, double.NaN, true);
 			}
-			bool flag = false;
+			bool isGridMode = false;
 			if (dictionary.TryGetValue("IsGridMode", out var value) && value is bool)
 			{
-				bool flag2 = (bool)value;
-				flag = flag2;
+				isGridMode = (bool)value;
 			}
 			Point position = e.GetPosition(frameworkElement);
 			// The cell is split in half along the layout axis. In grid mode the left half means
 			// "before". In list mode the top half means "before". For example, in a 40-px-tall
 			// list cell, Y=20 counts as before and Y=21 as after.
-			bool item = ((!flag) ? (position.Y <= frameworkElement.ActualHeight / 2.0) : (position.X <= frameworkElement.ActualWidth / 2.0));
+			bool insertBefore = ((!isGridMode) ? (position.Y <= frameworkElement.ActualHeight / 2.0) : (position.X <= frameworkElement.ActualWidth / 2.0));
 			// Width and height are kept at least 1 so a cell that has not been measured yet still
 			// maps to a real rectangle.
 			Rect rect = frameworkElement.TransformToVisual(uIElement).TransformBounds(new Rect(0.0, 0.0, Math.Max(1.0, frameworkElement.ActualWidth), Math.Max(1.0, frameworkElement.ActualHeight)));
-			double item2 = ((!item) ? rect.Right : rect.Left);
-			return (frameworkElement, text, item, item2, flag);
+			double lineX = ((!insertBefore) ? rect.Right : rect.Left);
+			return (frameworkElement, cellPath, insertBefore, lineX, isGridMode);
 		}
 
 		private Rect GetInsertionBandRect(FrameworkElement target, UIElement relativeTo, bool isGridMode)
