@@ -436,19 +436,18 @@ namespace IconDockWpf
 		{
 			try
 			{
-				var (frameworkElement, text, num, num2, flag) = FindCellUnderPointer(e);
-				if (frameworkElement == null || string.IsNullOrEmpty(text))
+				var (frameworkElement, anchorPath, insertBefore, lineX, isGridMode) = FindCellUnderPointer(e);
+				if (frameworkElement == null || string.IsNullOrEmpty(anchorPath))
 				{
 					ClearInsertionPreview();
 					return;
 				}
-				_insertionAnchorPath = text;
-				_insertionBefore = num;
-				_insertionGridMode = flag;
+				_insertionAnchorPath = anchorPath;
+				_insertionBefore = insertBefore;
+				_insertionGridMode = isGridMode;
 				UIElement uIElement = contentBorder ?? ((UIElement)this);
-				Rect rect = GetInsertionBandRect(frameworkElement, uIElement, flag);
-				double num3 = num2;
-				double num4 = (_insertionBefore ? rect.Top : rect.Bottom);
+				Rect rect = GetInsertionBandRect(frameworkElement, uIElement, isGridMode);
+				double lineY = (_insertionBefore ? rect.Top : rect.Bottom);
 				AdornerLayer adornerLayer = AdornerLayer.GetAdornerLayer(uIElement);
 				if (adornerLayer == null)
 				{
@@ -461,20 +460,20 @@ namespace IconDockWpf
 				{
 					// Clearing also drops the anchor just stored, so it is stored again.
 					ClearInsertionPreview();
-					_insertionAnchorPath = text;
+					_insertionAnchorPath = anchorPath;
 					_insertionAdorner = new InsertionAdorner(uIElement)
 					{
-						Mode = (flag ? InsertionAdorner.IndicatorMode.Vertical : InsertionAdorner.IndicatorMode.Horizontal),
-						LineX = num3,
-						LineY = num4,
+						Mode = (isGridMode ? InsertionAdorner.IndicatorMode.Vertical : InsertionAdorner.IndicatorMode.Horizontal),
+						LineX = lineX,
+						LineY = lineY,
 						Band = rect
 					};
 					adornerLayer.Add(_insertionAdorner);
 					return;
 				}
-				_insertionAdorner.Mode = (flag ? InsertionAdorner.IndicatorMode.Vertical : InsertionAdorner.IndicatorMode.Horizontal);
-				_insertionAdorner.LineX = num3;
-				_insertionAdorner.LineY = num4;
+				_insertionAdorner.Mode = (isGridMode ? InsertionAdorner.IndicatorMode.Vertical : InsertionAdorner.IndicatorMode.Horizontal);
+				_insertionAdorner.LineX = lineX;
+				_insertionAdorner.LineY = lineY;
 				_insertionAdorner.Band = rect;
 				_insertionAdorner.InvalidateVisual();
 			}
