@@ -226,11 +226,10 @@ namespace IconDockWpf
 				}
 				if (swatch != null)
 				{
-					Border border = swatch;
 					// The swatch shows opacity as grey. For example, 0.5 rounds to 128, giving
 					// mid-grey.
 					byte b = (byte)Math.Round(num2 * 255.0);
-					border.Background = new SolidColorBrush(Color.FromRgb(b, b, b));
+					swatch.Background = new SolidColorBrush(Color.FromRgb(b, b, b));
 				}
 			}
 			catch (Exception ex)
