@@ -740,8 +740,7 @@ namespace IconDockWpf
 			LogMessage("HandleFileDrops => " + string.Join(", ", files));
 			List<string> newlyAdded = new List<string>();
 			IWshRuntimeLibrary.WshShell wshShell = (IWshRuntimeLibrary.WshShell)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8")));
-			string[] array = files;
-			foreach (string text in array)
+			foreach (string text in files)
 			{
 				LogMessage("Checking file => " + text);
 				if (Directory.Exists(text))
@@ -751,11 +750,11 @@ namespace IconDockWpf
 						// Trimming '\' and ':' gives a drive root such as "D:\" the name "D", not
 						// an empty one. The result is "D.lnk".
 						string fileName = Path.GetFileName(text.TrimEnd('\\', ':')) + ".lnk";
-						string text2 = Path.Combine(shortcutsFolder, fileName);
-						IWshRuntimeLibrary.IWshShortcut iWshShortcut = (IWshRuntimeLibrary.IWshShortcut)wshShell.CreateShortcut(text2);
+						string shortcutPath = Path.Combine(shortcutsFolder, fileName);
+						IWshRuntimeLibrary.IWshShortcut iWshShortcut = (IWshRuntimeLibrary.IWshShortcut)wshShell.CreateShortcut(shortcutPath);
 						iWshShortcut.TargetPath = text;
 						iWshShortcut.Save();
-						newlyAdded.Add(text2);
+						newlyAdded.Add(shortcutPath);
 						LogMessage("Created shortcut for folder => " + text);
 					}
 					catch (Exception ex)
@@ -767,11 +766,11 @@ namespace IconDockWpf
 				{
 					try
 					{
-						string text3 = Path.Combine(shortcutsFolder, Path.GetFileName(text));
+						string copyPath = Path.Combine(shortcutsFolder, Path.GetFileName(text));
 						// A dropped file is copied into the shortcuts folder and overwrites any
 						// item with the same name.
-						File.Copy(text, text3, overwrite: true);
-						newlyAdded.Add(text3);
+						File.Copy(text, copyPath, overwrite: true);
+						newlyAdded.Add(copyPath);
 						LogMessage("Copied file => " + text);
 					}
 					catch (Exception ex2)
