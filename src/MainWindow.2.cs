@@ -891,8 +891,8 @@ namespace IconDockWpf
 						return;
 					}
 				}
-				bool flag = false;
-				List<string> list = new List<string>();
+				bool shortcutCreated = false;
+				List<string> createdPaths = new List<string>();
 				List<string> list2 = ExtractUrlsFromDataObject(data);
 				if (list2.Count > 0)
 				{
@@ -903,8 +903,8 @@ namespace IconDockWpf
 							string text = GenerateNiceNameForUrl(item);
 							string text2 = CreateInternetShortcut(item, shortcutsFolder, text);
 							LogMessage("Created Internet Shortcut: " + text2);
-							list.Add(text2);
-							flag = true;
+							createdPaths.Add(text2);
+							shortcutCreated = true;
 						}
 						catch (Exception ex)
 						{
@@ -929,8 +929,8 @@ namespace IconDockWpf
 								string displayName = (string.IsNullOrWhiteSpace(item2.DisplayName) ? "Shortcut" : item2.DisplayName);
 								string text3 = CreateShellLinkFromPIDL(item2.AbsolutePIDL, shortcutsFolder, displayName);
 								LogMessage("Created Shell .lnk: " + text3);
-								list.Add(text3);
-								flag = true;
+								createdPaths.Add(text3);
+								shortcutCreated = true;
 							}
 						}
 						catch (Exception ex2)
@@ -950,7 +950,7 @@ namespace IconDockWpf
 					}
 				}
 				// Text is used only as a fallback, when no URL or shell item produced a shortcut.
-				if (!flag)
+				if (!shortcutCreated)
 				{
 					string value = ExtractText(data);
 					if (!string.IsNullOrWhiteSpace(value))
@@ -964,11 +964,10 @@ namespace IconDockWpf
 						{
 							try
 							{
-								string text4 = "Shortcut";
-								string text5 = CreateShellLinkFromPIDL(pidl, shortcutsFolder, text4);
+								string text5 = CreateShellLinkFromPIDL(pidl, shortcutsFolder, "Shortcut");
 								LogMessage("Created Shell .lnk from shell path: " + text5);
-								list.Add(text5);
-								flag = true;
+								createdPaths.Add(text5);
+								shortcutCreated = true;
 							}
 							finally
 							{
@@ -983,21 +982,21 @@ namespace IconDockWpf
 							string text7 = GenerateNiceNameForUrl(text6);
 							string text8 = CreateInternetShortcut(text6, shortcutsFolder, text7);
 							LogMessage("Created Internet Shortcut from text: " + text8);
-							list.Add(text8);
-							flag = true;
+							createdPaths.Add(text8);
+							shortcutCreated = true;
 						}
 					}
 				}
-				if (flag)
+				if (shortcutCreated)
 				{
-					if (!string.IsNullOrEmpty(_externalInsertHintTargetPath) && list.Count > 0)
+					if (!string.IsNullOrEmpty(_externalInsertHintTargetPath) && createdPaths.Count > 0)
 					{
 						try
 						{
 							LoadFolderContents();
 							// In drop order, as in HandleFileDrops.
 							string anchor = _externalInsertHintTargetPath;
-							foreach (string item3 in list)
+							foreach (string item3 in createdPaths)
 							{
 								try
 								{
