@@ -100,24 +100,24 @@ namespace IconDockWpf
 				// can read back.
 				string text = string.Format("{0},{1},{2}", selectedColor.R, selectedColor.G, selectedColor.B);
 				currentConfig[key] = text;
-				Dictionary<string, string> configDictionary = (File.Exists(iniPath) ? GetConfigDictionary(iniPath) : new Dictionary<string, string>());
-				Dictionary<string, string> dictionary = ((!string.IsNullOrEmpty(overrideIniPath) && File.Exists(overrideIniPath)) ? GetConfigDictionary(overrideIniPath) : new Dictionary<string, string>());
-				bool flag = configDictionary.ContainsKey(key);
-				bool flag2 = dictionary.ContainsKey(key);
+				Dictionary<string, string> localDict = (File.Exists(iniPath) ? GetConfigDictionary(iniPath) : new Dictionary<string, string>());
+				Dictionary<string, string> globalDict = ((!string.IsNullOrEmpty(overrideIniPath) && File.Exists(overrideIniPath)) ? GetConfigDictionary(overrideIniPath) : new Dictionary<string, string>());
+				bool hasLocal = localDict.ContainsKey(key);
+				bool hasGlobal = globalDict.ContainsKey(key);
 				// Where the value is written: a key found in neither file goes to the main file. A
 				// key in both files goes to the override file, because that is where the effective
 				// value lives.
-				if (!flag && !flag2)
+				if (!hasLocal && !hasGlobal)
 				{
-					flag = true;
+					hasLocal = true;
 				}
-				if (flag && flag2)
+				if (hasLocal && hasGlobal)
 				{
-					flag = false;
-					flag2 = true;
+					hasLocal = false;
+					hasGlobal = true;
 				}
 				string line = key + "=" + text;
-				if (flag2)
+				if (hasGlobal)
 				{
 					UpdateSingleKeyInIniFile(overrideIniPath, key, line);
 				}
@@ -202,21 +202,21 @@ namespace IconDockWpf
 				// 0.5 is saved as "0.5" even under a culture that uses a decimal comma.
 				string text2 = num2.ToString("0.###", CultureInfo.InvariantCulture);
 				currentConfig[key] = num2;
-				Dictionary<string, string> configDictionary = (File.Exists(iniPath) ? GetConfigDictionary(iniPath) : new Dictionary<string, string>());
-				Dictionary<string, string> dictionary = ((!string.IsNullOrEmpty(overrideIniPath) && File.Exists(overrideIniPath)) ? GetConfigDictionary(overrideIniPath) : new Dictionary<string, string>());
-				bool flag = configDictionary.ContainsKey(key);
-				bool flag2 = dictionary.ContainsKey(key);
-				if (!flag && !flag2)
+				Dictionary<string, string> localDict = (File.Exists(iniPath) ? GetConfigDictionary(iniPath) : new Dictionary<string, string>());
+				Dictionary<string, string> globalDict = ((!string.IsNullOrEmpty(overrideIniPath) && File.Exists(overrideIniPath)) ? GetConfigDictionary(overrideIniPath) : new Dictionary<string, string>());
+				bool hasLocal = localDict.ContainsKey(key);
+				bool hasGlobal = globalDict.ContainsKey(key);
+				if (!hasLocal && !hasGlobal)
 				{
-					flag = true;
+					hasLocal = true;
 				}
-				if (flag && flag2)
+				if (hasLocal && hasGlobal)
 				{
-					flag = false;
-					flag2 = true;
+					hasLocal = false;
+					hasGlobal = true;
 				}
 				string line = key + "=" + text2;
-				if (flag2)
+				if (hasGlobal)
 				{
 					UpdateSingleKeyInIniFile(overrideIniPath, key, line);
 				}
