@@ -401,14 +401,14 @@ namespace IconDockWpf
 				{
 					return false;
 				}
-				if (!(data.GetData("IconDockWindowToken") is string strB))
+				if (!(data.GetData("IconDockWindowToken") is string token))
 				{
 					return false;
 				}
 				// The token has to match exactly, by ordinal comparison. An item dragged from
 				// another IconDock window carries "IconDockItem" but a different token, so it
 				// falls through to the external-drop path.
-				return string.Equals(_thisWindowDragToken, strB, StringComparison.Ordinal);
+				return string.Equals(_thisWindowDragToken, token, StringComparison.Ordinal);
 			}
 			catch
 			{
