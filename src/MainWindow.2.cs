@@ -586,14 +586,14 @@ namespace IconDockWpf
 				// These lookups are keyed by file name alone, not the full path, the same as the
 				// row-start and separator stores.
 				bool hadRowStart = _rowStartSet != null && _rowStartSet.Contains(fileName);
-				bool flag = _separatorNameByRowStart != null && _separatorNameByRowStart.ContainsKey(fileName);
+				bool hadSeparator = _separatorNameByRowStart != null && _separatorNameByRowStart.ContainsKey(fileName);
 				string carriedText = null;
-				if (flag)
+				if (hadSeparator)
 				{
 					_separatorNameByRowStart.TryGetValue(fileName, out carriedText);
 				}
 				List<string> list = new List<string>(finalItems.Count);
-				int num = -1;
+				int sourceIndex = -1;
 				for (int i = 0; i < finalItems.Count; i++)
 				{
 					string text = (finalItems[i].ContainsKey("ItemPath") ? (finalItems[i]["ItemPath"] as string) : null);
@@ -601,12 +601,12 @@ namespace IconDockWpf
 					list.Add(item);
 					// Only the first match by file name is kept, compared case-insensitively. A
 					// later item with the same name in a different folder is never chosen.
-					if (num < 0 && !string.IsNullOrEmpty(item) && string.Equals(item, fileName, StringComparison.OrdinalIgnoreCase))
+					if (sourceIndex < 0 && !string.IsNullOrEmpty(item) && string.Equals(item, fileName, StringComparison.OrdinalIgnoreCase))
 					{
-						num = i;
+						sourceIndex = i;
 					}
 				}
-				if (num < 0)
+				if (sourceIndex < 0)
 				{
 					return null;
 				}
@@ -614,14 +614,14 @@ namespace IconDockWpf
 				// The heir is the next item, unless it is a row start or has a separator: then it
 				// already starts the next row, and taking a later item would split that row. If
 				// there is no such heir, CandidateBase stays null and the row start is simply lost.
-				for (int j = num + 1; j < list.Count; j++)
+				for (int j = sourceIndex + 1; j < list.Count; j++)
 				{
 					string text2 = list[j];
 					if (!string.IsNullOrEmpty(text2))
 					{
-						bool flag2 = _separatorNameByRowStart != null && _separatorNameByRowStart.ContainsKey(text2);
-						bool flag3 = _rowStartSet != null && _rowStartSet.Contains(text2);
-						if (!flag2 && !flag3)
+						bool nextHasSeparator = _separatorNameByRowStart != null && _separatorNameByRowStart.ContainsKey(text2);
+						bool nextIsRowStart = _rowStartSet != null && _rowStartSet.Contains(text2);
+						if (!nextHasSeparator && !nextIsRowStart)
 						{
 							candidateBase = text2;
 						}
@@ -634,7 +634,7 @@ namespace IconDockWpf
 					SourceBase = fileName,
 					CandidateBase = candidateBase,
 					HadRowStart = hadRowStart,
-					HadSeparator = flag,
+					HadSeparator = hadSeparator,
 					CarriedText = carriedText
 				};
 			}
