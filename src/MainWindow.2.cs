@@ -251,17 +251,17 @@ namespace IconDockWpf
 			{
 				return null;
 			}
-			string text = null;
+			string swappedKey;
 			// The first guess swaps the last "Opacity" for "Color", so "rippleOpacity" becomes
 			// "rippleColor". It is used only if that key is present in the current config.
 			// Otherwise the fixed table below is used.
-			int num = opacityKey.LastIndexOf("Opacity", StringComparison.OrdinalIgnoreCase);
-			if (num >= 0)
+			int opacityIndex = opacityKey.LastIndexOf("Opacity", StringComparison.OrdinalIgnoreCase);
+			if (opacityIndex >= 0)
 			{
-				text = opacityKey.Substring(0, num) + "Color" + opacityKey.Substring(num + "Opacity".Length);
-				if (currentConfig.ContainsKey(text))
+				swappedKey = opacityKey.Substring(0, opacityIndex) + "Color" + opacityKey.Substring(opacityIndex + "Opacity".Length);
+				if (currentConfig.ContainsKey(swappedKey))
 				{
-					return text;
+					return swappedKey;
 				}
 			}
 			var dictionary = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
