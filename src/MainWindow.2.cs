@@ -46,15 +46,15 @@ namespace IconDockWpf
 				// returned.
 				if (array.Length == 3 || array.Length == 4)
 				{
-					byte b = byte.Parse(array[0]);
-					byte b2 = byte.Parse(array[1]);
-					byte b3 = byte.Parse(array[2]);
+					byte r = byte.Parse(array[0]);
+					byte g = byte.Parse(array[1]);
+					byte b = byte.Parse(array[2]);
 					byte a = byte.MaxValue;
 					if (array.Length == 4)
 					{
 						a = byte.Parse(array[3]);
 					}
-					return new SolidColorBrush(Color.FromArgb(a, b, b2, b3));
+					return new SolidColorBrush(Color.FromArgb(a, r, g, b));
 				}
 			}
 			catch
