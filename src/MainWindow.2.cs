@@ -197,11 +197,11 @@ namespace IconDockWpf
 				{
 					return;
 				}
-				double num2 = Math.Max(0.0, Math.Min(1.0, opacityPickerWindow.SelectedOpacity));
+				double selectedOpacity = Math.Max(0.0, Math.Min(1.0, opacityPickerWindow.SelectedOpacity));
 				// The value is written with the invariant culture and at most three decimals, so
 				// 0.5 is saved as "0.5" even under a culture that uses a decimal comma.
-				string text2 = num2.ToString("0.###", CultureInfo.InvariantCulture);
-				currentConfig[key] = num2;
+				string opacityText = selectedOpacity.ToString("0.###", CultureInfo.InvariantCulture);
+				currentConfig[key] = selectedOpacity;
 				Dictionary<string, string> localDict = (File.Exists(iniPath) ? GetConfigDictionary(iniPath) : new Dictionary<string, string>());
 				Dictionary<string, string> globalDict = ((!string.IsNullOrEmpty(overrideIniPath) && File.Exists(overrideIniPath)) ? GetConfigDictionary(overrideIniPath) : new Dictionary<string, string>());
 				bool hasLocal = localDict.ContainsKey(key);
@@ -215,7 +215,7 @@ namespace IconDockWpf
 					hasLocal = false;
 					hasGlobal = true;
 				}
-				string line = key + "=" + text2;
+				string line = key + "=" + opacityText;
 				if (hasGlobal)
 				{
 					UpdateSingleKeyInIniFile(overrideIniPath, key, line);
@@ -228,7 +228,7 @@ namespace IconDockWpf
 				{
 					// The swatch shows opacity as grey. For example, 0.5 rounds to 128, giving
 					// mid-grey.
-					byte b = (byte)Math.Round(num2 * 255.0);
+					byte b = (byte)Math.Round(selectedOpacity * 255.0);
 					swatch.Background = new SolidColorBrush(Color.FromRgb(b, b, b));
 				}
 			}
