@@ -44,8 +44,8 @@ namespace IconDockWpf
             string style;
             double speed;
             bool useFade;
-            bool keepFolderVisible;
-            GetAnimationConfig(out style, out keepFolderVisible, out useFade);
+            bool useAccordion;
+            GetAnimationConfig(out style, out useAccordion, out useFade);
             speed = GetDouble("rollupSpeed");
             bool noneStyle = string.Equals(style, "None", StringComparison.OrdinalIgnoreCase);
 
@@ -319,8 +319,8 @@ namespace IconDockWpf
             string style;
             double speed;
             bool useFade;
-            bool keepFolderVisible;
-            GetAnimationConfig(out style, out keepFolderVisible, out useFade);
+            bool useAccordion;
+            GetAnimationConfig(out style, out useAccordion, out useFade);
             speed = GetDouble("rollupSpeed");
             bool noneStyle = string.Equals(style, "None", StringComparison.OrdinalIgnoreCase);
 
