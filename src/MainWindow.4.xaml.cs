@@ -61,7 +61,7 @@ namespace IconDockWpf
             // The full expanded height is computed rather than read from Height, because a
             // collapse may begin partway through an expand and Height is then not the expanded
             // size.
-            double currentExpandedHeight = ComputeExpandedTargetHeight();
+            double fullExpandedHeight = ComputeExpandedTargetHeight();
 
             if (SlideIconsWithWindow && folderContentPanel != null)
             {
@@ -81,7 +81,7 @@ namespace IconDockWpf
                 // Besides the current-to-collapsed distance, the full expanded-to-collapsed span
                 // is passed, so the time can follow the distance actually left rather than a fixed
                 // length.
-                TimeSpan duration = ComputeProportionalTime(Height, finalHeight, currentExpandedHeight, finalHeight, speed);
+                TimeSpan duration = ComputeProportionalTime(Height, finalHeight, fullExpandedHeight, finalHeight, speed);
                 AnimateHeight(finalHeight, duration, easing, groupSeq, () =>
                 {
                     if (groupSeq == _currentAnimationSequence)
@@ -327,7 +327,7 @@ namespace IconDockWpf
             currentAnimationState = AnimationState.Collapsing;
             int groupSeq = ++_currentAnimationSequence;
             double targetWindowOpacity = _winSpaceActive ? 1.0 : GetDouble("windowOpacity");
-            double currentExpandedHeight = ComputeExpandedTargetHeight();
+            double fullExpandedHeight = ComputeExpandedTargetHeight();
 
             if (SlideIconsWithWindow && folderContentPanel != null)
             {
@@ -342,7 +342,7 @@ namespace IconDockWpf
             {
                 // PROPORTIONAL TIMING: duration scales with distance traveled.
                 var easing = GetEasingFunction(style, EasingMode.EaseIn);
-                TimeSpan duration = ComputeProportionalTime(Height, finalHeight, currentExpandedHeight, finalHeight, speed);
+                TimeSpan duration = ComputeProportionalTime(Height, finalHeight, fullExpandedHeight, finalHeight, speed);
 
                 AnimateHeight(finalHeight, duration, easing, groupSeq, () =>
                 {
