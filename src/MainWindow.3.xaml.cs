@@ -45,7 +45,7 @@ namespace IconDockWpf
 
             // --- Compute centers in content-element coordinates ---
             // Source center (center of the clicked tile)
-            var srcCenterRelToWindow = sourceElement.TranslatePoint(
+            var srcCenterInContent = sourceElement.TranslatePoint(
                 new System.Windows.Point(sourceElement.ActualWidth / 2.0, sourceElement.ActualHeight / 2.0),
                 contentElement);
 
@@ -57,7 +57,7 @@ namespace IconDockWpf
                 return;
             }
 
-            var dstCenterRelToWindow = titleIconImage.TranslatePoint(
+            var dstCenterInContent = titleIconImage.TranslatePoint(
                 new System.Windows.Point(titleIconImage.ActualWidth / 2.0, titleIconImage.ActualHeight / 2.0),
                 contentElement);
 
@@ -72,10 +72,10 @@ namespace IconDockWpf
 
             // The adorner is positioned by its top-left corner, so half its size is subtracted
             // from each center.
-            double fromLeft = srcCenterRelToWindow.X - fromSize / 2.0;
-            double fromTop = srcCenterRelToWindow.Y - fromSize / 2.0;
-            double toLeft = dstCenterRelToWindow.X - toSize / 2.0;
-            double toTop = dstCenterRelToWindow.Y - toSize / 2.0;
+            double fromLeft = srcCenterInContent.X - fromSize / 2.0;
+            double fromTop = srcCenterInContent.Y - fromSize / 2.0;
+            double toLeft = dstCenterInContent.X - toSize / 2.0;
+            double toTop = dstCenterInContent.Y - toSize / 2.0;
 
             fly.Left = fromLeft;
             fly.Top = fromTop;
