@@ -199,7 +199,7 @@ namespace IconDockWpf
             // instance rather than sharing one object across timelines. Other implementations are
             // returned as they are.
             if (easing is System.Windows.Freezable f)
-                return (IEasingFunction)(object)f.Clone();
+                return (IEasingFunction)f.Clone();
             return easing;
         }
 
