@@ -520,14 +520,14 @@ namespace IconDockWpf
                 // The height time is proportional to the height still to cover between the
                 // collapsed and the expanded size, so expanding out of a partial collapse takes
                 // less time.
-                var timeHSlice = ComputeProportionalTime(
+                var heightDuration = ComputeProportionalTime(
                     this.Height, targetHeight,
                     CollapsedHeight, targetHeight,
                     nominalSeconds);
 
                 AnimateHeight(
                     targetHeight,
-                    timeHSlice,
+                    heightDuration,
                     sharedEasing,
                     groupSeq,
                     () => { currentAnimationState = AnimationState.Expanded; }
@@ -711,14 +711,14 @@ namespace IconDockWpf
             // height starts immediately
             if (shouldAnimate)
             {
-                var timeHSlice = ComputeProportionalTime(
+                var heightDuration = ComputeProportionalTime(
                     this.Height, targetHeight,
                     CollapsedHeight, targetHeight,
                     nominalSeconds);
 
                 AnimateHeight(
                     targetHeight,
-                    timeHSlice,
+                    heightDuration,
                     sharedEasing,
                     groupSeq,
                     () => { currentAnimationState = AnimationState.Expanded; }
