@@ -225,11 +225,11 @@ namespace IconDockWpf
             targetOpacity = targetOpacity < 0 ? 0 : (targetOpacity > 1 ? 1 : targetOpacity);
 
             double current = contentBorder.Opacity;
-            var full = ComputeProportionalTime(current, targetOpacity, 0.0, 1.0, nominalSeconds);
+            var fadeTime = ComputeProportionalTime(current, targetOpacity, 0.0, 1.0, nominalSeconds);
             bool isFadingIn = targetOpacity > current + 0.000001;
 
             // Match accordion window expansion (no additional offset)
-            var dur = TimeSpan.FromSeconds(full.TotalSeconds * (isFadingIn ? 1.0 : 1.0));
+            var dur = TimeSpan.FromSeconds(fadeTime.TotalSeconds * (isFadingIn ? 1.0 : 1.0));
             // On a zero duration, any running fade is cleared before the value is set; otherwise a
             // held animation would keep masking the new opacity.
             if (dur <= TimeSpan.Zero)
@@ -546,8 +546,8 @@ namespace IconDockWpf
                 double current = this.Opacity;
                 var ease = GetEasingFunction(baseStyle, EasingMode.EaseOut);
 
-                var full = ComputeProportionalTime(current, 1.0, 0.0, 1.0, nominalSeconds);
-                if (full <= TimeSpan.Zero)
+                var opacityDuration = ComputeProportionalTime(current, 1.0, 0.0, 1.0, nominalSeconds);
+                if (opacityDuration <= TimeSpan.Zero)
                 {
                     this.Opacity = 1;
                     if (borderTitle != null) borderTitle.Opacity = 1;
@@ -557,7 +557,7 @@ namespace IconDockWpf
                     var anim = new DoubleAnimation()
                     {
                         To = 1.0,
-                        Duration = full,
+                        Duration = opacityDuration,
                         EasingFunction = CloneEasing(ease),
                         FillBehavior = FillBehavior.HoldEnd
                     };
@@ -581,8 +581,8 @@ namespace IconDockWpf
                 var accordionEasing = GetEasingFunction(baseStyle, EasingMode.EaseOut);
                 // The accordion's full range is ACCORDION_MIN_SCALE..1, matching the start value
                 // set in the collapsed state above.
-                var full = ComputeProportionalTime(_accordionScale.ScaleY, 1.0, ACCORDION_MIN_SCALE, 1.0, nominalSeconds);
-                if (full <= TimeSpan.Zero)
+                var scaleDuration = ComputeProportionalTime(_accordionScale.ScaleY, 1.0, ACCORDION_MIN_SCALE, 1.0, nominalSeconds);
+                if (scaleDuration <= TimeSpan.Zero)
                 {
                     _accordionScale.ScaleY = 1.0;
                 }
@@ -591,7 +591,7 @@ namespace IconDockWpf
                     var a = new DoubleAnimation()
                     {
                         To = 1.0,
-                        Duration = full,
+                        Duration = scaleDuration,
                         EasingFunction = CloneEasing(accordionEasing),
                         FillBehavior = FillBehavior.HoldEnd
                     };
@@ -611,8 +611,8 @@ namespace IconDockWpf
                 // nothing to do.
                 if (SlideIconsWithWindow)
                 {
-                    var fullX = ComputeProportionalTime(_accordionScale.ScaleX, 1.0, ACCORDION_MIN_SCALE, 1.0, nominalSeconds);
-                    if (fullX <= TimeSpan.Zero)
+                    var scaleXDuration = ComputeProportionalTime(_accordionScale.ScaleX, 1.0, ACCORDION_MIN_SCALE, 1.0, nominalSeconds);
+                    if (scaleXDuration <= TimeSpan.Zero)
                     {
                         _accordionScale.ScaleX = 1.0;
                     }
@@ -621,7 +621,7 @@ namespace IconDockWpf
                         var ax = new DoubleAnimation()
                         {
                             To = 1.0,
-                            Duration = fullX,
+                            Duration = scaleXDuration,
                             // Same easing curve as ScaleY
                             EasingFunction = CloneEasing(accordionEasing),
                             FillBehavior = FillBehavior.HoldEnd
@@ -737,8 +737,8 @@ namespace IconDockWpf
                 double current = this.Opacity;
                 var ease = GetEasingFunction(baseStyle, EasingMode.EaseOut);
 
-                var full = ComputeProportionalTime(current, 1.0, 0.0, 1.0, nominalSeconds);
-                if (full <= TimeSpan.Zero)
+                var opacityDuration = ComputeProportionalTime(current, 1.0, 0.0, 1.0, nominalSeconds);
+                if (opacityDuration <= TimeSpan.Zero)
                 {
                     this.Opacity = 1;
                     if (borderTitle != null) borderTitle.Opacity = 1;
@@ -748,7 +748,7 @@ namespace IconDockWpf
                     var anim = new DoubleAnimation()
                     {
                         To = 1.0,
-                        Duration = full,
+                        Duration = opacityDuration,
                         EasingFunction = CloneEasing(ease),
                         FillBehavior = FillBehavior.HoldEnd
                     };
