@@ -588,15 +588,15 @@ namespace IconDockWpf
                 }
                 else
                 {
-                    var a = new DoubleAnimation()
+                    var scaleAnim = new DoubleAnimation()
                     {
                         To = 1.0,
                         Duration = scaleDuration,
                         EasingFunction = CloneEasing(accordionEasing),
                         FillBehavior = FillBehavior.HoldEnd
                     };
-                    a.SetValue(Timeline.DesiredFrameRateProperty, ANIMATION_FRAME_RATE);
-                    a.Completed += (s, e) =>
+                    scaleAnim.SetValue(Timeline.DesiredFrameRateProperty, ANIMATION_FRAME_RATE);
+                    scaleAnim.Completed += (s, e) =>
                     {
                         if (groupSeq == _currentAnimationSequence)
                         {
@@ -604,7 +604,7 @@ namespace IconDockWpf
                             _accordionScale.BeginAnimation(System.Windows.Media.ScaleTransform.ScaleYProperty, null);
                         }
                     };
-                    _accordionScale.BeginAnimation(System.Windows.Media.ScaleTransform.ScaleYProperty, a, HandoffBehavior.SnapshotAndReplace);
+                    _accordionScale.BeginAnimation(System.Windows.Media.ScaleTransform.ScaleYProperty, scaleAnim, HandoffBehavior.SnapshotAndReplace);
                 }
 
                 // ScaleX is animated only when sliding, because it starts at 1.0 otherwise and has
@@ -618,7 +618,7 @@ namespace IconDockWpf
                     }
                     else
                     {
-                        var ax = new DoubleAnimation()
+                        var scaleXAnim = new DoubleAnimation()
                         {
                             To = 1.0,
                             Duration = scaleXDuration,
@@ -626,8 +626,8 @@ namespace IconDockWpf
                             EasingFunction = CloneEasing(accordionEasing),
                             FillBehavior = FillBehavior.HoldEnd
                         };
-                        ax.SetValue(Timeline.DesiredFrameRateProperty, ANIMATION_FRAME_RATE);
-                        ax.Completed += (s, e) =>
+                        scaleXAnim.SetValue(Timeline.DesiredFrameRateProperty, ANIMATION_FRAME_RATE);
+                        scaleXAnim.Completed += (s, e) =>
                         {
                             if (groupSeq == _currentAnimationSequence)
                             {
@@ -635,7 +635,7 @@ namespace IconDockWpf
                                 _accordionScale.BeginAnimation(System.Windows.Media.ScaleTransform.ScaleXProperty, null);
                             }
                         };
-                        _accordionScale.BeginAnimation(System.Windows.Media.ScaleTransform.ScaleXProperty, ax, HandoffBehavior.SnapshotAndReplace);
+                        _accordionScale.BeginAnimation(System.Windows.Media.ScaleTransform.ScaleXProperty, scaleXAnim, HandoffBehavior.SnapshotAndReplace);
                     }
                 }
             }
