@@ -445,7 +445,7 @@ namespace IconDockWpf
                 }
             }
 
-            // 1) Layout switch
+            // Layout switch
             if (outerGridLayout != null)
             {
                 if (titlebarOnTop)
