@@ -55,10 +55,9 @@ namespace IconDockWpf
 
             // Width from percentages; we keep Height automatic and let the rollup system handle it.
             this.Width = computedWidth;
-            double initHeight = 0;
             // The height starts at 0 here and is set to CollapsedHeight near the end, after the
             // layout rows exist.
-            this.Height = initHeight;   // start collapsed; rollup logic will override if mouse is over it
+            this.Height = 0;   // start collapsed; rollup logic will override if mouse is over it
             this.Opacity = 1.0;
 
             // Window placement comes from config. Left and Width are derived from percentages of
