@@ -566,7 +566,7 @@ borderTitle.MouseLeftButtonDown += (s, e) =>
                 Content = outerGridLayout;
 
                 // First time creation => window is presumably collapsed
-                SetNewRolloutLayoutForCollapsed();
+                SetTitleBottomLayoutForCollapsed();
             }
 
             borderTitle.HorizontalAlignment = HorizontalAlignment.Center;

@@ -303,7 +303,7 @@ namespace IconDockWpf
         }
 
         // Helper method to set up layout for new rollout (Star at top, windowSeperation as padding, titlebar at the bottom row)
-        private void SetNewRolloutLayoutForExpanded()
+        private void SetTitleBottomLayoutForExpanded()
         {
             // In this layout, content grows upward above the title bar, which stays in the bottom
             // row.
@@ -318,7 +318,7 @@ namespace IconDockWpf
             }
         }
 
-        private void SetNewRolloutLayoutForCollapsed()
+        private void SetTitleBottomLayoutForCollapsed()
         {
             if (outerGridLayout != null)
             {
@@ -330,7 +330,7 @@ namespace IconDockWpf
             }
         }
 
-        private void SetOldRolloutLayoutForExpanded()
+        private void SetTitleTopLayoutForExpanded()
         {
             if (outerGridLayout != null)
             {
@@ -343,7 +343,7 @@ namespace IconDockWpf
             }
         }
 
-        private void SetOldRolloutLayoutForCollapsed()
+        private void SetTitleTopLayoutForCollapsed()
         {
             if (outerGridLayout != null)
             {
@@ -449,9 +449,9 @@ namespace IconDockWpf
             if (outerGridLayout != null)
             {
                 if (titlebarOnTop)
-                    SetNewRolloutLayoutForExpanded();
+                    SetTitleBottomLayoutForExpanded();
                 else
-                    SetOldRolloutLayoutForExpanded();
+                    SetTitleTopLayoutForExpanded();
             }
 
             GetAnimationConfig(out string baseStyle, out bool accordionEnabled, out bool fadeFolder);
@@ -673,9 +673,9 @@ namespace IconDockWpf
             if (outerGridLayout != null)
             {
                 if (titlebarOnTop)
-                    SetNewRolloutLayoutForExpanded();
+                    SetTitleBottomLayoutForExpanded();
                 else
-                    SetOldRolloutLayoutForExpanded();
+                    SetTitleTopLayoutForExpanded();
             }
 
             // The second output (accordion enabled) is discarded, since this path runs only when

@@ -88,8 +88,8 @@ namespace IconDockWpf
                     {
                         if (outerGridLayout != null)
                         {
-                            if (titlebarOnTop) SetNewRolloutLayoutForCollapsed();
-                            else SetOldRolloutLayoutForCollapsed();
+                            if (titlebarOnTop) SetTitleBottomLayoutForCollapsed();
+                            else SetTitleTopLayoutForCollapsed();
                         }
                         // With fade on, the opacity animations below own the final window and
                         // content opacity, so only the no-fade case snaps them here once the
@@ -264,8 +264,8 @@ namespace IconDockWpf
                     if (groupSeq != _currentAnimationSequence) return;
                     if (outerGridLayout != null)
                     {
-                        if (titlebarOnTop) SetNewRolloutLayoutForCollapsed();
-                        else SetOldRolloutLayoutForCollapsed();
+                        if (titlebarOnTop) SetTitleBottomLayoutForCollapsed();
+                        else SetTitleTopLayoutForCollapsed();
                     }
                     Height = finalHeight;
                     Opacity = targetWindowOpacity;
@@ -282,8 +282,8 @@ namespace IconDockWpf
                 // No animation — snap window directly to collapsed state
                 if (outerGridLayout != null)
                 {
-                    if (titlebarOnTop) SetNewRolloutLayoutForCollapsed();
-                    else SetOldRolloutLayoutForCollapsed();
+                    if (titlebarOnTop) SetTitleBottomLayoutForCollapsed();
+                    else SetTitleTopLayoutForCollapsed();
                 }
                 // This branch also covers animate being true when the speed is zero or negative or
                 // the style is None.
@@ -350,8 +350,8 @@ namespace IconDockWpf
                     {
                         if (outerGridLayout != null)
                         {
-                            if (titlebarOnTop) SetNewRolloutLayoutForCollapsed();
-                            else SetOldRolloutLayoutForCollapsed();
+                            if (titlebarOnTop) SetTitleBottomLayoutForCollapsed();
+                            else SetTitleTopLayoutForCollapsed();
                         }
                         if (!useFade)
                         {
@@ -418,8 +418,8 @@ namespace IconDockWpf
                     if (groupSeq != _currentAnimationSequence) return;
                     if (outerGridLayout != null)
                     {
-                        if (titlebarOnTop) SetNewRolloutLayoutForCollapsed();
-                        else SetOldRolloutLayoutForCollapsed();
+                        if (titlebarOnTop) SetTitleBottomLayoutForCollapsed();
+                        else SetTitleTopLayoutForCollapsed();
                     }
                     Height = finalHeight;
                     Opacity = targetWindowOpacity;
@@ -436,8 +436,8 @@ namespace IconDockWpf
                 // No animation — snap window directly to collapsed state
                 if (outerGridLayout != null)
                 {
-                    if (titlebarOnTop) SetNewRolloutLayoutForCollapsed();
-                    else SetOldRolloutLayoutForCollapsed();
+                    if (titlebarOnTop) SetTitleBottomLayoutForCollapsed();
+                    else SetTitleTopLayoutForCollapsed();
                 }
                 Height = finalHeight;
                 Opacity = targetWindowOpacity;
