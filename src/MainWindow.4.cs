@@ -863,7 +863,7 @@ System.Windows.Controls.Border gridBorder = cell as System.Windows.Controls.Bord
         bool isCurrentRowStart = false;
         string separatorText = null;
         var hasSeparatorHeader = false;
-        var fileName = (string)null;
+        string fileName;
 
         {
             fileName = null;
