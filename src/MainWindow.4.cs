@@ -989,16 +989,15 @@ System.Windows.Controls.Border gridBorder = cell as System.Windows.Controls.Bord
           if (!rowToSeparatorText.TryGetValue(rr, out var sepText))
               continue;
 
-          double thickness = baseSepHeight;
           double topPanel  = rr * cellStepY + rowExtraBefore[rr] + CellMarginTop;
 
           // Convert to row-panel coords relative to this grid row (row 0 starts at 0).
-          double yTop = topPanel - thickness - SeparatorMarginBottom - CellMarginTop;
+          double yTop = topPanel - baseSepHeight - SeparatorMarginBottom - CellMarginTop;
 
           separatorRowsToDraw.Add(new SeparatorRowInfo
           {
               RowIndex = rr,
-              Height = thickness,
+              Height = baseSepHeight,
               YTop = yTop,
               Text = sepText
           });
