@@ -400,7 +400,6 @@ namespace IconDockWpf
                     // Stored for ComputePositionsAndSeparators, which reads the column count from
                     // the field rather than a parameter.
                     this._gridColumns = gridColumns;
-                    int viewMode = cols;
                     double borderThickness = Math.Abs(GetDouble("borderThickness"));
                     double iconSizeIncreasePercentage = this.GetDouble("iconSizeIncreasePercentage");
                     _hoverScaleFactor = 1.0 + Math.Max(0.0, iconSizeIncreasePercentage);
@@ -411,7 +410,7 @@ namespace IconDockWpf
   var slotW = this.CellMarginLeft + this.CellMarginRight;
 
   // First pass: grid width divisor for slotW = (_cellWidth + this.CellMarginLeft + this.CellMarginRight)
-  var gridWidth = logicalContentWidth - viewMode * slotW;
+  var gridWidth = logicalContentWidth - gridColumns * slotW;
   
   // If the margins leave less than 1px, ignore them
   if (gridWidth < 1) { gridWidth = logicalContentWidth; }
