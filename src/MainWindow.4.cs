@@ -333,7 +333,7 @@ namespace IconDockWpf
                         
                         // The item is sized for the reduced width so the hover scale does not
                         // spill past the padded container.
-                        FrameworkElement col1 = CreateItemControl(  itemPath, isDirectory, iconSizePercentage * listRowHeight,
+                        FrameworkElement itemControl = CreateItemControl(  itemPath, isDirectory, iconSizePercentage * listRowHeight,
                                                                     iconTextColorBrush,
                                                                     new System.Windows.Media.SolidColorBrush(ParseColorString(GetString("overlayColor"))),
                                                                     overlayOpacity,
@@ -346,18 +346,18 @@ namespace IconDockWpf
                             BorderBrush = System.Windows.Media.Brushes.Transparent,
                             BorderThickness = new Thickness(0),
                             Margin = new Thickness(0, this.CellMarginTop, 0, this.CellMarginBottom),
-                            Child = col1,
+                            Child = itemControl,
                             HorizontalAlignment = System.Windows.HorizontalAlignment.Left
                         };
 
 
                         // Give the inner child an explicit "lift host" it can scale without disturbing the cell
-                        if (col1 != null)
+                        if (itemControl != null)
                         {
                             // The cell border is stored in the item's tag so hover code can find
                             // the host to lift; an item whose Tag is not that dictionary simply
                             // gets no host.
-                            var tag = col1.Tag as Dictionary<string, object>;
+                            var tag = itemControl.Tag as Dictionary<string, object>;
                             if (tag != null)
                                 tag["__liftHost"] = cellBorder;
                         }
