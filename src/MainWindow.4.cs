@@ -473,8 +473,8 @@ namespace IconDockWpf
       {
           // A separator's bottom including both margins can lie below the last tile, so the canvas
           // grows to enclose it.
-          double rect = sep.YTop + sep.Height + SeparatorMarginTop + SeparatorMarginBottom;
-          if (rect > gridContentBottom) gridContentBottom = rect;
+          double separatorBottom = sep.YTop + sep.Height + SeparatorMarginTop + SeparatorMarginBottom;
+          if (separatorBottom > gridContentBottom) gridContentBottom = separatorBottom;
       }
 
       gridCanvasH = Math.Max(gridCanvasH, gridContentBottom);
