@@ -1083,7 +1083,7 @@ private void UpdateCanvasClip(System.Windows.Controls.Canvas canvas)
             int sepFontInt = this.GetInt("separatorFontSize");
             bool suppressText = ShouldSuppressTextRendering(sepFontInt);
             int sepFontSize = Math.Max(sepFontInt, 1);
-            double barHeight0 = sepFontSize * 1.2 + 2;
+            double textPillH = sepFontSize * 1.2 + 2;
 
             var sepRadii = ParseCornerRadius(this.GetString("separatorRadius"));
             double sepThickness = Math.Max(0.0, this.GetDouble("separatorThickness"));
@@ -1156,8 +1156,6 @@ private void UpdateCanvasClip(System.Windows.Controls.Canvas canvas)
 
                     // Adapt text width first; squeeze only if still too wide
                     SqueezeTextToFitSingleLine(text, maxCapW);
-
-                    double textPillH = barHeight0;
 
                     // Build the capsule AFTER squeeze
                     var rarPad = new System.Windows.Controls.Border
