@@ -1142,42 +1142,42 @@ private void UpdateCanvasClip(System.Windows.Controls.Canvas canvas)
                     ApplyFontStyleFromIni(text, "separatorFont", "separatorFont", sepFontSize);
 
                     // Capsule vs. bar corner gap
-                    var maxRarTB  = Math.Max(sepRadii.TopLeft,  sepRadii.BottomLeft);
-                    var maxRarTR  = Math.Max(sepRadii.TopRight, sepRadii.BottomRight);
+                    var maxLeftRadius  = Math.Max(sepRadii.TopLeft,  sepRadii.BottomLeft);
+                    var maxRightRadius  = Math.Max(sepRadii.TopRight, sepRadii.BottomRight);
                     // Each side keeps a gap of GRID_RECT_FONT_SIZE plus the larger radius on that
                     // side, so text never sits inside a rounded corner.
-                    double gapOnRarL  = GRID_RECT_FONT_SIZE + maxRarTB;
-                    double gapOnRarR  = GRID_RECT_FONT_SIZE + maxRarTR;
+                    double leftCornerGap  = GRID_RECT_FONT_SIZE + maxLeftRadius;
+                    double rightCornerGap  = GRID_RECT_FONT_SIZE + maxRightRadius;
 
                     // Horizontal budget: full bar inner width minus corner gaps
                     double barInnerW  = Math.Max(0, canvasW - SeparatorMarginLeft - SeparatorMarginRight) + 4 + 4;
                     // Never under 1 px, so the squeeze still receives a positive width.
-                    double maxCapW    = Math.Max(1, barInnerW - gapOnRarL - gapOnRarR);
+                    double maxCapW    = Math.Max(1, barInnerW - leftCornerGap - rightCornerGap);
 
                     // Adapt text width first; squeeze only if still too wide
                     SqueezeTextToFitSingleLine(text, maxCapW);
 
                     // Build the capsule AFTER squeeze
-                    var rarPad = new System.Windows.Controls.Border
+                    var capsule = new System.Windows.Controls.Border
                     {
                         Height = textPillH,
                         Background = separatorBackgroundBrush,
                         Opacity = 1.0,
                         CornerRadius = sepRadii,
-                        Padding = new Thickness(gapOnRarL, 0, gapOnRarR, 0),
+                        Padding = new Thickness(leftCornerGap, 0, rightCornerGap, 0),
                         Tag = "SeparatorRow",
                         IsHitTestVisible = false,
                         SnapsToDevicePixels = true,
                         Child = text,
                         MaxWidth = barInnerW // hard cap to prevent stretching beyond available bar
                     };
-                    Apply3DEffectToSeparator(rarPad, bgRect);
-                    rarPad.Measure(new System.Windows.Size(double.PositiveInfinity, textPillH));
+                    Apply3DEffectToSeparator(capsule, bgRect);
+                    capsule.Measure(new System.Windows.Size(double.PositiveInfinity, textPillH));
                     // Capsule width is its measured width plus 4 px, capped at the bar's inner
                     // width.
-                    double capW0 = Math.Min(rarPad.DesiredSize.Width, barInnerW);
+                    double capW0 = Math.Min(capsule.DesiredSize.Width, barInnerW);
                     double capWActual = Math.Min(barInnerW, capW0 + 4);
-                    rarPad.Width = capWActual;
+                    capsule.Width = capWActual;
 
                     // --- Justification within the EDGE-MARGINED side bounds ---
                     // Operate in the bar's INNER horizontal space (after SeparatorMarginLeft/Right).
@@ -1203,9 +1203,9 @@ private void UpdateCanvasClip(System.Windows.Controls.Canvas canvas)
                     // background thickness.
                     double capTop          = seg.YTop + (barH - textPillH) / 2.0;
 
-                    Canvas.SetLeft(rarPad, capLeft);
-                    Canvas.SetTop(rarPad, capTop);
-                    canvas.Children.Add(rarPad);
+                    Canvas.SetLeft(capsule, capLeft);
+                    Canvas.SetTop(capsule, capTop);
+                    canvas.Children.Add(capsule);
                 }
             }
         }
