@@ -1044,7 +1044,7 @@ System.Windows.Controls.Border gridBorder = cell as System.Windows.Controls.Bord
       return rows;
   }
 
-// Clip canvas children to the contentBorder’s rounded shape (move of the same logic).
+// Clip canvas children to the contentBorder’s rounded shape.
 private void UpdateCanvasClip(System.Windows.Controls.Canvas canvas)
 {
     if (canvas == null || contentBorder == null) return;
