@@ -277,7 +277,7 @@ namespace IconDockWpf
             titleBarMenu.Items.Add(setTitleMenuItem);
             
 
-            // NEW: Title Bar Pinned to the Top
+            // Title Bar Pinned to the Top
             titleBarPinnedItem = new MenuItem
             {
                 Header = "Title Bar Pinned to the Top of IconDock",
@@ -296,7 +296,7 @@ namespace IconDockWpf
             };
             titleBarMenu.Items.Add(titleBarPinnedItem);
 
-            // NEW: Title Bar Text Underline
+            // Title Bar Text Underline
             titleBarUnderlineItem = new MenuItem
             {
                 Header = "Title Bar Text Underline",
