@@ -873,8 +873,7 @@ namespace IconDockWpf
                             // Defensive in case some tags were null or something unexpected:
                             if (mi == null || mi.Tag == null) continue;
 
-                            object rawTag = mi.Tag;
-                            if (rawTag is double tagVal)
+                            if (mi.Tag is double tagVal)
                             {
                                 // compare with small epsilon
                                 if (Math.Abs(tagVal - squarePct) < 0.0001)
@@ -903,8 +902,7 @@ namespace IconDockWpf
                                 // Defensive in case some tags were null or something unexpected:
                                 if (mi == null || mi.Tag == null) continue;
 
-                                object rawTag = mi.Tag;
-                                if (rawTag is double tagVal)
+                                if (mi.Tag is double tagVal)
                                 {
                                     // Inserted before the first step at or above the square
                                     // percent, so the list stays in ascending order.
