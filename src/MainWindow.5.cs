@@ -850,7 +850,7 @@ namespace IconDockWpf
                     if (squarePerc >= 0 && squarePerc <= 100)
                     {
                         double squarePct = squarePerc / 100.0;
-                        var squarePercepItem = new MenuItem
+                        var squareCellItem = new MenuItem
                         {
                             Header = $"{squarePerc}% [SQUARE CELL]",
                             IsCheckable = true,
@@ -859,7 +859,7 @@ namespace IconDockWpf
                             Tag = squarePct,
                             ToolTip = "Auto (square) for current grid/width"
                         };
-                        squarePercepItem.Click += (s, e) => MakeIconCellSquare();
+                        squareCellItem.Click += (s, e) => MakeIconCellSquare();
 
                         // If an existing item has exactly this percent, relabel it as the square-cell entry;
                         // otherwise insert the new item at its sorted position.
@@ -908,12 +908,12 @@ namespace IconDockWpf
                                     // percent, so the list stays in ascending order.
                                     if (tagVal >= squarePct)
                                     {
-                                        iconSizeItems.Insert(i, squarePercepItem);
+                                        iconSizeItems.Insert(i, squareCellItem);
                                         // The position in the menu is found with IndexOf. The menu
                                         // also holds the header, separators and "Make Icon Cell
                                         // Square", so its indexes differ from those in
                                         // iconSizeItems.
-                                        iconScaleMenu.Items.Insert(iconScaleMenu.Items.IndexOf(mi), squarePercepItem);
+                                        iconScaleMenu.Items.Insert(iconScaleMenu.Items.IndexOf(mi), squareCellItem);
                                         mergedIntoExisting = true;
                                         break;
                                     }
@@ -922,8 +922,8 @@ namespace IconDockWpf
                             // Reached only when the square percent is above every existing step.
                             if (!mergedIntoExisting) // if not inserted earlier => put at end
                             {
-                                iconSizeItems.Add(squarePercepItem);
-                                iconScaleMenu.Items.Add(squarePercepItem);
+                                iconSizeItems.Add(squareCellItem);
+                                iconScaleMenu.Items.Add(squareCellItem);
                             }
                         }
                     }
