@@ -606,7 +606,7 @@ namespace IconDockWpf
                 // 0.5 add exactly in binary floating point.
                 for (double i = 0.0; i <= 5.01; i += 0.5)
                 {
-                    double val = Convert.ToDouble(i, CultureInfo.InvariantCulture);
+                    double val = i;
                     string display = (i == 0.0) ? $"{val:0.0}   Instant" : $"{val:0.0}";
                     var mi = new MenuItem
                     {
