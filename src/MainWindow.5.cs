@@ -593,8 +593,8 @@ namespace IconDockWpf
             };
             rolloutRollupMenu.Items.Add(additiveFade);
 
-            var rolloutMode = new MenuItem { Header = "Rollout Speed (seconds)", StaysOpenOnClick = true };
-            var rollupMode = new MenuItem { Header = "Rollup  Speed (seconds)", StaysOpenOnClick = true };
+            var rolloutSpeedMenu = new MenuItem { Header = "Rollout Speed (seconds)", StaysOpenOnClick = true };
+            var rollupSpeedMenu = new MenuItem { Header = "Rollup  Speed (seconds)", StaysOpenOnClick = true };
 
             var rolloutItems = new List<MenuItem>();
             var rollupItems = new List<MenuItem>();                       
@@ -639,8 +639,8 @@ namespace IconDockWpf
             };
 
             // Build both submenus
-            BuildAnimSubmenu(rolloutMode, rolloutItems, true);
-            BuildAnimSubmenu(rollupMode, rollupItems, false);
+            BuildAnimSubmenu(rolloutSpeedMenu, rolloutItems, true);
+            BuildAnimSubmenu(rollupSpeedMenu, rollupItems, false);
 
             // After building the items, pick the closest match from config (instead of expecting checked defaults)
             Action<List<MenuItem>, double> PickClosest = (items, target) =>
@@ -674,8 +674,8 @@ namespace IconDockWpf
 
             rolloutRollupMenu.Items.Add(new Separator());
 
-            rolloutRollupMenu.Items.Add(rolloutMode);
-            rolloutRollupMenu.Items.Add(rollupMode);
+            rolloutRollupMenu.Items.Add(rolloutSpeedMenu);
+            rolloutRollupMenu.Items.Add(rollupSpeedMenu);
 
             // =========================================== Done (Close)
             rolloutRollupMenu.Items.Add(new Separator());
