@@ -716,7 +716,7 @@ namespace IconDockWpf
 
             processingParametersMenu.Items.Add(rippleOpacityMenu);
 
-            var iconSizeMenu = new MenuItem { Header = "Hover Magnification", StaysOpenOnClick = true };
+            var hoverMagnificationMenu = new MenuItem { Header = "Hover Magnification", StaysOpenOnClick = true };
 
             var opts = new[] {
                 ("None", 0.0),
@@ -754,7 +754,7 @@ namespace IconDockWpf
                     _ = Dispatcher.BeginInvoke(new Action(() => { CleanupCaptures(); LoadFolderContents(); }));
                 };
                 magnifySizeItems.Add((optItem, opt.Item2));
-                iconSizeMenu.Items.Add(optItem);
+                hoverMagnificationMenu.Items.Add(optItem);
             }
 
             // "Icon Size" parent menu
@@ -971,7 +971,7 @@ namespace IconDockWpf
             // Add them to the Icon/Cell Properties menu
             processingParametersMenu.Items.Add(iconScaleMenu);
             processingParametersMenu.Items.Add(itemSaturationItem);
-            processingParametersMenu.Items.Add(iconSizeMenu);
+            processingParametersMenu.Items.Add(hoverMagnificationMenu);
 
             // Row Justification submenu
 
