@@ -690,14 +690,14 @@ namespace IconDockWpf
 
             contextMenu.Items.Add(rolloutRollupMenu);
 
-            var processingParametersMenu = new MenuItem
+            var iconCellPropertiesMenu = new MenuItem
             {
                 Header = new TextBlock { Text = "Icon/Cell Properties ...", FontWeight = FontWeights.Bold }
             };
 
-            contextMenu.Items.Add(processingParametersMenu);
+            contextMenu.Items.Add(iconCellPropertiesMenu);
 
-            processingParametersMenu.Items.Add(singleClickMenuItem);
+            iconCellPropertiesMenu.Items.Add(singleClickMenuItem);
 
             // Fruit Mode (F2)
             fruitModeMenuItem = new MenuItem
@@ -712,9 +712,9 @@ namespace IconDockWpf
             {
                 ToggleFruitMode();
             };
-            processingParametersMenu.Items.Add(fruitModeMenuItem);
+            iconCellPropertiesMenu.Items.Add(fruitModeMenuItem);
 
-            processingParametersMenu.Items.Add(rippleOpacityMenu);
+            iconCellPropertiesMenu.Items.Add(rippleOpacityMenu);
 
             var hoverMagnificationMenu = new MenuItem { Header = "Hover Magnification", StaysOpenOnClick = true };
 
@@ -969,9 +969,9 @@ namespace IconDockWpf
             }
 
             // Add them to the Icon/Cell Properties menu
-            processingParametersMenu.Items.Add(iconScaleMenu);
-            processingParametersMenu.Items.Add(itemSaturationItem);
-            processingParametersMenu.Items.Add(hoverMagnificationMenu);
+            iconCellPropertiesMenu.Items.Add(iconScaleMenu);
+            iconCellPropertiesMenu.Items.Add(itemSaturationItem);
+            iconCellPropertiesMenu.Items.Add(hoverMagnificationMenu);
 
             // Row Justification submenu
 
@@ -1018,9 +1018,9 @@ namespace IconDockWpf
             itemRowJustItem.Items.Add(itemCenter);
             itemRowJustItem.Items.Add(itemRight);
 
-            processingParametersMenu.Items.Add(itemRowJustItem);
+            iconCellPropertiesMenu.Items.Add(itemRowJustItem);
 
-            processingParametersMenu.Items.Add(new Separator());
+            iconCellPropertiesMenu.Items.Add(new Separator());
 
             // 3D Effects
 
@@ -1072,14 +1072,14 @@ namespace IconDockWpf
                     RefreshEffectCheckStates();
                 };
                 effectItems[eff.Item2] = mi;
-                processingParametersMenu.Items.Add(mi);
+                iconCellPropertiesMenu.Items.Add(mi);
             }
-            processingParametersMenu.Items.Add(new Separator());
-            var doneProcessingParametersItem = new MenuItem { Header = "Done (Close)" };
+            iconCellPropertiesMenu.Items.Add(new Separator());
+            var doneIconCellPropertiesItem = new MenuItem { Header = "Done (Close)" };
             // An empty handler. Because StaysOpenOnClick defaults to false, the click just closes
             // the menu.
-            doneProcessingParametersItem.Click += (s, e) => { };
-            processingParametersMenu.Items.Add(doneProcessingParametersItem);
+            doneIconCellPropertiesItem.Click += (s, e) => { };
+            iconCellPropertiesMenu.Items.Add(doneIconCellPropertiesItem);
 
             // 3D context menu
             var threeDEffectsMenu = BuildThreeDEffectsMenu();
