@@ -1049,10 +1049,10 @@ namespace IconDockWpf
             {
                 var mi = new MenuItem
                 {
-                    Header = eff.Item1,
+                    Header = eff.label,
                     IsCheckable = true,
-                    IsChecked = currentTokens.Contains(eff.Item2),
-                    Tag = eff.Item2,
+                    IsChecked = currentTokens.Contains(eff.key),
+                    Tag = eff.key,
                     StaysOpenOnClick = true
                 };
                 mi.Click += (s, e) =>
@@ -1062,8 +1062,8 @@ namespace IconDockWpf
                     var tokens = GetCellAnimationTokenSetFromConfig();
 
                     // Toggle this token on/off
-                    if (tokens.Contains(eff.Item2)) tokens.Remove(eff.Item2);
-                    else tokens.Add(eff.Item2);
+                    if (tokens.Contains(eff.key)) tokens.Remove(eff.key);
+                    else tokens.Add(eff.key);
 
                     // Re-apply as a List<string> in multi-mode ("," delimiter)
                     ApplyCellAnimationTokenSet(tokens);
@@ -1071,7 +1071,7 @@ namespace IconDockWpf
                     // Refresh all checkmarks to reflect the set
                     RefreshEffectCheckStates();
                 };
-                effectItems[eff.Item2] = mi;
+                effectItems[eff.key] = mi;
                 iconCellPropertiesMenu.Items.Add(mi);
             }
             iconCellPropertiesMenu.Items.Add(new Separator());
