@@ -114,21 +114,21 @@ namespace IconDockWpf
 
         private FrameworkElement CreateListSeparatorRowElement(string baseName, string text, double rowContentWidth, double iconColumnWidth)
         {
-            var baseHRowLocal = GetSeparatorHeight();
-            var labelFontSizeS = GetInt("separatorFontSize");
+            var rowHeight = GetSeparatorHeight();
+            var separatorFontSize = GetInt("separatorFontSize");
             // When text is suppressed because of the font size, the 3D effect is applied to the
             // line alone. Otherwise it is applied together with the pill further down.
-            bool suppressText = ShouldSuppressTextRendering(labelFontSizeS);
+            bool suppressText = ShouldSuppressTextRendering(separatorFontSize);
             // The font size is raised to at least 1, so the TextBlock and the pill height always
             // get a positive size.
-            int labelFontSizeMin = Math.Max(labelFontSizeS, 1);
+            int labelFontSize = Math.Max(separatorFontSize, 1);
             // The pill height follows the font size. For example, a size of 12 gives 12 × 1.2 + 2
             // = 16.4 px.
-            double pillHeight = labelFontSizeMin * 1.2 + 2;
+            double pillHeight = labelFontSize * 1.2 + 2;
             var row = new Grid
             {
                 Width = rowContentWidth,
-                Height = baseHRowLocal,
+                Height = rowHeight,
                 Margin = new Thickness(0, SeparatorMarginTop, 0, SeparatorMarginBottom),
                 Background = Brushes.Transparent,
                 SnapsToDevicePixels = true,
@@ -169,12 +169,12 @@ namespace IconDockWpf
                 {
                     Text = txt,
                     Foreground = separatorTextColorBrush,
-                    FontSize = labelFontSizeMin,
+                    FontSize = labelFontSize,
                     TextAlignment = TextAlignment.Center,
                     VerticalAlignment = VerticalAlignment.Center,
                     HorizontalAlignment = HorizontalAlignment.Center
                 };
-                ApplyFontStyleFromIni(tb, "separatorFont", "separatorFont", labelFontSizeMin);
+                ApplyFontStyleFromIni(tb, "separatorFont", "separatorFont", labelFontSize);
                 double groupWidth = Math.Max(0, rowContentWidth - iconColumnWidth) + 4; // overlap group by ~2px on each side
                 // The larger corner radius on each side widens the horizontal padding, so rounded
                 // ends do not clip the text.
@@ -185,8 +185,8 @@ namespace IconDockWpf
                 // The text is squeezed to the group width minus the padding. For example, a group
                 // of 200 px with 4 px corners gives 10 + 4 px of padding on each side and a
                 // maximum of 172 px. The result is always at least 1 px.
-                double aspectMaxWidth = Math.Max(1, groupWidth - hPaddingLeft - hPaddingRight);
-                SqueezeTextToFitSingleLine(tb, aspectMaxWidth);
+                double maxTextWidth = Math.Max(1, groupWidth - hPaddingLeft - hPaddingRight);
+                SqueezeTextToFitSingleLine(tb, maxTextWidth);
                 var pill = new Border
                 {
                     Height = pillHeight,
@@ -202,19 +202,19 @@ namespace IconDockWpf
                 // 2 places the label on the right, 1 centres it, and any other value places it on
                 // the left. The matching separator margin is applied on the side the label sits
                 // against.
-                var txtJust = GetInt("rowJustification");
-                if (txtJust == 2)
+                var justification = GetInt("rowJustification");
+                if (justification == 2)
                 {
                     pill.HorizontalAlignment = HorizontalAlignment.Right;
                     pill.Margin = new Thickness(0, 0, Math.Max(0, SeparatorMarginRight), 0);
                 }
-                else if (txtJust == 1)
+                else if (justification == 1)
                 {
                     pill.HorizontalAlignment = HorizontalAlignment.Center;
                     // A centred label uses the larger of the two margins on both sides so it stays
                     // centred.
-                    double hm = Math.Max(0, Math.Max(SeparatorMarginLeft, SeparatorMarginRight));
-                    pill.Margin = new Thickness(hm, 0, hm, 0);
+                    double sideMargin = Math.Max(0, Math.Max(SeparatorMarginLeft, SeparatorMarginRight));
+                    pill.Margin = new Thickness(sideMargin, 0, sideMargin, 0);
                 }
                 else
                 {
