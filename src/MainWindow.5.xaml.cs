@@ -301,16 +301,16 @@ namespace IconDockWpf
             _gridTileByPath.Clear();
 
             var positions = ComputePositionsAndSeparators(finalItems, out int totalRows, out var separators);
-            double cellWM = _cellWidth + CellMarginLeft + CellMarginRight;
-            double cellHM = _cellHeight + CellMarginTop + CellMarginBottom;
+            double cellWidthWithMargins = _cellWidth + CellMarginLeft + CellMarginRight;
+            double cellHeightWithMargins = _cellHeight + CellMarginTop + CellMarginBottom;
             int separatorsCount = (separators != null) ? separators.Count : 0;
             // The width uses the cell width plus its margins for every column. The hover pads are
             // added outside the canvas through _gridSafePad, not here.
-            _gridContainer.Width = _gridColumns * cellWM;
+            _gridContainer.Width = _gridColumns * cellWidthWithMargins;
             // The canvas height is every tile row plus one full separator stack (top margin,
             // height and bottom margin) for each separator. For example, 3 rows of 100 px plus 2
             // separators of 4 + 20 + 4 px gives 356 px.
-            _gridContainer.Height = totalRows * cellHM + (separatorsCount * (SeparatorMarginTop + GetSeparatorHeight() + SeparatorMarginBottom));
+            _gridContainer.Height = totalRows * cellHeightWithMargins + (separatorsCount * (SeparatorMarginTop + GetSeparatorHeight() + SeparatorMarginBottom));
             UpdateCanvasClip(_gridContainer);
 
             double overlayOpacity = GetDouble("overlayOpacity");
@@ -430,11 +430,11 @@ namespace IconDockWpf
 
             // Update positions without recreating elements
             var positions = ComputePositionsAndSeparators(newItems, out int totalRows, out var separators);
-            double cellWM = _cellWidth + CellMarginLeft + CellMarginRight;
-            double cellHM = _cellHeight + CellMarginTop + CellMarginBottom;
-            _gridContainer.Width = _gridColumns * cellWM;
+            double cellWidthWithMargins = _cellWidth + CellMarginLeft + CellMarginRight;
+            double cellHeightWithMargins = _cellHeight + CellMarginTop + CellMarginBottom;
+            _gridContainer.Width = _gridColumns * cellWidthWithMargins;
             int separatorsCountLocal = separators != null ? separators.Count : 0;
-            _gridContainer.Height = totalRows * cellHM + (separatorsCountLocal * (SeparatorMarginTop + GetSeparatorHeight() + SeparatorMarginBottom));
+            _gridContainer.Height = totalRows * cellHeightWithMargins + (separatorsCountLocal * (SeparatorMarginTop + GetSeparatorHeight() + SeparatorMarginBottom));
             UpdateCanvasClip(_gridContainer);
 
             // Redraw separators (they might have changed position)
