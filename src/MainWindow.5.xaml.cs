@@ -416,8 +416,6 @@ namespace IconDockWpf
             _safePadX = (_hoverK * _cellWidth);
             _safePadY = (_hoverK * _cellHeight);
 
-            List<Dictionary<string, object>> newItems = itemsToRender;
-
             // Ensure tile map is populated from existing children (recovery path without full rebuild)
             EnsureGridTileMapFromExistingChildren();
 
@@ -429,7 +427,7 @@ namespace IconDockWpf
             }
 
             // Update positions without recreating elements
-            var positions = ComputePositionsAndSeparators(newItems, out int totalRows, out var separators);
+            var positions = ComputePositionsAndSeparators(itemsToRender, out int totalRows, out var separators);
             double cellWidthWithMargins = _cellWidth + CellMarginLeft + CellMarginRight;
             double cellHeightWithMargins = _cellHeight + CellMarginTop + CellMarginBottom;
             _gridContainer.Width = _gridColumns * cellWidthWithMargins;
@@ -441,9 +439,9 @@ namespace IconDockWpf
             DrawSeparatorsOnCanvas(_gridContainer, separators);
 
             // Update positions of existing elements
-            for (int i = 0; i < newItems.Count; i++)
+            for (int i = 0; i < itemsToRender.Count; i++)
             {
-                string path = (string)newItems[i]["ItemPath"];
+                string path = (string)itemsToRender[i]["ItemPath"];
                 // Items in the list that have no tile in the map are not drawn in this pass.
                 if (_gridTileByPath.TryGetValue(path, out var element))
                 {
