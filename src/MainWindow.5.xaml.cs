@@ -456,11 +456,11 @@ namespace IconDockWpf
             // Update safe zone
             if (_gridSafePad != null)
             {
-                double sepStackV2 = SeparatorMarginTop + GetSeparatorHeight() + SeparatorMarginBottom;
-                bool leadHasSep2 = (separators != null && separators.Any(s => s.RowIndex == 0));
-                double topPadForSep2 = Math.Max(0, _safePadY - (leadHasSep2 ? sepStackV2 : 0));
+                double sepStackV = SeparatorMarginTop + GetSeparatorHeight() + SeparatorMarginBottom;
+                bool leadHasSep = (separators != null && separators.Any(s => s.RowIndex == 0));
+                double topPadForSep = Math.Max(0, _safePadY - (leadHasSep ? sepStackV : 0));
                 double bottomPad = _safePadY + OvershootExtraHeightCfg;
-                _gridSafePad.Padding = new Thickness(_safePadX, topPadForSep2, _safePadX, bottomPad);
+                _gridSafePad.Padding = new Thickness(_safePadX, topPadForSep, _safePadX, bottomPad);
             }
         }
         #endregion
