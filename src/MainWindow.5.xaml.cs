@@ -600,7 +600,7 @@ namespace IconDockWpf
                     }
                 }
 
-                List<string> mergedSeps;
+                List<string> separatorLines;
 
                 // When redirected, merge with the existing file so unrelated entries are kept.
                 if (_isRedirectedIconDock && File.Exists(orderFile))
@@ -641,24 +641,24 @@ namespace IconDockWpf
                     }
 
                     // List separators in mergedOrder ordering first, then any remaining ones.
-                    var mergedSeps2 = new List<string>();
+                    var mergedSeparatorLines = new List<string>();
                     var seenSep = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     foreach (var bn in mergedOrder)
                     {
                         if (mergedSeparators.TryGetValue(bn, out var txt))
                         {
-                            mergedSeps2.Add(bn + "=" + txt);
+                            mergedSeparatorLines.Add(bn + "=" + txt);
                             seenSep.Add(bn);
                         }
                     }
                     foreach (var kv in mergedSeparators)
                     {
-                        if (!seenSep.Contains(kv.Key)) mergedSeps2.Add(kv.Key + "=" + kv.Value);
+                        if (!seenSep.Contains(kv.Key)) mergedSeparatorLines.Add(kv.Key + "=" + kv.Value);
                     }
 
                     currentOrder = mergedOrder;
                     currentStarts = mergedStarts;
-                    mergedSeps = mergedSeps2;
+                    separatorLines = mergedSeparatorLines;
                 }
                 else
                 {
@@ -670,7 +670,7 @@ namespace IconDockWpf
                         if (baseSetForWrite.Contains(k.Key)) kept.Add(k.Key + "=" + k.Value);
                     }
 
-                    mergedSeps = kept;
+                    separatorLines = kept;
                 }
 
                 // Overwrite the file with updated [Order], [RowStarts], [Separators]
@@ -682,7 +682,7 @@ namespace IconDockWpf
                 lines.AddRange(currentStarts);
                 lines.Add("");
                 lines.Add("[Separators]");
-                lines.AddRange(mergedSeps);
+                lines.AddRange(separatorLines);
 
                 WriteIniFile(orderFile, lines);
             }
