@@ -728,11 +728,11 @@ namespace IconDockWpf
             var gd = color.G + (th.G - color.G) * amount;
             var bd = color.B + (th.B - color.B) * amount;
             // Alpha is kept from the input. Channels are clamped to
-            // 0..RIPPLE_RING_ALPHA_MULTIPLIER before the byte cast, so the cast never wraps.
+            // 0..255 before the byte cast, so the cast never wraps.
             return Color.FromArgb(color.A,
-                (byte)Math.Max(0, Math.Min(RIPPLE_RING_ALPHA_MULTIPLIER, rd)),
-                (byte)Math.Max(0, Math.Min(RIPPLE_RING_ALPHA_MULTIPLIER, gd)),
-                (byte)Math.Max(0, Math.Min(RIPPLE_RING_ALPHA_MULTIPLIER, bd)));
+                (byte)Math.Max(0, Math.Min(byte.MaxValue, rd)),
+                (byte)Math.Max(0, Math.Min(byte.MaxValue, gd)),
+                (byte)Math.Max(0, Math.Min(byte.MaxValue, bd)));
         }
 
         private static Color Darken(Color color, double amount)
@@ -744,9 +744,9 @@ namespace IconDockWpf
             var gd = color.G * (1.0 - amount);
             var bd = color.B * (1.0 - amount);
             return Color.FromArgb(color.A,
-                (byte)Math.Max(0, Math.Min(RIPPLE_RING_ALPHA_MULTIPLIER, rd)),
-                (byte)Math.Max(0, Math.Min(RIPPLE_RING_ALPHA_MULTIPLIER, gd)),
-                (byte)Math.Max(0, Math.Min(RIPPLE_RING_ALPHA_MULTIPLIER, bd)));
+                (byte)Math.Max(0, Math.Min(byte.MaxValue, rd)),
+                (byte)Math.Max(0, Math.Min(byte.MaxValue, gd)),
+                (byte)Math.Max(0, Math.Min(byte.MaxValue, bd)));
         }
     }
 }
