@@ -99,9 +99,9 @@ namespace IconDockWpf
                     continue;
                 // Text after the first ';' on a line is dropped as an inline comment, so a value
                 // cannot contain ';'. '#' only counts as a comment at the start of a line.
-                var comment = line.IndexOf(';');
-                if (comment >= 0)
-                    line = line.Substring(0, comment).Trim();
+                var commentIndex = line.IndexOf(';');
+                if (commentIndex >= 0)
+                    line = line.Substring(0, commentIndex).Trim();
                 if (line.Length == 0)
                     continue;
 
