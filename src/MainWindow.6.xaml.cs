@@ -174,8 +174,8 @@ namespace IconDockWpf
                 foreach (var kv in secMenu)
                 {
                     // Display names come from keys such as "Target.Cell=...". The part after the
-                    // prefix becomes the target name, compared case-sensitively in
-                    // _threeDTargetDisplayNames as far as this code shows.
+                    // prefix becomes the target name, compared without regard to case in
+                    // _threeDTargetDisplayNames.
                     if (kv.Key.StartsWith("Target.", StringComparison.OrdinalIgnoreCase))
                     {
                         var targetName = kv.Key.Substring("Target.".Length).Trim();
