@@ -720,13 +720,13 @@ namespace IconDockWpf
         {
             // Negative amounts are treated as 0, giving the unchanged colour.
             amount = Math.Max(0, amount);
-            var th = ThreeDColor;
+            var threeDColor = ThreeDColor;
             // Each channel moves toward ThreeDColor by the given fraction. For example, R=100
             // toward 200 at amount 0.5 gives 150. Amounts above 1 overshoot past ThreeDColor and
             // are then clamped.
-            var rd = color.R + (th.R - color.R) * amount;
-            var gd = color.G + (th.G - color.G) * amount;
-            var bd = color.B + (th.B - color.B) * amount;
+            var rd = color.R + (threeDColor.R - color.R) * amount;
+            var gd = color.G + (threeDColor.G - color.G) * amount;
+            var bd = color.B + (threeDColor.B - color.B) * amount;
             // Alpha is kept from the input. Channels are clamped to
             // 0..255 before the byte cast, so the cast never wraps.
             return Color.FromArgb(color.A,
