@@ -88,7 +88,7 @@ namespace IconDockWpf
             var lines = File.ReadAllLines(path);
             var sections = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
             Dictionary<string, string> current = null;
-            string currentSectionName = null;
+            string currentSectionName;
             foreach (var rawLine in lines)
             {
                 var line = rawLine;
