@@ -315,8 +315,7 @@ namespace IconDockWpf
         scale.BeginAnimation(ScaleTransform.ScaleXProperty, bounceAnim, HandoffBehavior.SnapshotAndReplace);
 
         // ScaleX and ScaleY each get their own clone of the animation.
-        var bounceAnim2 = bounceAnim.Clone();
-        scale.BeginAnimation(ScaleTransform.ScaleYProperty, bounceAnim2, HandoffBehavior.SnapshotAndReplace);
+        scale.BeginAnimation(ScaleTransform.ScaleYProperty, bounceAnim.Clone(), HandoffBehavior.SnapshotAndReplace);
     }
     }
 }
