@@ -104,7 +104,7 @@ namespace IconDockWpf
             }
 
             // --- separator actions ---
-            var sep2 = new Separator { Tag = "SeparatorActions" };
+            var headingActionsSep = new Separator { Tag = "SeparatorActions" };
             // Captured when the menu is built, so the headers reflect the state at open time.
             bool exists = _separatorNameByRowStart.ContainsKey(baseName);
             var addOrModify = new MenuItem
@@ -198,7 +198,7 @@ namespace IconDockWpf
 
             // --- Move Section controls (appended to the same submenu) ---
             // Create a separator to visually separate the Move controls from the separator-action controls
-            var sep3 = new Separator { Tag = "SeparatorActions" };
+            var moveSep = new Separator { Tag = "SeparatorActions" };
 
             var moveTop = new MenuItem { Header = "Move Section to Top", Tag = "SeparatorActions" };
             moveTop.Click += (s, ev) =>
@@ -244,13 +244,13 @@ namespace IconDockWpf
             moveTop.IsEnabled = canMoveTop;
             moveBottom.IsEnabled = canMoveBottom;
 
-            menu.Items.Add(sep2);
+            menu.Items.Add(headingActionsSep);
             menu.Items.Add(addOrModify);
             menu.Items.Add(addOrConvert);
             menu.Items.Add(remove);
 
             // append the move controls after a fresh separator
-            menu.Items.Add(sep3);
+            menu.Items.Add(moveSep);
             menu.Items.Add(moveTop);
             menu.Items.Add(moveBottom);
 
