@@ -35,7 +35,7 @@ namespace IconDockWpf
 
         // ——— New settings fields (wave animation) ———
         // Height of the wave band in percent of the title bar.
-        private int waveOption = 40;
+        private int waveBandHeightPercent = 40;
         private Storyboard currentStoryboard;
         private bool waveInProgress = false;
 
@@ -523,9 +523,9 @@ namespace IconDockWpf
                 currentStoryboard.Stop();
                 CleanupWaveAnimation();
             }
-            // waveOption is the wave band height as a percentage of the title border height; 0
+            // waveBandHeightPercent is the wave band height as a percentage of the title border height; 0
             // disables the wave.
-            if (waveOption == 0)
+            if (waveBandHeightPercent == 0)
                 return;
             // The wave stays still while it is frozen under a menu or menu items are clicked.
             if (frozenWavePointValid || DateTime.UtcNow < titlebarInteractionFreezeUntilUtc)
@@ -572,8 +572,8 @@ namespace IconDockWpf
                 // Get the dimensions of the Grid within the Border
                 double gridActualWidth = titleBarGrid.ActualWidth;
                 double titleBorderActualHeight = borderTitle.ActualHeight;
-                // For example, a 30 px border with waveOption 40 gives a 12 px band.
-                double titleHeight = titleBorderActualHeight * waveOption / 100;
+                // For example, a 30 px border with waveBandHeightPercent 40 gives a 12 px band.
+                double titleHeight = titleBorderActualHeight * waveBandHeightPercent / 100;
 
                 double opacity = GetDouble("titlebarWaveOpacity");
                 if (opacity < 0.0) opacity = 0.0;
@@ -687,7 +687,7 @@ namespace IconDockWpf
         }
 
         // Same gate as TitlebarWaveAnimation: a band height, a speed and a visible opacity.
-        private bool titlebarWaveEnabled => waveOption != 0 && GetDouble("titlebarWaveSpeed") != 0 && GetDouble("titlebarWaveOpacity") > 0;
+        private bool titlebarWaveEnabled => waveBandHeightPercent != 0 && GetDouble("titlebarWaveSpeed") != 0 && GetDouble("titlebarWaveOpacity") > 0;
 
         // One colour period of the frozen gradient: the title bar's width.
         private double wavePixelPeriod => borderTitle?.ActualWidth ?? 0;
