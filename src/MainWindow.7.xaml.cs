@@ -540,7 +540,7 @@ namespace IconDockWpf
                 if (Math.Abs(waveSpeed) <= 0.0)
                     return;
 
-                bool waveIsUp = waveSpeed > 0;
+                bool waveIsVertical = waveSpeed > 0;
                 double duration = Math.Abs(waveSpeed);
                 if (duration <= 0)
                     duration = 1.0;
@@ -573,7 +573,7 @@ namespace IconDockWpf
                 double gridActualWidth = titleBarGrid.ActualWidth;
                 double titleBorderActualHeight = borderTitle.ActualHeight;
                 // For example, a 30 px border with waveBandHeightPercent 40 gives a 12 px band.
-                double titleHeight = titleBorderActualHeight * waveBandHeightPercent / 100;
+                double waveBandHeight = titleBorderActualHeight * waveBandHeightPercent / 100;
 
                 double opacity = GetDouble("titlebarWaveOpacity");
                 if (opacity < 0.0) opacity = 0.0;
@@ -594,7 +594,7 @@ namespace IconDockWpf
                 // For the vertical sweep the gradient runs top to bottom; for the horizontal one,
                 // left to right. The peak color sits at 0.9, so the band's leading edge is
                 // brightest.
-                if (waveIsUp)
+                if (waveIsVertical)
                 {
                     gradientBrush.StartPoint = new System.Windows.Point(0, 0); // Top
                     gradientBrush.EndPoint = new System.Windows.Point(0, 1);   // Bottom
@@ -618,11 +618,11 @@ namespace IconDockWpf
                 Thickness titleBorderThickness = borderTitle.BorderThickness;
 
                 DoubleAnimation waveAnimation;
-                if (waveIsUp)
+                if (waveIsVertical)
                 {
                     // Vertical wave inside the border
                     waveRect.Width = gridActualWidth + 2;
-                    waveRect.Height = titleHeight + 2;
+                    waveRect.Height = waveBandHeight + 2;
 
                     double borderInsideTop = titleBorderThickness.Top;
                     double borderInsideBottom = titleBorderActualHeight - titleBorderThickness.Bottom;
@@ -647,12 +647,12 @@ namespace IconDockWpf
                 {
                     // Horizontal wave inside the border
                     waveRect.Width = gridActualWidth + 2;
-                    waveRect.Height = titleHeight;
+                    waveRect.Height = waveBandHeight;
 
                     // The corner radius is taken as twice the titlebarBorderThickness setting. top
                     // centres the band in the remaining height plus 1 px.
                     double titleCornerRadius = GetDouble("titlebarBorderThickness") * 2;
-                    double top = (titleBorderActualHeight - titleCornerRadius - titleHeight) / 2 + 1;
+                    double top = (titleBorderActualHeight - titleCornerRadius - waveBandHeight) / 2 + 1;
 
                     Canvas.SetLeft(waveRect, -gridActualWidth - 1);
                     Canvas.SetTop(waveRect, top);
