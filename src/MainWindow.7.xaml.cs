@@ -33,7 +33,7 @@ namespace IconDockWpf
     {
         int iconDockEditProcessId = 0;  // ID of Icon-DockEdit
 
-        // ——— New settings fields (wave animation) ———
+        // ——— Settings fields (wave animation) ———
         // Height of the wave band in percent of the title bar.
         private int waveBandHeightPercent = 40;
         private Storyboard currentStoryboard;
@@ -205,7 +205,7 @@ namespace IconDockWpf
                 }
             }
 
-            // 4) Validate that the chosen editor exists
+            // Validate that the chosen editor exists
             if (!File.Exists(editorPath))
             {
                 string editorName = Path.GetFileName(editorPath);
