@@ -323,7 +323,7 @@ namespace IconDockWpf
                 "threeDColor",
                 "fruitMode"
             };
-            var lhsByKey = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            var lineByKey = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
             foreach (string k in keys)
             {
@@ -331,7 +331,7 @@ namespace IconDockWpf
                 // out of both files instead of being written empty.
                 string line = BuildKeyValueLine(k);
                 if (!string.IsNullOrEmpty(line))
-                    lhsByKey[k] = line;
+                    lineByKey[k] = line;
             }
 
             // Determine override membership against the REAL override file on disk if present.
@@ -362,14 +362,14 @@ namespace IconDockWpf
             var overrideOut = new List<string>();
             foreach (string k in keys)
             {
-                if (!lhsByKey.ContainsKey(k)) continue;
+                if (!lineByKey.ContainsKey(k)) continue;
 
                 // Keys written to the override are left out of the base file. The base INI is
                 // rewritten in full, so such a key disappears from the base.
                 if (overridePresent && overrideKeys.Contains(k))
-                    overrideOut.Add(lhsByKey[k]);
+                    overrideOut.Add(lineByKey[k]);
                 else
-                    baseOut.Add(lhsByKey[k]);
+                    baseOut.Add(lineByKey[k]);
             }
 
             // Save primary INI
