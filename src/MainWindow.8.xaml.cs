@@ -245,30 +245,18 @@ namespace IconDockWpf
             // Write 3D effects as named tokens (not numeric indexes).
             if (k == "threeDEffects")
             {
-                int sep = Separator3DEffectOption;
-                int txt = TextBackground3DEffectOption;
-                int t = TitleBarBackground3DEffectOption;
-                int w = WindowBackground3DEffectOption;
-
-                int tb = TitleBarBorder3DEffectOption;
-                int wb = WindowBorder3DEffectOption;
-
-                int cb = CellBackground3DEffectOption;
-                int co = CellOverlay3DEffectOption;
-                int cbd = CellBorder3DEffectOption;
-
                 // The value is rebuilt from the nine current effect option properties, not from
                 // the stored string, so the order and token names are fixed on every save.
                 string csv =
-                    "Separator:" + sep.ToString(CultureInfo.InvariantCulture) + "," +
-                    "TextBackground:" + txt.ToString(CultureInfo.InvariantCulture) + "," +
-                    "TitleBarBackground:" + t.ToString(CultureInfo.InvariantCulture) + "," +
-                    "WindowBackground:" + w.ToString(CultureInfo.InvariantCulture) + "," +
-                    "TitleBarBorder:" + tb.ToString(CultureInfo.InvariantCulture) + "," +
-                    "WindowBorder:" + wb.ToString(CultureInfo.InvariantCulture) + "," +
-                    "CellBackground:" + cb.ToString(CultureInfo.InvariantCulture) + "," +
-                    "CellOverlay:" + co.ToString(CultureInfo.InvariantCulture) + "," +
-                    "CellBorder:" + cbd.ToString(CultureInfo.InvariantCulture);
+                    "Separator:" + Separator3DEffectOption.ToString(CultureInfo.InvariantCulture) + "," +
+                    "TextBackground:" + TextBackground3DEffectOption.ToString(CultureInfo.InvariantCulture) + "," +
+                    "TitleBarBackground:" + TitleBarBackground3DEffectOption.ToString(CultureInfo.InvariantCulture) + "," +
+                    "WindowBackground:" + WindowBackground3DEffectOption.ToString(CultureInfo.InvariantCulture) + "," +
+                    "TitleBarBorder:" + TitleBarBorder3DEffectOption.ToString(CultureInfo.InvariantCulture) + "," +
+                    "WindowBorder:" + WindowBorder3DEffectOption.ToString(CultureInfo.InvariantCulture) + "," +
+                    "CellBackground:" + CellBackground3DEffectOption.ToString(CultureInfo.InvariantCulture) + "," +
+                    "CellOverlay:" + CellOverlay3DEffectOption.ToString(CultureInfo.InvariantCulture) + "," +
+                    "CellBorder:" + CellBorder3DEffectOption.ToString(CultureInfo.InvariantCulture);
 
                 return $"{k}={csv}";
             }
