@@ -928,9 +928,9 @@ namespace IconDockWpf
             bool effectiveToOpaque = toOpaque || IsMouseInsideWindow() || _winSpaceActive;
 
             // A missing or unparsable windowOpacity reads as 0 through GetDouble.
-            double t = effectiveToOpaque ? 1.0 : GetDouble("windowOpacity");
-            this.Opacity = t;
-            if (borderTitle != null) borderTitle.Opacity = t;
+            double opacity = effectiveToOpaque ? 1.0 : GetDouble("windowOpacity");
+            this.Opacity = opacity;
+            if (borderTitle != null) borderTitle.Opacity = opacity;
         }
 
         // Number of open modal dialogs (BeginModalDialogHold / EndModalDialogHold).
