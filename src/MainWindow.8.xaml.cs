@@ -1086,7 +1086,7 @@ namespace IconDockWpf
             // Convert screen-pixel delta into WPF DIPs using the window's DPI scale.
             DpiScale dpi = VisualTreeHelper.GetDpi(this);
             double deltaPx = pt.X - _shiftStartMouseXScreenPx;
-            double deltaDip = deltaPx / Math.Max(BlackRectOpacity, dpi.DpiScaleX);
+            double deltaDip = deltaPx / Math.Max(1.0, dpi.DpiScaleX);
 
             // Symmetric scaling around the center:
             // delta > 0 => widen window
