@@ -194,7 +194,7 @@ namespace IconDockWpf
             // - Normalizes certain values (fonts, radii, 4-way margins, 3D token) to make INI output stable.
             // - Otherwise: "key=value" with simple ToString() formatting.
 
-            if (!currentConfig.TryGetValue(k, out object val))
+            if (!currentConfig.TryGetValue(k, out _))
                 return null;
 
             // Font fields may be stored in multiple "shapes" - normalize to Family [Style].
