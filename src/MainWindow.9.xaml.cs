@@ -883,7 +883,7 @@ new Regex(@"^(?<family>[^\[]+)\s*\[(?<style>[^\]]+)\]\s*$",
                 string family = FamilyOf(GetString(familyKey), fallback);
                 if (!string.IsNullOrWhiteSpace(family)) tb.FontFamily = new FontFamily(family);
 
-                string style = fb(GetString(styleKey));
+                string style = StyleOf(GetString(styleKey));
                 FontWeight weight = FontWeights.Normal;
                 FontStyle fontStyle = FontStyles.Normal;
                 FontStretch stretch = FontStretches.Normal;
@@ -919,21 +919,21 @@ new Regex(@"^(?<family>[^\[]+)\s*\[(?<style>[^\]]+)\]\s*$",
             }
         }
 
-        private bool fg(System.Windows.Media.FontFamily f) => f.Source.Equals(this.EffectiveFontFamily, StringComparison.InvariantCultureIgnoreCase);
+        private bool IsEffectiveFontFamily(System.Windows.Media.FontFamily f) => f.Source.Equals(this.EffectiveFontFamily, StringComparison.InvariantCultureIgnoreCase);
 
         /// <summary>
         /// Returns the style inside the brackets of "Family [Style]", e.g. "Segoe UI [Bold Italic]"
         /// gives "Bold Italic". A null input, a name without brackets or a blank style gives
         /// defaultStyle, e.g. "Segoe UI" gives "Regular".
         /// </summary>
-        internal static string fb(string combined, string defaultStyle = "Regular")
+        internal static string StyleOf(string combined, string defaultStyle = "Regular")
         {
             string style = defaultStyle;
             var m = FontStyleBracketRegex.Match((combined ?? "").Trim());
             if (m.Success)
             {
-                var s2 = (m.Groups["style"].Value ?? "").Trim();
-                if (!string.IsNullOrWhiteSpace(s2)) style = s2;
+                var bracket = (m.Groups["style"].Value ?? "").Trim();
+                if (!string.IsNullOrWhiteSpace(bracket)) style = bracket;
             }
             return style;
         }
