@@ -540,22 +540,22 @@ new Regex(@"^(?<family>[^\[]+)\s*\[(?<style>[^\]]+)\]\s*$",
         /// </summary>
         private sealed class DialogGuard : IDisposable
         {
-            private readonly MainWindow _w;
+            private readonly MainWindow _owner;
             private bool _disposed = false;
 
-            public DialogGuard(MainWindow w)
+            public DialogGuard(MainWindow owner)
             {
-                _w = w;
+                _owner = owner;
                 // Roll-up stays suppressed from here until the matching Dispose.
-                _w._dialogGuardCount++;
-                _w.suppressRollUp = true;
-                _w.contextMenuOpened = true;
+                _owner._dialogGuardCount++;
+                _owner.suppressRollUp = true;
+                _owner.contextMenuOpened = true;
 
                 // Always bring to front and expand when opening a dialog
-                _w.BringWindowToFront();
+                _owner.BringWindowToFront();
                 // Expands without animation, so the window is already fully open when the dialog
                 // appears.
-                _w.ExpandWindowNow(false, true);
+                _owner.ExpandWindowNow(false, true);
             }
 
             public void Dispose()
@@ -566,11 +566,11 @@ new Regex(@"^(?<family>[^\[]+)\s*\[(?<style>[^\]]+)\]\s*$",
                 _disposed = true;
 
                 // The count never goes below zero.
-                if (_w._dialogGuardCount > 0) _w._dialogGuardCount--;
-                if (_w._dialogGuardCount == 0)
+                if (_owner._dialogGuardCount > 0) _owner._dialogGuardCount--;
+                if (_owner._dialogGuardCount == 0)
                 {
-                    _w.suppressRollUp = false;
-                    _w.contextMenuOpened = false;
+                    _owner.suppressRollUp = false;
+                    _owner.contextMenuOpened = false;
                     // Auto-roll will resume on next mouse events
                 }
             }
