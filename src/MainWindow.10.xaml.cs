@@ -72,12 +72,12 @@ namespace IconDockWpf
         /// always end the menu: with Shift held, Save/Refresh, Apply Defaults and Exit are also
         /// offered, otherwise only About.
         /// </summary>
-        private void OnContextMenuOpened(object ss, RoutedEventArgs ee) { contextMenuOpened = true; suppressRollUp = true; BringWindowToFront(); ExpandWindowNow(false, true); lockIconDockOpenItem.IsChecked = windowLocked; UpdateSlideIconsHeader(); RefreshEffectCheckStates(); SyncMagnifySizeChecks(); SyncIconSizeChecks(); SyncIconSaturationChecks(); SyncRowJustificationChecks(); SyncWaveMenuChecks(); presetsMenu.Items.Clear(); string envParentDir = System.IO.Path.Combine( System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "Presets"); if (!System.IO.Directory.Exists(envParentDir)) presetsMenu.Visibility = System.Windows.Visibility.Collapsed; else if (!FolderContainsIni(envParentDir)) presetsMenu.Visibility = System.Windows.Visibility.Collapsed; else { presetsMenu.Visibility = System.Windows.Visibility.Visible; PopulatePresetsMenu(presetsMenu, envParentDir); } RemoveTailMenuItems(); bool shiftDown = (Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift)); contextMenu.Items.Add(sepTailTop); if (shiftDown) { contextMenu.Items.Add(miSaveRefresh); contextMenu.Items.Add(miApplyDefaults); contextMenu.Items.Add(sepBetweenSaveAndAbout); contextMenu.Items.Add(miAbout); contextMenu.Items.Add(miExit); } else { contextMenu.Items.Add(miAbout); } }
+        private void OnContextMenuOpened(object sender, RoutedEventArgs e) { contextMenuOpened = true; suppressRollUp = true; BringWindowToFront(); ExpandWindowNow(false, true); lockIconDockOpenItem.IsChecked = windowLocked; UpdateSlideIconsHeader(); RefreshEffectCheckStates(); SyncMagnifySizeChecks(); SyncIconSizeChecks(); SyncIconSaturationChecks(); SyncRowJustificationChecks(); SyncWaveMenuChecks(); presetsMenu.Items.Clear(); string presetsDir = System.IO.Path.Combine( System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "Presets"); if (!System.IO.Directory.Exists(presetsDir)) presetsMenu.Visibility = System.Windows.Visibility.Collapsed; else if (!FolderContainsIni(presetsDir)) presetsMenu.Visibility = System.Windows.Visibility.Collapsed; else { presetsMenu.Visibility = System.Windows.Visibility.Visible; PopulatePresetsMenu(presetsMenu, presetsDir); } RemoveTailMenuItems(); bool shiftDown = (Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift)); contextMenu.Items.Add(sepTailTop); if (shiftDown) { contextMenu.Items.Add(miSaveRefresh); contextMenu.Items.Add(miApplyDefaults); contextMenu.Items.Add(sepBetweenSaveAndAbout); contextMenu.Items.Add(miAbout); contextMenu.Items.Add(miExit); } else { contextMenu.Items.Add(miAbout); } }
         /// <summary>
         /// suppressRollUp stays set while a modal dialog hold is active (_modalDialogDepth &gt; 0),
         /// so closing the menu to open a dialog does not let the window roll up behind that dialog.
         /// </summary>
-        private void OnContextMenuClosed(object ss, RoutedEventArgs ee) { contextMenuOpened = false; if (_modalDialogDepth == 0) suppressRollUp = false; }
+        private void OnContextMenuClosed(object sender, RoutedEventArgs e) { contextMenuOpened = false; if (_modalDialogDepth == 0) suppressRollUp = false; }
 
         /// <summary>
         /// Diagnostic: logs each top-level item of the menu with its open state, its number of
@@ -249,7 +249,7 @@ namespace IconDockWpf
                 /// </summary>
                 private void BuildDurationItems(MenuItem parent, List<MenuItem> bucket, bool isRollout) { bucket.Clear(); for (int i = 0; i <= 10; i++) { double seconds = i * 0.1; string h = seconds.ToString("0.00", CultureInfo.InvariantCulture) + " s"; MenuItem mi = new MenuItem { Header = h, IsCheckable = true, StaysOpenOnClick = true, Tag = seconds }; mi.Click += delegate { foreach (MenuItem x in bucket) x.IsChecked = false; mi.IsChecked = true; currentConfig[isRollout ? "rollAnimationDurationRollout" : "rollAnimationDurationRollin"] = seconds; SaveConfig(iniPath, false, false); }; bucket.Add(mi); parent.Items.Add(mi); } for (double sec = TITLE_POP_SCALE; sec <= 2.000000001; sec += ANIMATION_BACKEASE_AMPLITUDE) { double s = sec; string h = s.ToString("0.00", CultureInfo.InvariantCulture) + " s"; MenuItem mi = new MenuItem { Header = h, IsCheckable = true, StaysOpenOnClick = true, Tag = s }; mi.Click += delegate { foreach (MenuItem x in bucket) x.IsChecked = false; mi.IsChecked = true; currentConfig[isRollout ? "rollAnimationDurationRollout" : "rollAnimationDurationRollin"] = s; SaveConfig(iniPath, false, false); }; bucket.Add(mi); parent.Items.Add(mi); } }
 
-                private void CloseContextMenu(object a, RoutedEventArgs __) => contextMenu.IsOpen = false;
+                private void CloseContextMenu(object sender, RoutedEventArgs e) => contextMenu.IsOpen = false;
 
         // ---------- FRUIT MODE ----------
         private void OnFruitModeClick(object sender, RoutedEventArgs args) => ToggleFruitMode();
@@ -274,7 +274,7 @@ namespace IconDockWpf
             }
         }
 
-                private void OnIconSizeMenuOpened(object a, RoutedEventArgs __) => UpdateIconSizeHeader();
+                private void OnIconSizeMenuOpened(object sender, RoutedEventArgs e) => UpdateIconSizeHeader();
 
         private void OnAutoSquareClick(object sender, RoutedEventArgs args)
         {
@@ -433,7 +433,7 @@ namespace IconDockWpf
         // ---------- EFFECTS MENU ----------
         private void OnEffectClick(object s, RoutedEventArgs e) => SaveCellAnimationModes();
 
-                private void CloseContextMenuFromItem(object a, RoutedEventArgs __) => contextMenu.IsOpen = false;
+                private void CloseContextMenuFromItem(object sender, RoutedEventArgs e) => contextMenu.IsOpen = false;
 
         // ---------- OPEN DESKTOP SHORTCUTS ----------
         private void OnOpenShortcutsFolderClick(object sender, RoutedEventArgs args) { LogMessage("Open IconDock folder => " + shortcutsFolder); try { System.Diagnostics.Process.Start("explorer.exe", new[] { shortcutsFolder }); } catch (Exception ex) { LogMessage("Error launching explorer: " + ex.Message); } }
