@@ -230,15 +230,15 @@ namespace IconDockWpf
 
                 private void OnSlideIconsClick(object sender, RoutedEventArgs args) { bool newState = (GetInt("slideIconsWithWindow") == 0); currentConfig["slideIconsWithWindow"] = newState ? 1 : 0; slideIconsMenuItem.IsChecked = newState; SaveConfig(iniPath, false, false); }
 
-                private void UpdateSlideIconsHeader() { string t; bool a, f; GetAnimationConfig(out t, out a, out f); slideIconsMenuItem.Header = a ? "Slide Icons with Dual-Axis Scale" : "Slide Icons with Window Rollout"; }
+                private void UpdateSlideIconsHeader() { string baseStyle; bool useAccordion, useFade; GetAnimationConfig(out baseStyle, out useAccordion, out useFade); slideIconsMenuItem.Header = useAccordion ? "Slide Icons with Dual-Axis Scale" : "Slide Icons with Window Rollout"; }
 
                 /// <summary>
                 /// When no base item is checked, this falls back to baseStyleSel and then to
                 /// "BackEase", so the composed easing string always has a base.
                 /// </summary>
-                private void OnAccordionClick(object sender, RoutedEventArgs args) { string base_ = baseItems.FirstOrDefault(b => b.IsChecked)?.Tag as string ?? baseStyleSel ?? "BackEase"; bool acc = additiveAccordion.IsChecked; bool fad = additiveFade.IsChecked; currentConfig["rollAnimationEasing"] = ComposeRollAnimationEasingValue(base_, acc, fad); SaveConfig(iniPath, false, false); UpdateSlideIconsHeader(); }
+                private void OnAccordionClick(object sender, RoutedEventArgs args) { string baseStyle = baseItems.FirstOrDefault(b => b.IsChecked)?.Tag as string ?? baseStyleSel ?? "BackEase"; bool useAccordion = additiveAccordion.IsChecked; bool useFade = additiveFade.IsChecked; currentConfig["rollAnimationEasing"] = ComposeRollAnimationEasingValue(baseStyle, useAccordion, useFade); SaveConfig(iniPath, false, false); UpdateSlideIconsHeader(); }
 
-                private void OnFadeClick(object sender, RoutedEventArgs args) { string base_ = baseItems.FirstOrDefault(b => b.IsChecked)?.Tag as string ?? baseStyleSel ?? "BackEase"; bool acc = additiveAccordion.IsChecked; bool fad = additiveFade.IsChecked; currentConfig["rollAnimationEasing"] = ComposeRollAnimationEasingValue(base_, acc, fad); SaveConfig(iniPath, false, false); }
+                private void OnFadeClick(object sender, RoutedEventArgs args) { string baseStyle = baseItems.FirstOrDefault(b => b.IsChecked)?.Tag as string ?? baseStyleSel ?? "BackEase"; bool useAccordion = additiveAccordion.IsChecked; bool useFade = additiveFade.IsChecked; currentConfig["rollAnimationEasing"] = ComposeRollAnimationEasingValue(baseStyle, useAccordion, useFade); SaveConfig(iniPath, false, false); }
 
                 /// <summary>
                 /// Two runs of items: 0.00 to 1.00 s in steps of 0.1, then from TITLE_POP_SCALE up
