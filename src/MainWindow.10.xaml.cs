@@ -475,17 +475,17 @@ namespace IconDockWpf
                         // Only the family is replaced. Each of the three fonts keeps its own
                         // bracketed style, and a missing or blank style becomes Regular. Sizes are
                         // left unchanged.
-                        var existMatch = FontStyleBracketRegex.Match((currentConfig.TryGetValue("titlebarFont", out var _tt) ? _tt?.ToString() : null) ?? "");
+                        var existMatch = FontStyleBracketRegex.Match((currentConfig.TryGetValue("titlebarFont", out var titleValue) ? titleValue?.ToString() : null) ?? "");
                         string curStyle = existMatch.Success ? (existMatch.Groups["style"].Value ?? "").Trim() : "Regular";
                         if (string.IsNullOrWhiteSpace(curStyle)) curStyle = "Regular";
                         currentConfig["titlebarFont"]   = newFamily + " [" + curStyle + "]";
 
-                        var existIcon   = FontStyleBracketRegex.Match((currentConfig.TryGetValue("separatorFont",  out var _ss) ? _ss?.ToString() : null) ?? "");
-                        string curIconSty = existIcon.Success ? (existIcon.Groups["style"].Value ?? "").Trim() : "Regular";
-                        if (string.IsNullOrWhiteSpace(curIconSty)) curIconSty = "Regular";
-                        currentConfig["separatorFont"]  = newFamily + " [" + curIconSty + "]";
+                        var existSeparator = FontStyleBracketRegex.Match((currentConfig.TryGetValue("separatorFont",  out var separatorValue) ? separatorValue?.ToString() : null) ?? "");
+                        string curSeparatorSty = existSeparator.Success ? (existSeparator.Groups["style"].Value ?? "").Trim() : "Regular";
+                        if (string.IsNullOrWhiteSpace(curSeparatorSty)) curSeparatorSty = "Regular";
+                        currentConfig["separatorFont"]  = newFamily + " [" + curSeparatorSty + "]";
 
-                        var existText   = FontStyleBracketRegex.Match((currentConfig.TryGetValue("iconTextFont",   out var _uu) ? _uu?.ToString() : null) ?? "");
+                        var existText   = FontStyleBracketRegex.Match((currentConfig.TryGetValue("iconTextFont",   out var iconTextValue) ? iconTextValue?.ToString() : null) ?? "");
                         string curTextSty = existText.Success ? (existText.Groups["style"].Value ?? "").Trim() : "Regular";
                         if (string.IsNullOrWhiteSpace(curTextSty)) curTextSty = "Regular";
                         currentConfig["iconTextFont"]   = newFamily + " [" + curTextSty + "]";
