@@ -311,22 +311,22 @@ namespace IconDockWpf
         /// </summary>
         private int GetSquareCellIconPercent(int cols0)
         {
-            double bt0 = Math.Abs(GetDouble("borderThickness"));
+            double borderThickness = Math.Abs(GetDouble("borderThickness"));
             // The usable width is the window width minus the border on both sides.
-            double uw0 = this.Width - 2 * bt0;
-            double Lop_ = GetDouble("iconSizeIncreasePercentage");
-            double hs_ = Math.Max(0.0, Lop_);
-            // This reduces to hs_/2. For example, a magnification of 0.5 reserves an extra
+            double usableWidth = this.Width - 2 * borderThickness;
+            double iconSizeIncrease = GetDouble("iconSizeIncreasePercentage");
+            double hoverIncrease = Math.Max(0.0, iconSizeIncrease);
+            // This reduces to hoverIncrease/2. For example, a magnification of 0.5 reserves an extra
             // 0.25 of a cell at each edge.
-            double halfExtra_ = (1.0 + hs_ - 1.0) / 2.0; // e.g., 0.33..0.5+
+            double halfExtra_ = (1.0 + hoverIncrease - 1.0) / 2.0; // e.g., 0.33..0.5+
             double cellMargin_ = CellMarginLeft + CellMarginRight;
             // Worked example: width 500 with border 2 gives 496. With 4 columns and 4 px
             // of margin per cell that leaves 480. With magnification 0.33 it is divided by
             // 4.33, so each cell is about 110.9 px wide.
-            double cellWidth_ = uw0 - cols0 * cellMargin_;
+            double cellWidth_ = usableWidth - cols0 * cellMargin_;
             // If the margins use up all the width, the whole usable width is used instead,
             // so the result is never zero or negative.
-            if (cellWidth_ < 1) cellWidth_ = uw0;
+            if (cellWidth_ < 1) cellWidth_ = usableWidth;
             cellWidth_ = cellWidth_ / (cols0 + 2 * halfExtra_);
 
             // Text layout inputs for the spacer reservation
