@@ -485,7 +485,7 @@ namespace IconDockWpf
             for (int y = 0; y < h; y++)
             {
                 // Example: with h = 10, row 0 gets factor 1.0 and row 9 gets 0.1.
-                double baseFactor = ((double)(h - y)) / (double)h;
+                double baseFactor = ((double)(h - y)) / h;
                 for (int x = 0; x < w; x++)
                 {
                     double edgeFactor = 1.0;
