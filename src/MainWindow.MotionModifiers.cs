@@ -833,9 +833,9 @@ namespace IconDockWpf
         /// </summary>
         private bool IsAnyPartOfWindowOnScreen()
         {
-            var src = System.Windows.Media.VisualTreeHelper.GetDpi(this);
-            double dpiX = (src.DpiScaleX == 0) ? 1.0 : src.DpiScaleX;
-            double dpiY = (src.DpiScaleY == 0) ? 1.0 : src.DpiScaleY;
+            var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(this);
+            double dpiX = (dpi.DpiScaleX == 0) ? 1.0 : dpi.DpiScaleX;
+            double dpiY = (dpi.DpiScaleY == 0) ? 1.0 : dpi.DpiScaleY;
             var window = new Rect(Left, Top, Width, Height);
             foreach (var mon in System.Windows.Forms.Screen.AllScreens)
             {
@@ -857,9 +857,9 @@ namespace IconDockWpf
             var list = new System.Collections.Generic.List<MonitorRec>();
             try
             {
-                var src = System.Windows.Media.VisualTreeHelper.GetDpi(this);
+                var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(this);
                 // A zero scale is treated as 1 so the division below cannot produce Infinity.
-                double dpiX = (src.DpiScaleX == 0) ? 1.0 : src.DpiScaleX;
+                double dpiX = (dpi.DpiScaleX == 0) ? 1.0 : dpi.DpiScaleX;
 
                 foreach (var mon in System.Windows.Forms.Screen.AllScreens)
                 {
