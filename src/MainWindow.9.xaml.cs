@@ -207,11 +207,11 @@ new Regex(@"^(?<family>[^\[]+)\s*\[(?<style>[^\]]+)\]\s*$",
         private static readonly IEasingFunction TITLE_POP_EASE_IO = new SineEase { EasingMode = EasingMode.EaseInOut };
 
         // Z-order handles
-        private static readonly nint HWND_BOTTOM = new IntPtr(1);
         /// <summary>
         /// These are the standard Win32 SetWindowPos insert-after handles: 1 is bottom, -1 is
         /// topmost and -2 is not-topmost.
         /// </summary>
+        private static readonly nint HWND_BOTTOM = new IntPtr(1);
         private static readonly nint HWND_TOPMOST = new IntPtr(-1);
         private static readonly nint HWND_NOTOPMOST = new IntPtr(-2);
 
@@ -229,11 +229,11 @@ new Regex(@"^(?<family>[^\[]+)\s*\[(?<style>[^\]]+)\]\s*$",
 
         private delegate IntPtr LowLevelKeyboardProc(int nCode, IntPtr wParam, IntPtr lParam);
 
-        private static readonly LowLevelKeyboardProc _proc = HookCallback;
         /// <summary>
         /// Keeping _proc in a static field keeps the callback delegate reachable for the life of
         /// the class, which a native hook callback needs.
         /// </summary>
+        private static readonly LowLevelKeyboardProc _proc = HookCallback;
         private static nint _hookID = IntPtr.Zero;
 
         private static bool _isWinDown = false;
