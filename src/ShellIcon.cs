@@ -635,13 +635,13 @@ namespace IconDockWpf
 
                             // Lerp between grey and the original channel: s=0 gives grey, s=1 the
                             // original, s=3 triples the difference before clamping.
-                            int c = ClampToByte(luma + (s * (b8 - luma)));
-                            int d = ClampToByte(luma + (s * (g8 - luma)));
-                            int e = ClampToByte(luma + (s * (r8 - luma)));
+                            int outB = ClampToByte(luma + (s * (b8 - luma)));
+                            int outG = ClampToByte(luma + (s * (g8 - luma)));
+                            int outR = ClampToByte(luma + (s * (r8 - luma)));
 
-                            dst[i + 0] = (byte)c;
-                            dst[i + 1] = (byte)d;
-                            dst[i + 2] = (byte)e;
+                            dst[i + 0] = (byte)outB;
+                            dst[i + 1] = (byte)outG;
+                            dst[i + 2] = (byte)outR;
                             dst[i + 3] = a8;
                         }
                     }
