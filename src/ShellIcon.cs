@@ -525,7 +525,7 @@ namespace IconDockWpf
                 System.Runtime.InteropServices.Marshal.Copy(srcData.Scan0, src, 0, bytes);
 
                 // 2. Средний цвет (взвешенный по альфе) только для видимых пикселей (A>8)
-                double lumSum = 0.0;
+                double avgLuma = 0.0;
                 double rSum = 0.0, gSum = 0.0, bSum = 0.0, aSum = 0.0;
 
                 // Alpha-weighted average colour of pixels with alpha above 8; with none it falls
@@ -566,9 +566,9 @@ namespace IconDockWpf
                 }
 
                 // яркость среднего цвета (не меньше 1)
-                lumSum = 0.299 * rSum + 0.587 * gSum + 0.114 * bSum;
+                avgLuma = 0.299 * rSum + 0.587 * gSum + 0.114 * bSum;
                 // Floor of 1 prevents division by zero in lumaNorm for a black average colour.
-                if (lumSum < 1.0) lumSum = 1.0;
+                if (avgLuma < 1.0) avgLuma = 1.0;
 
                 // 3. Второй проход — пересчёт цвета пикселей
                 for (int y = 0; y < height; y++)
@@ -600,7 +600,7 @@ namespace IconDockWpf
                         if (isColorLike)
                         {
                             // яркость пикселя относительно яркости среднего цвета
-                            double lumaNorm = luma / lumSum;
+                            double lumaNorm = luma / avgLuma;
 
                             // окрашиваем средним цветом иконки
                             int outR = ClampToByte(rSum * lumaNorm);
