@@ -192,20 +192,20 @@ namespace IconDockWpf
             var iid = IID_IImageList;
 
             // 1) сначала JUMBO (256), 2) потом EXTRALARGE, 3) затем LARGE
-            var icIcon = GetIconFromImageList(iIcon, SHIL_JUMBO, ref iid);
+            var jumboIcon = GetIconFromImageList(iIcon, SHIL_JUMBO, ref iid);
             // A jumbo entry can exist but hold a small icon centred on a blank 256 frame;
             // IsIconMostlyEmpty rejects that so a smaller list is tried.
-            if (icIcon != null)
+            if (jumboIcon != null)
             {
                 // доп. проверка «пустой» картинки (некоторые браузеры выдают чистый фон)
-                if (!IsIconMostlyEmpty(icIcon))
+                if (!IsIconMostlyEmpty(jumboIcon))
                 {
                     if (shinfo.hIcon != IntPtr.Zero) DestroyIcon(shinfo.hIcon);
-                    return icIcon;
+                    return jumboIcon;
                 }
                 else
                 {
-                    icIcon.Dispose();
+                    jumboIcon.Dispose();
                 }
             }
 
