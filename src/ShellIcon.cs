@@ -276,16 +276,16 @@ namespace IconDockWpf
                     var hBitmap = processed.GetHbitmap();
                     try
                     {
-                        var src2 = Imaging.CreateBitmapSourceFromHBitmap(
+                        var processedSource = Imaging.CreateBitmapSourceFromHBitmap(
                             hBitmap,
                             IntPtr.Zero,
                             System.Windows.Int32Rect.Empty,
                             BitmapSizeOptions.FromEmptyOptions());
 
-                        if (src2 != null && src2.CanFreeze)
-                            src2.Freeze();
+                        if (processedSource != null && processedSource.CanFreeze)
+                            processedSource.Freeze();
 
-                        return src2;
+                        return processedSource;
                     }
                     finally
                     {
