@@ -54,7 +54,7 @@ namespace IconDockWpf
             // The hit pad has already been ensured above, so the visual tree may have been
             // restructured even when this check bails out. Without a ScaleTransform in the tag
             // there is no magnify target, and no effect is applied for this call.
-            if (!tag.TryGetValue("ScaleTransform", out var stObj) || !(stObj is ScaleTransform icon))
+            if (!tag.TryGetValue("ScaleTransform", out var stObj) || !(stObj is ScaleTransform hostScale))
                 return;
 
             // --- HoverState sync + Leave veto ---
@@ -96,7 +96,7 @@ namespace IconDockWpf
             var bits = CellAnimationConfig.Active;
 
             // Host is the actual element under pointer (Border/Grid). We own WPF transforms on this host.
-            var host = FindTransformOwner(element, icon) ?? element;
+            var host = FindTransformOwner(element, hostScale) ?? element;
 
             // Content target (child that SHOULD receive Effect + overlay liveliness).
             var contentTarget = GetContentTarget(element, tag) ?? host;
@@ -147,20 +147,20 @@ namespace IconDockWpf
                 // Passing null removes every animation clock on the property, including the
                 // forever-repeating wobble that was composed on top. The property then falls back
                 // to its non-animated value.
-                double shownScaleX = icon.ScaleX, shownScaleY = icon.ScaleY;
-                icon.BeginAnimation(ScaleTransform.ScaleXProperty, null);
-                icon.BeginAnimation(ScaleTransform.ScaleYProperty, null);
+                double shownScaleX = hostScale.ScaleX, shownScaleY = hostScale.ScaleY;
+                hostScale.BeginAnimation(ScaleTransform.ScaleXProperty, null);
+                hostScale.BeginAnimation(ScaleTransform.ScaleYProperty, null);
                 if (!originalMagnifyEnabled)
                 {
                     // This only snaps to 1.0 when magnify is off. With magnify on, the shown
                     // scale is kept, and the leave BeginScale below animates back to 1.0 from it.
-                    icon.ScaleX = 1.0;
-                    icon.ScaleY = 1.0;
+                    hostScale.ScaleX = 1.0;
+                    hostScale.ScaleY = 1.0;
                 }
                 else
                 {
-                    icon.ScaleX = shownScaleX;
-                    icon.ScaleY = shownScaleY;
+                    hostScale.ScaleX = shownScaleX;
+                    hostScale.ScaleY = shownScaleY;
                 }
             }
 
@@ -187,12 +187,12 @@ namespace IconDockWpf
                 // Pop bounce applies only on enter. Leave always uses the plain eased scale back.
                 if (entering && popBounceEnabled)
                 {
-                    BeginPopBounce(icon, target, handoff);
+                    BeginPopBounce(hostScale, target, handoff);
                 }
                 else
                 {
                     TimeSpan dur = TimeSpan.FromMilliseconds(entering ? CellAnimationConfig.OriginalMagnify.EnterMs : CellAnimationConfig.OriginalMagnify.LeaveMs);
-                    BeginScale(icon, target, dur, entering, handoff);
+                    BeginScale(hostScale, target, dur, entering, handoff);
                 }
             }
             else
@@ -202,7 +202,7 @@ namespace IconDockWpf
                 if (!entering)
                 {
                     TimeSpan dur = TimeSpan.FromMilliseconds(CellAnimationConfig.OriginalMagnify.LeaveMs);
-                    BeginScale(icon, 1.0, dur, false, handoff);
+                    BeginScale(hostScale, 1.0, dur, false, handoff);
                 }
             }
 
@@ -213,7 +213,7 @@ namespace IconDockWpf
                 // oscillates around the magnified value. Example: AmplitudePct 0.02 with increase
                 // 0.25 gives amp 0.025. With target 1.25, ScaleX then swings between 1.21875 and
                 // 1.28125.
-                BeginWobble(icon, target, increase);
+                BeginWobble(hostScale, target, increase);
             }
 
             // ---------------------------
