@@ -206,7 +206,7 @@ namespace IconDockWpf
         /// Attaches an individual context menu (right-click) to an element
         /// representing the item, separate from the black rectangle.
         /// </summary>
-        private void WireItemContextMenu2(FrameworkElement targetElement, string itemPath, bool isDirectory, bool isGridMode, double sizeIncreasePercentage)
+        private void WireItemContextMenu(FrameworkElement targetElement, string itemPath, bool isDirectory, bool isGridMode, double sizeIncreasePercentage)
         {
             if (targetElement == null) return;
 

@@ -761,7 +761,7 @@ System.Windows.Controls.Border gridBorder = cell as System.Windows.Controls.Bord
             };
 
             AddItemEventHandlers(root, isGridMode, sizeIncreasePercentage);
-            WireItemContextMenu2(root, itemPath, isDirectory, isGridMode, sizeIncreasePercentage);
+            WireItemContextMenu(root, itemPath, isDirectory, isGridMode, sizeIncreasePercentage);
             return root;
         }
         
