@@ -345,7 +345,7 @@ namespace IconDockWpf
                     Set("windowOpacity", decimalValue);
                     // The same opacity is also written to the WIN+SPACE key, so both keys hold the
                     // chosen value.
-                    Set(keyWinSpaceIs100PercentOpacityDurningFunction, decimalValue);
+                    Set(keyWinSpaceOpacity, decimalValue);
                     UpdateTitleBarOpacityMenu();
                 };
                 opacitySubMenu.Items.Add(opacityItem);

@@ -55,7 +55,7 @@ namespace IconDockWpf
         private const string OVERRIDE_INI_FILENAME = "IconDock-Override.ini";
 
         // INI key that the Title Bar Opacity menu also writes, for the opacity during WIN+SPACE.
-        private const string keyWinSpaceIs100PercentOpacityDurningFunction = "winSpaceOpacity";
+        private const string keyWinSpaceOpacity = "winSpaceOpacity";
 
         private ContextMenu? contextMenu;
 
