@@ -374,10 +374,10 @@ borderTitle.MouseLeftButtonDown += (s, e) =>
             contentTransformBox.Children.Add(_accordionScale);
             contentTransformBox.Children.Add(_contentTranslate);
             folderContentPanel.RenderTransform = contentTransformBox;
-            // When titlebarOnTop is true the title sits in the lower row, so an origin of 1.0
+            // When titlebarAtBottom is true the title sits in the lower row, so an origin of 1.0
             // anchors the accordion scale at the edge next to the title. Otherwise it anchors at
             // the top edge. Either way the content grows away from the title bar.
-            folderContentPanel.RenderTransformOrigin = new Point(0.5, titlebarOnTop ? 1.0 : 0.0);
+            folderContentPanel.RenderTransformOrigin = new Point(0.5, titlebarAtBottom ? 1.0 : 0.0);
 
             contentBorder.Child = folderContentPanel;
 
@@ -412,7 +412,7 @@ borderTitle.MouseLeftButtonDown += (s, e) =>
             mainCanvasGridSimple.Children.Add(borderOverlay);
 
             // Now set up the outerGridLayout
-            if (!titlebarOnTop)
+            if (!titlebarAtBottom)
             {
                 // (A) Normal arrangement
 

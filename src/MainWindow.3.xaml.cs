@@ -448,7 +448,7 @@ namespace IconDockWpf
             // Layout switch
             if (outerGridLayout != null)
             {
-                if (titlebarOnTop)
+                if (titlebarAtBottom)
                     SetTitleBottomLayoutForExpanded();
                 else
                     SetTitleTopLayoutForExpanded();
@@ -463,9 +463,9 @@ namespace IconDockWpf
             if (folderContentPanel != null)
             {
                 // The scale is anchored at the edge next to the title bar: the bottom when the
-                // title bar is on top, the top otherwise. This way the content unfolds away from
+                // title bar is at the bottom, the top otherwise. This way the content unfolds away from
                 // it.
-                folderContentPanel.RenderTransformOrigin = new System.Windows.Point(0.5, titlebarOnTop ? 1.0 : 0.0);
+                folderContentPanel.RenderTransformOrigin = new System.Windows.Point(0.5, titlebarAtBottom ? 1.0 : 0.0);
                 folderContentPanel.ClipToBounds = false;
             }
 
@@ -652,7 +652,7 @@ namespace IconDockWpf
             {
                 // Content is pinned to the edge nearest the title bar, so icons appear to slide
                 // out of it as the window grows.
-                folderContentPanel.VerticalAlignment = titlebarOnTop ? System.Windows.VerticalAlignment.Bottom : System.Windows.VerticalAlignment.Top;
+                folderContentPanel.VerticalAlignment = titlebarAtBottom ? System.Windows.VerticalAlignment.Bottom : System.Windows.VerticalAlignment.Top;
                 if (_contentTranslate != null)
                     _contentTranslate.Y = 0;
             }
@@ -672,7 +672,7 @@ namespace IconDockWpf
 
             if (outerGridLayout != null)
             {
-                if (titlebarOnTop)
+                if (titlebarAtBottom)
                     SetTitleBottomLayoutForExpanded();
                 else
                     SetTitleTopLayoutForExpanded();

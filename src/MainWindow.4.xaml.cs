@@ -68,7 +68,7 @@ namespace IconDockWpf
                 // The panel is pinned to the edge away from the titlebar so the icons travel with
                 // the moving window edge. Clipping is off so they can overflow while sliding, and
                 // any leftover vertical offset is cleared first.
-                folderContentPanel.VerticalAlignment = titlebarOnTop ? VerticalAlignment.Bottom : VerticalAlignment.Top;
+                folderContentPanel.VerticalAlignment = titlebarAtBottom ? VerticalAlignment.Bottom : VerticalAlignment.Top;
                 folderContentPanel.ClipToBounds = false;
                 if (_contentTranslate != null) _contentTranslate.Y = 0;
             }
@@ -88,7 +88,7 @@ namespace IconDockWpf
                     {
                         if (outerGridLayout != null)
                         {
-                            if (titlebarOnTop) SetTitleBottomLayoutForCollapsed();
+                            if (titlebarAtBottom) SetTitleBottomLayoutForCollapsed();
                             else SetTitleTopLayoutForCollapsed();
                         }
                         // With fade on, the opacity animations below own the final window and
@@ -264,7 +264,7 @@ namespace IconDockWpf
                     if (groupSeq != _currentAnimationSequence) return;
                     if (outerGridLayout != null)
                     {
-                        if (titlebarOnTop) SetTitleBottomLayoutForCollapsed();
+                        if (titlebarAtBottom) SetTitleBottomLayoutForCollapsed();
                         else SetTitleTopLayoutForCollapsed();
                     }
                     Height = finalHeight;
@@ -282,7 +282,7 @@ namespace IconDockWpf
                 // No animation — snap window directly to collapsed state
                 if (outerGridLayout != null)
                 {
-                    if (titlebarOnTop) SetTitleBottomLayoutForCollapsed();
+                    if (titlebarAtBottom) SetTitleBottomLayoutForCollapsed();
                     else SetTitleTopLayoutForCollapsed();
                 }
                 // This branch also covers animate being true when the speed is zero or negative or
@@ -350,7 +350,7 @@ namespace IconDockWpf
                     {
                         if (outerGridLayout != null)
                         {
-                            if (titlebarOnTop) SetTitleBottomLayoutForCollapsed();
+                            if (titlebarAtBottom) SetTitleBottomLayoutForCollapsed();
                             else SetTitleTopLayoutForCollapsed();
                         }
                         if (!useFade)
@@ -418,7 +418,7 @@ namespace IconDockWpf
                     if (groupSeq != _currentAnimationSequence) return;
                     if (outerGridLayout != null)
                     {
-                        if (titlebarOnTop) SetTitleBottomLayoutForCollapsed();
+                        if (titlebarAtBottom) SetTitleBottomLayoutForCollapsed();
                         else SetTitleTopLayoutForCollapsed();
                     }
                     Height = finalHeight;
@@ -436,7 +436,7 @@ namespace IconDockWpf
                 // No animation — snap window directly to collapsed state
                 if (outerGridLayout != null)
                 {
-                    if (titlebarOnTop) SetTitleBottomLayoutForCollapsed();
+                    if (titlebarAtBottom) SetTitleBottomLayoutForCollapsed();
                     else SetTitleTopLayoutForCollapsed();
                 }
                 Height = finalHeight;

@@ -1008,9 +1008,9 @@ namespace IconDockWpf
         private double CollapsedHeight { get { return Math.Abs((double)GetInt("titleHeight")); } }
 
         /// <summary>
-        /// True when the setting is 0, which is the inverse of what the name suggests.
+        /// True when the titlebarOnTop setting is 0, which puts the title bar in the bottom row.
         /// </summary>
-        private bool titlebarOnTop { get { return GetInt("titlebarOnTop") == 0; } }
+        private bool titlebarAtBottom { get { return GetInt("titlebarOnTop") == 0; } }
 
         private bool SlideIconsWithWindow { get { return GetInt("slideIconsWithWindow") != 0; } }
 
