@@ -55,9 +55,9 @@ namespace IconDockWpf
 
                         // Capture the exact point at THIS moment
                         GetWaveColorsFromUV(u, v, out Color l, out Color r);
-                        // Called with the same u,v as the colour sample, so the targets and the
-                        // frozen colours describe one instant of the wave.
-                        CaptureWaveTargetsFromUV(u, v);
+                        // Called with the same u,v as the colour sample, so the held wave and
+                        // the frozen colours describe one instant of it.
+                        HoldWaveAt(u, v);
 
                         frozenWaveLeft = l;
                         frozenWaveRight = r;
@@ -98,7 +98,7 @@ namespace IconDockWpf
 
                         // Capture the exact point at THIS moment
                         GetWaveColorsFromUV(u, v, out Color l, out Color r);
-                        CaptureWaveTargetsFromUV(u, v);
+                        HoldWaveAt(u, v);
 
                         frozenWaveLeft = l;
                         frozenWaveRight = r;

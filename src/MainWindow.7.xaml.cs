@@ -729,7 +729,7 @@ namespace IconDockWpf
         /// Holds the wave at the sampled instant: a running sweep is stopped, so the frozen
         /// gradient is all that shows while the menu is open.
         /// </summary>
-        private void CaptureWaveTargetsFromUV(double u, double v)
+        private void HoldWaveAt(double u, double v)
         {
             if (waveInProgress && currentStoryboard != null)
             {
