@@ -461,7 +461,7 @@ namespace IconDockWpf
 
         // Width of the horizontal fade at both sides of the masks, and their peak opacity.
         private const int SoftEdge = 8;
-        private const double BlackRectOpacity = 1.0;
+        private const double MaskPeakOpacity = 1.0;
 
         /// <summary>
         /// This builds a white mask whose alpha fades from full strength at the top row to near
@@ -500,7 +500,7 @@ namespace IconDockWpf
 
                     // The alpha value is floored and cast straight to a byte, so the product must
                     // stay within 0 to 255 or it wraps.
-                    double finalAlphaD = baseFactor * edgeFactor * BlackRectOpacity * RIPPLE_RING_ALPHA_MULTIPLIER;
+                    double finalAlphaD = baseFactor * edgeFactor * MaskPeakOpacity * RIPPLE_RING_ALPHA_MULTIPLIER;
                     byte alpha = (byte)Math.Floor(finalAlphaD);
 
                     int idx = y * stride + x * 4;
@@ -551,7 +551,7 @@ namespace IconDockWpf
                         edgeFactor = ((double)(w - x)) / SoftEdge;
                     }
 
-                    double finalAlphaD = edgeFactor * BlackRectOpacity * RIPPLE_RING_ALPHA_MULTIPLIER;
+                    double finalAlphaD = edgeFactor * MaskPeakOpacity * RIPPLE_RING_ALPHA_MULTIPLIER;
                     byte alpha = (byte)Math.Floor(finalAlphaD);
 
                     int idx = y * stride + x * 4;
