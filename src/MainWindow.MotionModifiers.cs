@@ -500,7 +500,7 @@ namespace IconDockWpf
 
                     // The alpha value is floored and cast straight to a byte, so the product must
                     // stay within 0 to 255 or it wraps.
-                    double finalAlphaD = baseFactor * edgeFactor * MaskPeakOpacity * RIPPLE_RING_ALPHA_MULTIPLIER;
+                    double finalAlphaD = baseFactor * edgeFactor * MaskPeakOpacity * byte.MaxValue;
                     byte alpha = (byte)Math.Floor(finalAlphaD);
 
                     int idx = y * stride + x * 4;
@@ -551,7 +551,7 @@ namespace IconDockWpf
                         edgeFactor = ((double)(w - x)) / SoftEdge;
                     }
 
-                    double finalAlphaD = edgeFactor * MaskPeakOpacity * RIPPLE_RING_ALPHA_MULTIPLIER;
+                    double finalAlphaD = edgeFactor * MaskPeakOpacity * byte.MaxValue;
                     byte alpha = (byte)Math.Floor(finalAlphaD);
 
                     int idx = y * stride + x * 4;

@@ -790,7 +790,7 @@ namespace IconDockWpf
                     if (opac > 1.0) opac = 1.0;
 
                     // Show as a neutral gray whose brightness reflects the opacity (quantized to 0-255)
-                    byte gray = (byte)Math.Round(opac * RIPPLE_RING_ALPHA_MULTIPLIER);
+                    byte gray = (byte)Math.Round(opac * byte.MaxValue);
                     Color c = Color.FromRgb(gray, gray, gray);
                     swatch.Background = new System.Windows.Media.SolidColorBrush(c);
 
