@@ -299,7 +299,7 @@ namespace IconDockWpf
 
                     var itemWidthTarget = listRowHeight * iconSizePercentage;
                     // Separator rows in list mode are as tall as the icon plus 10 px.
-                    int separatorHeight = (int)itemWidthTarget + 10;  // 10px padding
+                    int iconColumnWidth = (int)itemWidthTarget + 10;  // 10px padding
 
                     // Create the stack panel for the row
                     var listBoxPanel = new StackPanel
@@ -324,7 +324,7 @@ namespace IconDockWpf
                                 // If text is exactly "clear" (case-insensitive): no separator
                                 if (!string.Equals(sepText ?? "", "clear", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    FrameworkElement rowSeparator = CreateListSeparatorRowElement(itemName, sepText ?? "", effectiveLogicalWidth, separatorHeight);
+                                    FrameworkElement rowSeparator = CreateListSeparatorRowElement(itemName, sepText ?? "", effectiveLogicalWidth, iconColumnWidth);
                                     listBoxPanel.Children.Add(rowSeparator);
                                 }
                             }
