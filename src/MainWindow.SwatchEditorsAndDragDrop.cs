@@ -39,20 +39,20 @@ namespace IconDockWpf
 			}
 			try
 			{
-				string[] array = raw.Split(new char[2] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+				string[] parts = raw.Split(new char[2] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
 				// This is the fallback when ColorConverter rejects the string: "R,G,B" or "R G B
 				// A" in decimal, with alpha defaulting to 255. For example, "255,128,0" gives
 				// opaque orange. Any part outside 0–255 makes the parse fail, and null is
 				// returned.
-				if (array.Length == 3 || array.Length == 4)
+				if (parts.Length == 3 || parts.Length == 4)
 				{
-					byte r = byte.Parse(array[0]);
-					byte g = byte.Parse(array[1]);
-					byte b = byte.Parse(array[2]);
+					byte r = byte.Parse(parts[0]);
+					byte g = byte.Parse(parts[1]);
+					byte b = byte.Parse(parts[2]);
 					byte a = byte.MaxValue;
-					if (array.Length == 4)
+					if (parts.Length == 4)
 					{
-						a = byte.Parse(array[3]);
+						a = byte.Parse(parts[3]);
 					}
 					return new SolidColorBrush(Color.FromArgb(a, r, g, b));
 				}
@@ -98,8 +98,8 @@ namespace IconDockWpf
 				Color selectedColor = colorPickerWindow.SelectedColor;
 				// The colour is saved as "R,G,B" with no alpha, which is a form TryParseColorBrush
 				// can read back.
-				string text = string.Format("{0},{1},{2}", selectedColor.R, selectedColor.G, selectedColor.B);
-				currentConfig[key] = text;
+				string colorText = string.Format("{0},{1},{2}", selectedColor.R, selectedColor.G, selectedColor.B);
+				currentConfig[key] = colorText;
 				Dictionary<string, string> localDict = (File.Exists(iniPath) ? GetConfigDictionary(iniPath) : new Dictionary<string, string>());
 				Dictionary<string, string> globalDict = ((!string.IsNullOrEmpty(overrideIniPath) && File.Exists(overrideIniPath)) ? GetConfigDictionary(overrideIniPath) : new Dictionary<string, string>());
 				bool hasLocal = localDict.ContainsKey(key);
@@ -116,7 +116,7 @@ namespace IconDockWpf
 					hasLocal = false;
 					hasGlobal = true;
 				}
-				string line = key + "=" + text;
+				string line = key + "=" + colorText;
 				if (hasGlobal)
 				{
 					UpdateSingleKeyInIniFile(overrideIniPath, key, line);
