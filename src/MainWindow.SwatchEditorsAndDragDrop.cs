@@ -147,38 +147,38 @@ namespace IconDockWpf
 		{
 			try
 			{
-				double num = GetDouble(key);
-				if (double.IsNaN(num))
+				double currentOpacity = GetDouble(key);
+				if (double.IsNaN(currentOpacity))
 				{
-					num = 1.0;
+					currentOpacity = 1.0;
 				}
 				// Values above 1 are taken as percentages. For example, 80 becomes 0.8, and 250 is
 				// clamped to 1.
-				if (num > 1.0)
+				if (currentOpacity > 1.0)
 				{
-					num = Math.Max(0.0, Math.Min(1.0, num / 100.0));
+					currentOpacity = Math.Max(0.0, Math.Min(1.0, currentOpacity / 100.0));
 				}
-				if (num < 0.0)
+				if (currentOpacity < 0.0)
 				{
-					num = 0.0;
+					currentOpacity = 0.0;
 				}
-				if (num > 1.0)
+				if (currentOpacity > 1.0)
 				{
-					num = 1.0;
+					currentOpacity = 1.0;
 				}
 				Color tileColor = Colors.White;
 				try
 				{
-					string text = GuessRelatedColorKeyForOpacity(key);
-					if (!string.IsNullOrEmpty(text))
+					string colorKey = GuessRelatedColorKeyForOpacity(key);
+					if (!string.IsNullOrEmpty(colorKey))
 					{
-						if (currentConfig.TryGetValue(text, out var value))
+						if (currentConfig.TryGetValue(colorKey, out var value))
 						{
 							string raw = Convert.ToString(value);
-							SolidColorBrush solidColorBrush = TryParseColorBrush(raw);
-							if (solidColorBrush != null)
+							SolidColorBrush colorBrush = TryParseColorBrush(raw);
+							if (colorBrush != null)
 							{
-								Color color = solidColorBrush.Color;
+								Color color = colorBrush.Color;
 								tileColor = Color.FromRgb(color.R, color.G, color.B);
 							}
 						}
@@ -187,7 +187,7 @@ namespace IconDockWpf
 				catch
 				{
 				}
-				OpacityPickerWindow opacityPickerWindow = new OpacityPickerWindow(num, tileColor)
+				OpacityPickerWindow opacityPickerWindow = new OpacityPickerWindow(currentOpacity, tileColor)
 				{
 					Owner = this,
 					WindowStartupLocation = WindowStartupLocation.CenterOwner,
@@ -228,8 +228,8 @@ namespace IconDockWpf
 				{
 					// The swatch shows opacity as grey. For example, 0.5 rounds to 128, giving
 					// mid-grey.
-					byte b = (byte)Math.Round(selectedOpacity * 255.0);
-					swatch.Background = new SolidColorBrush(Color.FromRgb(b, b, b));
+					byte grey = (byte)Math.Round(selectedOpacity * 255.0);
+					swatch.Background = new SolidColorBrush(Color.FromRgb(grey, grey, grey));
 				}
 			}
 			catch (Exception ex)
@@ -264,7 +264,7 @@ namespace IconDockWpf
 					return swappedKey;
 				}
 			}
-			var dictionary = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+			var knownColorKeys = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
 			{
 				["windowOpacity"] = "titleBackgroundColor",
 				["iconTextBackgroundOpacity"] = "iconTextBackground",
@@ -274,9 +274,9 @@ namespace IconDockWpf
 				["cellBackgroundOpacity"] = "cellBackgroundColor",
 				["backgroundOpacity"] = "backgroundColor"
 			};
-			if (dictionary.TryGetValue(opacityKey, out var value))
+			if (knownColorKeys.TryGetValue(opacityKey, out var colorKey))
 			{
-				return value;
+				return colorKey;
 			}
 			return null;
 		}
