@@ -361,13 +361,13 @@ namespace IconDockWpf
 				if (IsInternalDragFromThisWindow(e.Data))
 				{
 					_lastInternalDropOccurredInThisWindow = true;
-					if (e.Data.GetData("IconDockItem") is string text && !string.IsNullOrWhiteSpace(text) && !string.IsNullOrWhiteSpace(_insertionAnchorPath))
+					if (e.Data.GetData("IconDockItem") is string draggedPath && !string.IsNullOrWhiteSpace(draggedPath) && !string.IsNullOrWhiteSpace(_insertionAnchorPath))
 					{
 						try
 						{
-							MoveItemRelative(text, _insertionAnchorPath, _insertionBefore);
+							MoveItemRelative(draggedPath, _insertionAnchorPath, _insertionBefore);
 							_lastInternalReorderDrop = true;
-							_lastInternalReorderSourcePath = text;
+							_lastInternalReorderSourcePath = draggedPath;
 						}
 						catch (Exception ex)
 						{
@@ -435,8 +435,8 @@ namespace IconDockWpf
 		{
 			try
 			{
-				var (frameworkElement, anchorPath, insertBefore, lineX, isGridMode) = FindCellUnderPointer(e);
-				if (frameworkElement == null || string.IsNullOrEmpty(anchorPath))
+				var (cell, anchorPath, insertBefore, lineX, isGridMode) = FindCellUnderPointer(e);
+				if (cell == null || string.IsNullOrEmpty(anchorPath))
 				{
 					ClearInsertionPreview();
 					return;
@@ -444,10 +444,10 @@ namespace IconDockWpf
 				_insertionAnchorPath = anchorPath;
 				_insertionBefore = insertBefore;
 				_insertionGridMode = isGridMode;
-				UIElement uIElement = contentBorder ?? ((UIElement)this);
-				Rect rect = GetInsertionBandRect(frameworkElement, uIElement, isGridMode);
-				double lineY = (_insertionBefore ? rect.Top : rect.Bottom);
-				AdornerLayer adornerLayer = AdornerLayer.GetAdornerLayer(uIElement);
+				UIElement adornedElement = contentBorder ?? (UIElement)this;
+				Rect band = GetInsertionBandRect(cell, adornedElement, isGridMode);
+				double lineY = (_insertionBefore ? band.Top : band.Bottom);
+				AdornerLayer adornerLayer = AdornerLayer.GetAdornerLayer(adornedElement);
 				if (adornerLayer == null)
 				{
 					return;
@@ -455,17 +455,17 @@ namespace IconDockWpf
 				// A new adorner is made only when there is none yet or the adorned element has
 				// changed. Otherwise the existing one is moved, which avoids adding and removing
 				// adorners on every DragOver.
-				if (_insertionAdorner == null || _insertionAdorner.AdornedElement != uIElement)
+				if (_insertionAdorner == null || _insertionAdorner.AdornedElement != adornedElement)
 				{
 					// Clearing also drops the anchor just stored, so it is stored again.
 					ClearInsertionPreview();
 					_insertionAnchorPath = anchorPath;
-					_insertionAdorner = new InsertionAdorner(uIElement)
+					_insertionAdorner = new InsertionAdorner(adornedElement)
 					{
 						Mode = (isGridMode ? InsertionAdorner.IndicatorMode.Vertical : InsertionAdorner.IndicatorMode.Horizontal),
 						LineX = lineX,
 						LineY = lineY,
-						Band = rect
+						Band = band
 					};
 					adornerLayer.Add(_insertionAdorner);
 					return;
@@ -473,7 +473,7 @@ namespace IconDockWpf
 				_insertionAdorner.Mode = (isGridMode ? InsertionAdorner.IndicatorMode.Vertical : InsertionAdorner.IndicatorMode.Horizontal);
 				_insertionAdorner.LineX = lineX;
 				_insertionAdorner.LineY = lineY;
-				_insertionAdorner.Band = rect;
+				_insertionAdorner.Band = band;
 				_insertionAdorner.InvalidateVisual();
 			}
 			catch
@@ -505,44 +505,44 @@ namespace IconDockWpf
 
 		private (FrameworkElement, string, bool, double, bool) FindCellUnderPointer(DragEventArgs e)
 		{
-			UIElement uIElement = contentBorder ?? ((UIElement)this);
-			FrameworkElement frameworkElement = null;
-			Dictionary<string, object> dictionary = null;
+			UIElement relativeTo = contentBorder ?? (UIElement)this;
+			FrameworkElement cell = null;
+			Dictionary<string, object> cellTag = null;
 			for (DependencyObject node = e.OriginalSource as DependencyObject; node != null; node = VisualTreeHelper.GetParent(node))
 			{
-				if (node is FrameworkElement frameworkElement2 && frameworkElement2.Tag is Dictionary<string, object> dictionary2 && dictionary2.ContainsKey("Path"))
+				if (node is FrameworkElement candidate && candidate.Tag is Dictionary<string, object> candidateTag && candidateTag.ContainsKey("Path"))
 				{
-					frameworkElement = frameworkElement2;
-					dictionary = dictionary2;
+					cell = candidate;
+					cellTag = candidateTag;
 					break;
 				}
 			}
-			if (frameworkElement == null || dictionary == null)
+			if (cell == null || cellTag == null)
 			{
 				// When no tagged cell is under the pointer, a null element is returned. The caller
 				// then clears the preview and ignores the other values.
 				return (null, null, true, double.NaN, true);
 			}
-			string cellPath = dictionary["Path"] as string;
+			string cellPath = cellTag["Path"] as string;
 			if (string.IsNullOrEmpty(cellPath))
 			{
 				return (null, null, true, double.NaN, true);
 			}
 			bool isGridMode = false;
-			if (dictionary.TryGetValue("IsGridMode", out var value) && value is bool)
+			if (cellTag.TryGetValue("IsGridMode", out var value) && value is bool taggedGridMode)
 			{
-				isGridMode = (bool)value;
+				isGridMode = taggedGridMode;
 			}
-			Point position = e.GetPosition(frameworkElement);
+			Point position = e.GetPosition(cell);
 			// The cell is split in half along the layout axis. In grid mode the left half means
 			// "before". In list mode the top half means "before". For example, in a 40-px-tall
 			// list cell, Y=20 counts as before and Y=21 as after.
-			bool insertBefore = ((!isGridMode) ? (position.Y <= frameworkElement.ActualHeight / 2.0) : (position.X <= frameworkElement.ActualWidth / 2.0));
+			bool insertBefore = ((!isGridMode) ? (position.Y <= cell.ActualHeight / 2.0) : (position.X <= cell.ActualWidth / 2.0));
 			// Width and height are kept at least 1 so a cell that has not been measured yet still
 			// maps to a real rectangle.
-			Rect rect = frameworkElement.TransformToVisual(uIElement).TransformBounds(new Rect(0.0, 0.0, Math.Max(1.0, frameworkElement.ActualWidth), Math.Max(1.0, frameworkElement.ActualHeight)));
-			double lineX = ((!insertBefore) ? rect.Right : rect.Left);
-			return (frameworkElement, cellPath, insertBefore, lineX, isGridMode);
+			Rect cellBounds = cell.TransformToVisual(relativeTo).TransformBounds(new Rect(0.0, 0.0, Math.Max(1.0, cell.ActualWidth), Math.Max(1.0, cell.ActualHeight)));
+			double lineX = ((!insertBefore) ? cellBounds.Right : cellBounds.Left);
+			return (cell, cellPath, insertBefore, lineX, isGridMode);
 		}
 
 		private Rect GetInsertionBandRect(FrameworkElement target, UIElement relativeTo, bool isGridMode)
@@ -551,20 +551,20 @@ namespace IconDockWpf
 			{
 				return new Rect(0.0, 0.0, 0.0, 0.0);
 			}
-			FrameworkElement frameworkElement = target;
+			FrameworkElement bandElement = target;
 			if (!isGridMode)
 			{
 				// In list mode, a cell can name a larger host through "__liftHost". The marker
 				// band then spans that host instead of the inner element.
-				if (target.Tag is Dictionary<string, object> dictionary && dictionary.TryGetValue("__liftHost", out object value) && value is FrameworkElement frameworkElement2)
+				if (target.Tag is Dictionary<string, object> targetTag && targetTag.TryGetValue("__liftHost", out object value) && value is FrameworkElement liftHost)
 				{
-					frameworkElement = frameworkElement2;
+					bandElement = liftHost;
 				}
 			}
-			Point point = frameworkElement.TranslatePoint(new Point(0.0, 0.0), relativeTo);
-			double num = Math.Max(0.0, frameworkElement.ActualWidth);
-			double num2 = Math.Max(0.0, frameworkElement.ActualHeight);
-			return new Rect(point.X, point.Y, num, num2);
+			Point topLeft = bandElement.TranslatePoint(new Point(0.0, 0.0), relativeTo);
+			double width = Math.Max(0.0, bandElement.ActualWidth);
+			double height = Math.Max(0.0, bandElement.ActualHeight);
+			return new Rect(topLeft.X, topLeft.Y, width, height);
 		}
 
 		// Set by the drag source before DoDragDrop; read after it returns.
