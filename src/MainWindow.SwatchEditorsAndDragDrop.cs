@@ -592,16 +592,16 @@ namespace IconDockWpf
 				{
 					_separatorNameByRowStart.TryGetValue(fileName, out carriedText);
 				}
-				List<string> list = new List<string>(finalItems.Count);
+				List<string> itemNames = new List<string>(finalItems.Count);
 				int sourceIndex = -1;
 				for (int i = 0; i < finalItems.Count; i++)
 				{
-					string text = (finalItems[i].ContainsKey("ItemPath") ? (finalItems[i]["ItemPath"] as string) : null);
-					string item = (string.IsNullOrEmpty(text) ? null : Path.GetFileName(text));
-					list.Add(item);
+					string itemPath = (finalItems[i].ContainsKey("ItemPath") ? (finalItems[i]["ItemPath"] as string) : null);
+					string itemName = (string.IsNullOrEmpty(itemPath) ? null : Path.GetFileName(itemPath));
+					itemNames.Add(itemName);
 					// Only the first match by file name is kept, compared case-insensitively. A
 					// later item with the same name in a different folder is never chosen.
-					if (sourceIndex < 0 && !string.IsNullOrEmpty(item) && string.Equals(item, fileName, StringComparison.OrdinalIgnoreCase))
+					if (sourceIndex < 0 && !string.IsNullOrEmpty(itemName) && string.Equals(itemName, fileName, StringComparison.OrdinalIgnoreCase))
 					{
 						sourceIndex = i;
 					}
@@ -614,16 +614,16 @@ namespace IconDockWpf
 				// The heir is the next item, unless it is a row start or has a separator: then it
 				// already starts the next row, and taking a later item would split that row. If
 				// there is no such heir, CandidateBase stays null and the row start is simply lost.
-				for (int j = sourceIndex + 1; j < list.Count; j++)
+				for (int j = sourceIndex + 1; j < itemNames.Count; j++)
 				{
-					string text2 = list[j];
-					if (!string.IsNullOrEmpty(text2))
+					string nextName = itemNames[j];
+					if (!string.IsNullOrEmpty(nextName))
 					{
-						bool nextHasSeparator = _separatorNameByRowStart != null && _separatorNameByRowStart.ContainsKey(text2);
-						bool nextIsRowStart = _rowStartSet != null && _rowStartSet.Contains(text2);
+						bool nextHasSeparator = _separatorNameByRowStart != null && _separatorNameByRowStart.ContainsKey(nextName);
+						bool nextIsRowStart = _rowStartSet != null && _rowStartSet.Contains(nextName);
 						if (!nextHasSeparator && !nextIsRowStart)
 						{
-							candidateBase = text2;
+							candidateBase = nextName;
 						}
 						break;
 					}
@@ -740,47 +740,47 @@ namespace IconDockWpf
 			LogMessage("HandleFileDrops => " + string.Join(", ", files));
 			List<string> newlyAdded = new List<string>();
 			IWshRuntimeLibrary.WshShell wshShell = (IWshRuntimeLibrary.WshShell)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8")));
-			foreach (string text in files)
+			foreach (string droppedPath in files)
 			{
-				LogMessage("Checking file => " + text);
-				if (Directory.Exists(text))
+				LogMessage("Checking file => " + droppedPath);
+				if (Directory.Exists(droppedPath))
 				{
 					try
 					{
 						// Trimming '\' and ':' gives a drive root such as "D:\" the name "D", not
 						// an empty one. The result is "D.lnk".
-						string fileName = Path.GetFileName(text.TrimEnd('\\', ':')) + ".lnk";
+						string fileName = Path.GetFileName(droppedPath.TrimEnd('\\', ':')) + ".lnk";
 						string shortcutPath = Path.Combine(shortcutsFolder, fileName);
-						IWshRuntimeLibrary.IWshShortcut iWshShortcut = (IWshRuntimeLibrary.IWshShortcut)wshShell.CreateShortcut(shortcutPath);
-						iWshShortcut.TargetPath = text;
-						iWshShortcut.Save();
+						IWshRuntimeLibrary.IWshShortcut shortcut = (IWshRuntimeLibrary.IWshShortcut)wshShell.CreateShortcut(shortcutPath);
+						shortcut.TargetPath = droppedPath;
+						shortcut.Save();
 						newlyAdded.Add(shortcutPath);
-						LogMessage("Created shortcut for folder => " + text);
+						LogMessage("Created shortcut for folder => " + droppedPath);
 					}
 					catch (Exception ex)
 					{
-						LogMessage("Exception while creating shortcut for folder '" + text + "': " + ex.Message);
+						LogMessage("Exception while creating shortcut for folder '" + droppedPath + "': " + ex.Message);
 					}
 				}
-				else if (File.Exists(text))
+				else if (File.Exists(droppedPath))
 				{
 					try
 					{
-						string copyPath = Path.Combine(shortcutsFolder, Path.GetFileName(text));
+						string copyPath = Path.Combine(shortcutsFolder, Path.GetFileName(droppedPath));
 						// A dropped file is copied into the shortcuts folder and overwrites any
 						// item with the same name.
-						File.Copy(text, copyPath, overwrite: true);
+						File.Copy(droppedPath, copyPath, overwrite: true);
 						newlyAdded.Add(copyPath);
-						LogMessage("Copied file => " + text);
+						LogMessage("Copied file => " + droppedPath);
 					}
-					catch (Exception ex2)
+					catch (Exception ex)
 					{
-						LogMessage("Exception while copying file '" + text + "': " + ex2.Message);
+						LogMessage("Exception while copying file '" + droppedPath + "': " + ex.Message);
 					}
 				}
 				else
 				{
-					LogMessage("Cannot process => " + text + ". This might be from a virtual folder like 'shell:AppsFolder' which does not expose a real file path. Drag and drop is not supported for such special folders.");
+					LogMessage("Cannot process => " + droppedPath + ". This might be from a virtual folder like 'shell:AppsFolder' which does not expose a real file path. Drag and drop is not supported for such special folders.");
 				}
 			}
 			// With an insertion hint, the list is reloaded first so MoveItemRelative can find the
@@ -800,9 +800,9 @@ namespace IconDockWpf
 							MoveItemRelative(item, anchor, _externalInsertHintInsertBefore);
 							if (!_externalInsertHintInsertBefore) anchor = item;
 						}
-						catch (Exception ex3)
+						catch (Exception ex)
 						{
-							LogMessage("Reorder after external drop failed for '" + item + "': " + ex3.Message);
+							LogMessage("Reorder after external drop failed for '" + item + "': " + ex.Message);
 						}
 					}
 				}
@@ -815,10 +815,7 @@ namespace IconDockWpf
 			}
 			else
 			{
-				Dispatcher.BeginInvoke(new Action(delegate
-				{
-					RefreshWindow(true);
-				}));
+				Dispatcher.BeginInvoke(new Action(() => RefreshWindow(true)));
 			}
 		}
 
