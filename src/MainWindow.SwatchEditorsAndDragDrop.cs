@@ -821,9 +821,7 @@ namespace IconDockWpf
 
 		private void GridContainer_Drop(object sender, DragEventArgs e)
 		{
-			IDataObject rawData = e.Data;
-			bool dataPresent = e.Data.GetDataPresent("IconDockItem");
-			bool isSupportedExternal = rawData != null && IsSupportedExternalDrop(rawData);
+			bool isSupportedExternal = e.Data != null && IsSupportedExternalDrop(e.Data);
 			// Internal drops are handled by OnAnyDrop. Here they and unsupported data are just
 			// marked handled, so nothing else processes them.
 			if (IsInternalDragFromThisWindow(e.Data))
@@ -837,7 +835,7 @@ namespace IconDockWpf
 					_externalInsertHintTargetPath = _insertionAnchorPath;
 					_externalInsertHintInsertBefore = _insertionBefore;
 				}
-				HandleAnyExternalDrop(rawData);
+				HandleAnyExternalDrop(e.Data);
 				e.Handled = true;
 			}
 			else
@@ -881,26 +879,26 @@ namespace IconDockWpf
 				// looked at only when it is absent or empty.
 				if (data.GetDataPresent(DataFormats.FileDrop))
 				{
-					string[] array = (string[])data.GetData(DataFormats.FileDrop);
-					if (array != null && array.Length != 0)
+					string[] files = (string[])data.GetData(DataFormats.FileDrop);
+					if (files != null && files.Length != 0)
 					{
-						HandleFileDrops(array);
+						HandleFileDrops(files);
 						return;
 					}
 				}
 				bool shortcutCreated = false;
 				List<string> createdPaths = new List<string>();
-				List<string> list2 = ExtractUrlsFromDataObject(data);
-				if (list2.Count > 0)
+				List<string> urls = ExtractUrlsFromDataObject(data);
+				if (urls.Count > 0)
 				{
-					foreach (string item in list2)
+					foreach (string url in urls)
 					{
 						try
 						{
-							string text = GenerateNiceNameForUrl(item);
-							string text2 = CreateInternetShortcut(item, shortcutsFolder, text);
-							LogMessage("Created Internet Shortcut: " + text2);
-							createdPaths.Add(text2);
+							string niceName = GenerateNiceNameForUrl(url);
+							string urlShortcutPath = CreateInternetShortcut(url, shortcutsFolder, niceName);
+							LogMessage("Created Internet Shortcut: " + urlShortcutPath);
+							createdPaths.Add(urlShortcutPath);
 							shortcutCreated = true;
 						}
 						catch (Exception ex)
@@ -909,39 +907,39 @@ namespace IconDockWpf
 						}
 					}
 				}
-				List<ShellItemResult> list3 = ExtractShellItemsFromDataObject(data);
-				if (list3.Count > 0)
+				List<ShellItemResult> shellItems = ExtractShellItemsFromDataObject(data);
+				if (shellItems.Count > 0)
 				{
-					foreach (ShellItemResult item2 in list3)
+					foreach (ShellItemResult shellItem in shellItems)
 					{
 						try
 						{
-							if (!string.IsNullOrEmpty(item2.FileSystemPath) && FileExistsOrDirectory(item2.FileSystemPath))
+							if (!string.IsNullOrEmpty(shellItem.FileSystemPath) && FileExistsOrDirectory(shellItem.FileSystemPath))
 							{
-								HandleFileDrops(new string[1] { item2.FileSystemPath });
+								HandleFileDrops(new string[1] { shellItem.FileSystemPath });
 								continue;
 							}
-							if (item2.AbsolutePIDL != IntPtr.Zero)
+							if (shellItem.AbsolutePIDL != IntPtr.Zero)
 							{
-								string displayName = (string.IsNullOrWhiteSpace(item2.DisplayName) ? "Shortcut" : item2.DisplayName);
-								string text3 = CreateShellLinkFromPIDL(item2.AbsolutePIDL, shortcutsFolder, displayName);
-								LogMessage("Created Shell .lnk: " + text3);
-								createdPaths.Add(text3);
+								string displayName = (string.IsNullOrWhiteSpace(shellItem.DisplayName) ? "Shortcut" : shellItem.DisplayName);
+								string linkPath = CreateShellLinkFromPIDL(shellItem.AbsolutePIDL, shortcutsFolder, displayName);
+								LogMessage("Created Shell .lnk: " + linkPath);
+								createdPaths.Add(linkPath);
 								shortcutCreated = true;
 							}
 						}
-						catch (Exception ex2)
+						catch (Exception ex)
 						{
-							LogMessage("Create shell .lnk failed: " + ex2.Message);
+							LogMessage("Create shell .lnk failed: " + ex.Message);
 						}
 						finally
 						{
 							// Each PIDL is freed in finally, whether the link was created or not
 							// and also when the file-system branch continues, so no item leaks its
 							// PIDL.
-							if (item2.AbsolutePIDL != IntPtr.Zero)
+							if (shellItem.AbsolutePIDL != IntPtr.Zero)
 							{
-								Marshal.FreeCoTaskMem(item2.AbsolutePIDL);
+								Marshal.FreeCoTaskMem(shellItem.AbsolutePIDL);
 							}
 						}
 					}
@@ -949,21 +947,21 @@ namespace IconDockWpf
 				// Text is used only as a fallback, when no URL or shell item produced a shortcut.
 				if (!shortcutCreated)
 				{
-					string value = ExtractText(data);
-					if (!string.IsNullOrWhiteSpace(value))
+					string droppedText = ExtractText(data);
+					if (!string.IsNullOrWhiteSpace(droppedText))
 					{
-						if (TryParseFilePathFromText(value, out var filePath) && FileExistsOrDirectory(filePath))
+						if (TryParseFilePathFromText(droppedText, out var filePath) && FileExistsOrDirectory(filePath))
 						{
 							HandleFileDrops(new string[1] { filePath });
 							return;
 						}
-						if (TryParseShellPathPIDL(value, out var pidl) && pidl != IntPtr.Zero)
+						if (TryParseShellPathPIDL(droppedText, out var pidl) && pidl != IntPtr.Zero)
 						{
 							try
 							{
-								string text5 = CreateShellLinkFromPIDL(pidl, shortcutsFolder, "Shortcut");
-								LogMessage("Created Shell .lnk from shell path: " + text5);
-								createdPaths.Add(text5);
+								string linkPath = CreateShellLinkFromPIDL(pidl, shortcutsFolder, "Shortcut");
+								LogMessage("Created Shell .lnk from shell path: " + linkPath);
+								createdPaths.Add(linkPath);
 								shortcutCreated = true;
 							}
 							finally
@@ -973,13 +971,13 @@ namespace IconDockWpf
 						}
 						// Within that text fallback, a URL is still tried after a shell-path link,
 						// so one text drop can create two shortcuts.
-						string text6 = FirstUrlInString(value);
-						if (!string.IsNullOrEmpty(text6))
+						string textUrl = FirstUrlInString(droppedText);
+						if (!string.IsNullOrEmpty(textUrl))
 						{
-							string text7 = GenerateNiceNameForUrl(text6);
-							string text8 = CreateInternetShortcut(text6, shortcutsFolder, text7);
-							LogMessage("Created Internet Shortcut from text: " + text8);
-							createdPaths.Add(text8);
+							string textUrlName = GenerateNiceNameForUrl(textUrl);
+							string textUrlShortcutPath = CreateInternetShortcut(textUrl, shortcutsFolder, textUrlName);
+							LogMessage("Created Internet Shortcut from text: " + textUrlShortcutPath);
+							createdPaths.Add(textUrlShortcutPath);
 							shortcutCreated = true;
 						}
 					}
@@ -993,16 +991,16 @@ namespace IconDockWpf
 							LoadFolderContents();
 							// In drop order, as in HandleFileDrops.
 							string anchor = _externalInsertHintTargetPath;
-							foreach (string item3 in createdPaths)
+							foreach (string createdPath in createdPaths)
 							{
 								try
 								{
-									MoveItemRelative(item3, anchor, _externalInsertHintInsertBefore);
-									if (!_externalInsertHintInsertBefore) anchor = item3;
+									MoveItemRelative(createdPath, anchor, _externalInsertHintInsertBefore);
+									if (!_externalInsertHintInsertBefore) anchor = createdPath;
 								}
-								catch (Exception ex3)
+								catch (Exception ex)
 								{
-									LogMessage("Reorder after URL/shell drop failed: " + ex3.Message);
+									LogMessage("Reorder after URL/shell drop failed: " + ex.Message);
 								}
 							}
 						}
@@ -1021,10 +1019,10 @@ namespace IconDockWpf
 					MessageBox.Show("This item can't be converted directly into a shortcut here.\n\nTry dropping from Explorer/Desktop, the Start menu, or a browser URL.", "Drop not supported", MessageBoxButton.OK, MessageBoxImage.Asterisk);
 				}
 			}
-			catch (Exception ex4)
+			catch (Exception ex)
 			{
-				LogMessage("HandleAnyExternalDrop error: " + ex4.ToString());
-				MessageBox.Show("Unable to handle this drop:\n" + ex4.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+				LogMessage("HandleAnyExternalDrop error: " + ex.ToString());
+				MessageBox.Show("Unable to handle this drop:\n" + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
 			}
 		}
 
