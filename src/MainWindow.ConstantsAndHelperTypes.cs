@@ -53,7 +53,7 @@ namespace IconDockWpf
             "titlebarWaveColor",       // #RRGGBB
             "threeDColor",             // #RRGGBB
             
-            "<SEPARATOR>",
+            PerKeyMenuSeparatorToken,
 
             // Opacities (0..1)
             "windowOpacity",
@@ -64,7 +64,7 @@ namespace IconDockWpf
             "rippleOpacity",
             "titlebarWaveOpacity",
 
-            "<SEPARATOR>",
+            PerKeyMenuSeparatorToken,
 
             // Fonts (strings/sizes)
             "iconTextFont",            // "Family [Style]"
@@ -74,7 +74,7 @@ namespace IconDockWpf
             "titlebarFont",
             "titlebarFontSize",
 
-            "<SEPARATOR>",
+            PerKeyMenuSeparatorToken,
 
             // Titlebar geometry / appearance
             "titleHeight",
@@ -84,7 +84,7 @@ namespace IconDockWpf
             "titlebarOnTop",
             "titlebarWaveSpeed",
 
-            "<SEPARATOR>",
+            PerKeyMenuSeparatorToken,
 
             // Window geometry / behavior
             "alwaysOnTop",
@@ -102,7 +102,7 @@ namespace IconDockWpf
             "rollAnimationEasing",     // enum name
             "slideIconsWithWindow",
 
-            "<SEPARATOR>",
+            PerKeyMenuSeparatorToken,
 
             // Cell style / layout
             "cellAnimationModes",
@@ -117,14 +117,14 @@ namespace IconDockWpf
             "iconSaturation",
             "fruitMode",
 
-            "<SEPARATOR>",
+            PerKeyMenuSeparatorToken,
 
             // Separator visuals / behavior
             "separatorRadius",
             "separatorThickness",
             "separatorMargins",        // e.g. "5"
 
-            "<SEPARATOR>",
+            PerKeyMenuSeparatorToken,
 
             // Grid / list behavior
             "gridColumns",
