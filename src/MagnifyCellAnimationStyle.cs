@@ -707,8 +707,8 @@ namespace IconDockWpf
                 return bc;
 
             // If element is ContentControl and has FrameworkElement content, prefer it for Effect
-            if (element is ContentControl cc && cc.Content is FrameworkElement cc2)
-                return cc2;
+            if (element is ContentControl cc && cc.Content is FrameworkElement content)
+                return content;
 
             // If element is a Panel with exactly one FrameworkElement child, that child is the robust Effect target
             if (element is Panel p && p.Children.Count == 1 && p.Children[0] is FrameworkElement pc)

@@ -225,26 +225,26 @@ namespace IconDockWpf
                 }
             };
 
-            foreach (var opt in new List<(string text, int bits)>
+            foreach (var opt in new List<(string text, int option)>
             {
                 ("Set IconDock Title Bar to Full Opacity", 1),
                 ("Set IconDock Title Bar to Full Opacity and Horizontal Mouse Location Rolls Out IconDock", 2),
                 ("Set IconDock Title Bar to Full Opacity and Always Rolls Out IconDock", 4)
             })
             {
-                var (text, bitsValue) = opt;
+                var (text, optionValue) = opt;
                 var winSpaceItem = new MenuItem
                 {
                     Header = text,
                     IsCheckable = true,
-                    IsChecked = GetInt("winSpaceOption") == bitsValue
+                    IsChecked = GetInt("winSpaceOption") == optionValue
                 };
                 winSpaceItem.Click += (s, e) =>
                 {
                     // Clears the parent's check; only the sub-items carry the selection. The
                     // sub-item values are 1, 2 and 4, and exactly one is stored.
                     winSpaceMenu.IsChecked = false;
-                    Set("winSpaceOption", bitsValue);
+                    Set("winSpaceOption", optionValue);
                 };
                 winSpaceMenu.Items.Add(winSpaceItem);
             }
@@ -306,7 +306,7 @@ namespace IconDockWpf
             };
             titleBarUnderlineItem.Click += (s, e) =>
             {
-                bool newState = !(GetInt("titleHeight") > 0);
+                bool newState = GetInt("titleHeight") <= 0;
                 if (titleBarUnderlineItem != null)
                     titleBarUnderlineItem.IsChecked = newState;
 
@@ -321,17 +321,17 @@ namespace IconDockWpf
             opacitySubMenu = new MenuItem { Header = "Title Bar Opacity" };
             titleBarMenu.Items.Add(opacitySubMenu);
 
-            for (int percentage = 0; percentage <= 10; percentage++)
+            for (int tenths = 0; tenths <= 10; tenths++)
             {
-                // For example, percentage 3 gives the label "30%" and stores 0.3.
-                int actual = percentage * 10; // 0..100
-                double decimalValue = percentage / 10.0;
+                // For example, 3 tenths give the label "30%" and store 0.3.
+                int percent = tenths * 10; // 0..100
+                double decimalValue = tenths / 10.0;
 
-                string itemLabel = actual == 100
+                string itemLabel = percent == 100
                     ? "100%   Fully visible"
-                    : actual == 0
+                    : percent == 0
                         ? "0%      Invisible - Use WIN+SPACE to show IconDock fully visible"
-                        : $"{actual}%";
+                        : $"{percent}%";
 
                 var opacityItem = new MenuItem
                 {
@@ -357,15 +357,15 @@ namespace IconDockWpf
 
             waveOpacityItems = new List<MenuItem>();
             waveSpeedItems = new List<MenuItem>();
-            for (int pct = 0; pct <= 10; pct++)
+            for (int tenths = 0; tenths <= 10; tenths++)
             {
-                int opacityActual = pct * 10;        // 0..100
-                double opacityDecimal = pct / 10.0;  // 0..1
+                int opacityPercent = tenths * 10;        // 0..100
+                double opacityDecimal = tenths / 10.0;  // 0..1
 
                 // even for opacity = 0 => "0% Invisible (disabled)"
-                string label = (opacityActual == 0)
+                string label = (opacityPercent == 0)
                     ? "0% Invisible"
-                    : $"{opacityActual}%";
+                    : $"{opacityPercent}%";
 
                 var wOpItem = new MenuItem
                 {
@@ -480,13 +480,13 @@ namespace IconDockWpf
             // =====================================================
 
             rippleOpacityMenu = new MenuItem { Header = "Ripple Opacity" };
-            for (int percentage = 0; percentage <= 10; percentage++)
+            for (int tenths = 0; tenths <= 10; tenths++)
             {
-                int actual = percentage * 10; // 0..100
-                double decimalValue = percentage / 10.0; // store as 0..1
+                int percent = tenths * 10; // 0..100
+                double decimalValue = tenths / 10.0; // store as 0..1
 
                 // Stored as 0..1. For example, 70% is stored as 0.7.
-                string itemLabel = actual == 0 ? "0%      Off" : $"{actual}%";
+                string itemLabel = percent == 0 ? "0%      Off" : $"{percent}%";
 
                 var ripItem = new MenuItem
                 {
@@ -718,7 +718,7 @@ namespace IconDockWpf
 
             var hoverMagnificationMenu = new MenuItem { Header = "Hover Magnification", StaysOpenOnClick = true };
 
-            var opts = new[] {
+            var opts = new (string label, double increase)[] {
                 ("None", 0.0),
                 ("Small", 0.1),
                 ("Normal", 0.33),
@@ -734,26 +734,26 @@ namespace IconDockWpf
             {
                 var optItem = new MenuItem
                 {
-                    Header = opt.Item1,           // "Small", "Normal", etc.
+                    Header = opt.label,           // "Small", "Normal", etc.
                     IsCheckable = true,
-                    IsChecked = Math.Abs(currentSize - opt.Item2) < 0.001,
+                    IsChecked = Math.Abs(currentSize - opt.increase) < 0.001,
                     StaysOpenOnClick = true,
-                    ToolTip = $"iconSizeIncreasePercentage={opt.Item2}"
+                    ToolTip = $"iconSizeIncreasePercentage={opt.increase}"
                 };
                 optItem.Click += (s, e) =>
                 {
                     // Read "before" to avoid competing races
                     double before = Math.Max(0.0, GetDouble("iconSizeIncreasePercentage"));
-                    double after = Math.Max(0.0, opt.Item2);
+                    double after = Math.Max(0.0, opt.increase);
 
                     LogMessage("Changed iconSizeIncreasePercentage from " + PrettyFloat(before) + " to " + PrettyFloat(after));
 
-                    Set("iconSizeIncreasePercentage", PrettyFloat(opt.Item2));
+                    Set("iconSizeIncreasePercentage", PrettyFloat(opt.increase));
 
                     // Do not recompute layout inside config-changed handling; redraw here once.
                     _ = Dispatcher.BeginInvoke(new Action(() => { CleanupCaptures(); LoadFolderContents(); }));
                 };
-                magnifySizeItems.Add((optItem, opt.Item2));
+                magnifySizeItems.Add((optItem, opt.increase));
                 hoverMagnificationMenu.Items.Add(optItem);
             }
 
@@ -840,13 +840,13 @@ namespace IconDockWpf
             // width of one cell = wpf window - non-cell margins from left edge to first cell and from last cell to right edge.
             try
             {
-                int cols0 = GetInt("gridColumns");
+                int columns = GetInt("gridColumns");
                 // Only grid mode gets a square-cell entry; List Mode (0 columns) skips it.
-                if (cols0 > 0)
+                if (columns > 0)
                 {
                     // The solved value is rounded to a whole percent. Anything outside 0..100 gets
                     // no menu entry.
-                    int squarePerc = GetSquareCellIconPercent(cols0);
+                    int squarePerc = GetSquareCellIconPercent(columns);
                     if (squarePerc >= 0 && squarePerc <= 100)
                     {
                         double squarePct = squarePerc / 100.0;
@@ -933,7 +933,7 @@ namespace IconDockWpf
 
 
             // Icon Saturation submenu
-            var itemSaturationItem = new MenuItem { Header = "Icon Saturation", StaysOpenOnClick = true };
+            var saturationMenu = new MenuItem { Header = "Icon Saturation", StaysOpenOnClick = true };
 
             iconSaturationItems = new List<MenuItem>();
             // 0..200 steps of 25 => [0..8]
@@ -965,17 +965,17 @@ namespace IconDockWpf
                     _ = Dispatcher.BeginInvoke(new Action(() => { CleanupCaptures(); LoadFolderContents(); }));
                 };
                 iconSaturationItems.Add(miSat);
-                itemSaturationItem.Items.Add(miSat);
+                saturationMenu.Items.Add(miSat);
             }
 
             // Add them to the Icon/Cell Properties menu
             iconCellPropertiesMenu.Items.Add(iconScaleMenu);
-            iconCellPropertiesMenu.Items.Add(itemSaturationItem);
+            iconCellPropertiesMenu.Items.Add(saturationMenu);
             iconCellPropertiesMenu.Items.Add(hoverMagnificationMenu);
 
             // Row Justification submenu
 
-            var itemRowJustItem = new MenuItem { Header = "Row Justification", StaysOpenOnClick = true };
+            var rowJustificationMenu = new MenuItem { Header = "Row Justification", StaysOpenOnClick = true };
 
             // We store references so we can toggle them afterwards
             rowJustItems = new List<MenuItem>();
@@ -1014,11 +1014,11 @@ namespace IconDockWpf
             // Initialize check states:
             SyncRowJustificationChecks();
 
-            itemRowJustItem.Items.Add(itemLeft);
-            itemRowJustItem.Items.Add(itemCenter);
-            itemRowJustItem.Items.Add(itemRight);
+            rowJustificationMenu.Items.Add(itemLeft);
+            rowJustificationMenu.Items.Add(itemCenter);
+            rowJustificationMenu.Items.Add(itemRight);
 
-            iconCellPropertiesMenu.Items.Add(itemRowJustItem);
+            iconCellPropertiesMenu.Items.Add(rowJustificationMenu);
 
             iconCellPropertiesMenu.Items.Add(new Separator());
 
