@@ -225,8 +225,7 @@ namespace IconDockWpf
                     if (logicalContentWidth > 0 && natural > logicalContentWidth)
                     {
                         var ratio = logicalContentWidth / natural;
-                        var shrunk = Math.Max(GRID_RECT_FONT_SIZE, textBlock.FontSize * ratio);
-                        textBlock.FontSize = shrunk;
+                        textBlock.FontSize = Math.Max(GRID_RECT_FONT_SIZE, textBlock.FontSize * ratio);
                     }
                 }
                 catch { }
@@ -324,8 +323,7 @@ namespace IconDockWpf
                                 // If text is exactly "clear" (case-insensitive): no separator
                                 if (!string.Equals(sepText ?? "", "clear", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    FrameworkElement rowSeparator = CreateListSeparatorRowElement(itemName, sepText ?? "", effectiveLogicalWidth, iconColumnWidth);
-                                    listBoxPanel.Children.Add(rowSeparator);
+                                    listBoxPanel.Children.Add(CreateListSeparatorRowElement(itemName, sepText ?? "", effectiveLogicalWidth, iconColumnWidth));
                                 }
                             }
 
@@ -407,10 +405,10 @@ namespace IconDockWpf
 
                     double logicalContentWidth = this.Width - 2 * borderThickness;
                     // Slots account for the user's margin intent so symmetrical scaling doesn't touch neighbors.
-  var slotW = this.CellMarginLeft + this.CellMarginRight;
+  var cellMarginsX = this.CellMarginLeft + this.CellMarginRight;
 
-  // First pass: grid width divisor for slotW = (_cellWidth + this.CellMarginLeft + this.CellMarginRight)
-  var gridWidth = logicalContentWidth - gridColumns * slotW;
+  // First pass: the grid width less cellMarginsX (this.CellMarginLeft + this.CellMarginRight) per column
+  var gridWidth = logicalContentWidth - gridColumns * cellMarginsX;
   
   // If the margins leave less than 1px, ignore them
   if (gridWidth < 1) { gridWidth = logicalContentWidth; }
@@ -533,10 +531,10 @@ namespace IconDockWpf
       bool isDirectory = (bool)item["IsDirectory"];
 
               // Rounded the same way as requestedWidth so icon size and cell height agree.
-              double requestedWidth1 = Math.Round(this._cellWidth * iconSizePercentage, 0);
+              double cellIconSize = Math.Round(this._cellWidth * iconSizePercentage, 0);
 
       FrameworkElement cell = CreateItemControl(
-          itemPath, isDirectory, requestedWidth1,
+          itemPath, isDirectory, cellIconSize,
           iconTextColorBrush,
           new System.Windows.Media.SolidColorBrush(ParseColorString(GetString("overlayColor"))),
           overlayOpacity,
@@ -862,17 +860,17 @@ System.Windows.Controls.Border gridBorder = cell as System.Windows.Controls.Bord
         bool isCurrentRowStart = false;
         string separatorText = null;
         var hasSeparatorHeader = false;
-        string fileName;
+        string itemPath;
 
         {
-            fileName = null;
-            if (items[i].ContainsKey("ItemPath")) fileName = items[i]["ItemPath"] as string;
+            itemPath = null;
+            if (items[i].ContainsKey("ItemPath")) itemPath = items[i]["ItemPath"] as string;
             // Items built with a "Path" key instead of "ItemPath" are also accepted.
-            if (string.IsNullOrEmpty(fileName) && items[i].ContainsKey("Path")) fileName = items[i]["Path"] as string;
-            var shortName = (!string.IsNullOrEmpty(fileName)) ? Path.GetFileName(fileName) : null;
+            if (string.IsNullOrEmpty(itemPath) && items[i].ContainsKey("Path")) itemPath = items[i]["Path"] as string;
+            var shortName = (!string.IsNullOrEmpty(itemPath)) ? Path.GetFileName(itemPath) : null;
 
             // Never consume separator markup while the row start is suspended
-            if ((items[i].ContainsKey("__SuspendedRowStart") ? (items[i]["__SuspendedRowStart"] is bool && (bool)items[i]["__SuspendedRowStart"]) : false) == false)
+            if (!(items[i].ContainsKey("__SuspendedRowStart") && items[i]["__SuspendedRowStart"] is bool suspended && suspended))
             {
                 if (shortName != null)
                 {
@@ -932,7 +930,7 @@ System.Windows.Controls.Border gridBorder = cell as System.Windows.Controls.Bord
 
       // --- Precompute how much vertical space each grid row "eats" for separators ---
       double baseSepHeight = GetSeparatorHeight();
-      double cushions = SeparatorMarginTop + baseSepHeight + SeparatorMarginBottom;
+      double separatorBandHeight = SeparatorMarginTop + baseSepHeight + SeparatorMarginBottom;
 
       double[] rowExtraBefore = new double[gridRows];
       double accumExtra = 0.0;
@@ -941,8 +939,8 @@ System.Windows.Controls.Border gridBorder = cell as System.Windows.Controls.Bord
           if (rowToSeparatorText.ContainsKey(rr))
           {
               // push THIS row down by its separator thickness + cushions
-              rowExtraBefore[rr] = accumExtra + cushions;
-              accumExtra += cushions;              // accumulate for next separated row
+              rowExtraBefore[rr] = accumExtra + separatorBandHeight;
+              accumExtra += separatorBandHeight;              // accumulate for next separated row
           }
           else
           {
@@ -1019,10 +1017,10 @@ System.Windows.Controls.Border gridBorder = cell as System.Windows.Controls.Bord
 
       for (int i = 0; i < items.Count; i++)
       {
-          string fileName = null;
-          if (items[i].ContainsKey("ItemPath")) fileName = items[i]["ItemPath"] as string;
-          if (string.IsNullOrEmpty(fileName) && items[i].ContainsKey("Path")) fileName = items[i]["Path"] as string;
-          var shortName = (!string.IsNullOrEmpty(fileName)) ? Path.GetFileName(fileName) : null;
+          string itemPath = null;
+          if (items[i].ContainsKey("ItemPath")) itemPath = items[i]["ItemPath"] as string;
+          if (string.IsNullOrEmpty(itemPath) && items[i].ContainsKey("Path")) itemPath = items[i]["Path"] as string;
+          var shortName = (!string.IsNullOrEmpty(itemPath)) ? Path.GetFileName(itemPath) : null;
 
           bool suspended = items[i].ContainsKey("__SuspendedRowStart") && items[i]["__SuspendedRowStart"] is bool b && b;
           bool isCurrentRowStart = !suspended && shortName != null && _rowStartSet != null && _rowStartSet.Contains(shortName);
@@ -1175,8 +1173,8 @@ private void UpdateCanvasClip(System.Windows.Controls.Canvas canvas)
                     capsule.Measure(new System.Windows.Size(double.PositiveInfinity, textPillH));
                     // Capsule width is its measured width plus 4 px, capped at the bar's inner
                     // width.
-                    double capW0 = Math.Min(capsule.DesiredSize.Width, barInnerW);
-                    double capWActual = Math.Min(barInnerW, capW0 + 4);
+                    double measuredCapW = Math.Min(capsule.DesiredSize.Width, barInnerW);
+                    double capWActual = Math.Min(barInnerW, measuredCapW + 4);
                     capsule.Width = capWActual;
 
                     // --- Justification within the EDGE-MARGINED side bounds ---

@@ -214,9 +214,9 @@ namespace IconDockWpf
                 }
 
                 // No bracket: treat string as the family and default style to Regular.
-                string fam2 = (s ?? "").Trim();
+                string family = (s ?? "").Trim();
                 // A stored empty string still produces a line, written as "key= [Regular]".
-                return $"{k}={fam2} [Regular]";
+                return $"{k}={family} [Regular]";
             }
 
             // 4-way style values that may be stored as either 2 or 4 numbers in memory.
@@ -975,7 +975,7 @@ namespace IconDockWpf
 
                 if (folderContentPanel != null)
                 {
-                    if (folderContentPanel is Panel pnl) pnl.ClipToBounds = true;
+                    folderContentPanel.ClipToBounds = true;
                 }
 
                 // Make sure all Images scale uniformly with high quality

@@ -186,13 +186,13 @@ namespace IconDockWpf
             {
                 // IconScaleTransform is preferred; ScaleTransform is used only when the first one
                 // is missing.
-                if (dict.TryGetValue("IconScaleTransform", out var scaleObj) && scaleObj is ScaleTransform scale)
+                if (dict.TryGetValue("IconScaleTransform", out var iconScaleObj) && iconScaleObj is ScaleTransform iconScale)
                 {
-                    BounceIcon(scale); // includes "anticipation" wind-up
+                    BounceIcon(iconScale); // includes "anticipation" wind-up
                 }
-                else if (dict.TryGetValue("ScaleTransform", out var scaleObj2) && scaleObj2 is ScaleTransform scale2)
+                else if (dict.TryGetValue("ScaleTransform", out var hoverScaleObj) && hoverScaleObj is ScaleTransform hoverScale)
                 {
-                    BounceIcon(scale2);
+                    BounceIcon(hoverScale);
                 }
 
                 if (dict.TryGetValue("IconSource", out var iconObj) && iconObj is ImageSource iconSrc)
@@ -218,7 +218,7 @@ namespace IconDockWpf
         if (layer == null)
         {
             // If the item has no adorner layer of its own, the window content's layer is tried.
-            var visual = this.Content as Visual;
+            var visual = Content as Visual;
             if (visual != null) layer = AdornerLayer.GetAdornerLayer(visual);
         }
 
