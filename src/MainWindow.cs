@@ -12,7 +12,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using System.Windows.Markup; // for IComponentConnector
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
@@ -31,7 +30,7 @@ namespace IconDockWpf
 // ========================================================================
 // MainWindow class
 // ========================================================================
-  public partial class MainWindow : Window, IComponentConnector
+  public partial class MainWindow : Window
   {
         // -----------------------------------------------------------------
         // Dark-themed checkbox styling
@@ -208,8 +207,7 @@ namespace IconDockWpf
                     else
                         isGlobal = hasGlobal;
 
-                    var item = CreatePerKeyRowItem(key, isGlobal);
-                    saveLocationMenu.Items.Add(item);
+                    saveLocationMenu.Items.Add(CreatePerKeyRowItem(key, isGlobal));
                 }
 
                 // Footer: Set All buttons + Close
@@ -486,15 +484,15 @@ namespace IconDockWpf
             g.ColumnDefinitions.Add(colB);
             g.ColumnDefinitions.Add(colC);
 
-            var t0 = new TextBlock { Text = nameHeader, FontWeight = FontWeights.Bold, FontSize = 12.0, Margin = new Thickness(0, 0, GRID_RECT_FONT_SIZE, 0), VerticalAlignment = VerticalAlignment.Center };
+            var nameHeaderText = new TextBlock { Text = nameHeader, FontWeight = FontWeights.Bold, FontSize = 12.0, Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center };
             // The right header cell is centered so it lines up over the centered row checkboxes.
-            var t2 = new TextBlock { Text = globalHeader, FontWeight = FontWeights.Bold, FontSize = 12.0, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+            var globalHeaderText = new TextBlock { Text = globalHeader, FontWeight = FontWeights.Bold, FontSize = 12.0, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
 
-            Grid.SetColumn(t0, 1);
-            Grid.SetColumn(t2, 2);
+            Grid.SetColumn(nameHeaderText, 1);
+            Grid.SetColumn(globalHeaderText, 2);
 
-            g.Children.Add(t0);
-            g.Children.Add(t2);
+            g.Children.Add(nameHeaderText);
+            g.Children.Add(globalHeaderText);
 
             item.Header = g;
             return item;
@@ -555,7 +553,7 @@ namespace IconDockWpf
             var nameText = new TextBlock
             {
                 Text = DisplayizeKey(key),
-                Margin = new Thickness(6, 0, GRID_RECT_FONT_SIZE, 0),
+                Margin = new Thickness(6, 0, 10, 0),
                 VerticalAlignment = VerticalAlignment.Center,
                 FontSize = 12.0
             };
@@ -772,8 +770,7 @@ namespace IconDockWpf
                     string configColor = currentConfig.TryGetValue(key, out var v) ? Convert.ToString(v) : null;
                     // An unset or unparsable value shows as a transparent swatch, which is the
                     // same as no fill.
-                    System.Windows.Media.SolidColorBrush fill = TryParseColorBrush(configColor) ?? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Transparent);
-                    swatch.Background = fill;
+                    swatch.Background = TryParseColorBrush(configColor) ?? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Transparent);
                 }
                 else if (isOpacity)
                 {

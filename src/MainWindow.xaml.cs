@@ -7,7 +7,7 @@ using IPersistFile = System.Runtime.InteropServices.ComTypes.IPersistFile;
 
 namespace IconDockWpf
 {
-    public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector
+    public partial class MainWindow : System.Windows.Window
     {
         // ---- URL helpers ----
         private static System.Collections.Generic.List<string> ExtractUrlsFromDataObject(System.Windows.IDataObject data)
