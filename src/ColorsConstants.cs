@@ -115,17 +115,17 @@ namespace IconDockWpf
             {
                 // One handler serves all three events so that a single unsubscribe set on Closed
                 // releases the dialog; without it the owner would keep closed dialogs alive.
-                EventHandler ownerActivated = (s, e) => BringDialogToFront(dlg);
+                EventHandler ownerChanged = (s, e) => BringDialogToFront(dlg);
 
-                owner.Activated += ownerActivated;
-                owner.StateChanged += ownerActivated;
-                owner.LocationChanged += ownerActivated;
+                owner.Activated += ownerChanged;
+                owner.StateChanged += ownerChanged;
+                owner.LocationChanged += ownerChanged;
 
                 dlg.Closed += (_, __) =>
                 {
-                    owner.Activated -= ownerActivated;
-                    owner.StateChanged -= ownerActivated;
-                    owner.LocationChanged -= ownerActivated;
+                    owner.Activated -= ownerChanged;
+                    owner.StateChanged -= ownerChanged;
+                    owner.LocationChanged -= ownerChanged;
                 };
             }
         }

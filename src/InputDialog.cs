@@ -550,7 +550,7 @@ namespace IconDockWpf
 
             /// <summary>Medium ease-in</summary>
             public static double EnterAccel = 0.1;
-            /// <summary>Often 0; if overshoot feels superfluous set EASE_DECEL = 0.0</summary>
+            /// <summary>Often 0; if overshoot feels superfluous set EnterDecel = 0.0</summary>
             public static double EnterDecel = 0.8;
 
             /// <summary>Snappy ease-out</summary>

@@ -665,9 +665,9 @@ namespace IconDockWpf
                     // Filter separators to base names present in the current order
                     var baseSetForWrite = new HashSet<string>(currentOrder, StringComparer.OrdinalIgnoreCase);
                     var kept = new List<string>();
-                    foreach (var k in currentSeparators)
+                    foreach (var kv in currentSeparators)
                     {
-                        if (baseSetForWrite.Contains(k.Key)) kept.Add(k.Key + "=" + k.Value);
+                        if (baseSetForWrite.Contains(kv.Key)) kept.Add(kv.Key + "=" + kv.Value);
                     }
 
                     separatorLines = kept;

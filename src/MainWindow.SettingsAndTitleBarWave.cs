@@ -31,7 +31,7 @@ namespace IconDockWpf
     /// </summary>
     public partial class MainWindow : Window
     {
-        int iconDockEditProcessId = 0;  // ID of Icon-DockEdit
+        int iconDockEditProcessId = 0;  // ID of IconDock-Edit
 
         // ——— Settings fields (wave animation) ———
         // Height of the wave band in percent of the title bar.
@@ -673,7 +673,7 @@ namespace IconDockWpf
 
                 // Completion clears the state and removes the canvas, so finished waves do not
                 // accumulate in the grid.
-                waveAnimation.Completed += (s2, e2) =>
+                waveAnimation.Completed += (s, e) =>
                 {
                     CleanupWaveAnimation();
                     titleBarGrid.Children.Remove(waveCanvas);
@@ -897,7 +897,7 @@ namespace IconDockWpf
             var panel = new StackPanel
             {
                 Orientation = Orientation.Vertical,
-                Margin = new Thickness(GRID_RECT_FONT_SIZE)
+                Margin = new Thickness(10)
             };
 
             var titleText = new TextBlock
@@ -906,7 +906,7 @@ namespace IconDockWpf
                 FontSize = 28,
                 FontWeight = FontWeights.Bold,
                 TextAlignment = TextAlignment.Center,
-                Margin = new Thickness(0, 0, 0, GRID_RECT_FONT_SIZE),
+                Margin = new Thickness(0, 0, 0, 10),
                 Foreground = new SolidColorBrush(ColorsConstants.ForegroundColor)
             };
             panel.Children.Add(titleText);
@@ -953,7 +953,7 @@ namespace IconDockWpf
                 BorderBrush = Brushes.Gray,
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(4),
-                Margin = new Thickness(30, GRID_RECT_FONT_SIZE, 30, 20)
+                Margin = new Thickness(30, 10, 30, 20)
             };
 
             var copyrightText = new TextBlock

@@ -205,7 +205,7 @@ namespace IconDockWpf
                     // the whole drop yields nothing.
                     if (!IsPidlWithinBuffer(bytes, offsets[0])) return result;
 
-                    IntPtr folderPidlRelative = IntPtr.Add(basePtr, (int)offsets[0]);
+                    IntPtr parentFolderPidl = IntPtr.Add(basePtr, (int)offsets[0]);
 
                     for (int i = 1; i <= count; i++)
                     {
@@ -217,7 +217,7 @@ namespace IconDockWpf
 
                         // The child ID list is relative to the parent, so both pointers are passed
                         // and the shell item carries the resolved absolute location.
-                        int hr = SHCreateShellItem(folderPidlRelative, IntPtr.Zero, childPidlRelative, out IntPtr pShellItem);
+                        int hr = SHCreateShellItem(parentFolderPidl, IntPtr.Zero, childPidlRelative, out IntPtr pShellItem);
                         if (hr != 0 || pShellItem == IntPtr.Zero) continue;
 
                         try
