@@ -199,31 +199,30 @@ namespace IconDockWpf
 
         private void UpdateRippleOpacityMenu() { double cur = GetDouble("rippleOpacity"); foreach (MenuItem mi in rippleOpacityMenu.Items) mi.IsChecked = Math.Abs(((double)mi.Tag) - cur) < 0.001; }
 
-                private void OnWaveOpacityClick(object s, RoutedEventArgs e2) { double val = (double)((MenuItem)s).Tag; double clamped = val < 0.0 ? 0.0 : (val > 1.0 ? 1.0 : val); foreach (MenuItem item in waveOpacityItems) item.IsChecked = false; ((MenuItem)s).IsChecked = true; currentConfig["titlebarWaveOpacity"] = clamped; SaveConfig(iniPath, false, false); }
+                private void OnWaveOpacityClick(object s, RoutedEventArgs e) { double val = (double)((MenuItem)s).Tag; double clamped = val < 0.0 ? 0.0 : (val > 1.0 ? 1.0 : val); foreach (MenuItem item in waveOpacityItems) item.IsChecked = false; ((MenuItem)s).IsChecked = true; currentConfig["titlebarWaveOpacity"] = clamped; SaveConfig(iniPath, false, false); }
 
                 /// <summary>
                 /// Only the magnitude comes from the menu; the stored sign picks the axis (negative
                 /// is horizontal, positive is vertical). A current value of 0 counts as horizontal,
                 /// so picking 2.0 from 0 stores -2.0.
                 /// </summary>
-                private void OnWaveSpeedClick(object s, RoutedEventArgs e2) { double val = (double)((MenuItem)s).Tag; double current = GetDouble("titlebarWaveSpeed"); double sign = (current > 0) ? 1.0 : ((current < 0) ? -1.0 : -1.0); double newVal = sign * val; foreach (MenuItem item in waveSpeedItems) item.IsChecked = false; ((MenuItem)s).IsChecked = true; currentConfig["titlebarWaveSpeed"] = newVal; SaveConfig(iniPath, false, false); }
+                private void OnWaveSpeedClick(object s, RoutedEventArgs e) { double val = (double)((MenuItem)s).Tag; double current = GetDouble("titlebarWaveSpeed"); double sign = current > 0 ? 1.0 : -1.0; double newVal = sign * val; foreach (MenuItem item in waveSpeedItems) item.IsChecked = false; ((MenuItem)s).IsChecked = true; currentConfig["titlebarWaveSpeed"] = newVal; SaveConfig(iniPath, false, false); }
 
                 /// <summary>
                 /// The wave axis is carried by the sign of titlebarWaveSpeed. A speed of 0 would
                 /// lose the axis, so it is replaced with magnitude 1.0.
                 /// </summary>
-                private void OnWaveHorizontalClick(object s, RoutedEventArgs e2) { waveVerticalItem.IsChecked = false; waveHorizontalItem.IsChecked = true; double mag = Math.Abs(GetDouble("titlebarWaveSpeed")); if (mag <= 0) mag = 1.0; currentConfig["titlebarWaveSpeed"] = -mag; SaveConfig(iniPath, false, false); }
+                private void OnWaveHorizontalClick(object s, RoutedEventArgs e) { waveVerticalItem.IsChecked = false; waveHorizontalItem.IsChecked = true; double mag = Math.Abs(GetDouble("titlebarWaveSpeed")); if (mag <= 0) mag = 1.0; currentConfig["titlebarWaveSpeed"] = -mag; SaveConfig(iniPath, false, false); }
 
-                private void OnWaveVerticalClick(object s, RoutedEventArgs e2) { waveHorizontalItem.IsChecked = false; waveVerticalItem.IsChecked = true; double mag = Math.Abs(GetDouble("titlebarWaveSpeed")); if (mag <= 0) mag = 1.0; currentConfig["titlebarWaveSpeed"] = mag; SaveConfig(iniPath, false, false); }
+                private void OnWaveVerticalClick(object s, RoutedEventArgs e) { waveHorizontalItem.IsChecked = false; waveVerticalItem.IsChecked = true; double mag = Math.Abs(GetDouble("titlebarWaveSpeed")); if (mag <= 0) mag = 1.0; currentConfig["titlebarWaveSpeed"] = mag; SaveConfig(iniPath, false, false); }
 
                 /// <summary>
                 /// This mirrors the sign convention used by the click handlers: a negative or zero
                 /// speed checks Horizontal, a positive speed checks Vertical. Opacity is clamped to
                 /// 0..1 before comparison, so an out-of-range stored value still checks the end
-                /// item. Speed items are matched within ANIMATION_BACKEASE_AMPLITUDE, so that
-                /// constant sets the tolerance.
+                /// item. Speed items are matched within 0.25.
                 /// </summary>
-                private void SyncWaveMenuChecks() { try { double currentOpacity = GetDouble("titlebarWaveOpacity"); if (currentOpacity < 0) currentOpacity = 0; if (currentOpacity > 1) currentOpacity = 1; foreach (MenuItem it in waveOpacityItems) { double ov = (double)it.Tag; it.IsChecked = Math.Abs(ov - currentOpacity) < 0.001; } double rawSpeed = GetDouble("titlebarWaveSpeed"); double mag = Math.Abs(rawSpeed); foreach (MenuItem it in waveSpeedItems) { double sv = (double)it.Tag; it.IsChecked = Math.Abs(sv - mag) < ANIMATION_BACKEASE_AMPLITUDE; } if (rawSpeed < 0) { waveHorizontalItem.IsChecked = true; waveVerticalItem.IsChecked = false; } else if (rawSpeed > 0) { waveHorizontalItem.IsChecked = false; waveVerticalItem.IsChecked = true; } else { waveHorizontalItem.IsChecked = true; waveVerticalItem.IsChecked = false; } } catch { } }
+                private void SyncWaveMenuChecks() { try { double currentOpacity = GetDouble("titlebarWaveOpacity"); if (currentOpacity < 0) currentOpacity = 0; if (currentOpacity > 1) currentOpacity = 1; foreach (MenuItem it in waveOpacityItems) { double ov = (double)it.Tag; it.IsChecked = Math.Abs(ov - currentOpacity) < 0.001; } double rawSpeed = GetDouble("titlebarWaveSpeed"); double mag = Math.Abs(rawSpeed); foreach (MenuItem it in waveSpeedItems) { double sv = (double)it.Tag; it.IsChecked = Math.Abs(sv - mag) < 0.25; } if (rawSpeed < 0) { waveHorizontalItem.IsChecked = true; waveVerticalItem.IsChecked = false; } else if (rawSpeed > 0) { waveHorizontalItem.IsChecked = false; waveVerticalItem.IsChecked = true; } else { waveHorizontalItem.IsChecked = true; waveVerticalItem.IsChecked = false; } } catch { } }
 
                 // ---------- ANIMATION METHODS ----------
         private void OnBaseEasingClick(object sender, RoutedEventArgs args) { foreach (MenuItem it in baseItems) it.IsChecked = false; MenuItem clicked = (MenuItem)sender; clicked.IsChecked = true; string baseTag = (string)clicked.Tag; bool addAccordion = additiveAccordion.IsChecked; bool addFade = additiveFade.IsChecked; currentConfig["rollAnimationEasing"] = ComposeRollAnimationEasingValue(baseTag, addAccordion, addFade); SaveConfig(iniPath, false, false); }
@@ -241,13 +240,13 @@ namespace IconDockWpf
                 private void OnFadeClick(object sender, RoutedEventArgs args) { string baseStyle = baseItems.FirstOrDefault(b => b.IsChecked)?.Tag as string ?? baseStyleSel ?? "BackEase"; bool useAccordion = additiveAccordion.IsChecked; bool useFade = additiveFade.IsChecked; currentConfig["rollAnimationEasing"] = ComposeRollAnimationEasingValue(baseStyle, useAccordion, useFade); SaveConfig(iniPath, false, false); }
 
                 /// <summary>
-                /// Two runs of items: 0.00 to 1.00 s in steps of 0.1, then from TITLE_POP_SCALE up
-                /// to 2.00 s in steps of ANIMATION_BACKEASE_AMPLITUDE. The 2.000000001 bound lets
+                /// Two runs of items: 0.00 to 1.00 s in steps of 0.1, then from 1.25 up
+                /// to 2.00 s in steps of 0.25. The 2.000000001 bound lets
                 /// an accumulated floating-point step still include 2.00. Each delegate captures
                 /// its own seconds or s, never the loop variable, so every item stores its own
                 /// value. All items in the bucket share one radio group.
                 /// </summary>
-                private void BuildDurationItems(MenuItem parent, List<MenuItem> bucket, bool isRollout) { bucket.Clear(); for (int i = 0; i <= 10; i++) { double seconds = i * 0.1; string h = seconds.ToString("0.00", CultureInfo.InvariantCulture) + " s"; MenuItem mi = new MenuItem { Header = h, IsCheckable = true, StaysOpenOnClick = true, Tag = seconds }; mi.Click += delegate { foreach (MenuItem x in bucket) x.IsChecked = false; mi.IsChecked = true; currentConfig[isRollout ? "rollAnimationDurationRollout" : "rollAnimationDurationRollin"] = seconds; SaveConfig(iniPath, false, false); }; bucket.Add(mi); parent.Items.Add(mi); } for (double sec = TITLE_POP_SCALE; sec <= 2.000000001; sec += ANIMATION_BACKEASE_AMPLITUDE) { double s = sec; string h = s.ToString("0.00", CultureInfo.InvariantCulture) + " s"; MenuItem mi = new MenuItem { Header = h, IsCheckable = true, StaysOpenOnClick = true, Tag = s }; mi.Click += delegate { foreach (MenuItem x in bucket) x.IsChecked = false; mi.IsChecked = true; currentConfig[isRollout ? "rollAnimationDurationRollout" : "rollAnimationDurationRollin"] = s; SaveConfig(iniPath, false, false); }; bucket.Add(mi); parent.Items.Add(mi); } }
+                private void BuildDurationItems(MenuItem parent, List<MenuItem> bucket, bool isRollout) { bucket.Clear(); for (int i = 0; i <= 10; i++) { double seconds = i * 0.1; string h = seconds.ToString("0.00", CultureInfo.InvariantCulture) + " s"; MenuItem mi = new MenuItem { Header = h, IsCheckable = true, StaysOpenOnClick = true, Tag = seconds }; mi.Click += (_, _) => { foreach (MenuItem x in bucket) x.IsChecked = false; mi.IsChecked = true; currentConfig[isRollout ? "rollAnimationDurationRollout" : "rollAnimationDurationRollin"] = seconds; SaveConfig(iniPath, false, false); }; bucket.Add(mi); parent.Items.Add(mi); } for (double sec = 1.25; sec <= 2.000000001; sec += 0.25) { double s = sec; string h = s.ToString("0.00", CultureInfo.InvariantCulture) + " s"; MenuItem mi = new MenuItem { Header = h, IsCheckable = true, StaysOpenOnClick = true, Tag = s }; mi.Click += (_, _) => { foreach (MenuItem x in bucket) x.IsChecked = false; mi.IsChecked = true; currentConfig[isRollout ? "rollAnimationDurationRollout" : "rollAnimationDurationRollin"] = s; SaveConfig(iniPath, false, false); }; bucket.Add(mi); parent.Items.Add(mi); } }
 
                 private void CloseContextMenu(object sender, RoutedEventArgs e) => contextMenu.IsOpen = false;
 
@@ -289,9 +288,9 @@ namespace IconDockWpf
         /// </summary>
         private void MakeIconCellSquare()
         {
-            int cols0 = GetInt("gridColumns");
-            if (cols0 <= 0) { LogMessage("Make Icon Cell Square: not available in List Mode"); return; }
-            int squarePerc = GetSquareCellIconPercent(cols0);
+            int columns = GetInt("gridColumns");
+            if (columns <= 0) { LogMessage("Make Icon Cell Square: not available in List Mode"); return; }
+            int squarePerc = GetSquareCellIconPercent(columns);
             if (squarePerc < 0 || squarePerc > 100) { LogMessage("Make Icon Cell Square: no icon size from 0% to 100% makes the cell square (" + squarePerc + "%)"); return; }
             double squarePct = squarePerc / 100.0;
 
@@ -306,10 +305,10 @@ namespace IconDockWpf
         }
 
         /// <summary>
-        /// Whole icon percent that makes a grid cell square, for cols0 (&gt; 0) columns and the
+        /// Whole icon percent that makes a grid cell square, for a column count above 0 and the
         /// current window width; the cell width is worked out as the grid layout does.
         /// </summary>
-        private int GetSquareCellIconPercent(int cols0)
+        private int GetSquareCellIconPercent(int columns)
         {
             double borderThickness = Math.Abs(GetDouble("borderThickness"));
             // The usable width is the window width minus the border on both sides.
@@ -318,31 +317,31 @@ namespace IconDockWpf
             double hoverIncrease = Math.Max(0.0, iconSizeIncrease);
             // This reduces to hoverIncrease/2. For example, a magnification of 0.5 reserves an extra
             // 0.25 of a cell at each edge.
-            double halfExtra_ = (1.0 + hoverIncrease - 1.0) / 2.0; // e.g., 0.33..0.5+
-            double cellMargin_ = CellMarginLeft + CellMarginRight;
+            double halfExtra = (1.0 + hoverIncrease - 1.0) / 2.0; // e.g., 0.33..0.5+
+            double cellMargin = CellMarginLeft + CellMarginRight;
             // Worked example: width 500 with border 2 gives 496. With 4 columns and 4 px
             // of margin per cell that leaves 480. With magnification 0.33 it is divided by
             // 4.33, so each cell is about 110.9 px wide.
-            double cellWidth_ = usableWidth - cols0 * cellMargin_;
+            double cellWidth = usableWidth - columns * cellMargin;
             // If the margins use up all the width, the whole usable width is used instead,
             // so the result is never zero or negative.
-            if (cellWidth_ < 1) cellWidth_ = usableWidth;
-            cellWidth_ = cellWidth_ / (cols0 + 2 * halfExtra_);
+            if (cellWidth < 1) cellWidth = usableWidth;
+            cellWidth = cellWidth / (columns + 2 * halfExtra);
 
             // Text layout inputs for the spacer reservation
-            bool wantsBelowBack_ = false;
+            bool wantsBelowBack = false;
             // A failed config read is treated as false rather than breaking the menu
             // build.
-            try { wantsBelowBack_ = GetBool("fruitMode"); } catch { }
-            if (!wantsBelowBack_) { try { wantsBelowBack_ = GetBool("gridTextOutsideCell"); } catch { } }
+            try { wantsBelowBack = GetBool("fruitMode"); } catch { }
+            if (!wantsBelowBack) { try { wantsBelowBack = GetBool("gridTextOutsideCell"); } catch { } }
 
-            double pad_ = 0.0;
-            try { pad_ = GetDouble("gridTextExtraPixels"); } catch { pad_ = 0.0; }
+            double pad = 0.0;
+            try { pad = GetDouble("gridTextExtraPixels"); } catch { pad = 0.0; }
 
-            double fontPx_ = GetInt("iconTextFontSize");
+            double fontPx = GetInt("iconTextFontSize");
 
             // The solved value is rounded to a whole percent.
-            return (int)Math.Round(SolveIconPercentForSquareCell(cellWidth_, fontPx_, pad_, wantsBelowBack_) * 100.0);
+            return (int)Math.Round(SolveIconPercentForSquareCell(cellWidth, fontPx, pad, wantsBelowBack) * 100.0);
         }
 
         /// <summary>
@@ -385,7 +384,7 @@ namespace IconDockWpf
 
                 // ---------- ICON SIZE MENU ----------
 
-        private void SyncMagnifySizeChecks() { try { double increaseUI = GetDouble("iconSizeIncreasePercentage"); foreach (var (mi, val) in magnifySizeItems) mi.IsChecked = Math.Abs(val - increaseUI) < 0.001; } catch { } }
+        private void SyncMagnifySizeChecks() { try { double cur = GetDouble("iconSizeIncreasePercentage"); foreach (var (mi, val) in magnifySizeItems) mi.IsChecked = Math.Abs(val - cur) < 0.001; } catch { } }
 
         private void SetIconSaturation(double factor) { foreach (MenuItem mi in iconSaturationItems) mi.IsChecked = false; var match = iconSaturationItems.FirstOrDefault(mi => Math.Abs(((double)mi.Tag) - factor) < 0.0001); if (match != null) match.IsChecked = true; currentConfig["iconSaturation"] = factor; SaveConfig(iniPath, false, false); }
 
@@ -503,21 +502,21 @@ namespace IconDockWpf
             dlg.Owner = this;
 
             string currentFont = "";
-            if (currentConfig.TryGetValue("titlebarFont", out var poFont) && poFont is string ps && !string.IsNullOrWhiteSpace(ps)) currentFont = ps;
+            if (currentConfig.TryGetValue("titlebarFont", out var tFont) && tFont is string fs && !string.IsNullOrWhiteSpace(fs)) currentFont = fs;
             if (string.IsNullOrEmpty(currentFont)) currentFont = GLOBAL_FONT_FAMILY;
             int sizeT = GetInt("titlebarFontSize");
             if (sizeT < 1) sizeT = 12;
 
             // Prime defaults
-            string familyOnly0 = currentFont; string styleOnly0 = "Regular";
-            var match0 = FontStyleBracketRegex.Match(currentFont.Trim());
-            if (match0.Success)
+            string familyOnly = currentFont; string styleOnly = "Regular";
+            var match = FontStyleBracketRegex.Match(currentFont.Trim());
+            if (match.Success)
             {
-                familyOnly0 = match0.Groups["family"].Value.Trim();
-                string bracket0 = (match0.Groups["style"].Value ?? "").Trim();
-                if (!string.IsNullOrWhiteSpace(bracket0)) styleOnly0 = bracket0;
+                familyOnly = match.Groups["family"].Value.Trim();
+                string bracket = (match.Groups["style"].Value ?? "").Trim();
+                if (!string.IsNullOrWhiteSpace(bracket)) styleOnly = bracket;
             }
-            dlg.PrimeFont(familyOnly0, styleOnly0, sizeT);
+            dlg.PrimeFont(familyOnly, styleOnly, sizeT);
 
             BeginModalDialogHold();
             try
@@ -578,11 +577,11 @@ namespace IconDockWpf
             dlg.Owner = this;
 
             string currentFont = "";
-            if (currentConfig.TryGetValue("iconTextFont", out var sFont) && sFont is string fs && !string.IsNullOrWhiteSpace(fs)) currentFont = fs;
+            if (currentConfig.TryGetValue("iconTextFont", out var iFont) && iFont is string fs && !string.IsNullOrWhiteSpace(fs)) currentFont = fs;
             // An empty icon-text font falls back to EffectiveFontFamily.
             if (string.IsNullOrEmpty(currentFont)) currentFont = EffectiveFontFamily;
-            int sizeS = GetInt("iconTextFontSize");
-            if (sizeS < 1) sizeS = 12;
+            int sizeI = GetInt("iconTextFontSize");
+            if (sizeI < 1) sizeI = 12;
 
             string familyOnly = currentFont; string styleOnly = "Regular";
             var match = FontStyleBracketRegex.Match(currentFont.Trim());
@@ -592,7 +591,7 @@ namespace IconDockWpf
                 string bracket = (match.Groups["style"].Value ?? "").Trim();
                 if (!string.IsNullOrWhiteSpace(bracket)) styleOnly = bracket;
             }
-            dlg.PrimeFont(familyOnly, styleOnly, sizeS);
+            dlg.PrimeFont(familyOnly, styleOnly, sizeI);
 
             BeginModalDialogHold();
             try

@@ -142,9 +142,9 @@ namespace IconDockWpf
                     // byte (0..255), otherwise the base colour is left unchanged.
                     if (parts.Length >= 3
                         && byte.TryParse(parts[0].Trim(), out var r)
-                        && byte.TryParse(parts[1].Trim(), out var gr)
+                        && byte.TryParse(parts[1].Trim(), out var g)
                         && byte.TryParse(parts[2].Trim(), out var b))
-                        SetThreeDColor(Color.FromRgb(r, gr, b));
+                        SetThreeDColor(Color.FromRgb(r, g, b));
                 }
             }
 

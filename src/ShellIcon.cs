@@ -57,7 +57,7 @@ namespace IconDockWpf
             int BeginDrag(int iTrack, int dxHotspot, int dyHotspot);
             int EndDrag();
             int DragEnter(IntPtr hwndLock, int x, int y);
-            int DragLeave(IntPtr hwdLock);
+            int DragLeave(IntPtr hwndLock);
             int DragMove(int x, int y);
             int SetDragCursorImage(ref IImageList punk, int iDrag,
                                    int dxHotspot, int dyHotspot);
