@@ -39,7 +39,7 @@ namespace IconDockWpf
 			}
 			try
 			{
-				string[] parts = raw.Split(new char[2] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+				string[] parts = raw.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
 				// This is the fallback when ColorConverter rejects the string: "R,G,B" or "R G B
 				// A" in decimal, with alpha defaulting to 255. For example, "255,128,0" gives
 				// opaque orange. Any part outside 0–255 makes the parse fail, and null is
@@ -135,7 +135,7 @@ namespace IconDockWpf
 				LogMessage("Color edit failed for '" + key + "': " + ex.Message);
 				try
 				{
-					MessageBox.Show("Failed to edit color for '" + key + "'.\n\n" + ex.Message, "IconDock", MessageBoxButton.OK, MessageBoxImage.Hand);
+					MessageBox.Show("Failed to edit color for '" + key + "'.\n\n" + ex.Message, "IconDock", MessageBoxButton.OK, MessageBoxImage.Error);
 				}
 				catch
 				{
@@ -237,7 +237,7 @@ namespace IconDockWpf
 				LogMessage("Opacity edit failed for '" + key + "': " + ex.Message);
 				try
 				{
-					MessageBox.Show("Failed to edit opacity for '" + key + "'.\n\n" + ex.Message, "IconDock", MessageBoxButton.OK, MessageBoxImage.Hand);
+					MessageBox.Show("Failed to edit opacity for '" + key + "'.\n\n" + ex.Message, "IconDock", MessageBoxButton.OK, MessageBoxImage.Error);
 				}
 				catch
 				{
@@ -251,14 +251,13 @@ namespace IconDockWpf
 			{
 				return null;
 			}
-			string swappedKey;
 			// The first guess swaps the last "Opacity" for "Color", so "rippleOpacity" becomes
 			// "rippleColor". It is used only if that key is present in the current config.
 			// Otherwise the fixed table below is used.
 			int opacityIndex = opacityKey.LastIndexOf("Opacity", StringComparison.OrdinalIgnoreCase);
 			if (opacityIndex >= 0)
 			{
-				swappedKey = opacityKey.Substring(0, opacityIndex) + "Color" + opacityKey.Substring(opacityIndex + "Opacity".Length);
+				string swappedKey = opacityKey.Substring(0, opacityIndex) + "Color" + opacityKey.Substring(opacityIndex + "Opacity".Length);
 				if (currentConfig.ContainsKey(swappedKey))
 				{
 					return swappedKey;
@@ -401,7 +400,7 @@ namespace IconDockWpf
 				{
 					return false;
 				}
-				if (!(data.GetData("IconDockWindowToken") is string token))
+				if (data.GetData("IconDockWindowToken") is not string token)
 				{
 					return false;
 				}
@@ -537,11 +536,11 @@ namespace IconDockWpf
 			// The cell is split in half along the layout axis. In grid mode the left half means
 			// "before". In list mode the top half means "before". For example, in a 40-px-tall
 			// list cell, Y=20 counts as before and Y=21 as after.
-			bool insertBefore = ((!isGridMode) ? (position.Y <= cell.ActualHeight / 2.0) : (position.X <= cell.ActualWidth / 2.0));
+			bool insertBefore = isGridMode ? position.X <= cell.ActualWidth / 2.0 : position.Y <= cell.ActualHeight / 2.0;
 			// Width and height are kept at least 1 so a cell that has not been measured yet still
 			// maps to a real rectangle.
 			Rect cellBounds = cell.TransformToVisual(relativeTo).TransformBounds(new Rect(0.0, 0.0, Math.Max(1.0, cell.ActualWidth), Math.Max(1.0, cell.ActualHeight)));
-			double lineX = ((!insertBefore) ? cellBounds.Right : cellBounds.Left);
+			double lineX = insertBefore ? cellBounds.Left : cellBounds.Right;
 			return (cell, cellPath, insertBefore, lineX, isGridMode);
 		}
 
@@ -734,12 +733,12 @@ namespace IconDockWpf
 		{
 			if (_isRedirectedIconDock)
 			{
-				MessageBox.Show("This IconDock is redirected to another folder. Adding items is disabled.", "Read-only", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+				MessageBox.Show("This IconDock is redirected to another folder. Adding items is disabled.", "Read-only", MessageBoxButton.OK, MessageBoxImage.Information);
 				return;
 			}
 			LogMessage("HandleFileDrops => " + string.Join(", ", files));
 			List<string> newlyAdded = new List<string>();
-			IWshRuntimeLibrary.WshShell wshShell = (IWshRuntimeLibrary.WshShell)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8")));
+			IWshRuntimeLibrary.WshShell wshShell = new IWshRuntimeLibrary.WshShell();
 			foreach (string droppedPath in files)
 			{
 				LogMessage("Checking file => " + droppedPath);
@@ -870,7 +869,7 @@ namespace IconDockWpf
 			if (_isRedirectedIconDock)
 			{
 				LogMessage("External drop ignored: IconDock redirect is active.");
-				MessageBox.Show("This IconDock is redirected to another folder. Adding items via drag & drop is disabled.", "Read-only", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+				MessageBox.Show("This IconDock is redirected to another folder. Adding items via drag & drop is disabled.", "Read-only", MessageBoxButton.OK, MessageBoxImage.Information);
 				return;
 			}
 			try
@@ -916,7 +915,7 @@ namespace IconDockWpf
 						{
 							if (!string.IsNullOrEmpty(shellItem.FileSystemPath) && FileExistsOrDirectory(shellItem.FileSystemPath))
 							{
-								HandleFileDrops(new string[1] { shellItem.FileSystemPath });
+								HandleFileDrops(new[] { shellItem.FileSystemPath });
 								continue;
 							}
 							if (shellItem.AbsolutePIDL != IntPtr.Zero)
@@ -952,7 +951,7 @@ namespace IconDockWpf
 					{
 						if (TryParseFilePathFromText(droppedText, out var filePath) && FileExistsOrDirectory(filePath))
 						{
-							HandleFileDrops(new string[1] { filePath });
+							HandleFileDrops(new[] { filePath });
 							return;
 						}
 						if (TryParseShellPathPIDL(droppedText, out var pidl) && pidl != IntPtr.Zero)
@@ -1016,13 +1015,13 @@ namespace IconDockWpf
 				}
 				else
 				{
-					MessageBox.Show("This item can't be converted directly into a shortcut here.\n\nTry dropping from Explorer/Desktop, the Start menu, or a browser URL.", "Drop not supported", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+					MessageBox.Show("This item can't be converted directly into a shortcut here.\n\nTry dropping from Explorer/Desktop, the Start menu, or a browser URL.", "Drop not supported", MessageBoxButton.OK, MessageBoxImage.Information);
 				}
 			}
 			catch (Exception ex)
 			{
 				LogMessage("HandleAnyExternalDrop error: " + ex.ToString());
-				MessageBox.Show("Unable to handle this drop:\n" + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+				MessageBox.Show("Unable to handle this drop:\n" + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
 			}
 		}
 
