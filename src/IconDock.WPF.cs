@@ -496,7 +496,7 @@ namespace IconDockWpf
 		// Set by every collapse; cleared by the next MouseEnter/MouseLeave.
 		private bool _reentryGateArmed = false;
 		// 100 ms poll started by InitializeWindow.
-		private DispatcherTimer dispatcherTimer;
+		private DispatcherTimer pointerPollTimer;
 
 		/// <summary>
 		/// Polls what no mouse event reports: with WIN+SPACE "horizontal range" the dock rolls out
@@ -504,7 +504,7 @@ namespace IconDockWpf
 		/// that rolled up under a pointer that has not moved rolls out again; and a deferred
 		/// collapse runs once the pointer is out and no dialog is open.
 		/// </summary>
-		private void DispatcherTimer_Tick(object sender, EventArgs e)
+		private void PointerPollTimer_Tick(object sender, EventArgs e)
 		{
 			if (!_winSpaceActive && !_reentryGateArmed && !pendingCollapse) return;
 			try
@@ -542,7 +542,7 @@ namespace IconDockWpf
 			}
 			catch (Exception ex)
 			{
-				LogMessage("DispatcherTimer_Tick error: " + ex.Message);
+				LogMessage("PointerPollTimer_Tick error: " + ex.Message);
 			}
 		}
 
@@ -1114,7 +1114,7 @@ namespace IconDockWpf
 
         /// <summary>
         /// We never want up to be more than one refresh in progress at once.
-        /// N files being dropped or multi-file recursive writes to jso,
+        /// N files being dropped or multi-file recursive writes to json,
         /// xml, and other weird types, are all safely multiplexed -
         /// in addition to the windows INI change and SHORTCUTS folder changes.
         /// 

@@ -644,7 +644,7 @@ namespace IconDockWpf
                 _folderDebounceTimer.Stop();
                 _folderDebounceTimer = null;
             }
-            dispatcherTimer?.Stop();
+            pointerPollTimer?.Stop();
             base.OnClosed(e);
         }
 

@@ -82,7 +82,7 @@ namespace IconDockWpf
         /// The tag dictionary may lack either key. A missing entry is skipped, not treated as an
         /// error. sizeIncreasePercentage is a fraction, so 0.2 scales to 1.2.
         /// </summary>
-        private void ShowOverlayAndScale(Dictionary<string, object> tag, bool show, bool a, double sizeIncreasePercentage)
+        private void ShowOverlayAndScale(Dictionary<string, object> tag, bool show, bool isGridMode, double sizeIncreasePercentage)
         {
             object overlayObj;
             if (tag.TryGetValue("Overlay", out overlayObj))
@@ -500,8 +500,7 @@ namespace IconDockWpf
 
                     // The alpha value is floored and cast straight to a byte, so the product must
                     // stay within 0 to 255 or it wraps.
-                    double finalAlphaD = baseFactor * edgeFactor * MaskPeakOpacity * byte.MaxValue;
-                    byte alpha = (byte)Math.Floor(finalAlphaD);
+                    byte alpha = (byte)Math.Floor(baseFactor * edgeFactor * MaskPeakOpacity * byte.MaxValue);
 
                     int idx = y * stride + x * 4;
                     // The pixel format is premultiplied, but only the alpha channel matters for an
@@ -551,8 +550,7 @@ namespace IconDockWpf
                         edgeFactor = ((double)(w - x)) / SoftEdge;
                     }
 
-                    double finalAlphaD = edgeFactor * MaskPeakOpacity * byte.MaxValue;
-                    byte alpha = (byte)Math.Floor(finalAlphaD);
+                    byte alpha = (byte)Math.Floor(edgeFactor * MaskPeakOpacity * byte.MaxValue);
 
                     int idx = y * stride + x * 4;
                     pixels[idx] = 255; // b
@@ -834,13 +832,13 @@ namespace IconDockWpf
         private bool IsAnyPartOfWindowOnScreen()
         {
             var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(this);
-            double dpiX = (dpi.DpiScaleX == 0) ? 1.0 : dpi.DpiScaleX;
-            double dpiY = (dpi.DpiScaleY == 0) ? 1.0 : dpi.DpiScaleY;
+            double scaleX = (dpi.DpiScaleX == 0) ? 1.0 : dpi.DpiScaleX;
+            double scaleY = (dpi.DpiScaleY == 0) ? 1.0 : dpi.DpiScaleY;
             var window = new Rect(Left, Top, Width, Height);
             foreach (var mon in System.Windows.Forms.Screen.AllScreens)
             {
                 var b = mon.Bounds;
-                if (window.IntersectsWith(new Rect(b.Left / dpiX, b.Top / dpiY, b.Width / dpiX, b.Height / dpiY)))
+                if (window.IntersectsWith(new Rect(b.Left / scaleX, b.Top / scaleY, b.Width / scaleX, b.Height / scaleY)))
                     return true;
             }
             return false;
@@ -859,12 +857,12 @@ namespace IconDockWpf
             {
                 var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(this);
                 // A zero scale is treated as 1 so the division below cannot produce Infinity.
-                double dpiX = (dpi.DpiScaleX == 0) ? 1.0 : dpi.DpiScaleX;
+                double scaleX = (dpi.DpiScaleX == 0) ? 1.0 : dpi.DpiScaleX;
 
                 foreach (var mon in System.Windows.Forms.Screen.AllScreens)
                 {
-                    double dipLeft = (mon.Bounds.Left) / dpiX;
-                    double dipWidth = (mon.Bounds.Width) / dpiX;
+                    double dipLeft = (mon.Bounds.Left) / scaleX;
+                    double dipWidth = (mon.Bounds.Width) / scaleX;
                     list.Add(new MonitorRec { DipLeft = dipLeft, DipWidth = dipWidth, IsPrimary = mon.Primary });
                 }
 

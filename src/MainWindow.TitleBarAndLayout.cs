@@ -670,15 +670,15 @@ borderTitle.MouseLeftButtonDown += (s, e) =>
                 dropDialogShown = false;
             };
 
-            // Setup dispatcherTimer
-            if (dispatcherTimer == null)
+            // Setup pointerPollTimer
+            if (pointerPollTimer == null)
             {
-                dispatcherTimer = new DispatcherTimer
+                pointerPollTimer = new DispatcherTimer
                 {
                     Interval = TimeSpan.FromMilliseconds(100)
                 };
-                dispatcherTimer.Tick += DispatcherTimer_Tick;
-                dispatcherTimer.Start();
+                pointerPollTimer.Tick += PointerPollTimer_Tick;
+                pointerPollTimer.Start();
             }
 
             // Stop any running height animation

@@ -367,10 +367,10 @@ namespace IconDockWpf
 
             // NumberStyles.Float with invariant culture takes a dot decimal and exponents but
             // rejects thousands separators and a comma decimal.
-            if (double.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double num))
+            if (double.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double number))
             {
-                if (isPercent) v01 = Normalize01(num / 100.0);
-                else v01 = (num > 1.0) ? Normalize01(num / 100.0) : Normalize01(num);
+                if (isPercent) v01 = Normalize01(number / 100.0);
+                else v01 = (number > 1.0) ? Normalize01(number / 100.0) : Normalize01(number);
                 return true;
             }
             return false;
