@@ -289,8 +289,7 @@ namespace IconDockWpf
 
                 if (finalItems == null || finalItems.Count == 0)
                 {
-                    var empty = new MenuItem { Header = "(no items)", IsEnabled = false };
-                    root.Items.Add(empty);
+                    root.Items.Add(new MenuItem { Header = "(no items)", IsEnabled = false });
                     return;
                 }
 
@@ -408,8 +407,7 @@ namespace IconDockWpf
                 // itself.
                 if (root.Items.Count == 0)
                 {
-                    var none = new MenuItem { Header = "(no other items)", IsEnabled = false };
-                    root.Items.Add(none);
+                    root.Items.Add(new MenuItem { Header = "(no other items)", IsEnabled = false });
                 }
             }
             catch (Exception ex)
@@ -495,10 +493,10 @@ namespace IconDockWpf
                     }
                     if (_rowStartSet == null) _rowStartSet = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
                     _rowStartSet.Remove(sourceName);
-                    string _sep = null;
+                    string separatorName = null;
                     if (_separatorNameByRowStart != null && _separatorNameByRowStart.TryGetValue(sourceName, out var s))
                     {
-                        _sep = s; _separatorNameByRowStart.Remove(sourceName);
+                        separatorName = s; _separatorNameByRowStart.Remove(sourceName);
                     }
                     if (nextIx >= 0)
                     {
@@ -507,9 +505,9 @@ namespace IconDockWpf
                         if (!string.IsNullOrEmpty(nextName))
                         {
                             _rowStartSet.Add(nextName);
-                            if (!string.IsNullOrEmpty(_sep) && _separatorNameByRowStart != null)
+                            if (!string.IsNullOrEmpty(separatorName) && _separatorNameByRowStart != null)
                             {
-                                _separatorNameByRowStart[nextName] = _sep;
+                                _separatorNameByRowStart[nextName] = separatorName;
                             }
                         }
                     }
@@ -562,10 +560,10 @@ namespace IconDockWpf
                 _rowStartSet.Add(sourceName);
 
                 // Transfer the separator name mapping as well
-                if (_separatorNameByRowStart != null && _separatorNameByRowStart.TryGetValue(targetName, out var _sep))
+                if (_separatorNameByRowStart != null && _separatorNameByRowStart.TryGetValue(targetName, out var separatorName))
                 {
                     _separatorNameByRowStart.Remove(targetName);
-                    _separatorNameByRowStart[sourceName] = _sep;
+                    _separatorNameByRowStart[sourceName] = separatorName;
                 }
             }
 
@@ -609,9 +607,9 @@ namespace IconDockWpf
             {
                 // While a guarded dialog is open, both flags stay true, so closing the menu for
                 // that dialog does not roll the dock up.
-                bool _dialogActive = (_dialogGuardCount > 0);
-                contextMenuOpened = _dialogActive;
-                suppressRollUp = _dialogActive;
+                bool dialogActive = (_dialogGuardCount > 0);
+                contextMenuOpened = dialogActive;
+                suppressRollUp = dialogActive;
                 ReleaseFrozenWave();
 
                 // Reset the item's overlay only if the mouse is no longer in it
@@ -733,14 +731,14 @@ namespace IconDockWpf
                                         // 2) Update in-memory list item path to the new file (preserves order)
                                         if (finalItems != null)
                                         {
-                                            for (int _i = 0; _i < finalItems.Count; _i++)
+                                            for (int i = 0; i < finalItems.Count; i++)
                                             {
-                                                string _existing = finalItems[_i].ContainsKey("ItemPath") ? finalItems[_i]["ItemPath"] as string : null;
+                                                string existingPath = finalItems[i].ContainsKey("ItemPath") ? finalItems[i]["ItemPath"] as string : null;
                                                 // The entry is updated in place so the item keeps
                                                 // its position in the order.
-                                                if (!string.IsNullOrEmpty(_existing) && string.Equals(_existing, path, StringComparison.OrdinalIgnoreCase))
+                                                if (!string.IsNullOrEmpty(existingPath) && string.Equals(existingPath, path, StringComparison.OrdinalIgnoreCase))
                                                 {
-                                                    finalItems[_i]["ItemPath"] = newPath;
+                                                    finalItems[i]["ItemPath"] = newPath;
                                                     break;
                                                 }
                                             }
@@ -804,9 +802,9 @@ namespace IconDockWpf
 
             menu.Closed += (s, e) =>
             {
-                bool _dialogActive = (_dialogGuardCount > 0);
-                contextMenuOpened = _dialogActive;
-                suppressRollUp = _dialogActive;
+                bool dialogActive = (_dialogGuardCount > 0);
+                contextMenuOpened = dialogActive;
+                suppressRollUp = dialogActive;
 
                 // Clears the right-clicked item unconditionally, after the overlay check in the
                 // earlier Closed handler has already run.

@@ -370,20 +370,20 @@ namespace IconDockWpf
                 FillBehavior = FillBehavior.HoldEnd
             };
 
-            var keyFrame1 = new LinearDoubleKeyFrame
+            var startKeyFrame = new LinearDoubleKeyFrame
             {
                 KeyTime = KeyTime.FromTimeSpan(TimeSpan.Zero),
                 Value = startHeight
             };
-            keyFrameAnimation.KeyFrames.Add(keyFrame1);
+            keyFrameAnimation.KeyFrames.Add(startKeyFrame);
 
-            var keyFrame2 = new EasingDoubleKeyFrame
+            var endKeyFrame = new EasingDoubleKeyFrame
             {
                 KeyTime = KeyTime.FromTimeSpan(duration),
                 Value = targetHeight,
                 EasingFunction = CloneEasing(easing)
             };
-            keyFrameAnimation.KeyFrames.Add(keyFrame2);
+            keyFrameAnimation.KeyFrames.Add(endKeyFrame);
 
             keyFrameAnimation.SetValue(Timeline.DesiredFrameRateProperty, ANIMATION_FRAME_RATE);
             keyFrameAnimation.Completed += (s, e) =>
@@ -510,7 +510,7 @@ namespace IconDockWpf
             int groupSeq = ++_currentAnimationSequence;
 
             // Easing for the height animation (none for the instant style)
-            IEasingFunction sharedEasing = isInstant
+            IEasingFunction heightEasing = isInstant
                 ? null
                 : GetEasingFunction(baseStyle, EasingMode.EaseOut);
 
@@ -528,7 +528,7 @@ namespace IconDockWpf
                 AnimateHeight(
                     targetHeight,
                     heightDuration,
-                    sharedEasing,
+                    heightEasing,
                     groupSeq,
                     () => { currentAnimationState = AnimationState.Expanded; }
                 );
@@ -694,7 +694,7 @@ namespace IconDockWpf
             }
 
             // Easing for the height animation (none for the instant style)
-            IEasingFunction sharedEasing = isInstant
+            IEasingFunction heightEasing = isInstant
                 ? null
                 : GetEasingFunction(baseStyle, EasingMode.EaseOut);
 
@@ -719,7 +719,7 @@ namespace IconDockWpf
                 AnimateHeight(
                     targetHeight,
                     heightDuration,
-                    sharedEasing,
+                    heightEasing,
                     groupSeq,
                     () => { currentAnimationState = AnimationState.Expanded; }
                 );

@@ -402,14 +402,14 @@ borderTitle.MouseLeftButtonDown += (s, e) =>
             borderOverlay.SetBinding(UIElement.OpacityProperty,
                     new System.Windows.Data.Binding("Opacity") { Source = contentBorder });
 
-            var mainCanvasGridSimple = new Grid();
+            var contentHostGrid = new Grid();
             // The -1 top margin pulls the content up one pixel so it overlaps the row above it.
-            mainCanvasGridSimple.Margin = new Thickness(0, -1, 0, 0);
-            mainCanvasGridSimple.ClipToBounds = false;
-                mainCanvasGridSimple.ClipToBounds = false;
+            contentHostGrid.Margin = new Thickness(0, -1, 0, 0);
+            contentHostGrid.ClipToBounds = false;
+                contentHostGrid.ClipToBounds = false;
                 
-            mainCanvasGridSimple.Children.Add(contentBorder);
-            mainCanvasGridSimple.Children.Add(borderOverlay);
+            contentHostGrid.Children.Add(contentBorder);
+            contentHostGrid.Children.Add(borderOverlay);
 
             // Now set up the outerGridLayout
             if (!titlebarAtBottom)
@@ -463,8 +463,8 @@ borderTitle.MouseLeftButtonDown += (s, e) =>
                 outerGridLayout.Children.Add(gap);
 
 
-                Grid.SetRow(mainCanvasGridSimple, 2);
-                outerGridLayout.Children.Add(mainCanvasGridSimple);
+                Grid.SetRow(contentHostGrid, 2);
+                outerGridLayout.Children.Add(contentHostGrid);
 
                 // Add "overshootBorder" to row=3.
                 int overshootHeightA = OvershootAreaHeightCfg;
@@ -496,7 +496,7 @@ borderTitle.MouseLeftButtonDown += (s, e) =>
 
                 outerGridLayout = new Grid();
 
-                // row=0 => mainCanvasGridSimple
+                // row=0 => contentHostGrid
                 outerGridLayout.RowDefinitions.Add(new RowDefinition
                 {
                     Height = new GridLength(1, GridUnitType.Star)
@@ -520,8 +520,8 @@ borderTitle.MouseLeftButtonDown += (s, e) =>
                     Height = new GridLength(OvershootAreaHeightCfg, GridUnitType.Pixel)
                 });
 
-                Grid.SetRow(mainCanvasGridSimple, 0);
-                outerGridLayout.Children.Add(mainCanvasGridSimple);
+                Grid.SetRow(contentHostGrid, 0);
+                outerGridLayout.Children.Add(contentHostGrid);
 
                 var gapElement = new Border
                 {
