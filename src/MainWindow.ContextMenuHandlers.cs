@@ -229,7 +229,7 @@ namespace IconDockWpf
 
                 private void OnSlideIconsClick(object sender, RoutedEventArgs args) { bool newState = (GetInt("slideIconsWithWindow") == 0); currentConfig["slideIconsWithWindow"] = newState ? 1 : 0; slideIconsMenuItem.IsChecked = newState; SaveConfig(iniPath, false, false); }
 
-                private void UpdateSlideIconsHeader() { string baseStyle; bool useAccordion, useFade; GetAnimationConfig(out baseStyle, out useAccordion, out useFade); slideIconsMenuItem.Header = useAccordion ? "Slide Icons with Dual-Axis Scale" : "Slide Icons with Window Rollout"; }
+                private void UpdateSlideIconsHeader() { GetAnimationConfig(out _, out bool useAccordion, out _); slideIconsMenuItem.Header = useAccordion ? "Slide Icons with Dual-Axis Scale" : "Slide Icons with Window Rollout"; }
 
                 /// <summary>
                 /// When no base item is checked, this falls back to baseStyleSel and then to
@@ -427,7 +427,7 @@ namespace IconDockWpf
             UpdateCellAnimationActiveFromConfig();
         }
 
-        private void RefreshEffectCheckStates() { HashSet<string> cs = GetCellAnimationTokenSetFromConfig(); foreach (var t in effectItems) t.Value.IsChecked = cs.Contains(t.Key); }
+        private void RefreshEffectCheckStates() { HashSet<string> activeTokens = GetCellAnimationTokenSetFromConfig(); foreach (var t in effectItems) t.Value.IsChecked = activeTokens.Contains(t.Key); }
 
         // ---------- EFFECTS MENU ----------
         private void OnEffectClick(object s, RoutedEventArgs e) => SaveCellAnimationModes();

@@ -243,7 +243,7 @@ namespace IconDockWpf
                 this.InitializeWindow();
                 UpdateTitleBarBackground();
 
-                GetAnimationConfig(out string baseStyle, out bool useAccordion, out bool useFade);
+                GetAnimationConfig(out _, out bool useAccordion, out bool useFade);
 
                 if (wasLocked)
                 {

@@ -454,7 +454,7 @@ namespace IconDockWpf
                     SetTitleTopLayoutForExpanded();
             }
 
-            GetAnimationConfig(out string baseStyle, out bool accordionEnabled, out bool fadeFolder);
+            GetAnimationConfig(out string baseStyle, out bool accordionEnabled, out bool useFade);
             double nominalSeconds = GetDouble("rolloutSpeed");
             // Only "None" counts as instant here, although IsInstantStyle also accepts "Instant".
             bool isInstant = string.Equals(baseStyle, "None", StringComparison.OrdinalIgnoreCase);
@@ -473,7 +473,7 @@ namespace IconDockWpf
             // continues from where it currently is.
             if (currentAnimationState == AnimationState.Collapsed)
             {
-                if (fadeFolder && contentBorder != null)
+                if (useFade && contentBorder != null)
                 {
                     contentBorder.BeginAnimation(UIElement.OpacityProperty, null);
                     contentBorder.Opacity = 0;
@@ -497,7 +497,7 @@ namespace IconDockWpf
             }
 
             // if the fade is disabled, keep window at full opacity throughout
-            if (!fadeFolder)
+            if (!useFade)
             {
                 this.Opacity = 1.0;
                 if (borderTitle != null) borderTitle.Opacity = 1.0;
@@ -514,7 +514,7 @@ namespace IconDockWpf
                 ? null
                 : GetEasingFunction(baseStyle, EasingMode.EaseOut);
 
-            // Height starts immediately, regardless of fadeFolder
+            // Height starts immediately, regardless of useFade
             if (shouldAnimate)
             {
                 // The height time is proportional to the height still to cover between the
@@ -539,8 +539,8 @@ namespace IconDockWpf
                 currentAnimationState = AnimationState.Expanded;
             }
 
-            // Window opacity fade only if fadeFolder is true
-            if (fadeFolder)
+            // Window opacity fade only if useFade is true
+            if (useFade)
             {
                 this.BeginAnimation(UIElement.OpacityProperty, null);
                 double current = this.Opacity;
@@ -641,7 +641,7 @@ namespace IconDockWpf
             }
 
             // folder fade-in alongside the window expand
-            if (fadeFolder && contentBorder != null)
+            if (useFade && contentBorder != null)
             {
                 var easeFolder = GetEasingFunction(baseStyle, EasingMode.EaseOut);
                 BeginContentFade(1.0, nominalSeconds, easeFolder, groupSeq);
@@ -680,14 +680,14 @@ namespace IconDockWpf
 
             // The second output (accordion enabled) is discarded, since this path runs only when
             // the accordion is off.
-            GetAnimationConfig(out string baseStyle, out _, out bool fadeWindow);
+            GetAnimationConfig(out string baseStyle, out _, out bool useFade);
             double nominalSeconds = GetDouble("rolloutSpeed");
             bool isInstant = string.Equals(baseStyle, "None", StringComparison.OrdinalIgnoreCase);
             bool shouldAnimate = animate && nominalSeconds > 0.0 && !isInstant;
 
             // The content fades in from zero only when starting from collapsed; a reversed
             // collapse fades from its current opacity.
-            if (currentAnimationState == AnimationState.Collapsed && fadeWindow && contentBorder != null)
+            if (currentAnimationState == AnimationState.Collapsed && useFade && contentBorder != null)
             {
                 contentBorder.BeginAnimation(UIElement.OpacityProperty, null);
                 contentBorder.Opacity = 0;
@@ -698,7 +698,7 @@ namespace IconDockWpf
                 ? null
                 : GetEasingFunction(baseStyle, EasingMode.EaseOut);
 
-            if (!fadeWindow)
+            if (!useFade)
             {
                 this.Opacity = 1.0;
                 if (borderTitle != null) borderTitle.Opacity = 1.0;
@@ -731,7 +731,7 @@ namespace IconDockWpf
             }
 
             // window opacity fade while expanding
-            if (fadeWindow)
+            if (useFade)
             {
                 this.BeginAnimation(UIElement.OpacityProperty, null);
                 double current = this.Opacity;
@@ -768,14 +768,14 @@ namespace IconDockWpf
             }
             else
             {
-                // This repeats the !fadeWindow reset above, after the height animation has been
+                // This repeats the !useFade reset above, after the height animation has been
                 // started.
                 this.Opacity = 1.0;
                 if (borderTitle != null) borderTitle.Opacity = 1.0;
             }
 
             // folder content fade
-            if (fadeWindow && contentBorder != null)
+            if (useFade && contentBorder != null)
             {
                 var easeFolder = GetEasingFunction(baseStyle, EasingMode.EaseOut);
                 BeginContentFade(1.0, nominalSeconds, easeFolder, groupSeq);

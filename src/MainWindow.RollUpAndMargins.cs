@@ -244,10 +244,10 @@ namespace IconDockWpf
                             if (groupSeq == _currentAnimationSequence)
                             {
                                 contentBorder.Opacity = 0;
-                                contentBorder.BeginAnimation(Window.OpacityProperty, null);
+                                contentBorder.BeginAnimation(UIElement.OpacityProperty, null);
                             }
                         };
-                        contentBorder.BeginAnimation(Window.OpacityProperty, contentAnim, HandoffBehavior.SnapshotAndReplace);
+                        contentBorder.BeginAnimation(UIElement.OpacityProperty, contentAnim, HandoffBehavior.SnapshotAndReplace);
                     }
                 }
             }
