@@ -729,14 +729,14 @@ namespace IconDockWpf
 
             // Keep a local list of (MenuItem, value) so we can re-check them later
             magnifySizeItems = new List<(MenuItem mi, double val)>();
-            double currentSize = GetDouble("iconSizeIncreasePercentage");
+            double currentIncrease = GetDouble("iconSizeIncreasePercentage");
             foreach (var opt in opts)
             {
                 var optItem = new MenuItem
                 {
                     Header = opt.label,           // "Small", "Normal", etc.
                     IsCheckable = true,
-                    IsChecked = Math.Abs(currentSize - opt.increase) < 0.001,
+                    IsChecked = Math.Abs(currentIncrease - opt.increase) < 0.001,
                     StaysOpenOnClick = true,
                     ToolTip = $"iconSizeIncreasePercentage={opt.increase}"
                 };

@@ -113,12 +113,8 @@ namespace IconDockWpf
                 }).ToList();
             }
 
-            // Materialised once so the later projection and ordering do not re-run the filter and
-            // re-read attributes.
-            var finalEntries = filteredEntries.ToList();
-
             // --- Stage 3: Project into view models for rendering ---
-            finalItems = finalEntries.Select(itemPath => new Dictionary<string, object>
+            finalItems = filteredEntries.Select(itemPath => new Dictionary<string, object>
             {
                 { "ItemPath",  itemPath },
                 { "IsDirectory", System.IO.Directory.Exists(itemPath) }
@@ -169,7 +165,7 @@ namespace IconDockWpf
             // 0 selects list mode; any other value is the grid column count.
             int cols = GetInt("gridColumns");
 
-            var listPanel = new StackPanel
+            var rootPanel = new StackPanel
             {
                 Orientation = Orientation.Vertical,
                 HorizontalAlignment = (cols == 0 && n > 0)
@@ -243,14 +239,14 @@ namespace IconDockWpf
                 openAppsFolderLink.MaxWidth = Math.Max(0, logicalContentWidth - 4);
                 openSettingsLink.MaxWidth = Math.Max(0, logicalContentWidth - 4);
 
-                listPanel.Children.Add(openAppsFolderLink);
-                listPanel.Children.Add(openSettingsLink);
-                listPanel.Children.Add(textBlock);
+                rootPanel.Children.Add(openAppsFolderLink);
+                rootPanel.Children.Add(openSettingsLink);
+                rootPanel.Children.Add(textBlock);
                 // The spacer reserves the configured overshoot area under the text, matching the
                 // extra bottom padding used by the list and grid modes.
                 if (OvershootExtraHeightCfg > 0)
                 {
-                    listPanel.Children.Add(new System.Windows.Controls.Border
+                    rootPanel.Children.Add(new System.Windows.Controls.Border
                     {
                         Height = OvershootExtraHeightCfg,
                         Background = Brushes.Transparent,
@@ -261,14 +257,14 @@ namespace IconDockWpf
                 double emptyContentW = Math.Max(0, logicalContentWidth);
                 // Measured with the real content width, not infinity, so the wrapped text height
                 // is what goes into the window height.
-                listPanel.Measure(new System.Windows.Size(emptyContentW, double.PositiveInfinity));
-                listPanel.Arrange(new Rect(0, 0, emptyContentW, listPanel.DesiredSize.Height));
-                listPanel.UpdateLayout();
+                rootPanel.Measure(new System.Windows.Size(emptyContentW, double.PositiveInfinity));
+                rootPanel.Arrange(new Rect(0, 0, emptyContentW, rootPanel.DesiredSize.Height));
+                rootPanel.UpdateLayout();
 
                 // Expanded height is collapsed title height plus content plus contentBorder
                 // padding, window separation and overshoot area; the list and grid branches use
                 // the same sum.
-                windowExpandedHeight = CollapsedHeight + listPanel.DesiredSize.Height + contentBorder.Padding.Top + contentBorder.Padding.Bottom + GetInt("windowSeperation") + OvershootAreaHeightCfg;
+                windowExpandedHeight = CollapsedHeight + rootPanel.DesiredSize.Height + contentBorder.Padding.Top + contentBorder.Padding.Bottom + GetInt("windowSeperation") + OvershootAreaHeightCfg;
             }
             else
             {
@@ -379,16 +375,16 @@ namespace IconDockWpf
                     // Kept so later layout code can reach the overshoot wrapper of the list.
                     _listSafePad = paddedListContainer;
 
-                    listPanel.Children.Add(paddedListContainer);
+                    rootPanel.Children.Add(paddedListContainer);
 
                     // Force measure/arrange so DesiredSize is accurate now
-                    listPanel.Measure(new System.Windows.Size(double.PositiveInfinity, double.PositiveInfinity));
+                    rootPanel.Measure(new System.Windows.Size(double.PositiveInfinity, double.PositiveInfinity));
                     // Measured with unbounded size so DesiredSize is the natural content height
                     // used for the window height below.
-                    listPanel.Arrange(new Rect(0, 0, listPanel.DesiredSize.Width, listPanel.DesiredSize.Height));
-                    listPanel.UpdateLayout();
+                    rootPanel.Arrange(new Rect(0, 0, rootPanel.DesiredSize.Width, rootPanel.DesiredSize.Height));
+                    rootPanel.UpdateLayout();
 
-                    windowExpandedHeight = listPanel.DesiredSize.Height + CollapsedHeight + contentBorder.Padding.Top + contentBorder.Padding.Bottom + GetInt("windowSeperation") + OvershootAreaHeightCfg;
+                    windowExpandedHeight = rootPanel.DesiredSize.Height + CollapsedHeight + contentBorder.Padding.Top + contentBorder.Padding.Bottom + GetInt("windowSeperation") + OvershootAreaHeightCfg;
                 }
                 else
                 {
@@ -573,14 +569,14 @@ System.Windows.Controls.Border gridBorder = cell as System.Windows.Controls.Bord
   DrawSeparatorsOnCanvas(gridCanvas, separatorRows);
 
   // Add the padded container (not the raw Canvas) into the layout.
-  listPanel.Children.Add(gridPaddedContainer);
+  rootPanel.Children.Add(gridPaddedContainer);
 
   // Size measure/arrange
-  listPanel.Measure(new System.Windows.Size(double.PositiveInfinity, double.PositiveInfinity));
-  listPanel.Arrange(new Rect(0, 0, listPanel.DesiredSize.Width, listPanel.DesiredSize.Height));
-  listPanel.UpdateLayout();
+  rootPanel.Measure(new System.Windows.Size(double.PositiveInfinity, double.PositiveInfinity));
+  rootPanel.Arrange(new Rect(0, 0, rootPanel.DesiredSize.Width, rootPanel.DesiredSize.Height));
+  rootPanel.UpdateLayout();
 
-  windowExpandedHeight = listPanel.DesiredSize.Height + CollapsedHeight + contentBorder.Padding.Top + contentBorder.Padding.Bottom + GetInt("windowSeperation") + OvershootAreaHeightCfg;
+  windowExpandedHeight = rootPanel.DesiredSize.Height + CollapsedHeight + contentBorder.Padding.Top + contentBorder.Padding.Bottom + GetInt("windowSeperation") + OvershootAreaHeightCfg;
 
   // Assign to the class‐level field so we can refer to it from anywhere later.
   _gridContainer = gridCanvas;
@@ -590,7 +586,7 @@ System.Windows.Controls.Border gridBorder = cell as System.Windows.Controls.Bord
 }
             }            
             folderContentPanel.Children.Clear();
-            folderContentPanel.Children.Add(listPanel);
+            folderContentPanel.Children.Add(rootPanel);
 
             // Corner radius depends on whether the last grid row is full
             if (this.GetInt("gridColumns") != 0)

@@ -489,8 +489,7 @@ namespace IconDockWpf
                         {
                             try
                             {
-                                object val;
-                                if (it.TryGetValue("ItemPath", out val))
+                                if (it.TryGetValue("ItemPath", out var val))
                                 {
                                     var p = val as string;
                                     if (!string.IsNullOrWhiteSpace(p)) return System.IO.Path.GetFileName(p);
@@ -753,7 +752,7 @@ namespace IconDockWpf
             }
             catch (Exception ex)
             {
-                LogMessage("Error reading IconDock-Order.ini: " + ex.Message);
+                LogMessage("Error reading " + ORDER_FILENAME + ": " + ex.Message);
             }
         }
 
