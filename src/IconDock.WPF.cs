@@ -948,12 +948,10 @@ namespace IconDockWpf
             {
                 try
                 {
-                    string p = null;
                     // For a rename, this records the new path. The folder tick later compares only
                     // the file name against the INI name.
-                    if (e is RenamedEventArgs ren) p = ren.FullPath;
-                    else p = e.FullPath;
-                    _lastFolderChangePath = p;
+                    if (e is RenamedEventArgs ren) _lastFolderChangePath = ren.FullPath;
+                    else _lastFolderChangePath = e.FullPath;
                 }
                 catch { }
 

@@ -377,7 +377,7 @@ namespace IconDockWpf
             FrameworkElement liftTarget = ResolveLiftHost(element, tag);
 
             // Store original Panel.ZIndex once per hover sequence (if binder didn't already store it)
-            if (tag != null && !(tag.TryGetValue("__origZ_saved", out var savedObj) && savedObj is bool && (bool)savedObj))
+            if (tag != null && !(tag.TryGetValue("__origZ_saved", out var savedObj) && savedObj is bool saved && saved))
             {
                 // The original Z is captured only once per hover. Repeated Lift calls would
                 // otherwise record HoverLiftZ as the original value. RestoreZ clears the flag.

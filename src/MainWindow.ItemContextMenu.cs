@@ -426,10 +426,10 @@ namespace IconDockWpf
             string fname = System.IO.Path.GetFileName(path);
             try
             {
-                string low = System.IO.Path.GetExtension(fname)?.ToLowerInvariant();
+                string ext = System.IO.Path.GetExtension(fname)?.ToLowerInvariant();
                 // Only these four extensions are stripped. Other files keep their full name,
                 // extension included.
-                if (low == ".lnk" || low == ".url" || low == ".exe" || low == ".rdp")
+                if (ext == ".lnk" || ext == ".url" || ext == ".exe" || ext == ".rdp")
                     return System.IO.Path.GetFileNameWithoutExtension(fname);
             }
             catch { }
@@ -491,7 +491,7 @@ namespace IconDockWpf
                         // row loses its start flag entirely.
                         if (rows[idxSource + 1] == srcRow) nextIx = idxSource + 1;
                     }
-                    if (_rowStartSet == null) _rowStartSet = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+                    if (_rowStartSet == null) _rowStartSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     _rowStartSet.Remove(sourceName);
                     string separatorName = null;
                     if (_separatorNameByRowStart != null && _separatorNameByRowStart.TryGetValue(sourceName, out var s))
@@ -555,7 +555,7 @@ namespace IconDockWpf
             // section. The start flag and separator name move from the target to the source.
             if (insertBefore && targetIsRowStart)
             {
-                if (_rowStartSet == null) _rowStartSet = new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+                if (_rowStartSet == null) _rowStartSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 _rowStartSet.Remove(targetName);
                 _rowStartSet.Add(sourceName);
 
@@ -813,4 +813,3 @@ namespace IconDockWpf
         }
     }
 }
-// END OF FILE

@@ -228,11 +228,11 @@ namespace IconDockWpf
         try
         {
             // Get ripple color from container and parse string TO Color object
-            string colorHexString = GetString("rippleColor");
-            if (string.IsNullOrWhiteSpace(colorHexString)) 
+            string rgbString = GetString("rippleColor");
+            if (string.IsNullOrWhiteSpace(rgbString)) 
                 rippleColor = RIPPLE_COLOR_FALLBACK;
             else
-                rippleColor = ParseColorString(colorHexString);
+                rippleColor = ParseColorString(rgbString);
         }
         catch
         {

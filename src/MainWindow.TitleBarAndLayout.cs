@@ -16,12 +16,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using DrawingColor = System.Drawing.Color;
 
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Media.Imaging;
-using System.Windows.Threading;
 namespace IconDockWpf
 {
     public partial class MainWindow : Window
@@ -406,7 +400,6 @@ borderTitle.MouseLeftButtonDown += (s, e) =>
             // The -1 top margin pulls the content up one pixel so it overlaps the row above it.
             contentHostGrid.Margin = new Thickness(0, -1, 0, 0);
             contentHostGrid.ClipToBounds = false;
-                contentHostGrid.ClipToBounds = false;
                 
             contentHostGrid.Children.Add(contentBorder);
             contentHostGrid.Children.Add(borderOverlay);
@@ -738,10 +731,9 @@ borderTitle.MouseLeftButtonDown += (s, e) =>
             if (titleUnderlineBorder == null) return;
             try
             {
-                double collapsed = CollapsedHeight;
                 // The 1 px tolerance keeps a window sitting at CollapsedHeight from counting as
                 // expanded because of rounding.
-                bool heightOk = this.Height > collapsed + 1.0;
+                bool heightOk = this.Height > CollapsedHeight + 1.0;
 
                 bool hoverTitle = borderTitle != null && borderTitle.IsMouseOver;
                 bool hoverContent = contentBorder != null && contentBorder.IsMouseOver;

@@ -302,8 +302,7 @@ namespace IconDockWpf
                         }
                         else
                         {
-                            bool moveToGlobal = !setColorsLocal;
-                            MoveKeyToFiles(key, moveToGlobal);
+                            MoveKeyToFiles(key, !setColorsLocal);
                         }
                     }
                     populate?.Invoke(); // refresh UI after update
@@ -410,7 +409,7 @@ namespace IconDockWpf
                             var lines = File.ReadAllLines(dictPath);
                             foreach (var raw in lines)
                             {
-                                var line = raw == null ? null : raw.Trim();
+                                var line = raw?.Trim();
                                 if (string.IsNullOrEmpty(line))
                                     continue;
                                 // capture the "key", "value" pair on lines like:
