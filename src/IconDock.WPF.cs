@@ -664,7 +664,7 @@ namespace IconDockWpf
             if (string.IsNullOrWhiteSpace(path)) return;
             if (_iconImageCache is null || _iconImageCache.Count == 0) return;
 
-            // Cache key format: "{fullpath}|{size}|{embedIndex}|{grayscale?0:1}"
+            // Cache key format: "{path}|{size}|{saturation}"
             string prefix = path + "|";
             // The matching keys are copied to a list first, because removing entries while
             // enumerating the cache's key collection would fail.

@@ -1282,7 +1282,7 @@ namespace IconDockWpf
 
 
         // -------------------------------
-        // HoverEpoch / OneShot helpers
+        // HoverSeq / OneShot helpers
         // -------------------------------
         private static long ReadHoverSeq(IDictionary<string, object> tag)
         {

@@ -373,7 +373,7 @@ namespace IconDockWpf
                         ToolTip = candidatePath
                     };
 
-                    // Check if target is currently a row start (cell with #SPACE# before it)
+                    // Check if target is currently a row start
                     bool targetIsRowStart = false;
                     try
                     {

@@ -1067,12 +1067,12 @@ namespace IconDockWpf
                 {
                     if (Instance != null)
                     {
-                        string hex = Instance.GetString("threeDColor");
+                        string raw = Instance.GetString("threeDColor");
 
-                        if (!string.IsNullOrWhiteSpace(hex))
+                        if (!string.IsNullOrWhiteSpace(raw))
                         {
                             Color c;
-                            if (TryParseRgbStringToColor(hex, out c))
+                            if (TryParseRgbStringToColor(raw, out c))
                             {
                                 _threeDColor = c;
                                 return c;

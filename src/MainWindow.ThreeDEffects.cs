@@ -549,7 +549,7 @@ namespace IconDockWpf
             Apply3DEffectCore(bg, null, baseBrush, TextBackground3DEffectOption, mirrorToLinked: false, allowEffect: false);
         }
 
-        /// <summary>Applies 3D style to titleBackground; palette base comes from titleBackgroundColor (brush or theme) or fallback. No-op when effects INI not loaded.</summary>
+        /// <summary>Applies 3D style to the background of borderTitle; palette base comes from titleBackgroundColor (brush or theme) or fallback. No-op when effects INI not loaded.</summary>
         private void Apply3DEffectToTitleBarBackground()
         {
             if (TitleBarBackground3DEffectOption == 0 || borderTitle == null)
@@ -565,7 +565,7 @@ namespace IconDockWpf
             borderTitle.BorderThickness = savedBorderThickness;
         }
 
-        /// <summary>Applies only the 3D border brush to titleBorder (titleBackground unchanged); base color is border.BorderBrush ?? titleBackgroundColorBrush ?? Gray.</summary>
+        /// <summary>Applies only the 3D border brush to border (its background unchanged); base color is border.BorderBrush ?? titleBackgroundColorBrush ?? Gray.</summary>
         private void Apply3DEffectToTitleBarBorder(Border border)
         {
             if (TitleBarBorder3DEffectOption == 0 || border == null)

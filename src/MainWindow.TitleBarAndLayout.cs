@@ -187,7 +187,7 @@ borderTitle.MouseLeftButtonDown += (s, e) =>
 
                 if (IsSupportedExternalDrop(e.Data))
                 {
-                    // If HandleGridContainerDragDrop computed a target insertion index (e.g. after cross-dock move),
+                    // If UpdateInsertionPreview computed a target insertion index (e.g. after cross-dock move),
                     // preserve it for the external-drop fallback.
                     if (!string.IsNullOrEmpty(_insertionAnchorPath))
                     {
@@ -628,7 +628,7 @@ borderTitle.MouseLeftButtonDown += (s, e) =>
                 LogMessage("Dropping into IconDock");
                 if (IsSupportedExternalDrop(e.Data))
                 {
-                    // If HandleGridContainerDragDrop computed a target insertion index (e.g. after cross-dock move),
+                    // If UpdateInsertionPreview computed a target insertion index (e.g. after cross-dock move),
                     // preserve it for the external-drop fallback.
                     if (!string.IsNullOrEmpty(_insertionAnchorPath))
                     {
